@@ -1,0 +1,5 @@
+namespace LorleNia.Relatorios;
+
+public partial class rSpedContribuicoes
+{
+}

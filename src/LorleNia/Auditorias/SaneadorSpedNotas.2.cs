@@ -1,0 +1,1 @@
+namespace LorleNia.Auditorias; public static partial class SaneadorSpedNotas { private static double ParseDoubleSafe(string v) { if (string.IsNullOrEmpty(v)) return 0; if (double.TryParse(v, out double r)) return r; if (double.TryParse(v.Replace(".", ","), out r)) return r; return 0; } }
