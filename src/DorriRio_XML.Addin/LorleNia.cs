@@ -76,31 +76,12 @@ namespace LorleNia.Auditorias
             return result;
         }
 
-        private static double ParseDoubleSafe(string v)
-        {
-            if (string.IsNullOrWhiteSpace(v)) return 0;
-            if (double.TryParse(v.Replace(".", ","), out double res1)) return res1;
-            if (double.TryParse(v.Replace(",", "."), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double res2)) return res2;
-            return 0;
-        }
 
-        private static object ParseToDouble(string val)
-        {
-            if (string.IsNullOrWhiteSpace(val)) return 0.0;
-            if (double.TryParse(val.Replace(".", "").Replace(",", "."), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double res)) return res;
-            return 0.0;
-        }
 
-        private static string FormatDate(string d)
-        {
-            if (string.IsNullOrWhiteSpace(d) || d.Length != 8) return d;
-            return d.Substring(0, 2) + "/" + d.Substring(2, 2) + "/" + d.Substring(4, 4);
-        }
 
-        private static string FormatCNPJ(string c)
-        {
-            if (string.IsNullOrWhiteSpace(c) || c.Length != 14) return c;
-            return c.Substring(0, 2) + "." + c.Substring(2, 3) + "." + c.Substring(5, 3) + "/" + c.Substring(8, 4) + "-" + c.Substring(12, 2);
-        }
+
+
+
+
     }
 }

@@ -12,5 +12,62 @@ namespace LorleNia.FuncUteis
             }
             return cs;
         }
+
+        public static object[,] ObterDadosAba(dynamic workbook, string nomeAba) {
+            dynamic target = null;
+            foreach (var ws in workbook.Worksheets) {
+                if (ws.Name == nomeAba) { target = ws; break; }
+            }
+            if (target == null) return null;
+
+            int maxR = (int)target.Cells.SpecialCells(11).Row; // xlCellTypeLastCell
+            int maxC = (int)target.Cells.SpecialCells(11).Column;
+
+            if (maxR < 2) return null; // Header only or empty
+
+            return target.Range[target.Cells[1, 1], target.Cells[maxR, maxC]].Value;
+        }
+
+        public static double ParseDouble(string value) {
+            if (string.IsNullOrWhiteSpace(value)) return 0;
+            if (double.TryParse(value.Replace(".", ","), out double r)) return r;
+            if (double.TryParse(value.Replace(",", "."), out double r2)) return r2;
+            return 0;
+        }
+
+        public static string FormatDataSped(string d)
+        {
+            if (string.IsNullOrWhiteSpace(d)) return "";
+            d = d.Trim();
+            if (d.Length == 8) return $"{d.Substring(0, 2)}/{d.Substring(2, 2)}/{d.Substring(4, 4)}";
+            return d;
+        }
+
+        public static double ParseDoubleSafe(string v)
+        {
+            if (string.IsNullOrWhiteSpace(v)) return 0;
+            if (double.TryParse(v.Replace(".", ","), out double res1)) return res1;
+            if (double.TryParse(v.Replace(",", "."), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double res2)) return res2;
+            return 0;
+        }
+
+        public static object ParseToDouble(string val)
+        {
+            if (string.IsNullOrWhiteSpace(val)) return 0.0;
+            if (double.TryParse(val.Replace(".", "").Replace(",", "."), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double res)) return res;
+            return 0.0;
+        }
+
+        public static string FormatDate(string d)
+        {
+            if (string.IsNullOrWhiteSpace(d) || d.Length != 8) return d;
+            return d.Substring(0, 2) + "/" + d.Substring(2, 2) + "/" + d.Substring(4, 4);
+        }
+
+        public static string FormatCNPJ(string c)
+        {
+            if (string.IsNullOrWhiteSpace(c) || c.Length != 14) return c;
+            return c.Substring(0, 2) + "." + c.Substring(2, 3) + "." + c.Substring(5, 3) + "/" + c.Substring(8, 4) + "-" + c.Substring(12, 2);
+        }
     }
 }

@@ -1001,20 +1001,7 @@ namespace LorleNia.Relatorios {
             return dateStr;
         }
 
-        private static object[,] ObterDadosAba(dynamic workbook, string nomeAba) {
-            dynamic target = null;
-            foreach (var ws in workbook.Worksheets) {
-                if (ws.Name == nomeAba) { target = ws; break; }
-            }
-            if (target == null) return null;
 
-            int maxR = (int)target.Cells.SpecialCells(11).Row; // xlCellTypeLastCell
-            int maxC = (int)target.Cells.SpecialCells(11).Column;
-
-            if (maxR < 2) return null; // Header only or empty
-
-            return target.Range[target.Cells[1, 1], target.Cells[maxR, maxC]].Value;
-        }
 
         private static string GetUfByIbge(string codMun) {
             if (string.IsNullOrWhiteSpace(codMun) || codMun.Length < 2) return "NI";
@@ -1029,11 +1016,6 @@ namespace LorleNia.Relatorios {
             };
         }
 
-        private static double ParseDouble(string value) {
-            if (string.IsNullOrWhiteSpace(value)) return 0;
-            if (double.TryParse(value.Replace(".", ","), out double r)) return r;
-            if (double.TryParse(value.Replace(",", "."), out double r2)) return r2;
-            return 0;
-        }
+
     }
 }

@@ -12,5 +12,9 @@ namespace LorleNia.Utils
         public static readonly int CorBorda = System.Drawing.ColorTranslator.ToOle(Color.FromArgb(203, 213, 225));          // #CBD5E1 (Linhas divisórias)
         public static readonly int CorCinzaTexto = System.Drawing.ColorTranslator.ToOle(Color.FromArgb(100, 116, 139));      // #64748B (Texto secundário)
         public static readonly int CorTotalBg = System.Drawing.ColorTranslator.ToOle(Color.FromArgb(241, 245, 249));         // #F1F5F9 (Rodapé)
+        public static readonly int CorBranco = System.Drawing.ColorTranslator.ToOle(Color.FromArgb(255, 255, 255));          // #FFFFFF (Texto sobre o verde)
+
+        public const string FormatoMoeda = "#,##0.00";
+        public const string FormatoInteiro = "#,##0";
     }
 }

@@ -144,12 +144,6 @@ namespace LorleNia.Auditorias
             }
         }
 
-        private static string FormatDataSped(string d)
-        {
-            if (string.IsNullOrWhiteSpace(d)) return "";
-            d = d.Trim();
-            if (d.Length == 8) return $"{d.Substring(0, 2)}/{d.Substring(2, 2)}/{d.Substring(4, 4)}";
-            return d;
-        }
+
     }
 }

@@ -35,7 +35,6 @@ namespace LorleNia.FuncUteis
             using var dialog = new FolderBrowserDialog
             {
                 Description = descricao,
-                UseDescriptionForTitle = true
             };
 
             return dialog.ShowDialog() == DialogResult.OK ? dialog.SelectedPath : string.Empty;

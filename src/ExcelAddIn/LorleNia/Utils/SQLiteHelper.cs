@@ -38,7 +38,7 @@ namespace LorleNia.Utils
                     // Pré-carrega a DLL nativa explicitamente, antes que o ADO tente carregar o Bundle interno
                     if (MatchesContent(nativeDllPath, expected))
                     {
-                        System.Runtime.InteropServices.NativeLibrary.Load(nativeDllPath);
+                        LoadLibrary(nativeDllPath);
                     }
                 }
             }
@@ -47,6 +47,9 @@ namespace LorleNia.Utils
                 Logger.LogError(ex, "Erro ao extrair e pré-carregar e_sqlite3.dll");
             }
         }
+
+        [System.Runtime.InteropServices.DllImport("kernel32")]
+        private static extern IntPtr LoadLibrary(string path);
 
         private static bool MatchesContent(string path, byte[] expected)
         {
@@ -72,6 +75,7 @@ namespace LorleNia.Utils
         public static SqliteConnection GetConnection()
         {
             string dbPath = GetDbPath();
+            Directory.CreateDirectory(Path.GetDirectoryName(dbPath)!);
             // Adiciona Cache=Shared no connection string caso outros read/writers acessem
             var conn = new SqliteConnection($"Data Source={dbPath};Cache=Shared");
             conn.Open();
