@@ -145,6 +145,13 @@ namespace ExcelDna.Integration.Excel
 
         public override bool TrySetMember(SetMemberBinder binder, object? value) => Formatacao().TrySetMember(binder, value);
 
+        // ws.Cells[r, c] = valor: Excel's default member, Value.
+        public override bool TrySetIndex(SetIndexBinder binder, object[] indexes, object? value)
+        {
+            Item(indexes[0], indexes.Length > 1 ? indexes[1] : null).Value = value;
+            return true;
+        }
+
         public override bool TryInvokeMember(InvokeMemberBinder binder, object?[] args, out object? result)
         {
             switch (binder.Name)
@@ -163,8 +170,10 @@ namespace ExcelDna.Integration.Excel
 
         private Range Relativo(object?[] args)
         {
+            // Relative to this range; a whole-column reference keeps this range's rows.
             var r = Criar(Planilha, args);
-            return new Range(Planilha, R1 + r.R1 - 1, C1 + r.C1 - 1, R1 + r.R2 - 1, C1 + r.C2 - 1);
+            if (r.R1 == 1 && r.R2 == Worksheet.MaxLinhas) return new Range(Planilha, R1, C1 + r.C1 - 1, R2, C1 + r.C2 - 1);
+            return new Range(Planilha, R1 + r.R1 - 1, C1 + r.C1 - 1, Math.Min(R1 + r.R2 - 1, Worksheet.MaxLinhas), Math.Min(C1 + r.C2 - 1, Worksheet.MaxColunas));
         }
 
         private bool Tem(int r, int c) => !Xl.Cell(r, c).Value.IsBlank;
