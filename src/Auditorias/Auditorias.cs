@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Windows.Forms;
 using System.Linq;
 using ExcelDna.Integration;
-using LorleNia.Gerenciador;
 
 namespace LorleNia.Auditorias
 {

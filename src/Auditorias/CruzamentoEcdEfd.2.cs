@@ -49,7 +49,7 @@ namespace LorleNia.Auditorias
 
                     if (reg == "0000")
                     {
-                        string dtIni = GetSafe(matches, 4);
+                        string dtIni = GetSafe(matches, 6);
                         if (dtIni.Length == 8 && DateTime.TryParseExact(dtIni, "ddMMyyyy", null, DateTimeStyles.None, out DateTime dt))
                         {
                             dataInicioArquivo = dt;

@@ -16,7 +16,11 @@ namespace LorleNia.Auditorias
         internal static void Executar()
         {
             if (!LicenseManager.PodeExecutar()) return;
+            ExecutarLicenciado();
+        }
 
+        internal static void ExecutarLicenciado()
+        {
             try
             {
                 // PASSO 1: Selecionar planilha do balancete em que o analista marcou "SIM"

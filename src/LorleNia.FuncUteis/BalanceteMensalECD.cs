@@ -17,7 +17,11 @@ namespace LorleNia.Auditorias
         internal static void Executar()
         {
             if (!LorleNia.Licenciamento.LicenseManager.PodeExecutar()) return;
+            ExecutarLicenciado();
+        }
 
+        internal static void ExecutarLicenciado()
+        {
             try
             {
                 MessageBox.Show("PASSO 1: Selecione o(s) arquivo(s) da ECD (SPED Contábil).", "LorleNia", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -48,7 +52,7 @@ namespace LorleNia.Auditorias
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             var enc1252 = Encoding.GetEncoding(1252);
 
-            var cadastroContas = new Dictionary<string, ContaCadastro>();
+            var cadastroContas = new Dictionary<string, PlanoContaItem>();
             var saldosPeriodos = new List<SaldoPeriodoItem>();
 
             string cnpj = "";
@@ -76,7 +80,7 @@ namespace LorleNia.Auditorias
 
                         if (reg == "0000")
                         {
-                            if (string.IsNullOrEmpty(cnpj) && cols.Length > 5) cnpj = cols[5].Trim();
+                            if (string.IsNullOrEmpty(cnpj) && cols.Length > 6) cnpj = cols[6].Trim();
                             if (cols.Length > 4)
                             {
                                 if (DateTime.TryParseExact(cols[3], "ddMMyyyy", null, System.Globalization.DateTimeStyles.None, out var d1)) if (d1 < gPrimeiro) gPrimeiro = d1;
@@ -93,7 +97,7 @@ namespace LorleNia.Auditorias
 
                             if (!string.IsNullOrEmpty(codCta) && !cadastroContas.ContainsKey(codCta))
                             {
-                                cadastroContas[codCta] = new ContaCadastro
+                                cadastroContas[codCta] = new PlanoContaItem
                                 {
                                     Codigo = codCta,
                                     ContaSuperior = codCtaSuperior,
@@ -187,7 +191,7 @@ var saldosAgrupados = saldosPeriodos
         double sldC = g.Sum(x => x.Creditos);
         double sldF = g.Sum(x => x.IndDcFin == "C" ? -x.SaldoFinal : x.SaldoFinal);
 
-        return new SaldoAgrupado
+        return new SaldoPeriodoItem
         {
             MesAno = g.Key.MesAno,
             CodigoConta = g.Key.CodigoConta,
@@ -347,5 +351,45 @@ var saldosAgrupados = saldosPeriodos
                 return res;
             return 0;
         }
-    }
+    
+
+        private static void ExportarBalanceteMensal(List<LinhaBalanceteMensal> linhas, string cnpj, string primeiraData, string ultimaData)
+        {
+            dynamic excel = ExcelDnaUtil.Application;
+            dynamic ws = excel.Workbooks.Add().Worksheets[1];
+            ws.Name = "Balancete Mensal ECD";
+
+            string[] headers = { "MES_ANO", "COD_CTA", "COD_CTA_SUP", "NIVEL", "TIPO", "DESCRICAO", "COD_CTA_REF", "SALDO_INICIAL", "IND_DC_INI", "DEBITOS", "CREDITOS", "SALDO_FINAL", "IND_DC_FIN" };
+            int total = linhas.Count, startRow = 8, endRow = startRow + total - 1;
+            var dados = new object[total, headers.Length];
+            for (int i = 0; i < total; i++)
+            {
+                var l = linhas[i];
+                dados[i, 0] = "'" + l.MesAno;
+                dados[i, 1] = "'" + l.CodigoConta;
+                dados[i, 2] = "'" + l.ContaSuperior;
+                dados[i, 3] = l.Nivel;
+                dados[i, 4] = l.Tipo;
+                dados[i, 5] = l.Descricao;
+                dados[i, 6] = "'" + l.ContaReferencial;
+                dados[i, 7] = l.SaldoInicial;
+                dados[i, 8] = l.IndDcIni;
+                dados[i, 9] = l.Debitos;
+                dados[i, 10] = l.Creditos;
+                dados[i, 11] = l.SaldoFinal;
+                dados[i, 12] = l.IndDcFin;
+            }
+
+            TabelaECD.Montar(ws, "LORLENIA - BALANCETE MENSAL ECD (SPED CONTÁBIL)", $"CNPJ: {FormatCNPJ(cnpj)} | Período: {primeiraData} a {ultimaData} | {total:N0} linhas", startRow - 1, headers, dados, 8, 10, 11, 12);
+
+            CriarCard(ws, "A4:B4", "A5:B5", "MESES", linhas.Select(l => l.MesAno).Distinct().Count().ToString(), false, TabelaECD.CorCardBg, TabelaECD.CorBorda, TabelaECD.CorTextoLabel, TabelaECD.CorEscuroPrim);
+            CriarCard(ws, "C4:F4", "C5:F5", "DÉBITOS (ANALÍTICAS)", $"=SUMIF(E{startRow}:E{endRow},\"Analítica\",J{startRow}:J{endRow})", true, TabelaECD.CorCardBg, TabelaECD.CorBorda, TabelaECD.CorTextoLabel, TabelaECD.CorEscuroPrim);
+            CriarCard(ws, "G4:J4", "G5:J5", "CRÉDITOS (ANALÍTICAS)", $"=SUMIF(E{startRow}:E{endRow},\"Analítica\",K{startRow}:K{endRow})", true, TabelaECD.CorCardBg, TabelaECD.CorBorda, TabelaECD.CorTextoLabel, TabelaECD.CorEscuroPrim);
+
+            for (int i = 0; i < total; i++)
+                if (linhas[i].Tipo == "Sintética") ws.Range[ws.Cells[startRow + i, 1], ws.Cells[startRow + i, headers.Length]].Font.Bold = true;
+
+            AjustarColunas(ws, headers.Length);
+        }
+}
 }

@@ -4,7 +4,6 @@ using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using ExcelDna.Integration;
 using LorleNia;
-using Xl = ExcelDna.Integration.XlCall;
 
 namespace LorleNia.Auditorias
 {
@@ -129,5 +128,75 @@ namespace LorleNia.Auditorias
 
             AjustarColunas(ws, cols);
         }
-    }
+    
+
+        private static void ExportarResultado(Dictionary<string, ContaAnalise> contas, List<LancamentoECD> lancamentos, Dictionary<string, ValoresEFD> valoresEfd, List<string> mesesEfd, string empresa)
+        {
+            // Débitos da ECD apenas dos meses cobertos pela EFD Contribuições
+            var debitos = new Dictionary<string, double>();
+            foreach (var l in lancamentos)
+            {
+                if (!mesesEfd.Contains(l.MesAno)) continue;
+                string chave = l.MesAno + "_" + l.CodCta;
+                debitos[chave] = (debitos.TryGetValue(chave, out double d) ? d : 0) + l.Valor;
+                contas[l.CodCta].DebitoEcdFiltrado += l.Valor;
+            }
+            foreach (var v in valoresEfd.Values)
+            {
+                contas[v.CodCta].BasePisEfd += v.BasePis;
+                contas[v.CodCta].BaseCofinsEfd += v.BaseCofins;
+            }
+
+            var chaves = debitos.Keys.Union(valoresEfd.Keys)
+                .Select(k => (Mes: k.Substring(0, k.IndexOf('_')), Cta: k.Substring(k.IndexOf('_') + 1)))
+                .OrderBy(k => k.Mes.Length == 7 ? k.Mes.Substring(3) + k.Mes.Substring(0, 2) : k.Mes).ThenBy(k => k.Cta, StringComparer.Ordinal).ToList();
+            var contasOrd = contas.Values.OrderBy(c => c.CodCta, StringComparer.Ordinal).ToList();
+
+            string[] headers = { "MES_ANO", "COD_CTA", "DESCRICAO", "DEBITO_ECD", "BASE_PIS_EFD", "BASE_COFINS_EFD", "DIF_ECD_PIS", "DIF_ECD_COFINS" };
+            var dados = new object[chaves.Count + contasOrd.Count, headers.Length];
+            for (int i = 0; i < chaves.Count + contasOrd.Count; i++)
+            {
+                string mes, cta; double deb, pis, cof;
+                if (i < chaves.Count)
+                {
+                    (mes, cta) = chaves[i];
+                    string chave = mes + "_" + cta;
+                    deb = debitos.TryGetValue(chave, out double d) ? d : 0;
+                    pis = valoresEfd.TryGetValue(chave, out var v) ? v.BasePis : 0;
+                    cof = v != null ? v.BaseCofins : 0;
+                }
+                else
+                {
+                    var c = contasOrd[i - chaves.Count];
+                    (mes, cta, deb, pis, cof) = ("TOTAL", c.CodCta, c.DebitoEcdFiltrado, c.BasePisEfd, c.BaseCofinsEfd);
+                }
+                dados[i, 0] = "'" + mes;
+                dados[i, 1] = "'" + cta;
+                dados[i, 2] = contas[cta].Descricao;
+                dados[i, 3] = deb;
+                dados[i, 4] = pis;
+                dados[i, 5] = cof;
+                dados[i, 6] = deb - pis;
+                dados[i, 7] = deb - cof;
+            }
+
+            dynamic excel = ExcelDnaUtil.Application;
+            dynamic wb = excel.Workbooks.Add();
+            dynamic ws = wb.Worksheets[1];
+            ws.Name = "Cruzamento ECD x EFD";
+            int startRow = 8, endRow = startRow + dados.GetLength(0) - 1;
+            TabelaECD.Montar(ws, "LORLENIA - CRUZAMENTO ECD x EFD CONTRIBUIÇÕES (PIS/COFINS)", $"Empresa: {empresa} | {contas.Count:N0} contas analisadas | Meses da EFD: {string.Join(", ", mesesEfd)}", startRow - 1, headers, dados, 4, 5, 6, 7, 8);
+
+            CriarCard(ws, "A4:B4", "A5:B5", "DÉBITOS ECD", $"=SUMIF(A{startRow}:A{endRow},\"TOTAL\",D{startRow}:D{endRow})", true, TabelaECD.CorCardBg, TabelaECD.CorBorda, TabelaECD.CorTextoLabel, TabelaECD.CorEscuroPrim);
+            CriarCard(ws, "C4:D4", "C5:D5", "BASE PIS EFD", $"=SUMIF(A{startRow}:A{endRow},\"TOTAL\",E{startRow}:E{endRow})", true, TabelaECD.CorCardBg, TabelaECD.CorBorda, TabelaECD.CorTextoLabel, TabelaECD.CorEscuroPrim);
+            CriarCard(ws, "E4:F4", "E5:F5", "BASE COFINS EFD", $"=SUMIF(A{startRow}:A{endRow},\"TOTAL\",F{startRow}:F{endRow})", true, TabelaECD.CorCardBg, TabelaECD.CorBorda, TabelaECD.CorTextoLabel, TabelaECD.CorEscuroPrim);
+            for (int r = endRow - contasOrd.Count + 1; r <= endRow; r++) ws.Range[ws.Cells[r, 1], ws.Cells[r, headers.Length]].Font.Bold = true;
+            AjustarColunas(ws, headers.Length);
+
+            dynamic wsRazao = wb.Worksheets.Add(After: ws);
+            wsRazao.Name = "Razão ECD";
+            PreencherRazao(wsRazao, lancamentos);
+            ws.Activate();
+        }
+}
 }

@@ -14,7 +14,11 @@ namespace LorleNia.Auditorias
         internal static void Executar()
         {
             if (!LicenseManager.PodeExecutar()) return;
+            ExecutarLicenciado();
+        }
 
+        internal static void ExecutarLicenciado()
+        {
             try
             {
                 MessageBox.Show("PASSO 1: Selecione o(s) arquivo(s) da ECD (SPED Contábil).", 
@@ -71,7 +75,7 @@ namespace LorleNia.Auditorias
 
                         if (reg == "0000")
                         {
-                            if (string.IsNullOrEmpty(cnpj) && campos.Length > 5) cnpj = campos[5].Trim();
+                            if (string.IsNullOrEmpty(cnpj) && campos.Length > 6) cnpj = campos[6].Trim();
                             if (campos.Length > 4)
                             {
                                 if (DateTime.TryParseExact(campos[3], "ddMMyyyy", null, System.Globalization.DateTimeStyles.None, out DateTime dtIni) && dtIni < minDate) minDate = dtIni;
@@ -191,5 +195,39 @@ namespace LorleNia.Auditorias
 
             return (listaFinal, cnpj, dtInicio, dtFim);
         }
-    }
+    
+
+        private static void ExportarBalancete(List<ContaContabil> contas, string cnpj, string inicio, string fim)
+        {
+            dynamic excel = ExcelDna.Integration.ExcelDnaUtil.Application;
+            dynamic ws = excel.Workbooks.Add().Worksheets[1];
+            ws.Name = "Balancete ECD";
+
+            string[] headers = { "ANALISAR_CREDITO", "COD_CTA", "COD_CTA_SUP", "NIVEL", "TIPO", "DESCRICAO", "COD_CTA_REF", "DEBITOS", "CREDITOS" };
+            int total = contas.Count, startRow = 8, endRow = startRow + total - 1;
+            var dados = new object[total, headers.Length];
+            for (int i = 0; i < total; i++)
+            {
+                dados[i, 1] = "'" + contas[i].Codigo;
+                dados[i, 2] = "'" + contas[i].ContaSuperior;
+                dados[i, 3] = contas[i].Nivel;
+                dados[i, 4] = contas[i].Tipo;
+                dados[i, 5] = contas[i].Descricao;
+                dados[i, 6] = "'" + contas[i].ContaReferencial;
+                dados[i, 7] = contas[i].Debitos;
+                dados[i, 8] = contas[i].Creditos;
+            }
+
+            TabelaECD.Montar(ws, "LORLENIA - BALANCETE ECD (SPED CONTÁBIL)", $"CNPJ: {FormatCNPJ(cnpj)} | Período: {inicio} a {fim} | {total:N0} contas", startRow - 1, headers, dados, 8, 9);
+
+            CriarCard(ws, "A4:B4", "A5:B5", "TOTAL DE CONTAS", $"=COUNTA(B{startRow}:B{endRow})", false, TabelaECD.CorCardBg, TabelaECD.CorBorda, TabelaECD.CorTextoLabel, TabelaECD.CorEscuroPrim);
+            CriarCard(ws, "C4:E4", "C5:E5", "DÉBITOS (ANALÍTICAS)", $"=SUMIF(E{startRow}:E{endRow},\"Analítica\",H{startRow}:H{endRow})", true, TabelaECD.CorCardBg, TabelaECD.CorBorda, TabelaECD.CorTextoLabel, TabelaECD.CorEscuroPrim);
+            CriarCard(ws, "F4:I4", "F5:I5", "CRÉDITOS (ANALÍTICAS)", $"=SUMIF(E{startRow}:E{endRow},\"Analítica\",I{startRow}:I{endRow})", true, TabelaECD.CorCardBg, TabelaECD.CorBorda, TabelaECD.CorTextoLabel, TabelaECD.CorEscuroPrim);
+
+            for (int i = 0; i < total; i++)
+                if (contas[i].Tipo == "Sintética") ws.Range[ws.Cells[startRow + i, 1], ws.Cells[startRow + i, headers.Length]].Font.Bold = true;
+
+            AjustarColunas(ws, headers.Length);
+        }
+}
 }

@@ -16,7 +16,11 @@ namespace LorleNia.Auditorias
         internal static void Executar()
         {
             if (!Licenciamento.LicenseManager.PodeExecutar()) return;
-            
+            ExecutarLicenciado();
+        }
+
+        internal static void ExecutarLicenciado()
+        {
             try
             {
                 MessageBox.Show("PASSO 1: Selecione o arquivo da ECD (SPED Contábil).", "LorleNia", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -30,7 +34,7 @@ namespace LorleNia.Auditorias
                 var enc = System.Text.Encoding.GetEncoding(1252);
                 LorleNia.Utils.Logger.LogInfo($"Iniciando extração do Livro Diário da ECD: {arquivoPath}");
 
-                var planoContas = new Dictionary<string, ContaDiarioInfo>();
+                var planoContas = new Dictionary<string, PlanoContaItem>();
                 var centrosCustoDict = new Dictionary<string, string>();
                 var participantesDict = new Dictionary<string, string>();
                 
@@ -70,7 +74,7 @@ namespace LorleNia.Auditorias
                             if (vals.Length > 3) empresa.DtIni = FormatDate(vals[3].Trim());
                             if (vals.Length > 4) empresa.DtFin = FormatDate(vals[4].Trim());
                             
-                            var indFinal = vals.Length > 13 ? vals[13].Trim() : "0";
+                            var indFinal = vals.Length > 14 ? vals[14].Trim() : "0";
                             empresa.FinalidadeEscrituracao = indFinal == "1" ? "Retificadora" : "Original";
                         }
                         else if (reg == "I010")
@@ -102,7 +106,7 @@ namespace LorleNia.Auditorias
                             if (!string.IsNullOrEmpty(codP) && !participantesDict.ContainsKey(codP))
                                 participantesDict[codP] = desP;
                         }
-                        else if (reg == "0075" || reg == "075")
+                        else if (reg == "I075")
                         {
                             var codCC = vals.Length > 2 ? vals[2].Trim() : "";
                             var desCC = vals.Length > 3 ? vals[3].Trim() : "";
@@ -118,7 +122,7 @@ namespace LorleNia.Auditorias
 
                             if (!string.IsNullOrEmpty(codConta) && !planoContas.ContainsKey(codConta))
                             {
-                                planoContas[codConta] = new ContaDiarioInfo
+                                planoContas[codConta] = new PlanoContaItem
                                 {
                                     Codigo = codConta,
                                     Descricao = nomeConta,
@@ -224,5 +228,53 @@ namespace LorleNia.Auditorias
                 MessageBox.Show("Ocorreu um erro ao gerar o Livro Diário. Verifique os logs.", "Erro", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
-    }
+    
+
+        private static void ExportarDiarioExcel(List<LinhaDiario> linhas, EmpresaDiario emp)
+        {
+            dynamic excel = ExcelDna.Integration.ExcelDnaUtil.Application;
+            dynamic wb = excel.Workbooks.Add();
+            dynamic ws = wb.Worksheets[1];
+
+            string[] headers = { "DATA", "NUM_LCTO", "TIPO_LCTO", "COD_CTA", "NOME_CONTA", "COD_CTA_SUP", "CENTRO_CUSTO", "DOCUMENTO", "PARTICIPANTE", "HISTORICO", "D/C", "DEBITO", "CREDITO" };
+            int abas = (linhas.Count + MAX_LINHAS_POR_ABA - 1) / MAX_LINHAS_POR_ABA;
+            for (int a = 0; a < abas; a++)
+            {
+                if (a > 0) ws = wb.Worksheets.Add(After: ws);
+                ws.Name = abas == 1 ? "Livro Diário" : $"Livro Diário {a + 1}";
+
+                int inicio = a * MAX_LINHAS_POR_ABA, total = Math.Min(MAX_LINHAS_POR_ABA, linhas.Count - inicio);
+                int startRow = 10, endRow = startRow + total - 1;
+                var dados = new object[total, headers.Length];
+                for (int i = 0; i < total; i++)
+                {
+                    var l = linhas[inicio + i];
+                    dados[i, 0] = l.DataStr;
+                    dados[i, 1] = "'" + l.NumLcto;
+                    dados[i, 2] = l.TipoLcto;
+                    dados[i, 3] = "'" + l.CodConta;
+                    dados[i, 4] = l.NomeConta;
+                    dados[i, 5] = "'" + l.ContaSuperior;
+                    dados[i, 6] = "'" + l.CentroCusto;
+                    dados[i, 7] = "'" + l.Documento;
+                    dados[i, 8] = l.Participante;
+                    dados[i, 9] = l.Historico;
+                    dados[i, 10] = l.TipoDC;
+                    dados[i, 11] = l.ValorDebito;
+                    dados[i, 12] = l.ValorCredito;
+                }
+
+                TabelaECD.Montar(ws, "LORLENIA - LIVRO DIÁRIO ECD (SPED CONTÁBIL)", null, startRow - 1, headers, dados, 12, 13);
+                MontarQuadroDeclarante(ws, emp, TabelaECD.CorCardBg, TabelaECD.CorBorda, TabelaECD.CorTextoLabel, TabelaECD.CorEscuroPrim);
+
+                CriarCard(ws, "A6:C6", "A7:C7", "PARTIDAS", $"=COUNTA(D{startRow}:D{endRow})", false, TabelaECD.CorCardBg, TabelaECD.CorBorda, TabelaECD.CorTextoLabel, TabelaECD.CorEscuroPrim);
+                CriarCard(ws, "D6:F6", "D7:F7", "TOTAL DÉBITOS", $"=SUM(L{startRow}:L{endRow})", true, TabelaECD.CorCardBg, TabelaECD.CorBorda, TabelaECD.CorTextoLabel, TabelaECD.CorEscuroPrim);
+                CriarCard(ws, "G6:I6", "G7:I7", "TOTAL CRÉDITOS", $"=SUM(M{startRow}:M{endRow})", true, TabelaECD.CorCardBg, TabelaECD.CorBorda, TabelaECD.CorTextoLabel, TabelaECD.CorEscuroPrim);
+                CriarCard(ws, "J6:M6", "J7:M7", "DIFERENÇA (D - C)", $"=SUM(L{startRow}:L{endRow})-SUM(M{startRow}:M{endRow})", true, TabelaECD.CorCardBg, TabelaECD.CorBorda, TabelaECD.CorTextoLabel, TabelaECD.CorEscuroPrim);
+
+                AjustarColunas(ws, headers.Length);
+            }
+            wb.Worksheets[1].Activate();
+        }
+}
 }

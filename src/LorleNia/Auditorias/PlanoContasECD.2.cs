@@ -2,7 +2,6 @@ using ExcelDna.Integration;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using LorleNia.Parsers;
 
 namespace LorleNia.Auditorias
 {

@@ -1,5 +1,4 @@
 using ExcelDna.Integration;
-using LorleNia.Utilitarios;
 
 namespace LorleNia.Auditorias
 {

@@ -9,7 +9,11 @@ namespace LorleNia.Auditorias
         internal static void Executar()
         {
             if (!LorleNia.Licenciamento.LicenseManager.PodeExecutar()) return;
+            ExecutarLicenciado();
+        }
 
+        internal static void ExecutarLicenciado()
+        {
             try
             {
                 MessageBox.Show("PASSO 1: Selecione o(s) arquivo(s) da ECD (SPED Contábil).", "LorleNia", MessageBoxButtons.OK, MessageBoxIcon.Information);

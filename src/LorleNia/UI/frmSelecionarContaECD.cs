@@ -258,6 +258,7 @@ namespace LorleNia.UI
                     cta.IndDcInicial
                 );
 
+                dgvContas.Rows[idx].Tag = cta;
                 if (cta.Tipo == "Sintética")
                 {
                     dgvContas.Rows[idx].DefaultCellStyle.Font = new Font("Segoe UI", 9.25f, FontStyle.Bold);
@@ -276,7 +277,7 @@ namespace LorleNia.UI
             int idx = dgvContas.CurrentRow.Index;
             if (idx >= 0 && idx < _contasFiltradas.Count)
             {
-                ContaSelecionada = _contasFiltradas[idx];
+                ContaSelecionada = (ContaRazaoItem)dgvContas.CurrentRow.Tag;
                 this.DialogResult = DialogResult.OK;
                 this.Close();
             }

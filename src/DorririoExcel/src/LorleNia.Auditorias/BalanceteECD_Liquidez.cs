@@ -1,7 +1,6 @@
 using ExcelDna.Integration;
 using System;
 using System.Windows.Forms;
-using LorleNia.ECD;
 
 namespace LorleNia.Auditorias
 {

@@ -1,5 +1,3 @@
-using LorleNia.Core.Modelos;
-using LorleNia.Core.Utilitarios;
 using ExcelDna.Integration;
 using System;
 using System.IO.Compression;

@@ -18,7 +18,11 @@ namespace LorleNia.Auditorias
         internal static void Executar()
         {
             if (!Licenciamento.LicenseManager.PodeExecutar()) return;
+            ExecutarLicenciado();
+        }
 
+        internal static void ExecutarLicenciado()
+        {
             try
             {
                 MessageBox.Show("PASSO 1: Selecione o arquivo da ECD (SPED Contábil).", "LorleNia", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -37,6 +41,7 @@ namespace LorleNia.Auditorias
                 var participantesMap = new Dictionary<string, string>(); // 0150: cod_part -> nome
                 var historPadMap = new Dictionary<string, string>(); // historico padronizado
                 EmpresaECD empresa = new EmpresaECD();
+                int periodosI150 = 0;
 
                 // --- PASSO 1: Parse Registros ECD ---
                 using (var srd = new StreamReader(caminhoEcd, encLatin))
@@ -62,7 +67,7 @@ namespace LorleNia.Auditorias
                             if (campos.Length > 10) empresa.Im = campos[10].Trim();
                             if (campos.Length > 3) empresa.DtIni = FormatDate(campos[3].Trim());
                             if (campos.Length > 4) empresa.DtFin = FormatDate(campos[4].Trim());
-                            string ident_mf = campos.Length > 13 ? campos[13].Trim() : "0";
+                            string ident_mf = campos.Length > 14 ? campos[14].Trim() : "0";
                             empresa.FinalidadeEscrituracao = (ident_mf == "1") ? "Retificadora" : "Original";
                         }
                         else if (reg == "I010")
@@ -132,7 +137,11 @@ namespace LorleNia.Auditorias
                                 }
                             }
                         }
-                        else if (reg == "I155")
+                        else if (reg == "I150")
+                        {
+                            periodosI150++;
+                        }
+                        else if (reg == "I155" && periodosI150 <= 1)
                         {
                             // I155|COD_CCUS|COD_CTA|VL_SLD_INI|DT_ALT|VL_CTA|IND_CTA|
                             string codCta = campos.Length > 2 ? campos[2].Trim() : "";
@@ -142,8 +151,9 @@ namespace LorleNia.Auditorias
                                 string indDc = campos.Length > 5 ? campos[5].Trim().ToUpper() : "D";
                                 if (string.IsNullOrEmpty(indDc)) indDc = "D";
 
-                                conta.SaldoInicial = vlrSaldo;
-                                conta.IndDcInicial = indDc;
+                                double soma = (conta.IndDcInicial == "C" ? -conta.SaldoInicial : conta.SaldoInicial) + (indDc == "C" ? -vlrSaldo : vlrSaldo);
+                                conta.SaldoInicial = Math.Abs(soma);
+                                conta.IndDcInicial = soma < 0 ? "C" : "D";
                             }
                         }
                     }
@@ -335,7 +345,7 @@ namespace LorleNia.Auditorias
                 curSup = supCta.ContaSuperior;
             }
 
-            if (c.Codigo.StartsWith(codPai + ".") || c.Codigo.StartsWith(codPai)) return true;
+            if (c.Codigo.StartsWith(codPai + ".")) return true;
 
             return false;
         }
@@ -462,5 +472,43 @@ namespace LorleNia.Auditorias
             }
             return cnpj;
         }
-    }
+    
+
+        private static void ExportarRazaoExcel(UI.ContaRazaoItem conta, List<LinhaRazao> linhas, EmpresaECD emp, double saldoInicial, string indDcInicial)
+        {
+            dynamic excel = ExcelDnaUtil.Application;
+            dynamic ws = excel.Workbooks.Add().Worksheets[1];
+            ws.Name = "Razão ECD";
+
+            string[] headers = { "DATA", "NUM_LCTO", "TIPO_LCTO", "COD_CTA", "NOME_CONTA", "CENTRO_CUSTO", "DOCUMENTO", "PARTICIPANTE", "HISTORICO", "DEBITO", "CREDITO", "SALDO", "D/C" };
+            var dados = new object[linhas.Count + 1, headers.Length];
+            dados[0, 0] = emp.DtIni;
+            dados[0, 8] = "SALDO ANTERIOR";
+            dados[0, 11] = saldoInicial;
+            dados[0, 12] = indDcInicial;
+            for (int i = 0; i < linhas.Count; i++)
+            {
+                var l = linhas[i];
+                dados[i + 1, 0] = l.DataStr;
+                dados[i + 1, 1] = "'" + l.NumLcto;
+                dados[i + 1, 2] = l.TipoLcto;
+                dados[i + 1, 3] = "'" + l.CodConta;
+                dados[i + 1, 4] = l.NomeConta;
+                dados[i + 1, 5] = "'" + l.CentroCusto;
+                dados[i + 1, 6] = "'" + l.Documento;
+                dados[i + 1, 7] = l.Participante;
+                dados[i + 1, 8] = l.Historico;
+                dados[i + 1, 9] = l.Debito;
+                dados[i + 1, 10] = l.Credito;
+                dados[i + 1, 11] = l.SaldoApos;
+                dados[i + 1, 12] = l.IndDcApos;
+            }
+
+            string titulo = $"LORLENIA - LIVRO RAZÃO ECD - CONTA {conta.Codigo} - {conta.Descricao} ({conta.Tipo}, {ObterDescricaoNatureza(conta.CodNat)})";
+            string subtitulo = $"{emp.RazaoSocial} | CNPJ: {FormatarCnpj(emp.Cnpj)} | Período: {emp.DtIni} a {emp.DtFin} | {emp.FormaEscrituracao} ({emp.FinalidadeEscrituracao}) | {linhas.Count:N0} lançamentos";
+            TabelaECD.Montar(ws, titulo, subtitulo, 4, headers, dados, 10, 11, 12);
+            ws.Range[ws.Cells[5, 1], ws.Cells[5, headers.Length]].Font.Bold = true;
+            ws.Columns.AutoFit();
+        }
+}
 }
