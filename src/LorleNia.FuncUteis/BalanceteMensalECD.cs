@@ -351,7 +351,6 @@ var saldosAgrupados = saldosPeriodos
                 return res;
             return 0;
         }
-    
 
         private static void ExportarBalanceteMensal(List<LinhaBalanceteMensal> linhas, string cnpj, string primeiraData, string ultimaData)
         {
@@ -391,5 +390,5 @@ var saldosAgrupados = saldosPeriodos
 
             AjustarColunas(ws, headers.Length);
         }
-}
+    }
 }

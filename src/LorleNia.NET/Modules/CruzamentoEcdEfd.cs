@@ -128,7 +128,6 @@ namespace LorleNia.Auditorias
 
             AjustarColunas(ws, cols);
         }
-    
 
         private static void ExportarResultado(Dictionary<string, ContaAnalise> contas, List<LancamentoECD> lancamentos, Dictionary<string, ValoresEFD> valoresEfd, List<string> mesesEfd, string empresa)
         {
@@ -198,5 +197,5 @@ namespace LorleNia.Auditorias
             PreencherRazao(wsRazao, lancamentos);
             ws.Activate();
         }
-}
+    }
 }

@@ -195,7 +195,6 @@ namespace LorleNia.Auditorias
 
             return (listaFinal, cnpj, dtInicio, dtFim);
         }
-    
 
         private static void ExportarBalancete(List<ContaContabil> contas, string cnpj, string inicio, string fim)
         {
@@ -229,5 +228,5 @@ namespace LorleNia.Auditorias
 
             AjustarColunas(ws, headers.Length);
         }
-}
+    }
 }

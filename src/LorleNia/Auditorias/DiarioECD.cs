@@ -228,7 +228,6 @@ namespace LorleNia.Auditorias
                 MessageBox.Show("Ocorreu um erro ao gerar o Livro Diário. Verifique os logs.", "Erro", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
-    
 
         private static void ExportarDiarioExcel(List<LinhaDiario> linhas, EmpresaDiario emp)
         {
@@ -276,5 +275,5 @@ namespace LorleNia.Auditorias
             }
             wb.Worksheets[1].Activate();
         }
-}
+    }
 }

@@ -472,7 +472,6 @@ namespace LorleNia.Auditorias
             }
             return cnpj;
         }
-    
 
         private static void ExportarRazaoExcel(UI.ContaRazaoItem conta, List<LinhaRazao> linhas, EmpresaECD emp, double saldoInicial, string indDcInicial)
         {
@@ -510,5 +509,5 @@ namespace LorleNia.Auditorias
             ws.Range[ws.Cells[5, 1], ws.Cells[5, headers.Length]].Font.Bold = true;
             ws.Columns.AutoFit();
         }
-}
+    }
 }
