@@ -174,5 +174,21 @@ namespace LorleNia.Tests
             object[,] razao = Dados(App.ActiveWorkbook.Worksheets["Razão ECD"]);
             Assert.Equal(new object[] { 500.0, 200.0 }, new[] { razao[8, 5], razao[9, 5] });
         }
+
+        [Fact]
+        public void Cruzamento_sem_conta_marcada_avisa_e_para()
+        {
+            Usuario.Arquivos(ArquivoEcd());
+            BalanceteECD.ExecutarLicenciado();
+            string balancete = Path.Combine(Pasta, "balancete.xlsx");
+            App.ActiveWorkbook.SaveAs(balancete);
+            App.ActiveWorkbook.Close(false);
+
+            Usuario.Arquivos(balancete);
+            CruzamentoEcdEfd.ExecutarLicenciado();
+
+            Assert.Contains(Usuario.Mensagens, m => m.Contains("Nenhuma conta marcada com 'SIM'"));
+            Assert.Equal(0, App.Workbooks.Count);
+        }
     }
 }
