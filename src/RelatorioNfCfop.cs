@@ -41,7 +41,7 @@ namespace LorleNia.Relatorios
         #endregion
 
         static string configPath =
-            @"C:\LorleNia\Config\Regras_CFOP.xlsx";
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "LorleNia", "Config", "Regras_CFOP.xlsx");
 
     }
 }

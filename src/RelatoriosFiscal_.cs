@@ -166,7 +166,7 @@ namespace LorleNia.Relatorios
                             CST_ICMS = campos.Length > 10 ? campos[10] : "", CFOP = campos.Length > 11 ? campos[11] : "",
                             BaseICMS = campos.Length > 13 ? campos[13] : "", AliquotaICMS = campos.Length > 14 ? campos[14] : "",
                             ValorICMS = campos.Length > 15 ? campos[15] : "",
-                            ValorICMSST = campos.Length > 18 ? campos[18] : "", ValorIPI = campos.Length > 22 ? campos[22] : ""
+                            ValorICMSST = campos.Length > 18 ? campos[18] : "", ValorIPI = campos.Length > 24 ? campos[24] : ""
                         });
                     }
                     else if (reg == "C190" && curC100 != null)

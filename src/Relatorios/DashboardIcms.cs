@@ -8,9 +8,6 @@ using System.Net;
 using System.Windows.Forms;
 using ExcelDna.Integration;
 using System.Text.Json;
-using LorleNia.Nfe.Models;
-using LorleNia.Sped;
-using LorleNia.Xml;
 using LorleNia.Utils;
 
 namespace LorleNia.Relatorios {
@@ -967,7 +964,11 @@ namespace LorleNia.Relatorios {
                 string filePath = Path.Combine(Path.GetTempPath(), "Dashboard_LorleNia_" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".html");
                 File.WriteAllText(filePath, html, System.Text.Encoding.UTF8);
                 
-                Process.Start(new ProcessStartInfo { FileName = filePath, UseShellExecute = true });
+                try { Process.Start(new ProcessStartInfo { FileName = filePath, UseShellExecute = true }); }
+                catch (Exception exNav) {
+                    Logger.LogError(exNav, "Dashboard ICMS gerado, mas o navegador não abriu.");
+                    MessageBox.Show("Dashboard ICMS gerado em:\n" + filePath, "LorleNia", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                }
             } catch(Exception ex) {
                 Logger.LogError(ex, "Erro no Dashboard ICMS (13.4).");
                 MessageBox.Show("Ocorreu um erro ao gerar o Dashboard ICMS: " + ex.Message, "LorleNia", MessageBoxButtons.OK, MessageBoxIcon.Error);

@@ -4,7 +4,6 @@ using System.IO;
 using Microsoft.Data.Sqlite;
 using ExcelDna.Integration;
 using LorleNia.Utils;
-using LorleNia.DB;
 
 namespace LorleNia.Relatorios
 {

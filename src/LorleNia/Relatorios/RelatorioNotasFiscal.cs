@@ -1,4 +1,3 @@
-using CFe.Dominio.Entidades;
 using Microsoft.Data.Sqlite;
 using System;
 using System.Windows.Forms;
