@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
-using LorleNia.Db;
 using System.Globalization;
 using System.Drawing;
 
