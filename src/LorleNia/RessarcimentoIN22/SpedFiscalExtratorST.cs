@@ -31,7 +31,7 @@ namespace LorleNia.RessarcimentoIN22
                 string? linha;
                 while ((linha = sr.ReadLine()) != null)
                 {
-                    if (string.IsNullOrWhiteSpace(linha) || !linha.StartsWith('|')) continue;
+                    if (string.IsNullOrWhiteSpace(linha) || !linha.StartsWith("|")) continue;
                     var p = linha.Split('|');
                     if (p.Length < 3) continue;
                     string reg = p[1];
