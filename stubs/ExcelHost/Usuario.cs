@@ -92,7 +92,7 @@ namespace ExcelHost
             }
             else if (_acoes.TryGetValue(f.GetType().Name, out var acao))
             {
-                f.BeginInvoke(new Action(() => acao(f)));
+                Depois(() => acao(f));
             }
             else if (f.GetType().Assembly != typeof(Form).Assembly)
             {
@@ -105,21 +105,26 @@ namespace ExcelHost
                     else if (c != null) c.Text = Convert.ToString(valor);
                 }
                 _campos.Clear();
-                var aceitar = f.AcceptButton as Button
-                              ?? f.Controls.Find("", true).OfType<Button>().FirstOrDefault(b => b.DialogResult == DialogResult.OK)
-                              ?? Todos(f).OfType<Button>().FirstOrDefault(b => b.DialogResult == DialogResult.OK);
+                var aceitar = f.AcceptButton as Button ?? Todos(f).OfType<Button>().FirstOrDefault(b => b.DialogResult == DialogResult.OK);
                 _aceitos.Add(f);
                 Clicar(f, aceitar);
             }
         }
 
-        // The click runs from the form's message loop, not inside the timer's tick, so that a dialog it opens is answered too.
+        // The click runs on a timer of its own, not inside this timer's tick, so that a dialog it opens is answered too.
         private static void Clicar(Form f, Button? botao) =>
-            f.BeginInvoke(new Action(() =>
+            Depois(() =>
             {
                 if (botao != null) botao.PerformClick();
                 else { f.DialogResult = DialogResult.Cancel; f.Close(); }
-            }));
+            });
+
+        private static void Depois(Action acao)
+        {
+            var t = new System.Windows.Forms.Timer { Interval = 1 };
+            t.Tick += (s, e) => { t.Stop(); t.Dispose(); acao(); };
+            t.Start();
+        }
 
         private static IEnumerable<Control> Todos(Control c) =>
             c.Controls.Cast<Control>().SelectMany(k => new[] { k }.Concat(Todos(k)));
