@@ -43,5 +43,30 @@ namespace LorleNia.Auditorias
             target.Value = arrayDados;
             sheetObj.Columns.AutoFit();
         }
+
+        private static int ObterMaiorIdRegistro(dynamic workbook)
+        {
+            int maxId = 0;
+            foreach (dynamic sht in workbook.Worksheets)
+            {
+                if (!((string)sht.Name).StartsWith("Reg_")) continue;
+                object[,] dados = ObterDadosAba(workbook, (string)sht.Name);
+                if (dados == null || dados.GetLength(1) < 2) continue;
+                for (int r = 2; r <= dados.GetLength(0); r++)
+                    if (int.TryParse(dados[r, 2]?.ToString()?.Trim(), out int val) && val > maxId) maxId = val;
+            }
+            return maxId;
+        }
+
+        private static void LimparAba(dynamic workbook, string sheetName)
+        {
+            foreach (dynamic sht in workbook.Worksheets)
+            {
+                if (sht.Name != sheetName) continue;
+                int lr = sht.Cells.SpecialCells(11).Row;
+                if (lr >= 2) sht.Range[sht.Cells[2, 1], sht.Cells[lr, sht.Cells.SpecialCells(11).Column]].ClearContents();
+                return;
+            }
+        }
     }
 }

@@ -1,6 +1,5 @@
 using System;
 using ExcelDna.Integration;
-using static LorleNia.Utils.Ux;
 
 namespace LorleNia.EditorSPED
 {

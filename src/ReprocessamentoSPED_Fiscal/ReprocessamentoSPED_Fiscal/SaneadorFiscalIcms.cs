@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ExcelDna.Integration;
-using ExcelDna.Integration.Rtd;
 using System.Windows.Forms;
 using System.Threading.Tasks;
 using LorleNia.Licenciamento;
@@ -28,7 +27,11 @@ namespace LorleNia.ReprocessamentoSPED_Fiscal
         public static async Task ExecutarRecalculoAsync()
         {
             if (!LicenseManager.PodeExecutar()) return;
+            await ExecutarRecalculoAsyncLicenciado();
+        }
 
+        internal static async Task ExecutarRecalculoAsyncLicenciado()
+        {
             dynamic excelApp = ExcelDnaUtil.Application;
 
             dynamic activeWb = excelApp.ActiveWorkbook;
