@@ -5,7 +5,6 @@ using ExcelDna.Integration;
 using Microsoft.Data.Sqlite;
 using System.IO;
 using System.Windows.Forms;
-using LorleNia.Controls;
 using System.Linq;
 using System.Text;
 

@@ -35,7 +35,7 @@ namespace LorleNia.EditorSPED
 
                 var lblPeriodo = new Label() { Text = "Filtrar por período (MMAAAA - opcional):", Left = 18, Top = 18, Width = 360 };
                 var txtPeriodo = new TextBox() { Left = 18, Top = 42, Width = 140, MaxLength = 6 };
-                txtPeriodo.PlaceholderText = "Ex: 012026";
+                new ToolTip().SetToolTip(txtPeriodo, "Ex: 012026");
 
                 var chkIgnorarPropria = new CheckBox()
                 {

@@ -1,6 +1,5 @@
 using System;
 using ExcelDna.Integration;
-using Excel = Microsoft.Office.Interop.Excel;
 using System.Windows.Forms;
 using LorleNia.FuncUteis;
 using LorleNia.Utils;
