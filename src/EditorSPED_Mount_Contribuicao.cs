@@ -8,9 +8,9 @@ namespace LorleNia.EditorSPED
 {
     public partial class EditorSpedContribuicao
     {
-        private static void GerarAbas(Dictionary<string, List<string[]>> abas)
+        private static void GerarAbas(Dictionary<string, List<string[]>> abas, bool isFiscal = false)
         {
-            var definitions = ExtrairCamposDoManual();
+            var definitions = ExtrairCamposDoManual(isFiscal);
             
             dynamic wb = ExcelDnaUtil.Application.Workbooks.Add();
             bool primeiraAba = true;

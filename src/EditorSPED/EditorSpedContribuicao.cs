@@ -10,7 +10,7 @@ namespace LorleNia.EditorSPED
 {
     public partial class EditorSpedContribuicao
     {
-        private static Dictionary<string, string[]> ExtrairCamposDoManual()
+        private static Dictionary<string, string[]> ExtrairCamposDoManual(bool isFiscal = false)
         {
 
             Dictionary<string, string[]> dicionario = new Dictionary<string, string[]>();
@@ -19,7 +19,7 @@ namespace LorleNia.EditorSPED
             {
                 var assembly = System.Reflection.Assembly.GetExecutingAssembly();
                 var resourceName = assembly.GetManifestResourceNames()
-                    .FirstOrDefault(r => r != null && r.EndsWith("Layout_SPED_Contribuicao.txt"));
+                    .FirstOrDefault(r => r != null && r.EndsWith(isFiscal ? "Layout_SPED_Fiscal.txt" : "Layout_SPED_Contribuicao.txt"));
 
                 if (!string.IsNullOrEmpty(resourceName))
                 {

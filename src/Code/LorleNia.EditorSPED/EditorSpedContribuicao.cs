@@ -36,6 +36,8 @@ namespace LorleNia.EditorSPED
             {
                 foreach (var filho in regGroup.OrderBy(filho => int.TryParse(filho.IdRegistro, out int id) ? id : int.MaxValue))
                 {
+                    // Filtro de exportação (Fiscal): omite os C170 das notas de emissão própria (IND_EMIT = 0)
+                    if (opcoes != null && opcoes.OmitirC170EmissaoPropria && filho.Reg == "C170" && noAtual.Campos.Length > 2 && noAtual.Campos[2] == "0") continue;
                     ProcessarNo(filho, filhosLookup, linhasTxt, countBlocks, opcoes);
                 }
             }
@@ -44,7 +46,7 @@ namespace LorleNia.EditorSPED
         // ==========================================================
         // 2. IMPORTAÇÃO DOS ARQUIVOS PARA O EXCEL
         // ==========================================================
-        private static void ImportarParaExcel(string[] caminhosArquivos, OpcoesImportacaoSped opcoes = null)
+        private static void ImportarParaExcel(string[] caminhosArquivos, OpcoesImportacaoSped opcoes = null, bool isFiscal = false)
         {
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             var dadosTotais = new Dictionary<string, List<string[]>>();
@@ -54,6 +56,7 @@ namespace LorleNia.EditorSPED
             // impedindo colisão de sheets caso dois arquivos informem o mesmo CNPJ/Período/Num
             var nomesAbasGerados = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
+            int iDtIni = isFiscal ? 4 : 6, iCnpj = isFiscal ? 7 : 9; // 0000 do SPED Fiscal: |0000|COD_VER|COD_FIN|DT_INI|DT_FIN|NOME|CNPJ|CPF|
             int autoPaiStart = 10; // ID sequencial global dos registros (10, 20, 30…)
 
             foreach (string arquivo in caminhosArquivos)
@@ -67,9 +70,9 @@ namespace LorleNia.EditorSPED
                 {
                     var colunas_header = headerLine.Split('|');
                     // Verifica tamanho mínimo seguro para evitar IndexOutOfRange exception
-                    if (colunas_header.Length <= 6 || colunas_header[6].Length != 8 || colunas_header[2].Length != 3 || colunas_header[2] == "LECD" || colunas_header[2] == "LECF")
+                    if (colunas_header.Length <= iDtIni || colunas_header[iDtIni].Length != 8 || colunas_header[2].Length != 3 || colunas_header[2] == "LECD" || colunas_header[2] == "LECF")
                     {
-                        MessageBox.Show("O arquivo " + System.IO.Path.GetFileName(arquivo) + " não parece ser um SPED Contribuições. (Pode ser Fiscal, ECD ou ECF).", "Arquivo Inválido", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                        MessageBox.Show("O arquivo " + System.IO.Path.GetFileName(arquivo) + (isFiscal ? " não parece ser um SPED Fiscal. (Pode ser Contribuições, ECD ou ECF)." : " não parece ser um SPED Contribuições. (Pode ser Fiscal, ECD ou ECF)."), "Arquivo Inválido", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                         continue;
                     }
                 }
@@ -79,7 +82,7 @@ namespace LorleNia.EditorSPED
                 {
                     var cH = headerLine.Split('|');
                     // cH[6] é Data Inicial. Formato esperado: DDMMAAAA -> ex: 01012024
-                    string dtIni = cH.Length > 6 ? cH[6].Trim() : "";
+                    string dtIni = cH.Length > iDtIni ? cH[iDtIni].Trim() : "";
                     string periodoArquivo = dtIni.Length == 8 ? dtIni.Substring(2, 6) : ""; // MMAAAA
                     if (periodoArquivo != opcoes.PeriodoMMAAAA) continue; // O arquivo inteiro é descartado!
                 }
@@ -90,9 +93,9 @@ namespace LorleNia.EditorSPED
                 {
                     var cols_nome = headerLine.Split('|');
                     string num = cols_nome.Length > 3 ? cols_nome[3].Trim() : "";
-                    string dtIni = cols_nome.Length > 6 ? cols_nome[6].Trim() : ""; // DDMMAAAA
-                    string dtFin = cols_nome.Length > 7 ? cols_nome[7].Trim() : ""; // DDMMAAAA
-                    string cnpj = cols_nome.Length > 9 && !string.IsNullOrWhiteSpace(cols_nome[9]) ? cols_nome[9].Trim() : (cols_nome.Length > 10 ? cols_nome[10].Trim() : "");
+                    string dtIni = cols_nome.Length > iDtIni ? cols_nome[iDtIni].Trim() : ""; // DDMMAAAA
+                    string dtFin = cols_nome.Length > iDtIni + 1 ? cols_nome[iDtIni + 1].Trim() : ""; // DDMMAAAA
+                    string cnpj = cols_nome.Length > iCnpj && !string.IsNullOrWhiteSpace(cols_nome[iCnpj]) ? cols_nome[iCnpj].Trim() : (cols_nome.Length > iCnpj + 1 ? cols_nome[iCnpj + 1].Trim() : "");
 
                     if (!string.IsNullOrEmpty(cnpj) || !string.IsNullOrEmpty(dtIni))
                     {
@@ -129,7 +132,7 @@ namespace LorleNia.EditorSPED
                     string reg = cols[1];
                     if (reg == "9999" || reg == "9900") continue; // Ignorar trailers do SPED (Controle do sistema)
 
-                    int nivel = ObterNivelRegistro(reg);
+                    int nivel = isFiscal ? EditorSpedFiscal.ObterNivelRegistro(reg) : ObterNivelRegistro(reg);
 
                     // Pulo dos filhos de um registro descartado
                     if (nivelPulo >= 0)
@@ -194,7 +197,7 @@ namespace LorleNia.EditorSPED
                 }
             }
 
-            GerarAbas(dadosTotais);
+            GerarAbas(dadosTotais, isFiscal);
         }
     }
 }

@@ -12,7 +12,7 @@ namespace LorleNia.EditorSPED
 {
     public partial class EditorSpedContribuicao
     {
-        internal static void ExecutarExportacao()
+        internal static void ExecutarExportacao(bool isFiscal = false)
         {
             try
             {
@@ -24,7 +24,7 @@ namespace LorleNia.EditorSPED
                     return;
                 }
                 
-                OpcoesExportacaoSped opcoes = FormOpcoesSped.MostrarOpcoesExportacao("Opções de Exportação - SPED Contribuições", false);
+                OpcoesExportacaoSped opcoes = FormOpcoesSped.MostrarOpcoesExportacao(isFiscal ? "Opções de Exportação - SPED Fiscal" : "Opções de Exportação - SPED Contribuições", isFiscal);
                 if (opcoes == null)
                 {
                     return;
@@ -95,7 +95,7 @@ namespace LorleNia.EditorSPED
                                     campos.Add(cellVal);
                                 }
 
-                                if (regRow.Reg == "1100" || regRow.Reg == "1500")
+                                if (!isFiscal && (regRow.Reg == "1100" || regRow.Reg == "1500"))
                                 {
                                     if (campos.Count >= 3)
                                     {
@@ -213,13 +213,14 @@ namespace LorleNia.EditorSPED
 
                     if (wb0000 != null && wb0000.Campos.Length >= 8)
                     {
-                        string campo4 = wb0000.Campos[4] ?? "";
-                        string campo5 = wb0000.Campos[5] ?? "";
-                        string campo6 = wb0000.Campos[6] ?? "";
-                        string campo7 = wb0000.Campos[7] ?? "";
+                        int d = isFiscal ? -1 : 0; // Fiscal: DT_INI, DT_FIN, NOME, CNPJ (ou CPF)
+                        string campo4 = wb0000.Campos[4 + d] ?? "";
+                        string campo5 = wb0000.Campos[5 + d] ?? "";
+                        string campo6 = wb0000.Campos[6 + d] ?? "";
+                        string campo7 = wb0000.Campos[7 + d] ?? "";
                         if (string.IsNullOrEmpty(campo7) && wb0000.Campos.Length >= 9)
                         {
-                            campo7 = wb0000.Campos[8] ?? "";
+                            campo7 = wb0000.Campos[8 + d] ?? "";
                         }
                         
                         string periodo = "";

@@ -8,17 +8,17 @@ namespace LorleNia.EditorSPED
 {
     public partial class EditorSpedContribuicao
     {
-        internal static void ExecutarImportacao()
+        internal static void ExecutarImportacao(bool isFiscal = false)
         {
             try
             {
-                string[] arquivos = Dialogos.SelecionarArquivos("Selecione o arquivo SPED Contribuição", "Arquivos TXT (*.txt)|*.txt");
+                string[] arquivos = Dialogos.SelecionarArquivos(isFiscal ? "Selecione o arquivo SPED Fiscal" : "Selecione o arquivo SPED Contribuição", "Arquivos TXT (*.txt)|*.txt");
                 if (arquivos == null || arquivos.Length == 0) return;
 
-                var opcoes = FormOpcoesSped.MostrarOpcoesImportacao("Opções de Importação - SPED Contribuições");
+                var opcoes = FormOpcoesSped.MostrarOpcoesImportacao(isFiscal ? "Opções de Importação - SPED Fiscal" : "Opções de Importação - SPED Contribuições");
                 if (opcoes == null) return;
 
-                ImportarParaExcel(arquivos, opcoes);
+                ImportarParaExcel(arquivos, opcoes, isFiscal);
                 System.Windows.Forms.MessageBox.Show("SPED importado para edição com sucesso!", "LorleNia", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
             }
             catch (Exception ex)
