@@ -154,7 +154,7 @@ namespace LorleNia.EditorSPED
                     }
 
                     // Atualizar os registros de Encerramento de Bloco e Geral
-                    char[] blocos = { '0', 'A', 'B', 'C', 'D', 'E', 'F', 'G', 'H', 'I', 'K', 'M', 'P', '1' };
+                    char[] blocos = { '0', 'A', 'B', 'C', 'D', 'E', 'F', 'G', 'H', 'I', 'J', 'K', 'M', 'P', '1' };
                     foreach (char bloco in blocos)
                     {
                         string keyRegistro = bloco + "990";
@@ -559,14 +559,10 @@ namespace LorleNia.EditorSPED
             switch (bloco)
             {
                 case '0': return 0;
-                case 'B': return 1;
-                case 'C': return 2;
-                case 'D': return 3;
-                case 'E': return 4;
-                case 'G': return 5;
-                case 'H': return 6;
-                case 'K': return 7;
-                case '1': return 8;
+                case 'C': return 1;
+                case 'I': return 2;
+                case 'J': return 3;
+                case 'K': return 4;
                 case '9': return 9;
                 default: return 99;
             }
@@ -576,41 +572,23 @@ namespace LorleNia.EditorSPED
         {
             if (reg == "0000") return 0;
             if (reg.EndsWith("001") || reg.EndsWith("990") || reg == "9999") return 1;
-            
-            var nivel2 = new HashSet<string> {
-                "0035", "0100", "0110", "0120", "0500", "0600", "0900", "1010", "1020", "1050", 
-                "1200", "1300", "1600", "1700", "1800", "1900", "A010", "C010", "D010", "F010", 
-                "I010", "M010", "P010", "M350", "M400", "M500", "M700", "M800"
-            };
-            if (nivel2.Contains(reg)) return 2;
 
             var nivel3 = new HashSet<string> {
-                "0111", "0140", "0145", "0150", "0190", "0200", "0300", "0400", "0450", "1220",
-                "1620", "1809", "A100", "C100", "C380", "C395", "C400", "C490", "C860", "C870",
-                "D200", "D300", "D350", "D600", "F120", "F130", "F150", "F200", "F500", "F550",
-                "F600", "F700", "F800", "M110", "M410", "M510", "M810", "P200", "P210"
+                "0180", "C050", "C150", "C600", "I012", "I020", "I030", "I050", "I075", "I100", "I150", "I200",
+                "I300", "I350", "I500", "I510", "I550", "J100", "J150", "J200", "J210", "J930", "J932", "J935", "K100", "K200", "K300"
             };
             if (nivel3.Contains(reg)) return 3;
 
             var nivel4 = new HashSet<string> {
-                "0205", "0206", "0208", "1101", "1102", "1501", "1502", "A110", "A111", "A120",
-                "A170", "C110", "C111", "C120", "C170", "C175", "C181", "C185", "C188", "C190",
-                "C191", "C195", "C198", "C199", "C381", "C385", "C405", "C481", "C485", "C489",
-                "C491", "C495", "C499", "C501", "C505", "C509", "C601", "C605", "C609", "C830",
-                "C890", "D111", "D201", "D205", "D209", "D309", "D359", "D509", "D601", "D605",
-                "D609", "F111", "F129", "F139", "F205", "F210", "F211", "F509", "F519", "F525",
-                "F559", "F569", "I100", "I199", "M100", "M105", "M210", "M211", "M215", "M220",
-                "M225", "M230", "M505", "M610", "M611", "M615", "M620", "M625", "M630", "P100", "P199"
+                "C051", "C052", "C155", "C650", "I015", "I051", "I052", "I053", "I155", "I250", "I310", "I355", "I555",
+                "J215", "K110", "K210", "K310"
             };
             if (nivel4.Contains(reg)) return 4;
 
-            var nivel5 = new HashSet<string> { "I200", "I299" };
+            var nivel5 = new HashSet<string> { "I157", "K115", "K315" };
             if (nivel5.Contains(reg)) return 5;
 
-            var nivel6 = new HashSet<string> { "I300", "I399" };
-            if (nivel6.Contains(reg)) return 6;
-
-            return 3; // Default fallback
+            return 2; // 0007, 0020, 0035, 0150, C040, I010, J005, J800, J801, J900, K030, 9900...
         }
     }
 }
