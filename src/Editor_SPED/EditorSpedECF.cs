@@ -487,7 +487,7 @@ namespace LorleNia.EditorSPED
             }
         }
 
-        private static Dictionary<string, string[]> ExtrairCamposDoManual()
+        internal static Dictionary<string, string[]> ExtrairCamposDoManual()
         {
             Dictionary<string, string[]> dic = new Dictionary<string, string[]>();
             try
