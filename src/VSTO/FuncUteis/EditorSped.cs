@@ -34,11 +34,12 @@ namespace LorleNia.EditorSPED
                 f.MinimizeBox = false;
 
                 var lblPeriodo = new Label() { Text = "Filtrar por período (MMAAAA - opcional):", Left = 18, Top = 18, Width = 360 };
-                var txtPeriodo = new TextBox() { Left = 18, Top = 42, Width = 140, MaxLength = 6 };
+                var txtPeriodo = new TextBox() { Name = "txtPeriodo", Left = 18, Top = 42, Width = 140, MaxLength = 6 };
                 new ToolTip().SetToolTip(txtPeriodo, "Ex: 012026");
 
                 var chkIgnorarPropria = new CheckBox()
                 {
+                    Name = "chkIgnorarPropria",
                     Text = "Ignorar documentos de emissão própria (IND_EMIT = 0)",
                     Left = 18,
                     Top = 80,
@@ -95,6 +96,7 @@ namespace LorleNia.EditorSPED
 
                 var chkC170 = new CheckBox()
                 {
+                    Name = "chkC170",
                     Text = "Omitir itens (C170) de notas de emissão própria (regra PVA)",
                     Left = 18,
                     Top = 20,
@@ -105,6 +107,7 @@ namespace LorleNia.EditorSPED
 
                 var chkC140 = new CheckBox() 
                 { 
+                    Name = "chkC140",
                     Text = "Omitir registro C140 e filhos (C141 - Faturas)", 
                     Left = 18, 
                     Top = isFiscal ? 52 : 22, 
