@@ -32,10 +32,10 @@ namespace ExcelHost
             Thread.CurrentThread.CurrentUICulture = pt;
             System.Windows.Forms.Application.EnableVisualStyles();
 
-            LicencaServidor.ServidorLicencas? licencas = null;
+            Servidores.ServidorLicencas? licencas = null;
             if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("LORLENIA_LICENCA_URL")))
             {
-                licencas = new LicencaServidor.ServidorLicencas(5087);
+                licencas = new Servidores.ServidorLicencas(5087);
                 Environment.SetEnvironmentVariable("LORLENIA_LICENCA_URL", licencas.Url);
             }
 

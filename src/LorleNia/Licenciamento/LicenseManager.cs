@@ -69,8 +69,9 @@ namespace LorleNia.Licenciamento
                     ["chave"] = chave.Trim(),
                     ["equipamento"] = ObterIdEquipamento()
                 });
-                var resposta = http.PostAsync(url!.TrimEnd('/') + "/ativar", corpo).GetAwaiter().GetResult();
-                using var json = JsonDocument.Parse(resposta.Content.ReadAsStringAsync().GetAwaiter().GetResult());
+                // Fora do contexto de sincronização da janela (que está esperando aqui).
+                var resposta = Task.Run(() => http.PostAsync(url!.TrimEnd('/') + "/ativar", corpo)).GetAwaiter().GetResult();
+                using var json = JsonDocument.Parse(Task.Run(() => resposta.Content.ReadAsStringAsync()).GetAwaiter().GetResult());
                 bool valida = resposta.IsSuccessStatusCode && json.RootElement.TryGetProperty("valida", out var v) && v.GetBoolean();
                 mensagem = json.RootElement.TryGetProperty("mensagem", out var m) ? m.GetString() ?? "" : "";
                 if (!valida) return false;
