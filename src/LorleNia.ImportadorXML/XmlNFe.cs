@@ -71,4 +71,33 @@ internal static partial class XmlNFe
 
         return canceladas;
     }
+
+    private static HashSet<string> ObterCnpjsEmpresa(dynamic workbook)
+    {
+        var cnpjs = new HashSet<string>();
+        foreach (string nomeAba in new[] { "Reg_0000", "Reg_0140" })
+        {
+            object[,] dados = ObterDadosAba(workbook, nomeAba);
+            if (dados == null) continue;
+            for (int r = 2; r <= dados.GetLength(0); r++)
+                for (int c = 1; c <= dados.GetLength(1); c++)
+                {
+                    string val = dados[r, c]?.ToString() ?? "";
+                    if (val.Length == 14 && val.All(char.IsDigit)) cnpjs.Add(val);
+                }
+        }
+        return cnpjs;
+    }
+
+    private static string ShowInputDialog(string prompt, string titulo)
+    {
+        using var form = new Form { Text = titulo, Width = 440, Height = 200, FormBorderStyle = FormBorderStyle.FixedDialog, StartPosition = FormStartPosition.CenterScreen, MaximizeBox = false, MinimizeBox = false };
+        var lblPrompt = new Label { Text = prompt, Left = 18, Top = 12, Width = 390, Height = 52 };
+        var txtInput = new TextBox { Name = "txtInput", Left = 18, Top = 70, Width = 390 };
+        var btnOk = new Button { Text = "OK", Left = 236, Top = 112, Width = 85, DialogResult = DialogResult.OK };
+        var btnCancel = new Button { Text = "Cancelar", Left = 326, Top = 112, Width = 85, DialogResult = DialogResult.Cancel };
+        form.Controls.AddRange(new Control[] { lblPrompt, txtInput, btnOk, btnCancel });
+        form.AcceptButton = btnOk; form.CancelButton = btnCancel;
+        return form.ShowDialog() == DialogResult.OK ? txtInput.Text : "";
+    }
 }

@@ -230,7 +230,7 @@ namespace LorleNia.ImportadorXML
             using var form = new Form { Text = "Injetar XMLs (NF-e / NFC-e) no SPED", Width = 440, Height = 250, FormBorderStyle = FormBorderStyle.FixedDialog, StartPosition = FormStartPosition.CenterScreen, MaximizeBox = false, MinimizeBox = false };
 
             var lblFiltro = new Label { Text = "Filtrar período (MMAAAA - opcional):", Left = 18, Top = 16, Width = 380 };
-            var txtPeriodo = new TextBox { Left = 18, Top = 40, Width = 140, MaxLength = 6, PlaceholderText = "Ex: 012026" };
+            var txtPeriodo = new TextBox { Left = 18, Top = 40, Width = 140, MaxLength = 6 };
             var chkAceitarSemProt = new CheckBox { Text = "Aceitar XMLs sem protocolo (protNFe)", Left = 18, Top = 78, Width = 390 };
             var chkCadastrarItens = new CheckBox { Text = "Cadastrar produtos (0200) e unidades (0190) ausentes", Left = 18, Top = 106, Width = 390, Checked = true };
             var chkC170Proprio = new CheckBox { Text = "Injetar itens (C170) também para emissão própria", Left = 18, Top = 134, Width = 390, Checked = false };

@@ -6,7 +6,7 @@ using ExcelDna.Integration;
 
 namespace LorleNia.ImportadorXML
 {
-    internal static class XmlNFe
+    internal static partial class XmlNFe
     {
         private static void EscreverNoExcel(string nomeAba, List<object[]> linhas)
         {

@@ -47,5 +47,23 @@ namespace LorleNia.ImportadorXML
             catch (Exception ex) { Logger.LogError(ex, "Erro ao ler chaves existentes da aba " + nomeAba); }
             return chavesExistentes;
         }
+
+        private static HashSet<string> LerChavesUnicasNFeGlobais()
+        {
+            var chaves = new HashSet<string>();
+            foreach (string aba in new[] { "NFe_Entradas", "NFe_Saidas" })
+                foreach (string k in LerChavesExistentesNFe(aba)) chaves.Add(k.Substring(0, k.LastIndexOf('_')));
+            return chaves;
+        }
+
+        private static HashSet<string> LerChavesExistentesEventos()
+        {
+            var chaves = new HashSet<string>();
+            object[,] dados = ObterDadosAba(ExcelDnaUtil.Application.ActiveWorkbook, "ImpEventos");
+            if (dados != null)
+                for (int r = 2; r <= dados.GetLength(0); r++)
+                    chaves.Add(dados[r, 1] + "_" + dados[r, 3] + "_" + dados[r, 5]);
+            return chaves;
+        }
     }
 }
