@@ -94,7 +94,7 @@ namespace ExcelHost
             {
                 f.BeginInvoke(new Action(() => acao(f)));
             }
-            else if (f.GetType().Assembly != typeof(Form).Assembly)
+            else if (f.GetType().Assembly != typeof(Form).Assembly || f.GetType() == typeof(Form))
             {
                 foreach (var (controle, valor) in _campos)
                 {
