@@ -145,7 +145,7 @@ namespace LorleNia.ImportadorXML
                             Val(Elem(infNFe, "transp"), "modFrete"), FmtNum(Val(vTot, "vFrete")), FmtNum(Val(vTot, "vSeg")),
                             FmtNum(Val(vTot, "vOutro")), FmtNum(Val(vTot, "vBC")), FmtNum(Val(vTot, "vICMS")),
                             FmtNum(Val(vTot, "vBCST")), FmtNum(Val(vTot, "vST")), FmtNum(Val(vTot, "vIPI")),
-                            FmtNum(Val(vTot, "vPIS")), FmtNum(Val(vTot, "vCOFINS")), "0,00", "0,00", "" });
+                            FmtNum(Val(vTot, "vPIS")), FmtNum(Val(vTot, "vCOFINS")), "0,00", "0,00" });
                         notasInjetadas++;
 
                         if (!isEntrada || opcoes.InjetarC170Proprio)
@@ -199,11 +199,11 @@ namespace LorleNia.ImportadorXML
 
                 try
                 {
-                    AnexarNaAba(workbook, "Reg_0150", novosC0150, new[] { "ID_SPED", "ID_REGISTRO", "ID_PAI", "REG", "COD_PART", "NOME", "COD_PAIS", "CNPJ", "CPF", "IE", "COD_MUN", "SUFRAMA", "END", "NUM", "COMPL", "BAIRRO" });
-                    AnexarNaAba(workbook, "Reg_0190", novosC0190, new[] { "ID_SPED", "ID_REGISTRO", "ID_PAI", "REG", "UNID", "DESCR" });
-                    AnexarNaAba(workbook, "Reg_0200", novosC0200, new[] { "ID_SPED", "ID_REGISTRO", "ID_PAI", "REG", "COD_ITEM", "DESCR_ITEM", "COD_BARRA", "COD_ANT_ITEM", "UNID_INV", "TIPO_ITEM", "COD_NCM", "EX_IPI", "COD_GEN", "COD_LST", "ALIQ_ICMS", "CEST" });
-                    AnexarNaAba(workbook, "Reg_C100", novosC100, new[] { "ID_SPED", "ID_REGISTRO", "ID_PAI", "REG", "IND_OPER", "IND_EMIT", "COD_PART", "COD_MOD", "COD_SIT", "SER", "NUM_DOC", "CHV_NFE", "DT_DOC", "DT_E_S", "VL_DOC", "IND_PGTO", "VL_DESC", "VL_ABAT_NT", "VL_MERC", "IND_FRT", "VL_FRT", "VL_SEG", "VL_OUT_DA", "VL_BC_ICMS", "VL_ICMS", "VL_BC_ICMS_ST", "VL_ICMS_ST", "VL_IPI", "VL_PIS", "VL_COFINS", "VL_PIS_ST", "VL_COFINS_ST" });
-                    AnexarNaAba(workbook, "Reg_C170", novosC170, new[] { "ID_SPED", "ID_REGISTRO", "ID_PAI", "REG", "NUM_ITEM", "COD_ITEM", "DESCR_COMPL", "QTD", "UNID", "VL_ITEM", "VL_DESC", "IND_MOV", "CST_ICMS", "CFOP", "COD_NAT", "VL_BC_ICMS", "ALIQ_ICMS", "VL_ICMS", "VL_BC_ICMS_ST", "ALIQ_ST", "VL_ICMS_ST", "IND_APUR", "CST_IPI", "COD_ENQ", "VL_BC_IPI", "ALIQ_IPI", "VL_IPI", "CST_PIS", "VL_BC_PIS", "ALIQ_PIS", "QUANT_BC_PIS", "ALIQ_PIS_QUANT", "VL_PIS", "CST_COFINS", "VL_BC_COFINS", "ALIQ_COFINS", "QUANT_BC_COFINS", "ALIQ_COFINS_QUANT", "VL_COFINS", "COD_CTA", "VL_ABAT_NT" });
+                    AnexarNaAba(workbook, "Reg_0150", novosC0150, new[] { "ID_SPED", "ID_Registro", "ID_Pai", "REG", "COD_PART", "NOME", "COD_PAIS", "CNPJ", "CPF", "IE", "COD_MUN", "SUFRAMA", "END", "NUM", "COMPL", "BAIRRO" });
+                    AnexarNaAba(workbook, "Reg_0190", novosC0190, new[] { "ID_SPED", "ID_Registro", "ID_Pai", "REG", "UNID", "DESCR" });
+                    AnexarNaAba(workbook, "Reg_0200", novosC0200, new[] { "ID_SPED", "ID_Registro", "ID_Pai", "REG", "COD_ITEM", "DESCR_ITEM", "COD_BARRA", "COD_ANT_ITEM", "UNID_INV", "TIPO_ITEM", "COD_NCM", "EX_IPI", "COD_GEN", "COD_LST", "ALIQ_ICMS", "CEST" });
+                    AnexarNaAba(workbook, "Reg_C100", novosC100, new[] { "ID_SPED", "ID_Registro", "ID_Pai", "REG", "IND_OPER", "IND_EMIT", "COD_PART", "COD_MOD", "COD_SIT", "SER", "NUM_DOC", "CHV_NFE", "DT_DOC", "DT_E_S", "VL_DOC", "IND_PGTO", "VL_DESC", "VL_ABAT_NT", "VL_MERC", "IND_FRT", "VL_FRT", "VL_SEG", "VL_OUT_DA", "VL_BC_ICMS", "VL_ICMS", "VL_BC_ICMS_ST", "VL_ICMS_ST", "VL_IPI", "VL_PIS", "VL_COFINS", "VL_PIS_ST", "VL_COFINS_ST" });
+                    AnexarNaAba(workbook, "Reg_C170", novosC170, new[] { "ID_SPED", "ID_Registro", "ID_Pai", "REG", "NUM_ITEM", "COD_ITEM", "DESCR_COMPL", "QTD", "UNID", "VL_ITEM", "VL_DESC", "IND_MOV", "CST_ICMS", "CFOP", "COD_NAT", "VL_BC_ICMS", "ALIQ_ICMS", "VL_ICMS", "VL_BC_ICMS_ST", "ALIQ_ST", "VL_ICMS_ST", "IND_APUR", "CST_IPI", "COD_ENQ", "VL_BC_IPI", "ALIQ_IPI", "VL_IPI", "CST_PIS", "VL_BC_PIS", "ALIQ_PIS", "QUANT_BC_PIS", "ALIQ_PIS_QUANT", "VL_PIS", "CST_COFINS", "VL_BC_COFINS", "ALIQ_COFINS", "QUANT_BC_COFINS", "ALIQ_COFINS_QUANT", "VL_COFINS", "COD_CTA", "VL_ABAT_NT" });
                 }
                 finally { app.ScreenUpdating = oldScreenUpdating; }
 
@@ -311,7 +311,8 @@ namespace LorleNia.ImportadorXML
 
         private static void CarregarExistentes(object workbook, HashSet<string> h0150, HashSet<string> h0190, HashSet<string> h0200, HashSet<string> hChaves, ref int maxId)
         {
-            string[] abas = { "Reg_0150", "Reg_0190", "Reg_0200", "Reg_C100", "Reg_C170" };
+            var abas = new List<string>();
+            foreach (dynamic w in ((dynamic)workbook).Worksheets) if (((string)w.Name).StartsWith("Reg_")) abas.Add((string)w.Name);
             foreach (var abaName in abas)
             {
                 dynamic ws = FindSheet(workbook, abaName);

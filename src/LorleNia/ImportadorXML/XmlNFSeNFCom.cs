@@ -150,9 +150,9 @@ namespace LorleNia.ImportadorXML
                             );
 
                             // ===== TOMADOR =====
-                            var tomador = Elem(inf, "TomadorServico")
-                                       ?? Elem(inf, "Tomador")
-                                       ?? Elem(inf, "toma");
+                            var tomador = Desc(inf, "TomadorServico")
+                                       ?? Desc(inf, "Tomador")
+                                       ?? Desc(inf, "toma");
 
                             string cnpjTomad = FirstNonEmpty(
                                 Val(Desc(tomador, "CpfCnpj"), "Cnpj"),
@@ -169,10 +169,6 @@ namespace LorleNia.ImportadorXML
                             var servico = Desc(inf, "Servico")
                                        ?? Desc(inf, "serv");
 
-                            var valores = Desc(servico, "Valores")
-                                       ?? Desc(inf, "ValoresNfse")
-                                       ?? Desc(inf, "valores");
-
                             string itemLista = FirstNonEmpty(
                                 Val(servico, "ItemListaServico"),
                                 Val(Desc(servico, "cServ"), "cTribNac")
@@ -183,11 +179,11 @@ namespace LorleNia.ImportadorXML
                             );
 
                             // ===== VALORES =====
-                            decimal vServ = ToDec(FirstNonEmpty(Val(valores, "ValorServicos"), Val(valores, "vServ")));
-                            decimal vIss = ToDec(FirstNonEmpty(Val(valores, "ValorIss"), Val(valores, "vISSQN")));
-                            decimal vPis = ToDec(FirstNonEmpty(Val(valores, "ValorPis"), Val(valores, "vPIS")));
-                            decimal vCof = ToDec(FirstNonEmpty(Val(valores, "ValorCofins"), Val(valores, "vCOFINS")));
-                            decimal vLiquido = ToDec(FirstNonEmpty(Val(valores, "ValorLiquidoNfse"), Val(valores, "vLiq")));
+                            decimal vServ = ToDec(FirstNonEmpty(Desc(inf, "ValorServicos")?.Value, Desc(inf, "vServ")?.Value));
+                            decimal vIss = ToDec(FirstNonEmpty(Desc(inf, "ValorIss")?.Value, Desc(inf, "vISSQN")?.Value));
+                            decimal vPis = ToDec(FirstNonEmpty(Desc(inf, "ValorPis")?.Value, Desc(inf, "vPIS")?.Value));
+                            decimal vCof = ToDec(FirstNonEmpty(Desc(inf, "ValorCofins")?.Value, Desc(inf, "vCOFINS")?.Value));
+                            decimal vLiquido = ToDec(FirstNonEmpty(Desc(inf, "ValorLiquidoNfse")?.Value, Desc(inf, "vLiq")?.Value));
 
                             if (vLiquido == 0) vLiquido = vServ;
 

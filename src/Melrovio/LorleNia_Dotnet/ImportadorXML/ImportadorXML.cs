@@ -339,12 +339,12 @@ namespace LorleNia.ImportadorXML
                         string val = dados[i][c]?.ToString() ?? "";
                         string headerName = headerNovo[c]?.ToString() ?? "";
                         bool ehNumerico = headerName.Contains(". v") || headerName.Contains(". p") || 
-                                         headerName.Contains(". q") || headerName.StartsWith("Valor") || headerName.Contains(" v");
+                                         headerName.Contains(". q") || headerName.StartsWith("Valor") || headerName.Contains(" v") || headerName.Contains(" p");
                         bool ehData = headerName.Contains("Emissão") || headerName.Contains("Saída") || headerName.Contains("Entrada");
 
                         if (ehNumerico && !string.IsNullOrEmpty(val))
                         {
-                            if (double.TryParse(val.Replace(".", ","), out double num))
+                            if (double.TryParse(val, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double num))
                             {
                                 dadosMatriz[linhaMatriz, c] = num;
                             }
