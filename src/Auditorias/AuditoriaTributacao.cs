@@ -91,7 +91,7 @@ namespace LorleNia.Auditorias
                     for (int i = 2; i <= dt0150.GetLength(0); i++)
                     {
                         string efpv = dt0150.GetLength(1) < 5 ? "" : dt0150[i, 5]?.ToString()?.Trim() ?? "";
-                        string ie = dt0150.GetLength(1) < 6 ? "" : dt0150[i, 6]?.ToString()?.Trim() ?? "";
+                        string ie = dt0150.GetLength(1) < 10 ? "" : dt0150[i, 10]?.ToString()?.Trim() ?? "";
                         string raiz = dt0150.GetLength(1) < 8 ? "" : dt0150[i, 8]?.ToString()?.Trim() ?? "";
                         string codMun = dt0150.GetLength(1) < 9 ? "" : dt0150[i, 9]?.ToString()?.Trim() ?? "";
                         string codPaisStr = dt0150.GetLength(1) < 11 ? "" : dt0150[i, 11]?.ToString()?.Trim() ?? "";
@@ -138,7 +138,7 @@ namespace LorleNia.Auditorias
                     string emp = dtC100.GetLength(1) < 5 ? "" : dtC100[i, 5]?.ToString()?.Trim() ?? "";
                     string num = dtC100.GetLength(1) < 7 ? "" : dtC100[i, 7]?.ToString()?.Trim() ?? "";
                     string clp = dtC100.GetLength(1) < 11 ? "" : dtC100[i, 11]?.ToString()?.Trim() ?? "";
-                    string chv = dtC100.GetLength(1) < 13 ? "" : dtC100[i, 13]?.ToString()?.Trim() ?? "";
+                    string chv = dtC100.GetLength(1) < 12 ? "" : dtC100[i, 12]?.ToString()?.Trim() ?? "";
                     if (!string.IsNullOrEmpty(regVal)) {
                         mapC100[regVal] = (emp == "0" ? "ENTRADA" : "SAIDA", num, clp, chv);
                     }
