@@ -74,7 +74,7 @@ namespace LorleNia.Auditorias
         /// Extrai o resumo M100 dos dados da planilha.
         /// Retorna uma lista: (codCred, tipoPagto, totAntes, totCredApurado, pisPago)
         /// </summary>
-        private static List<(string codCred, string tipoPagto, double totAntes, double totCred, double pis)> 
+        private static List<(string NatRet, string CodProc, double Apu, double Ficha, double Saldo)> 
             ExtrairResumoM100(object[,] dados, string idSped)
         {
             var resultado = new List<(string, string, double, double, double)>();

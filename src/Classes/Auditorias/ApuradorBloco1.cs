@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
 using ExcelDna.Integration;
-using LorleNia.Classes.Peritus.Services;
 
 namespace LorleNia.Auditorias
 {

@@ -26,5 +26,14 @@ namespace LorleNia.Auditorias
             }
             return maxId;
         }
+
+        private static void AtualizarIdPaiAjustes(dynamic wbAtivo, string sheetName, string idSped, string novoIdPai)
+        {
+            object[,] dados = ObterDadosAba(wbAtivo, sheetName);
+            if (dados == null) return;
+            dynamic ws = wbAtivo.Sheets[sheetName];
+            for (int i = 2; i <= dados.GetLength(0); i++)
+                if ((dados[i, 1]?.ToString()?.Trim() ?? "") == idSped) ws.Cells[i, 3].Value = novoIdPai;
+        }
     }
 }

@@ -2,9 +2,6 @@ using System;
 using System.Windows.Forms;
 using ExcelDna.Integration;
 using LorleNia.Utils;
-using LorleNia.Analysis;
-using LorleNia.Database;
-using LorleNia.Logic;
 
 namespace LorleNia.Auditorias
 {

@@ -64,10 +64,10 @@ namespace LorleNia.Auditorias
             ProcessarF550(wbAtivo, cstPisCofEntrada, listaPisN, listaCofN, idsReferenciadosNas0120);
 
             // 3.1 Coletar valores pai provenientes e Ajustes Bloco M
-            var allF600 = ColetarValoresAba(wbAtivo, "Reg_F600", 8);
-            var allF600_2 = ColetarValoresAba(wbAtivo, "Reg_F600", 9);
-            var allF700 = ColetarValoresAba(wbAtivo, "Reg_F700", 5);
-            var allF700_2 = ColetarValoresAba(wbAtivo, "Reg_F700", 6);
+            var allF600 = ColetarValoresAba(wbAtivo, "Reg_F600", 12);
+            var allF600_2 = ColetarValoresAba(wbAtivo, "Reg_F600", 13);
+            var allF700 = ColetarValoresAba(wbAtivo, "Reg_F700", 7);
+            var allF700_2 = ColetarValoresAba(wbAtivo, "Reg_F700", 8);
             var allM110 = ColetarAjustes(wbAtivo, "Reg_M110");
             var allM510 = ColetarAjustes(wbAtivo, "Reg_M510");
             var allM200Val = ColetarValoresAba(wbAtivo, "Reg_M200", 7);

@@ -4,7 +4,6 @@ using System.Data.Common;
 using System.Windows.Forms;
 using Microsoft.Data.Sqlite;
 using ExcelDna.Integration;
-using LorleNia.Db;
 using LorleNia.Utils;
 
 namespace LorleNia.Auditorias
@@ -14,7 +13,11 @@ namespace LorleNia.Auditorias
         public static void ExecutarApuracao()
         {
             if (!LorleNia.Licenciamento.LicenseManager.PodeExecutar()) return;
+            ExecutarApuracaoLicenciado();
+        }
 
+        internal static void ExecutarApuracaoLicenciado()
+        {
             dynamic app = ExcelDnaUtil.Application;
             dynamic workbook = app.ActiveWorkbook;
 
@@ -64,6 +67,7 @@ namespace LorleNia.Auditorias
             }
         }
 
+#if false // repeat of LorleNia/Auditorias/ApuradorBlocoM.cs ExecutarApuracaoEmMemoria (this one needs LorleNia.Db.DbManager, which no file has)
         private static void ExecutarApuracaoEmMemoria(object workbook, bool exibirMensagem = true)
         {
             dynamic wb = workbook;
@@ -200,5 +204,6 @@ namespace LorleNia.Auditorias
                 }
             }
         }
+#endif
     }
 }
