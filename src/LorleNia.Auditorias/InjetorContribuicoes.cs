@@ -3,15 +3,36 @@ using ExcelDna.Integration;
 using System.Collections.Generic;
 using System.Linq;
 
-using LorleNia.Conectores;
-using LorleNia.Core;
-using LorleNia.Parser;
-using LorleNia.Models;
+using LorleNia.FuncUteis;
 
 namespace LorleNia.Auditorias 
 {
     public partial class InjetorContribuicoes
     {
+        public static void ExecutarInjecao()
+        {
+            dynamic wb = ExcelDnaUtil.Application.ActiveWorkbook;
+            if (wb == null) return;
+            string[] arquivos = Dialogos.SelecionarArquivos("Selecione a Planilha Padrão preenchida (C100 / A100 / D100 / F100)", "Excel (*.xlsx;*.xlsm;*.xls)|*.xlsx;*.xlsm;*.xls");
+            if (arquivos == null || arquivos.Length == 0) return;
+            ExecutarInjecaoDeArquivo(wb, arquivos[0], false);
+        }
+
+        /// <summary>Maior ID_Registro (coluna 2) de todas as abas Reg_ do SPED.</summary>
+        internal static int ObterMaxIdRegistro(dynamic workbook)
+        {
+            int max = 0;
+            foreach (dynamic ws in workbook.Worksheets)
+            {
+                if (!((string)ws.Name).StartsWith("Reg_")) continue;
+                object[,] dados = ObterDadosAba(workbook, (string)ws.Name);
+                if (dados == null) continue;
+                for (int r = 2; r <= dados.GetLength(0); r++)
+                    if (int.TryParse(dados[r, 2]?.ToString(), out int id) && id > max) max = id;
+            }
+            return max;
+        }
+
         private static void EscreverNaAba(string abaName, List<string[]> linhas, object workbook)
         {
             if (linhas.Count == 0) return;

@@ -10,7 +10,11 @@ namespace LorleNia.Auditorias
         public static void ExecutarApuracaoBloco1()
         {
             if (!LorleNia.Licenciamento.LicenseManager.PodeExecutar()) return;
+            ExecutarApuracaoBloco1Licenciado();
+        }
 
+        internal static void ExecutarApuracaoBloco1Licenciado()
+        {
             dynamic excelApp = ExcelDnaUtil.Application;
             dynamic wb = excelApp.ActiveWorkbook;
 

@@ -46,12 +46,14 @@ namespace LorleNia.Auditorias
                 object[,] relbSheetArray = relbSheet.Range[relbSheet.Cells[1, 1], relbSheet.Cells[rowCount, Math.Max(colCount, 17)]].Value;
 
                 Dictionary<string, string> mapaCodigos = new Dictionary<string, string>();
+                Dictionary<string, string> mapaA010 = new Dictionary<string, string>();
                 int maxId0200 = 700000;
 
                 foreach (dynamic ws in wb.Worksheets)
                 {
-                    if (ws.Name == "Reg_0100")
+                    if (ws.Name == "Reg_0140" || ws.Name == "Reg_A010")
                     {
+                        var mapa = ws.Name == "Reg_0140" ? mapaCodigos : mapaA010;
                         try
                         {
                             int maxRow = ws.UsedRange.Rows.Count + ws.UsedRange.Row - 1;
@@ -60,8 +62,8 @@ namespace LorleNia.Auditorias
                             {
                                 string oldVal = dataC0100[r, 1]?.ToString();
                                 string newVal = dataC0100[r, 2]?.ToString();
-                                if (!string.IsNullOrEmpty(oldVal) && !string.IsNullOrEmpty(newVal) && !mapaCodigos.ContainsKey(oldVal))
-                                    mapaCodigos[oldVal] = newVal;
+                                if (!string.IsNullOrEmpty(oldVal) && !string.IsNullOrEmpty(newVal) && !mapa.ContainsKey(oldVal))
+                                    mapa[oldVal] = newVal;
                             }
                         }
                         catch { }
@@ -119,6 +121,7 @@ namespace LorleNia.Auditorias
                     catch { }
                 }
 
+                maxId0200 = Math.Max(maxId0200, InjetorContribuicoes.ObterMaxIdRegistro(wb));
                 string ind_oper_par = "";
 
                 for (int i = 2; i <= rowCount; i++)
@@ -127,6 +130,7 @@ namespace LorleNia.Auditorias
                     if (string.IsNullOrEmpty(viFabrica)) viFabrica = "1";
 
                     string codPlanilha = mapaCodigos.ContainsKey(viFabrica) ? mapaCodigos[viFabrica] : (mapaCodigos.Count > 0 ? mapaCodigos.Values.First() : "0");
+                    string codA010 = mapaA010.ContainsKey(viFabrica) ? mapaA010[viFabrica] : (mapaA010.Count > 0 ? mapaA010.Values.First() : "0");
 
                     string cfop = relbSheetArray[i, 3]?.ToString()?.Trim() ?? "";
                     string cst = relbSheetArray[i, 4]?.ToString()?.Trim() ?? "";
@@ -170,7 +174,7 @@ namespace LorleNia.Auditorias
                         cA100[chave_a100] = ind_oper_par;
                         string p_vi_fabrica = relbSheetArray[i, 2]?.ToString() ?? "0";
                         string p_vi_municipio = p_vi_fabrica == "1" ? "0" : "1";
-                        rA100.Add(new string[] { viFabrica, ind_oper_par, codPlanilha, "A100", p_vi_fabrica, p_vi_municipio, cod_participante_final, "00", "", "", cfop, "", cst, cst, relbSheetArray[i, 7]?.ToString() ?? "", "", "", relbSheetArray[i, 9]?.ToString() ?? "", relbSheetArray[i, 11]?.ToString() ?? "", relbSheetArray[i, 13]?.ToString() ?? "", relbSheetArray[i, 15]?.ToString() ?? "", "" });
+                        rA100.Add(new string[] { viFabrica, ind_oper_par, codA010, "A100", p_vi_fabrica, p_vi_municipio, cod_participante_final, "00", "", "", cfop, "", cst, cst, relbSheetArray[i, 7]?.ToString() ?? "", "", "", relbSheetArray[i, 9]?.ToString() ?? "", relbSheetArray[i, 11]?.ToString() ?? "", relbSheetArray[i, 13]?.ToString() ?? "", relbSheetArray[i, 15]?.ToString() ?? "", "" });
                     }
                     else if (!string.IsNullOrEmpty(chave_a100)) ind_oper_par = cA100[chave_a100];
 

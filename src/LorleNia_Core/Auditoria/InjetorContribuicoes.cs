@@ -87,7 +87,7 @@ namespace LorleNia.Auditorias
                 foreach (dynamic ws in workbookSped.Worksheets)
                 {
                     string sheetName = ws.Name;
-                    if (sheetName == "Reg_C010" || sheetName == "Reg_0100")
+                    if (sheetName == "Reg_C010" || sheetName == "Reg_0140")
                     {
                         try
                         {
@@ -101,7 +101,7 @@ namespace LorleNia.Auditorias
                                 if (!string.IsNullOrEmpty(emp) && !string.IsNullOrEmpty(id))
                                 {
                                     if (sheetName == "Reg_C010" && !mapC010.ContainsKey(emp)) mapC010[emp] = id;
-                                    if (sheetName == "Reg_0100" && !map0100.ContainsKey(emp)) map0100[emp] = id;
+                                    if (sheetName == "Reg_0140" && !map0100.ContainsKey(emp)) map0100[emp] = id;
                                 }
                             }
                         }
@@ -184,6 +184,7 @@ namespace LorleNia.Auditorias
                     catch {}
                 }
 
+                max0400 = Math.Max(max0400, ObterMaxIdRegistro(workbookSped));
                 string dynBaseId = "";
 
                 for (int r = 2; r <= last2; r++)
@@ -255,11 +256,12 @@ namespace LorleNia.Auditorias
                             rChave, srcArr2[r, 11]?.ToString() ?? "", srcArr2[r, 12]?.ToString() ?? "",
                             srcArr2[r, 13]?.ToString() ?? "", srcArr2[r, 14]?.ToString() ?? "",
                             srcArr2[r, 15]?.ToString() ?? "", srcArr2[r, 16]?.ToString() ?? "",
-                            srcArr2[r, 17]?.ToString() ?? "", srcArr2[r, 18]?.ToString() ?? "",
+                            srcArr2[r, 17]?.ToString() ?? "", "", "", "", srcArr2[r, 18]?.ToString() ?? "",
                             srcArr2[r, 19]?.ToString() ?? "", srcArr2[r, 20]?.ToString() ?? "",
                             srcArr2[r, 21]?.ToString() ?? "", srcArr2[r, 22]?.ToString() ?? "",
                             srcArr2[r, 23]?.ToString() ?? "", srcArr2[r, 24]?.ToString() ?? "",
-                            srcArr2[r, 25]?.ToString() ?? "", "", ""
+                            srcArr2[r, 25]?.ToString() ?? "", srcArr2[r, 26]?.ToString() ?? "",
+                            srcArr2[r, 27]?.ToString() ?? ""
                         });
                     }
                     else

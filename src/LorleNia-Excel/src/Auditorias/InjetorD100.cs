@@ -30,12 +30,14 @@ namespace LorleNia.Auditorias
 
                 // 1. Extrair o Código do Registro Pai (0150) mapeando a aba Reg_0100
                 Dictionary<string, string> mapaCodReg_0150 = new Dictionary<string, string>();
-                int lastRow0100 = 800000; // Base dos IDs sequenciais gerados
+                Dictionary<string, string> mapaD010 = new Dictionary<string, string>();
+                int lastRow0100 = Math.Max(800000, InjetorContribuicoes.ObterMaxIdRegistro(wb)); // Base dos IDs sequenciais gerados
 
                 foreach (dynamic ws in wb.Worksheets)
                 {
-                    if ((string)ws.Name == "Reg_0100")
+                    if ((string)ws.Name == "Reg_0140" || (string)ws.Name == "Reg_D010")
                     {
+                        var mapa = (string)ws.Name == "Reg_0140" ? mapaCodReg_0150 : mapaD010;
                         try
                         {
                             int ultimaLinha0100 = ws.UsedRange.Rows.Count + ws.UsedRange.Row - 1;
@@ -44,9 +46,9 @@ namespace LorleNia.Auditorias
                             {
                                 string idPai = dados0100[r, 1]?.ToString();
                                 string codNat = dados0100[r, 2]?.ToString();
-                                if (!string.IsNullOrEmpty(idPai) && !string.IsNullOrEmpty(codNat) && !mapaCodReg_0150.ContainsKey(idPai))
+                                if (!string.IsNullOrEmpty(idPai) && !string.IsNullOrEmpty(codNat) && !mapa.ContainsKey(idPai))
                                 {
-                                    mapaCodReg_0150[idPai] = codNat;
+                                    mapa[idPai] = codNat;
                                 }
                             }
                         }
@@ -72,8 +74,9 @@ namespace LorleNia.Auditorias
                         idPai = "1"; 
                     }
                     string codParticipanteInjetar = mapaCodReg_0150.ContainsKey(idPai) ? mapaCodReg_0150[idPai] : "0";
+                    string codD010 = mapaD010.ContainsKey(idPai) ? mapaD010[idPai] : "0";
 
-                    string regPaiAtual = dadosD100[r, 10]?.ToString() ?? ""; // REG
+                    string regPaiAtual = dadosD100[r, 11]?.ToString() ?? ""; // REG
                     string codNatAtual = dadosD100[r, 4]?.ToString() ?? ""; // COD_NAT
 
                     if (!string.IsNullOrEmpty(regPaiAtual) || !string.IsNullOrEmpty(codNatAtual))
@@ -118,7 +121,7 @@ namespace LorleNia.Auditorias
                             {
                                 idPai,
                                 idRegistroD100Atual,
-                                codParticipanteInjetar,
+                                codD010,
                                 "D100", // REG_FILHO
                                 dadosD100[r, 2]?.ToString() ?? "",
                                 dadosD100[r, 3]?.ToString() ?? "",
@@ -128,7 +131,6 @@ namespace LorleNia.Auditorias
                                 dadosD100[r, 9]?.ToString() ?? "",
                                 dadosD100[r, 10]?.ToString() ?? "",
                                 regPaiAtual, // REG
-                                dadosD100[r, 11]?.ToString() ?? "",
                                 dadosD100[r, 12]?.ToString() ?? "",
                                 dadosD100[r, 13]?.ToString() ?? "",
                                 dadosD100[r, 14]?.ToString() ?? "",
@@ -139,14 +141,15 @@ namespace LorleNia.Auditorias
                                 dadosD100[r, 19]?.ToString() ?? "",
                                 dadosD100[r, 20]?.ToString() ?? "",
                                 dadosD100[r, 21]?.ToString() ?? "",
-                                dadosD100[r, 22]?.ToString() ?? ""
+                                dadosD100[r, 22]?.ToString() ?? "",
+                                dadosD100[r, 23]?.ToString() ?? ""
                             };
                             regD100.Add(lD100);
                         }
 
                         // Extensões D101 e D105
-                        string valorD101 = dadosD100[r, 23]?.ToString() ?? ""; // Coluna W (23) VALOR_D101
-                        string valorD105 = dadosD100[r, 30]?.ToString() ?? ""; // Coluna AD (30) VALOR_D105
+                        string valorD101 = dadosD100[r, 24]?.ToString() ?? ""; // Coluna W (23) VALOR_D101
+                        string valorD105 = dadosD100[r, 31]?.ToString() ?? ""; // Coluna AD (30) VALOR_D105
 
                         if (!string.IsNullOrEmpty(valorD101))
                         {
@@ -157,13 +160,13 @@ namespace LorleNia.Auditorias
                                 lastRow0100.ToString(),
                                 idRegistroD100Atual, // ID_Pai para o D101
                                 "D101",
-                                dadosD100[r, 24]?.ToString() ?? "", // IND_NAT_PIS_COFINS
-                                dadosD100[r, 25]?.ToString() ?? "", // VL_ITEM_PIS
+                                dadosD100[r, 25]?.ToString() ?? "", // IND_NAT_PIS_COFINS
+                                dadosD100[r, 26]?.ToString() ?? "", // VL_ITEM_PIS
                                 valorD101, // D_101
-                                dadosD100[r, 26]?.ToString() ?? "", // Regra D101
-                                dadosD100[r, 27]?.ToString() ?? "", // Dados 1
-                                dadosD100[r, 28]?.ToString() ?? "", // Dados 2
-                                dadosD100[r, 29]?.ToString() ?? ""  // Dados 3
+                                dadosD100[r, 27]?.ToString() ?? "", // Regra D101
+                                dadosD100[r, 28]?.ToString() ?? "", // Dados 1
+                                dadosD100[r, 29]?.ToString() ?? "", // Dados 2
+                                dadosD100[r, 30]?.ToString() ?? ""  // Dados 3
                             };
                             regD101.Add(lD101);
                         }
@@ -177,13 +180,13 @@ namespace LorleNia.Auditorias
                                 lastRow0100.ToString(),
                                 idRegistroD100Atual, // ID_Pai para o D105
                                 "D105",
-                                dadosD100[r, 31]?.ToString() ?? "", // IND_NAT_PIS_COFINS
-                                dadosD100[r, 32]?.ToString() ?? "", // VL_ITEM_COFINS
+                                dadosD100[r, 32]?.ToString() ?? "", // IND_NAT_PIS_COFINS
+                                dadosD100[r, 33]?.ToString() ?? "", // VL_ITEM_COFINS
                                 valorD105, // D_105
-                                dadosD100[r, 33]?.ToString() ?? "", // Regra D105
-                                dadosD100[r, 34]?.ToString() ?? "", // Dados 1
-                                dadosD100[r, 35]?.ToString() ?? "", // Dados 2
-                                dadosD100[r, 36]?.ToString() ?? ""  // Dados 3
+                                dadosD100[r, 34]?.ToString() ?? "", // Regra D105
+                                dadosD100[r, 35]?.ToString() ?? "", // Dados 1
+                                dadosD100[r, 36]?.ToString() ?? "", // Dados 2
+                                dadosD100[r, 37]?.ToString() ?? ""  // Dados 3
                             };
                             regD105.Add(lD105);
                         }

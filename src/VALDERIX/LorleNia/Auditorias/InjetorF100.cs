@@ -8,7 +8,7 @@ using LorleNia.Utils;
 
 namespace LorleNia.Auditorias
 {
-    public class InjetorF100
+    public partial class InjetorF100
     {
         public static void ExecutarInjecaoF100()
         {
@@ -59,13 +59,15 @@ namespace LorleNia.Auditorias
                 object[,] values = formWs.Range[formWs.Cells[1, 1], formWs.Cells[rows, cols]].Value;
 
                 Dictionary<string, string> empresaMap = new Dictionary<string, string>();
-                int maxId = 900000;
+                Dictionary<string, string> mapaF010 = new Dictionary<string, string>();
+                int maxId = Math.Max(900000, InjetorContribuicoes.ObterMaxIdRegistro(wb));
 
-                // 1. Mapear empresas com base no Reg_0100
+                // 1. Mapear empresas com base no Reg_0140 (pai de 0150/0200) e no Reg_F010 (pai do F100)
                 foreach (dynamic ws in wb.Worksheets)
                 {
-                    if (ws.Name == "Reg_0100")
+                    if (ws.Name == "Reg_0140" || ws.Name == "Reg_F010")
                     {
+                        var mapa = ws.Name == "Reg_0140" ? empresaMap : mapaF010;
                         try
                         {
                             int lastRow = ws.UsedRange.Rows.Count + ws.UsedRange.Row - 1;
@@ -74,9 +76,9 @@ namespace LorleNia.Auditorias
                             {
                                 string id = regVal[i, 1]?.ToString();
                                 string cnpj = regVal[i, 2]?.ToString();
-                                if (!string.IsNullOrEmpty(id) && !string.IsNullOrEmpty(cnpj) && !empresaMap.ContainsKey(id))
+                                if (!string.IsNullOrEmpty(id) && !string.IsNullOrEmpty(cnpj) && !mapa.ContainsKey(id))
                                 {
-                                    empresaMap[id] = cnpj;
+                                    mapa[id] = cnpj;
                                 }
                             }
                         }
@@ -132,6 +134,7 @@ namespace LorleNia.Auditorias
                     if (string.IsNullOrEmpty(idEmp)) idEmp = "1";
 
                     string cnpjEmp = empresaMap.ContainsKey(idEmp) ? empresaMap[idEmp] : (empresaMap.Count > 0 ? empresaMap.Values.First() : "0");
+                    string idF010 = mapaF010.ContainsKey(idEmp) ? mapaF010[idEmp] : (mapaF010.Count > 0 ? mapaF010.Values.First() : "0");
 
                     string cfop = values[i, 2]?.ToString() ?? "";
                     if (string.IsNullOrEmpty(cfop) && string.IsNullOrEmpty(values[i, 9]?.ToString() ?? "")) continue;
@@ -163,7 +166,7 @@ namespace LorleNia.Auditorias
 
                     maxId += 10;
                     rF100.Add(new string[] {
-                        idEmp, maxId.ToString(), cnpjEmp, "F100", cfop, codProdNcm, codProdSitTrib, desdObs, vlBcIpi,
+                        idEmp, maxId.ToString(), idF010, "F100", cfop, codProdNcm, codProdSitTrib, desdObs, vlBcIpi,
                         values[i, 10]?.ToString() ?? "", values[i, 11]?.ToString() ?? "", values[i, 12]?.ToString() ?? "",
                         values[i, 13]?.ToString() ?? "", values[i, 14]?.ToString() ?? "", values[i, 15]?.ToString() ?? "",
                         values[i, 16]?.ToString() ?? "", values[i, 17]?.ToString() ?? "", values[i, 18]?.ToString() ?? "",
@@ -172,9 +175,9 @@ namespace LorleNia.Auditorias
                     });
                 }
 
-                ActiveSheetManager.EscreverNaAba(typeof(InjetorF100), "Reg_0150", r0150, wb);
-                ActiveSheetManager.EscreverNaAba(typeof(InjetorF100), "Reg_0200", r0200, wb);
-                ActiveSheetManager.EscreverNaAba(typeof(InjetorF100), "Reg_F100", rF100, wb);
+                EscreverNaAba("Reg_0150", r0150, wb);
+                EscreverNaAba("Reg_0200", r0200, wb);
+                EscreverNaAba("Reg_F100", rF100, wb);
 
                 MessageBox.Show("Registros F100 injetados com sucesso!", "LorleNia", MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
