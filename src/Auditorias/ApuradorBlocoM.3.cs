@@ -3,31 +3,6 @@ namespace LorleNia.Auditorias
     public static partial class ApuradorBlocoM
     {
         /// <summary>
-        /// Pré-processa uma aba para um dicionário ID SPED -> IND_OPER.
-        /// Colunas: B=ID SPED, E=IND_OPER
-        /// </summary>
-        private static Dictionary<string, string> BuildIndOperDict(dynamic wbAtivo, string sheetName)
-        {
-            var result = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            try
-            {
-                object[,] dados = ObterDadosAba(wbAtivo, sheetName);
-                if (dados == null) return result;
-
-                int linhas = dados.GetLength(0);
-                for (int i = 2; i <= linhas; i++)
-                {
-                    string idSped = dados.GetLength(1) >= 2 ? dados[i, 2]?.ToString()?.Trim() ?? "" : "";
-                    string indOper = dados.GetLength(1) >= 5 ? dados[i, 5]?.ToString()?.Trim() ?? "0" : "0";
-                    if (!string.IsNullOrEmpty(idSped))
-                        result[idSped] = indOper;
-                }
-            }
-            catch { }
-            return result;
-        }
-
-        /// <summary>
         /// Coleta valores de uma aba agrupados por ID SPED (coluna A).
         /// </summary>
         private static Dictionary<string, double> ColetarValoresAba(

@@ -134,12 +134,12 @@ namespace LorleNia.Auditorias
                             string orgVP = ReadCell(r, colVPO);
                             string orgVC = ReadCell(r, colVCO);
                             bool changed = (newCP != orgCP || newCC != orgCC ||
-                                           Math.Abs(ParseDoubleLocal(newBP) - ParseDoubleLocal(orgBP)) > 0.005 ||
-                                           Math.Abs(ParseDoubleLocal(newBC) - ParseDoubleLocal(orgBC)) > 0.005 ||
-                                           Math.Abs(ParseDoubleLocal(newAP) - ParseDoubleLocal(orgAP)) > 0.0005 ||
-                                           Math.Abs(ParseDoubleLocal(newAC) - ParseDoubleLocal(orgAC)) > 0.0005 ||
-                                           Math.Abs(ParseDoubleLocal(newVP) - ParseDoubleLocal(orgVP)) > 0.005 ||
-                                           Math.Abs(ParseDoubleLocal(newVC) - ParseDoubleLocal(orgVC)) > 0.005);
+                                           Math.Abs(ParseDoubleSafe(newBP) - ParseDoubleSafe(orgBP)) > 0.005 ||
+                                           Math.Abs(ParseDoubleSafe(newBC) - ParseDoubleSafe(orgBC)) > 0.005 ||
+                                           Math.Abs(ParseDoubleSafe(newAP) - ParseDoubleSafe(orgAP)) > 0.0005 ||
+                                           Math.Abs(ParseDoubleSafe(newAC) - ParseDoubleSafe(orgAC)) > 0.0005 ||
+                                           Math.Abs(ParseDoubleSafe(newVP) - ParseDoubleSafe(orgVP)) > 0.005 ||
+                                           Math.Abs(ParseDoubleSafe(newVC) - ParseDoubleSafe(orgVC)) > 0.005);
                             if (!changed) continue;
                         }
                         regras.Add(new RegraNota()
@@ -168,5 +168,10 @@ namespace LorleNia.Auditorias
             }
             return regras;
         }
+    }
+
+    public class RegraNota
+    {
+        public string Tipo, IdSped, IdRegistro, EntradaSaida, NF, CodProduto, CstPis, CstCofins, BasePis, BaseCofins, AliquotaPis, AliquotaCofins, ValorPis, ValorCofins;
     }
 }

@@ -11,7 +11,11 @@ namespace LorleNia.Auditorias
         public static void ExecutarSaneamento()
         {
             if (!Licenciamento.LicenseManager.PodeExecutar()) return;
+            ExecutarSaneamentoLicenciado();
+        }
 
+        internal static void ExecutarSaneamentoLicenciado()
+        {
             dynamic excelApp = ExcelDnaUtil.Application;
             dynamic wsMaster = excelApp.ActiveWorkbook;
 
