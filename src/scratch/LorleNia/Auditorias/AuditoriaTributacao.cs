@@ -101,6 +101,7 @@ namespace LorleNia.Auditorias
             GerarAba(wb, "Regras ICMS", CabecalhoRegrasIcms, new List<object[]>(), ref insCount);
             GerarAba(wb, "Regras PIS COFINS", new[] { "NCM", "CEST", "CodProd", "Descrição", "EAN", "CNPJ", "Operação", "UF", "CFOP", "CST PIS", "Alíq PIS", "CST COFINS", "Alíq COFINS", "Obs" }, new List<object[]>(), ref insCount);
             GerarAba(wb, "Exceções CFOP", new[] { "CFOP", "Descrição", "Obs", "CST PIS", "Alíq PIS", "CST COFINS", "Alíq COFINS" }, new List<object[]>(), ref insCount);
+            foreach (dynamic ws in wb.Worksheets) ws.Cells.NumberFormat = "@"; // códigos (NCM, CST, CFOP) como texto
             wb.SaveAs(caminho);
             wb.Close(false);
             MessageBox.Show("Template da Matriz de Tributação salvo em:\n" + caminho, "LorleNia", MessageBoxButtons.OK, MessageBoxIcon.Information);

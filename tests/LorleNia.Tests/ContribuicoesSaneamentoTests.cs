@@ -1,0 +1,343 @@
+using System.Globalization;
+using LorleNia.Auditorias;
+using LorleNia.Relatorios;
+using Xunit;
+
+namespace LorleNia.Tests
+{
+    /// <summary>Contribuições saneamento (issue 6) on a small SPED Contribuições of 01/2024: an entrada NF 101 (C170 CST 50,
+    /// 1000,00 -> PIS 16,50 / COFINS 76,00), a sale NF 201 (C170 CST 01, 200,00), an NFC-e 301 with a C175 (CST 01, 100,00),
+    /// an F100 revenue (CST 01, 100,00), and Bloco M as filed (M100 with an M110 acréscimo of 10,00, M200, M500, M600).</summary>
+    public class ContribuicoesSaneamentoTests : Teste
+    {
+        private const string IdSped = "11222333000181_01012024_31012024_0";
+        private const string Sped = @"|0000|006|0|||01012024|31012024|EMPRESA TESTE LTDA|11222333000181|DF|5300108||00|1|
+|0001|0|
+|0110|1|1|1||
+|0140||EMPRESA TESTE LTDA|11222333000181|DF||5300108|||
+|0150|F1|FORNECEDOR UM|01058|44555666000199|||5300108||RUA A|1||CENTRO|
+|0150|C1|CLIENTE UM|01058|77888999000155|||5300108||RUA B|2||CENTRO|
+|0200|P1|CERVEJA|||UN|00|22030000||||18,00|
+|0990|8|
+|A001|0|
+|A010|11222333000181|
+|A990|3|
+|C001|0|
+|C010|11222333000181|2|
+|C100|0|1|F1|55|00|1|101|53240144555666000199550010000001011000001010|10012024|10012024|1000,00|0|0|0|1000,00|9|0|0|0|1000,00|180,00|0|0|0|16,50|76,00|0|0|
+|C170|1|P1||10|UN|1000,00|0|0|000|1102||1000,00|18,00|180,00|0|0|0|0|||0|0|0|50|1000,00|1,6500|||16,50|50|1000,00|7,6000|||76,00|1.1.01|
+|C100|1|0|C1|55|00|1|201|53240111222333000181550010000002011000002010|20012024|20012024|200,00|0|0|0|200,00|9|0|0|0|200,00|36,00|0|0|0|3,30|15,20|0|0|
+|C170|1|P1||2|UN|200,00|0|0|000|5102||200,00|18,00|36,00|0|0|0|0|||0|0|0|01|200,00|1,6500|||3,30|01|200,00|7,6000|||15,20|3.1.01|
+|C100|1|0||65|00|1|301|53240111222333000181650010000003011000003010|25012024|25012024|100,00|0|0|0|100,00|9|0|0|0|0|0|0|0|0|1,65|7,60|0|0|
+|C175|5102|100,00|0|01|100,00|1,6500|||1,65|01|100,00|7,6000|||7,60|3.1.01||
+|C990|8|
+|D001|0|
+|D010|11222333000181|
+|D990|3|
+|F001|0|
+|F010|11222333000181|
+|F100|1|C1|P1|28012024|100,00|01|100,00|1,6500|1,65|01|100,00|7,6000|7,60|||3.1.01||RECEITA|
+|F990|3|
+|M001|0|
+|M100|101|0|1000,00|1,6500|||16,50|10,00|0,00|0,00|26,50|1|6,60|19,90|
+|M110|1|10,00|01||AJUSTE CREDITO|01012024|
+|M200|6,60|6,60|0,00|0,00|0,00|0,00|0,00|0,00|0,00|0,00|0,00|0,00|
+|M500|101|0|1000,00|7,6000|||76,00|0,00|0,00|0,00|76,00|1|30,40|45,60|
+|M600|30,40|30,40|0,00|0,00|0,00|0,00|0,00|0,00|0,00|0,00|0,00|0,00|
+|M990|7|
+|1001|1|
+|1990|2|
+|9001|0|
+|9900|0000|1|
+|9990|3|
+|9999|41|
+";
+
+        private dynamic Wb => App.ActiveWorkbook;
+        private dynamic Aba(string nome) => Wb.Worksheets[nome];
+        private object[,] Reg(string nome) => Dados(Aba(nome));
+        private static string Txt(object o) => Convert.ToString(o, new CultureInfo("pt-BR")) ?? "";
+        private static double Num(object o) => LorleNia.FuncUteis.ExcelUtils.ParseDouble(Txt(o));
+        private static object[] Linha(object[,] d, int r) => Enumerable.Range(1, d.GetLength(1)).Select(c => d[r, c]).ToArray();
+
+        // Until the Contribuições importer of issue 3 is merged: the Reg_ sheets as it writes them
+        // (ID_SPED cnpj_dtini_dtfin_tipo, ID_Registro 10, 20..., ID_Pai by the register's level, text cells).
+        private void Importar()
+        {
+            var nivel = new Dictionary<string, int> { ["0000"] = 0, ["0110"] = 2, ["0140"] = 2, ["A010"] = 2, ["C010"] = 2, ["D010"] = 2, ["F010"] = 2, ["M100"] = 2, ["M200"] = 2, ["M500"] = 2, ["M600"] = 2, ["C170"] = 4, ["C175"] = 4 };
+            var abas = new Dictionary<string, List<string[]>>();
+            var pais = new Dictionary<int, int> { [0] = 0 };
+            int id = 10;
+            foreach (var l in Sped.Split('\n').Select(x => x.Trim()).Where(x => x.Length > 0 && !x.StartsWith("|9999") && !x.StartsWith("|9900")))
+            {
+                var f = l.Substring(1, l.Length - 2).Split('|');
+                int n = nivel.TryGetValue(f[0], out int v) ? v : f[0].EndsWith("001") || f[0].EndsWith("990") ? 1 : 3;
+                int pai = n == 0 ? 0 : pais.Where(p => p.Key < n).OrderByDescending(p => p.Key).First().Value;
+                pais[n] = id;
+                if (!abas.ContainsKey(f[0])) abas[f[0]] = new List<string[]>();
+                abas[f[0]].Add(new[] { IdSped, id.ToString(), pai.ToString() }.Concat(f).ToArray());
+                id += 10;
+            }
+            dynamic wb = App.Workbooks.Add();
+            bool primeira = true;
+            foreach (var a in abas)
+            {
+                dynamic ws = primeira ? wb.Worksheets[1] : wb.Worksheets.Add(After: wb.Worksheets[wb.Worksheets.Count]);
+                primeira = false;
+                ws.Name = "Reg_" + a.Key;
+                int cols = a.Value.Max(x => x.Length);
+                var d = new object[a.Value.Count + 1, cols];
+                for (int c = 0; c < cols; c++) d[0, c] = c < 4 ? new[] { "ID_SPED", "ID_Registro", "ID_Pai", "REG" }[c] : $"CAMPO_{c - 2:D2}";
+                for (int r = 0; r < a.Value.Count; r++)
+                    for (int c = 0; c < a.Value[r].Length; c++) d[r + 1, c] = a.Value[r][c];
+                dynamic rng = ws.Range[ws.Cells[1, 1], ws.Cells[a.Value.Count + 1, cols]];
+                rng.NumberFormat = "@";
+                rng.Value = d;
+            }
+        }
+
+        /// <summary>An .xlsx written by the test: one sheet per (name, rows), cells as text.</summary>
+        private string Planilha(string nome, params (string aba, string[][] linhas)[] abas)
+        {
+            string caminho = Path.Combine(Pasta, nome);
+            dynamic wb = App.Workbooks.Add();
+            for (int i = 0; i < abas.Length; i++)
+            {
+                dynamic ws = i == 0 ? wb.Worksheets[1] : wb.Worksheets.Add(After: wb.Worksheets[wb.Worksheets.Count]);
+                ws.Name = abas[i].aba;
+                for (int r = 0; r < abas[i].linhas.Length; r++)
+                    for (int c = 0; c < abas[i].linhas[r].Length; c++)
+                    {
+                        ws.Cells[r + 1, c + 1].NumberFormat = "@";
+                        ws.Cells[r + 1, c + 1].Value = abas[i].linhas[r][c];
+                    }
+            }
+            wb.SaveAs(caminho);
+            wb.Close(false);
+            return caminho;
+        }
+
+        [Fact]
+        public void Template_da_matriz_abre_com_LerRegras()
+        {
+            string caminho = Path.Combine(Pasta, "Matriz.xlsx");
+            Usuario.Salvar(caminho);
+            AuditoriaTributacao.GerarTemplateMatriz();
+
+            dynamic wb = App.Workbooks.Open(caminho);
+            Assert.Equal(new[] { "Regras ICMS", "Regras PIS COFINS", "Exceções CFOP" }, new[] { 1, 2, 3 }.Select(i => (string)wb.Worksheets[i].Name));
+            Assert.Equal("Alíq Interna", wb.Worksheets[1].Cells[1, 20].Value);
+            Assert.Equal("CST PIS", wb.Worksheets[2].Cells[1, 10].Value);
+            wb.Worksheets[1].Range["A2:L2"].Value = new object[] { "22030000", "", "", "CERVEJA", "", "", "ENTRADA", "", "1102", "", "000", "12" };
+            wb.Worksheets[3].Range["A2:G2"].Value = new object[] { "5405", "", "", "04", "0", "04", "0" };
+            wb.Save();
+            wb.Close(false);
+
+            List<AuditoriaTributacao.RegraTributaria> regras = AuditoriaTributacao.LerRegras(App, caminho);
+            Assert.Equal("22030000|ENTRADA|1102|000|12", string.Join("|", regras.Select(r => $"{r.NCM}|{r.Operacao}|{r.CFOP}|{r.CST_ICMS}|{r.Aliquota_ICMS}")));
+            Assert.Equal(("04", "0", "04", "0"), AuditoriaTributacao.ExcecoesCFOP["5405"]);
+        }
+
+        [Fact]
+        public void Auditoria_C170_lista_divergencia_e_nova_variacao()
+        {
+            string matriz = Planilha("Matriz.xlsx", ("Regras ICMS", new[] {
+                new[] { "NCM", "CEST", "CodProd", "Descrição", "EAN", "CNPJ", "Operação", "UF", "CFOP", "CFOP Padrão", "CST ICMS", "Alíq ICMS" },
+                new[] { "22030000", "", "", "", "", "", "ENTRADA", "", "", "", "000", "12" } }));
+            Importar();
+            Usuario.Arquivos(matriz);
+            AuditoriaTributacao.ExecutarAuditoria();
+
+            object[,] div = Reg("Auditoria C170");
+            Assert.Equal(2, div.GetLength(0));
+            Assert.Equal("101", Txt(div[2, 3]));
+            Assert.Equal("53240144555666000199550010000001011000001010", Txt(div[2, 4]));
+            Assert.Equal("Alíq ICMS (18% vs Esperada: 12%); ", div[2, 20]);
+            object[,] novas = Reg("Novas Variações");
+            Assert.Equal(new object[] { "22030000", "P1", "SAIDA", "5102", "000" }, new[] { 1, 3, 7, 9, 11 }.Select(c => Txt(novas[2, c])));
+            Assert.Contains(Usuario.Mensagens, m => m.Contains("Divergências encontradas: 1") && m.Contains("Novas Variações (Sem Regra): 1"));
+        }
+
+        [Fact]
+        public void Bloco_M_recalculado_credito_de_1000_a_1_65_da_16_50()
+        {
+            Importar();
+            ApuradorBlocoM.ExecutarApuracaoLicenciado();
+
+            object[,] m100 = Reg("Reg_M100");
+            Assert.Equal(2, m100.GetLength(0));
+            Assert.Equal(new[] { "101", "1000,00", "1,6500", "16,50", "10,00", "26,50", "1", "6,60", "19,90" }, new[] { 5, 7, 8, 11, 12, 15, 16, 17, 18 }.Select(c => Txt(m100[2, c])));
+            Assert.Equal(m100[2, 2], Reg("Reg_M110")[2, 3]);
+            object[,] m210 = Reg("Reg_M210");
+            Assert.Equal(new[] { "01", "400,00", "400,00", "6,60" }, new[] { 5, 6, 7, 14 }.Select(c => Txt(m210[2, c])));
+            object[,] m200 = Reg("Reg_M200");
+            Assert.Equal(new[] { "6,60", "6,60", "0,00", "0,00" }, new[] { 5, 6, 8, 16 }.Select(c => Txt(m200[2, c])));
+            object[,] m500 = Reg("Reg_M500");
+            Assert.Equal(new[] { "76,00", "30,40", "45,60" }, new[] { 11, 17, 18 }.Select(c => Txt(m500[2, c])));
+            Assert.Equal("30,40", Txt(Reg("Reg_M600")[2, 5]));
+            Assert.Equal("19,90", Txt(Reg("Reg_1100")[2, 21]));
+        }
+
+        [Fact]
+        public void Bloco_1_leva_o_saldo_do_M100_e_M500_ao_1100_e_1500()
+        {
+            Importar();
+            ApuradorBloco1.ExecutarApuracaoBloco1Licenciado();
+
+            object[,] r1100 = Reg("Reg_1100");
+            Assert.Equal(new[] { "1100", "012024", "01", "101", "26,50", "26,50", "6,60", "19,90" }, new[] { 4, 5, 6, 8, 9, 15, 16, 21 }.Select(c => Txt(r1100[2, c])));
+            Assert.Equal(Reg("Reg_1001")[2, 2], r1100[2, 3]);
+            object[,] r1500 = Reg("Reg_1500");
+            Assert.Equal(new[] { "76,00", "30,40", "45,60" }, new[] { 9, 16, 21 }.Select(c => Txt(r1500[2, c])));
+            Assert.Equal("4", Txt(Reg("Reg_1990")[2, 5]));
+        }
+
+        [Fact]
+        public void Saldos_do_SPED_anterior_entram_no_1100_e_1500()
+        {
+            string anterior = Arquivo("anterior.txt", @"|0000|006|0|||01122023|31122023|EMPRESA TESTE LTDA|11222333000181|DF|5300108||00|1|
+|1001|0|
+|1100|122023|01||101|100,00|0,00|100,00|0,00|0,00|0,00|100,00|40,00|0,00|0,00|0,00|0,00|60,00|
+|1500|122023|01||101|460,00|0,00|460,00|0,00|0,00|0,00|460,00|160,00|0,00|0,00|0,00|0,00|300,00|
+|1990|4|
+|9999|5|
+");
+            Importar();
+            Usuario.Arquivos(anterior);
+            ApuradorBloco1.ImportarSaldosSpedAnterior(null);
+
+            object[,] r1100 = Reg("Reg_1100");
+            var antigo = Enumerable.Range(2, r1100.GetLength(0) - 1).Single(r => Txt(r1100[r, 5]) == "122023");
+            Assert.Equal(new[] { IdSped, "1100", "101", "100,00", "60,00", "60,00" }, new[] { 1, 4, 8, 11, 15, 21 }.Select(c => Txt(r1100[antigo, c])));
+            object[,] r1500 = Reg("Reg_1500");
+            Assert.Contains(Enumerable.Range(2, r1500.GetLength(0) - 1), r => Txt(r1500[r, 5]) == "122023" && Txt(r1500[r, 21]) == "300,00");
+            Assert.Contains(Usuario.Mensagens, m => m.Contains("Saldo Disponível Inicial: R$ 60,00"));
+        }
+
+        [Theory]
+        [InlineData("C100", "Faltam_no_Contrib_", 86, "VL_OUT_DA", 18)]
+        [InlineData("A100", "Faltam_A100_", 17, "NUM_DOC", 3)]
+        [InlineData("D100", "Faltam_D100_", 37, "SUB", 10)]
+        [InlineData("F100", "Faltam_F100_", 22, "VL_OPER", 9)]
+        public void Planilha_padrao_traz_so_o_cabecalho(string tipo, string prefixo, int colunas, string campo, int coluna)
+        {
+            App.Workbooks.Add();
+            GeradorPlanilhaPadrao.ExecutarGeracao(tipo);
+            dynamic ws = App.ActiveSheet;
+            Assert.StartsWith(prefixo, (string)ws.Name);
+            object[,] d = Dados(ws);
+            Assert.Equal(1, d.GetLength(0));
+            Assert.Equal(colunas, d.GetLength(1));
+            Assert.Equal("ID_SPED", d[1, 1]);
+            Assert.Equal(campo, d[1, coluna]);
+        }
+
+        /// <summary>A standard spreadsheet made by GeradorPlanilhaPadrao, one row filled (HEADER=value;...), saved as .xlsx.</summary>
+        private string PlanilhaPadrao(string tipo, string valores)
+        {
+            App.Workbooks.Add();
+            GeradorPlanilhaPadrao.ExecutarGeracao(tipo);
+            dynamic ws = App.ActiveSheet;
+            List<string> cab = Linha((object[,])Dados(ws), 1).Select(Txt).ToList();
+            foreach (var par in ("ID_SPED=" + IdSped + ";" + valores).Split(';'))
+                ws.Cells[2, cab.IndexOf(par.Split('=')[0]) + 1].Value = par.Split('=')[1];
+            string caminho = Path.Combine(Pasta, tipo + ".xlsx");
+            App.ActiveWorkbook.SaveAs(caminho);
+            App.ActiveWorkbook.Close(false);
+            return caminho;
+        }
+
+        [Fact]
+        public void Injecao_C100_grava_nota_itens_e_cadastros_sob_os_pais_certos()
+        {
+            string planilha = PlanilhaPadrao("C100", "REG_NOTA=C100;CHV_NFE=53240133444555000166550010000004011000004010;IND_OPER=0;IND_EMIT=1;COD_PART=F2;COD_MOD=55;COD_SIT=00;SER=1;NUM_DOC=401;DT_DOC=05012024;DT_ENT=05012024;VL_DOC=505,00;IND_PGTO=0;VL_MERC=500,00;VL_OUT_DA=5,00;VL_PIS_NF=8,25;VL_COFINS_NF=38,00;VL_COFINS_ST_NF=1,00;"
+                + "NOME=FORNECEDOR DOIS;COD_PAIS=01058;CNPJ=33444555000166;COD_MUN=5300108;COD_ITEM=P2;DESCR_ITEM=REFRIGERANTE;UNID_INV=UN;TIPO_ITEM=00;COD_NCM=22021000;"
+                + "REG_ITEM=C170;NUM_ITEM=1;QTD=50;UNID=UN;VL_ITEM=500,00;CFOP=1102;CST_PIS=50;VL_BC_PIS=500,00;ALIQ_PIS=1,65;VL_PIS=8,25;CST_COFINS=50;VL_BC_COFINS=500,00;ALIQ_COFINS=7,6;VL_COFINS=38,00;COD_CTA=1.1.01;DESCR_UNID=UNIDADE");
+            Importar();
+            Usuario.Arquivos(planilha);
+            InjetorContribuicoes.ExecutarInjecao();
+
+            object[,] c100 = Reg("Reg_C100");
+            var nova = Linha(c100, c100.GetLength(0)).Select(Txt).ToArray();
+            string idC010 = Txt(Reg("Reg_C010")[2, 2]);
+            Assert.Equal(new[] { IdSped, idC010, "C100", "0", "1", "F2", "401", "53240133444555000166550010000004011000004010", "500,00", "", "", "", "5,00", "8,25", "38,00", "1,00" },
+                new[] { 1, 3, 4, 5, 6, 7, 11, 12, 19, 20, 21, 22, 23, 29, 30, 32 }.Select(c => nova[c - 1]));
+            object[,] c170 = Reg("Reg_C170");
+            int u = c170.GetLength(0);
+            Assert.Equal(new[] { nova[1], "C170", "1", "P2", "500,00", "1102", "50", "8,25", "38,00" }, new[] { 3, 4, 5, 6, 10, 14, 28, 33, 39 }.Select(c => Txt(c170[u, c])));
+            string id0140 = Txt(Reg("Reg_0140")[2, 2]);
+            object[,] r0150 = Reg("Reg_0150");
+            Assert.Equal(new[] { id0140, "F2", "FORNECEDOR DOIS", "33444555000166" }, new[] { 3, 5, 6, 8 }.Select(c => Txt(r0150[r0150.GetLength(0), c])));
+            object[,] r0200 = Reg("Reg_0200");
+            Assert.Equal(new[] { id0140, "P2", "22021000" }, new[] { 3, 5, 11 }.Select(c => Txt(r0200[r0200.GetLength(0), c])));
+            Assert.True(int.Parse(nova[1]) > 410);
+        }
+
+        [Theory]
+        [InlineData("A100", "IND_OPER=0;NUM_DOC=55;DT_DOC=12012024;CNPJ_PRESTADOR=33444555000166;NOME_PRESTADOR=SERVICOS LTDA;VL_DOC=300,00;CST_PIS=50;VL_BC_PIS=300,00;ALIQ_PIS=1,65;VL_PIS=4,95;CST_COFINS=50;VL_BC_COFINS=300,00;ALIQ_COFINS=7,6;VL_COFINS=22,80;NAT_BC_CRED=03",
+            "Reg_A100", "Reg_A010", "11:55|15:300,00", "Reg_A170", "8:300,00|10:03|12:50|15:4,95|19:22,80")]
+        [InlineData("D100", "IND_OPER=0;IND_EMIT=1;COD_PART=T1;NOME_PART=TRANSPORTADORA;CNPJ_PART=33444555000166;COD_MOD=57;COD_SIT=00;SER=1;SUB=2;NUM_DOC=77;CHV_CTE=53240133444555000166570010000000771000000770;DT_DOC=15012024;VL_DOC=200,00;VL_SERV=200,00;"
+            + "CST_PIS=50;IND_NAT_FRT=2;VL_ITEM=200,00;NAT_BC_CRED=14;VL_BC_PIS=200,00;ALIQ_PIS=1,65;VL_PIS=3,30;CST_COFINS=50;IND_NAT_FRT_COFINS=2;VL_ITEM_COFINS=200,00;NAT_BC_CRED_COFINS=14;VL_BC_COFINS=200,00;ALIQ_COFINS=7,6;VL_COFINS=15,20",
+            "Reg_D100", "Reg_D010", "7:T1|11:2|12:77|13:53240133444555000166570010000000771000000770|18:200,00", "Reg_D101", "5:2|6:200,00|7:50|8:14|11:3,30")]
+        [InlineData("F100", "IND_OPER=0;COD_PART=F3;NOME_PART=LOCADORA;CNPJ_PART=33444555000166;COD_ITEM=S1;DESCR_ITEM=ALUGUEL;DT_OPER=31012024;VL_OPER=1000,00;CST_PIS=50;VL_BC_PIS=1000,00;ALIQ_PIS=1,65;VL_PIS=16,50;CST_COFINS=50;VL_BC_COFINS=1000,00;ALIQ_COFINS=7,6;VL_COFINS=76,00;NAT_BC_CRED=05",
+            "Reg_F100", "Reg_F010", "5:0|6:F3|7:S1|9:1000,00|10:50|13:16,50|18:05", null, null)]
+        public void Injecao_A100_D100_F100_grava_sob_A010_D010_F010(string tipo, string valores, string aba, string pai, string campos, string? filho, string? camposFilho)
+        {
+            string planilha = PlanilhaPadrao(tipo, valores);
+            Importar();
+            Usuario.Arquivos(planilha).Arquivos(planilha);
+            InjetorContribuicoes.ExecutarInjecao();
+
+            object[,] d = Reg(aba);
+            int u = d.GetLength(0);
+            Assert.Equal(Txt(Reg(pai)[2, 2]), Txt(d[u, 3]));
+            foreach (var cv in campos.Split('|')) Assert.Equal(cv.Split(':')[1], Txt(d[u, int.Parse(cv.Split(':')[0])]));
+            if (filho == null) return;
+            object[,] f = Reg(filho);
+            Assert.Equal(Txt(d[u, 2]), Txt(f[f.GetLength(0), 3]));
+            foreach (var cv in camposFilho!.Split('|')) Assert.Equal(cv.Split(':')[1], Txt(f[f.GetLength(0), int.Parse(cv.Split(':')[0])]));
+        }
+
+        [Fact]
+        public void Saneamento_corrige_o_item_casado_os_totais_e_o_Bloco_M()
+        {
+            Importar();
+            string idItemVenda = Txt(Reg("Reg_C170")[3, 2]);
+            string depara = Planilha("DePara.xlsx", ("Saídas", new[] {
+                new[] { "Tipo", "ID_SPED", "ID_Registro", "Entrada/Saida", "NF", "Cod Produto/Serv", "CST PIS", "CST COFINS", "Base PIS", "Base COFINS", "Aliquota PIS", "Valor PIS", "Aliquota COFINS", "Valor COFINS" },
+                new[] { "C170", IdSped, idItemVenda, "Saída", "201", "P1", "06", "06", "0,00", "0,00", "0,00", "0,00", "0,00", "0,00" } }));
+            Usuario.Arquivos(depara);
+            SaneadorSpedNotas.ExecutarSaneamentoLicenciado();
+
+            object[,] c170 = Reg("Reg_C170");
+            Assert.Equal(new[] { "50", "1000,00", "16,50", "50", "76,00" }, new[] { 28, 29, 33, 34, 39 }.Select(c => Txt(c170[2, c])));
+            Assert.Equal(new[] { "06", "0,00", "0,00", "06", "0,00" }, new[] { 28, 29, 33, 34, 39 }.Select(c => Txt(c170[3, c])));
+            object[,] c100 = Reg("Reg_C100");
+            Assert.Equal(new[] { 16.5, 76, 0, 0, 1.65, 7.6 }, new[] { 2, 3, 4 }.SelectMany(r => new[] { Num(c100[r, 29]), Num(c100[r, 30]) }));
+            Assert.Equal("3,30", Txt(Reg("Reg_M200")[2, 5]));
+            Assert.Equal("15,20", Txt(Reg("Reg_M600")[2, 5]));
+            Assert.Contains(Usuario.Mensagens, m => m.Contains("Regras de correção aplicadas: 1"));
+        }
+
+        [Fact]
+        public void Exporta_as_correcoes_da_auditoria_De_Para_no_formato_do_Saneador()
+        {
+            App.Workbooks.Add();
+            dynamic ws = App.ActiveSheet;
+            ws.Name = "Saídas";
+            ws.Range["A1:L3"].NumberFormat = "@";
+            ws.Range["A1:L1"].Value = new object[] { "Tipo", "Status Auditoria", "Entrada/Saída", "NF", "Cód. Produto", "CST PIS Orig.", "CST PIS", "Base PIS", "Alíq. PIS", "PIS", "CST COFINS", "COFINS" };
+            ws.Range["A2:L2"].Value = new object[] { "C170", "AJUSTADO (DE-PARA)", "Saída", "201", "P1", "01", "06", 200.0, 0.0, 0.0, "06", 0.0 };
+            ws.Range["A3:L3"].Value = new object[] { "C170", "SEM ALTERAÇÃO", "Entrada", "101", "P1", "50", "50", 1000.0, 1.65, 16.5, "50", 76.0 };
+            string caminho = Path.Combine(Pasta, "DePara_Correcoes.xlsx");
+            Usuario.Salvar(caminho);
+            ExportadorDeParaCorrecoes.Executar();
+
+            dynamic wb = App.Workbooks.Open(caminho);
+            object[,] d = Dados(wb.Worksheets[1]);
+            Assert.Equal(2, d.GetLength(0));
+            Assert.Equal(new[] { "Tipo", "ID_SPED", "ID_Registro", "Entrada/Saida", "NF", "Cod Produto/Serv", "CST PIS", "CST COFINS", "Base PIS", "Base COFINS", "Aliquota PIS", "Valor PIS", "Aliquota COFINS", "Valor COFINS" }, Linha(d, 1));
+            Assert.Equal(new[] { "C170", "", "", "Saída", "201", "P1", "06", "06", "200", "0", "0", "0", "0", "0" }, Linha(d, 2).Select(Txt));
+        }
+    }
+}
