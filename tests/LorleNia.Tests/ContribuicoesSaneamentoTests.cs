@@ -247,12 +247,14 @@ namespace LorleNia.Tests
             return caminho;
         }
 
+        private const string NotaC100 = "REG_NOTA=C100;CHV_NFE=53240133444555000166550010000004011000004010;IND_OPER=0;IND_EMIT=1;COD_PART=F2;COD_MOD=55;COD_SIT=00;SER=1;NUM_DOC=401;DT_DOC=05012024;DT_ENT=05012024;VL_DOC=505,00;IND_PGTO=0;VL_MERC=500,00;VL_OUT_DA=5,00;VL_PIS_NF=8,25;VL_COFINS_NF=38,00;VL_COFINS_ST_NF=1,00;"
+                + "NOME=FORNECEDOR DOIS;COD_PAIS=01058;CNPJ=33444555000166;COD_MUN=5300108;COD_ITEM=P2;DESCR_ITEM=REFRIGERANTE;UNID_INV=UN;TIPO_ITEM=00;COD_NCM=22021000;"
+                + "REG_ITEM=C170;NUM_ITEM=1;QTD=50;UNID=UN;VL_ITEM=500,00;CFOP=1102;CST_PIS=50;VL_BC_PIS=500,00;ALIQ_PIS=1,65;VL_PIS=8,25;CST_COFINS=50;VL_BC_COFINS=500,00;ALIQ_COFINS=7,6;VL_COFINS=38,00;COD_CTA=1.1.01;DESCR_UNID=UNIDADE";
+
         [Fact]
         public void Injecao_C100_grava_nota_itens_e_cadastros_sob_os_pais_certos()
         {
-            string planilha = PlanilhaPadrao("C100", "REG_NOTA=C100;CHV_NFE=53240133444555000166550010000004011000004010;IND_OPER=0;IND_EMIT=1;COD_PART=F2;COD_MOD=55;COD_SIT=00;SER=1;NUM_DOC=401;DT_DOC=05012024;DT_ENT=05012024;VL_DOC=505,00;IND_PGTO=0;VL_MERC=500,00;VL_OUT_DA=5,00;VL_PIS_NF=8,25;VL_COFINS_NF=38,00;VL_COFINS_ST_NF=1,00;"
-                + "NOME=FORNECEDOR DOIS;COD_PAIS=01058;CNPJ=33444555000166;COD_MUN=5300108;COD_ITEM=P2;DESCR_ITEM=REFRIGERANTE;UNID_INV=UN;TIPO_ITEM=00;COD_NCM=22021000;"
-                + "REG_ITEM=C170;NUM_ITEM=1;QTD=50;UNID=UN;VL_ITEM=500,00;CFOP=1102;CST_PIS=50;VL_BC_PIS=500,00;ALIQ_PIS=1,65;VL_PIS=8,25;CST_COFINS=50;VL_BC_COFINS=500,00;ALIQ_COFINS=7,6;VL_COFINS=38,00;COD_CTA=1.1.01;DESCR_UNID=UNIDADE");
+            string planilha = PlanilhaPadrao("C100", NotaC100);
             Importar();
             Usuario.Arquivos(planilha);
             InjetorContribuicoes.ExecutarInjecao();
@@ -301,11 +303,17 @@ namespace LorleNia.Tests
         [Fact]
         public void Saneamento_corrige_o_item_casado_os_totais_e_o_Bloco_M()
         {
+            string depara = PlanilhaPadrao("C100", NotaC100); // a sheet Faltam_no_Contrib_ (nota 401 omitted) and a De/Para sheet
+            dynamic wb = App.Workbooks.Open(depara);
+            dynamic ws = wb.Worksheets[2];
+            ws.Name = "Saídas";
+            ws.Range["A1:N2"].NumberFormat = "@";
+            ws.Range["A1:N1"].Value = new object[] { "Tipo", "ID_SPED", "ID_Registro", "Entrada/Saida", "NF", "Cod Produto/Serv", "CST PIS", "CST COFINS", "Base PIS", "Base COFINS", "Aliquota PIS", "Valor PIS", "Aliquota COFINS", "Valor COFINS" };
+            ws.Range["A2:N2"].Value = new object[] { "C170", IdSped, "170", "Saída", "201", "P1", "06", "06", "0,00", "0,00", "0,00", "0,00", "0,00", "0,00" };
+            wb.Save();
+            wb.Close(false);
             Importar();
-            string idItemVenda = Txt(Reg("Reg_C170")[3, 2]);
-            string depara = Planilha("DePara.xlsx", ("Saídas", new[] {
-                new[] { "Tipo", "ID_SPED", "ID_Registro", "Entrada/Saida", "NF", "Cod Produto/Serv", "CST PIS", "CST COFINS", "Base PIS", "Base COFINS", "Aliquota PIS", "Valor PIS", "Aliquota COFINS", "Valor COFINS" },
-                new[] { "C170", IdSped, idItemVenda, "Saída", "201", "P1", "06", "06", "0,00", "0,00", "0,00", "0,00", "0,00", "0,00" } }));
+            Assert.Equal("170", Txt(Reg("Reg_C170")[3, 2]));
             Usuario.Arquivos(depara);
             SaneadorSpedNotas.ExecutarSaneamentoLicenciado();
 
@@ -313,7 +321,9 @@ namespace LorleNia.Tests
             Assert.Equal(new[] { "50", "1000,00", "16,50", "50", "76,00" }, new[] { 28, 29, 33, 34, 39 }.Select(c => Txt(c170[2, c])));
             Assert.Equal(new[] { "06", "0,00", "0,00", "06", "0,00" }, new[] { 28, 29, 33, 34, 39 }.Select(c => Txt(c170[3, c])));
             object[,] c100 = Reg("Reg_C100");
-            Assert.Equal(new[] { 16.5, 76, 0, 0, 1.65, 7.6 }, new[] { 2, 3, 4 }.SelectMany(r => new[] { Num(c100[r, 29]), Num(c100[r, 30]) }));
+            Assert.Equal(new[] { 16.5, 76, 0, 0, 1.65, 7.6, 8.25, 38 }, new[] { 2, 3, 4, 5 }.SelectMany(r => new[] { Num(c100[r, 29]), Num(c100[r, 30]) }));
+            Assert.Equal("401", Txt(c100[5, 11]));
+            Assert.Equal(new[] { "1500,00", "24,75" }, new[] { 7, 11 }.Select(c => Txt(Reg("Reg_M100")[2, c])));
             Assert.Equal("3,30", Txt(Reg("Reg_M200")[2, 5]));
             Assert.Equal("15,20", Txt(Reg("Reg_M600")[2, 5]));
             Assert.Contains(Usuario.Mensagens, m => m.Contains("Regras de correção aplicadas: 1"));
