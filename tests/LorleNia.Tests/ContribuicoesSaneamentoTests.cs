@@ -1,5 +1,6 @@
 using System.Globalization;
 using LorleNia.Auditorias;
+using LorleNia.EditorSPED;
 using LorleNia.Relatorios;
 using Xunit;
 
@@ -60,40 +61,10 @@ namespace LorleNia.Tests
         private static double Num(object o) => LorleNia.FuncUteis.ExcelUtils.ParseDouble(Txt(o));
         private static object[] Linha(object[,] d, int r) => Enumerable.Range(1, d.GetLength(1)).Select(c => d[r, c]).ToArray();
 
-        // Until the Contribuições importer of issue 3 is merged: the Reg_ sheets as it writes them
-        // (ID_SPED cnpj_dtini_dtfin_tipo, ID_Registro 10, 20..., ID_Pai by the register's level, text cells).
         private void Importar()
         {
-            var nivel = new Dictionary<string, int> { ["0000"] = 0, ["0110"] = 2, ["0140"] = 2, ["A010"] = 2, ["C010"] = 2, ["D010"] = 2, ["F010"] = 2, ["M100"] = 2, ["M200"] = 2, ["M500"] = 2, ["M600"] = 2, ["C170"] = 4, ["C175"] = 4 };
-            var abas = new Dictionary<string, List<string[]>>();
-            var pais = new Dictionary<int, int> { [0] = 0 };
-            int id = 10;
-            foreach (var l in Sped.Split('\n').Select(x => x.Trim()).Where(x => x.Length > 0 && !x.StartsWith("|9999") && !x.StartsWith("|9900")))
-            {
-                var f = l.Substring(1, l.Length - 2).Split('|');
-                int n = nivel.TryGetValue(f[0], out int v) ? v : f[0].EndsWith("001") || f[0].EndsWith("990") ? 1 : 3;
-                int pai = n == 0 ? 0 : pais.Where(p => p.Key < n).OrderByDescending(p => p.Key).First().Value;
-                pais[n] = id;
-                if (!abas.ContainsKey(f[0])) abas[f[0]] = new List<string[]>();
-                abas[f[0]].Add(new[] { IdSped, id.ToString(), pai.ToString() }.Concat(f).ToArray());
-                id += 10;
-            }
-            dynamic wb = App.Workbooks.Add();
-            bool primeira = true;
-            foreach (var a in abas)
-            {
-                dynamic ws = primeira ? wb.Worksheets[1] : wb.Worksheets.Add(After: wb.Worksheets[wb.Worksheets.Count]);
-                primeira = false;
-                ws.Name = "Reg_" + a.Key;
-                int cols = a.Value.Max(x => x.Length);
-                var d = new object[a.Value.Count + 1, cols];
-                for (int c = 0; c < cols; c++) d[0, c] = c < 4 ? new[] { "ID_SPED", "ID_Registro", "ID_Pai", "REG" }[c] : $"CAMPO_{c - 2:D2}";
-                for (int r = 0; r < a.Value.Count; r++)
-                    for (int c = 0; c < a.Value[r].Length; c++) d[r + 1, c] = a.Value[r][c];
-                dynamic rng = ws.Range[ws.Cells[1, 1], ws.Cells[a.Value.Count + 1, cols]];
-                rng.NumberFormat = "@";
-                rng.Value = d;
-            }
+            Usuario.Arquivos(Arquivo("sped.txt", Sped));
+            EditorSpedContribuicao.ExecutarImportacao();
         }
 
         /// <summary>An .xlsx written by the test: one sheet per (name, rows), cells as text.</summary>
