@@ -67,6 +67,15 @@ namespace LorleNia.Tests
             EditorSpedContribuicao.ExecutarImportacao();
         }
 
+        /// <summary>The SPED exported by the editor, as lines.</summary>
+        private List<string> Exportar()
+        {
+            string saida = Directory.CreateDirectory(Path.Combine(Pasta, "saida")).FullName;
+            Usuario.Pasta(saida);
+            EditorSpedContribuicao.ExecutarExportacao();
+            return File.ReadAllLines(Directory.GetFiles(saida).Single(), System.Text.Encoding.GetEncoding(1252)).ToList();
+        }
+
         /// <summary>An .xlsx written by the test: one sheet per (name, rows), cells as text.</summary>
         private string Planilha(string nome, params (string aba, string[][] linhas)[] abas)
         {
@@ -244,6 +253,12 @@ namespace LorleNia.Tests
             object[,] r0200 = Reg("Reg_0200");
             Assert.Equal(new[] { id0140, "P2", "22021000" }, new[] { 3, 5, 11 }.Select(c => Txt(r0200[r0200.GetLength(0), c])));
             Assert.True(int.Parse(nova[1]) > 410);
+
+            var txt = Exportar();
+            int c100Novo = txt.FindIndex(l => l.StartsWith("|C100|0|1|F2|55|00|1|401|"));
+            Assert.True(c100Novo > txt.IndexOf("|C010|11222333000181|2|") && c100Novo < txt.FindIndex(l => l.StartsWith("|C990|")));
+            Assert.StartsWith("|C170|1|P2||50|UN|500,00|", txt[c100Novo + 1]);
+            Assert.True(txt.FindIndex(l => l.StartsWith("|0150|F2|FORNECEDOR DOIS|")) < txt.FindIndex(l => l.StartsWith("|0990|")));
         }
 
         [Theory]
@@ -265,7 +280,11 @@ namespace LorleNia.Tests
             int u = d.GetLength(0);
             Assert.Equal(Txt(Reg(pai)[2, 2]), Txt(d[u, 3]));
             foreach (var cv in campos.Split('|')) Assert.Equal(cv.Split(':')[1], Txt(d[u, int.Parse(cv.Split(':')[0])]));
+            var txt = Exportar();
+            int linha = txt.FindIndex(l => l.StartsWith("|" + aba.Substring(4) + "|"));
+            Assert.True(linha > txt.FindIndex(l => l.StartsWith("|" + pai.Substring(4) + "|")) && linha < txt.FindIndex(l => l.StartsWith("|" + pai[4] + "990|")));
             if (filho == null) return;
+            Assert.StartsWith("|" + filho.Substring(4) + "|", txt[linha + 1]);
             object[,] f = Reg(filho);
             Assert.Equal(Txt(d[u, 2]), Txt(f[f.GetLength(0), 3]));
             foreach (var cv in camposFilho!.Split('|')) Assert.Equal(cv.Split(':')[1], Txt(f[f.GetLength(0), int.Parse(cv.Split(':')[0])]));
