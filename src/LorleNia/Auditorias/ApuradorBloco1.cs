@@ -2,9 +2,6 @@ using System;
 using System.Windows.Forms;
 using ExcelDna.Integration;
 using LorleNia.Utils;
-using LorleNia.Analysis;
-using LorleNia.Database;
-using LorleNia.Logic;
 
 namespace LorleNia.Auditorias
 {
@@ -13,7 +10,11 @@ namespace LorleNia.Auditorias
         public static void ExecutarApuracaoBloco1()
         {
             if (!LorleNia.Licenciamento.LicenseManager.PodeExecutar()) return;
+            ExecutarApuracaoBloco1Licenciado();
+        }
 
+        internal static void ExecutarApuracaoBloco1Licenciado()
+        {
             dynamic excelApp = ExcelDnaUtil.Application;
             dynamic wb = excelApp.ActiveWorkbook;
 
