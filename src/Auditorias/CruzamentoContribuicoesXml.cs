@@ -33,7 +33,7 @@ namespace LorleNia.Auditorias
 
                 if (xmlItens.Count == 0)
                 {
-                    MessageBox.Show("Nenhum item de XML encontrado nas abas 'Importacao_NFe_Entradas' ou 'Importacao_NFe_Saidas'.", "Aviso", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    MessageBox.Show("Nenhum item de XML encontrado nas abas 'NFe_Entradas' ou 'NFe_Saidas'.", "Aviso", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     return;
                 }
 

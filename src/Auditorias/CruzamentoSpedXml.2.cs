@@ -1,12 +1,11 @@
 using System;
 using System.Collections.Generic;
-using LorleNia.Leitura;
 
 namespace LorleNia.Auditorias
 {
     public partial class CruzamentoSpedXml
     {
-        private static void GerarRelatorioAuditoria(dynamic workbook, List<object[]> dados, string nomeAba)
+        internal static void GerarRelatorioAuditoria(dynamic workbook, List<object[]> dados, string nomeAba, string[] headers = null)
         {
             var app = ExcelDna.Integration.ExcelDnaUtil.Application;
             dynamic ws = null;
@@ -33,26 +32,52 @@ namespace LorleNia.Auditorias
 
             ws.Tab.Color = 255;
 
-            string[] headers = new[] { "Tipo", "Chave de Acesso", "Motivo", "Emissão", "Emitente", "Entrada/Saída", "Valor Produto", "NCM", "Cod. Prod", "Descrição Prod.", "CFOP", "Valor Base ICMS", "Aliquota ICMS", "Valor ICMS", "Valor ST" };
-            for (int i = 0; i < headers.Length; i++) ws.Cells[1, i + 1].Value = headers[i];
+            headers = headers ?? new[] { "Tipo", "Chave de Acesso", "Motivo", "Emissão", "Emitente", "Entrada/Saída", "Valor Produto", "NCM", "Cod. Prod", "Descrição Prod.", "CFOP", "Valor Base ICMS", "Aliquota ICMS", "Valor ICMS", "Valor ST" };
+            PreencherAbaRelatorio(ws, headers, dados);
+            ws.Tab.Color = 255;
+        }
 
-            for (int i = 0; i < dados.Count; i++)
+        // Cabeçalho na linha indicada e dados logo abaixo, numa só escrita; textos com apóstrofo, colunas numéricas formatadas.
+        internal static void PreencherAbaRelatorio(dynamic ws, string[] headers, List<object[]> dados, int linha = 1)
+        {
+            for (int i = 0; i < headers.Length; i++) ws.Cells[linha, i + 1].Value = headers[i];
+
+            if (dados.Count > 0)
             {
-                for (int j = 0; j < dados[i].Length; j++) ws.Cells[i + 2, j + 1].Value = dados[i][j];
+                var matriz = new object[dados.Count, headers.Length];
+                for (int i = 0; i < dados.Count; i++)
+                    for (int j = 0; j < dados[i].Length && j < headers.Length; j++)
+                        matriz[i, j] = dados[i][j] is string s ? FormatarTexto(s) : dados[i][j];
+                ws.Range[ws.Cells[linha + 1, 1], ws.Cells[linha + dados.Count, headers.Length]].Value = matriz;
             }
 
-            dynamic rng = ws.Range[ws.Cells[1, 1], ws.Cells[1, headers.Length]];
+            dynamic rng = ws.Range[ws.Cells[linha, 1], ws.Cells[linha, headers.Length]];
             rng.Font.Bold = true;
-            
+
             string fmt00 = "_-* #.##0,00_-;-* #.##0,00_-;_-* \"-\"??_-;_-@_-";
-            ws.Columns[7].NumberFormat = fmt00;
-            ws.Columns[12].NumberFormat = fmt00;
-            ws.Columns[13].NumberFormat = "#,##0.00";
-            ws.Columns[14].NumberFormat = fmt00;
-            ws.Columns[15].NumberFormat = fmt00;
+            for (int j = 0; j < headers.Length; j++)
+                if (dados.Count > 0 && dados[0].Length > j && dados[0][j] is double) ws.Columns[j + 1].NumberFormat = fmt00;
 
             ws.Columns.AutoFit();
-            ws.Tab.Color = 255;
+        }
+
+        private static void GerarAbaXML(dynamic wb, string nomeAba, List<object[]> linhas)
+        {
+            GerarRelatorioAuditoria(wb, linhas.Skip(1).ToList(), nomeAba, linhas[0].Select(h => h.ToString()).ToArray());
+        }
+
+        private static void GerarAbaC170Xml(dynamic wb, List<object[]> rows)
+        {
+            var numericas = new HashSet<int> { 17, 18, 19, 20, 25, 26, 27, 28, 29, 30, 33, 34, 35, 36 };
+            var linhas = rows.Select(r => r.Select((v, j) => numericas.Contains(j) ? ParseDoubleV(v?.ToString()) : v).ToArray()).ToList();
+            GerarRelatorioAuditoria(wb, linhas, "Auditoria_C170_XML", new[] {
+                "Chave NFe", "Num. Doc", "Participante", "CNPJ Dest. SPED", "CNPJ Dest. XML",
+                "Item SPED", "Item XML", "Cód. SPED", "Cód. XML", "Descrição SPED", "Descrição XML",
+                "EAN SPED", "EAN XML", "NCM SPED", "NCM XML", "CEST SPED", "CEST XML",
+                "Qtd SPED", "Qtd XML", "Valor SPED", "Valor XML", "CFOP SPED", "CFOP XML",
+                "CST ICMS SPED", "CST ICMS XML", "Alíq. ICMS SPED", "Alíq. ICMS XML", "ICMS SPED", "ICMS XML",
+                "ICMS ST SPED", "ICMS ST XML", "CST IPI SPED", "CST IPI XML", "Alíq. IPI SPED", "Alíq. IPI XML",
+                "IPI SPED", "IPI XML", "Vinculado", "Status" });
         }
     }
 }

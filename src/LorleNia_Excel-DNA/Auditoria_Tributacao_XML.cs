@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
 using ExcelDna.Integration;
-using AuditoriaTributacao;
 using LorleNia.Utils;
 
 namespace LorleNia.Auditorias
@@ -13,7 +12,11 @@ namespace LorleNia.Auditorias
         public static void ExecutarAuditoriaXml()
         {
             if (!LorleNia.Licenciamento.LicenseManager.PodeExecutar()) return;
+            ExecutarAuditoriaXmlLicenciado();
+        }
 
+        internal static void ExecutarAuditoriaXmlLicenciado()
+        {
             try
             {
                 dynamic app = ExcelDnaUtil.Application;
@@ -28,7 +31,7 @@ namespace LorleNia.Auditorias
 
                 Logger.LogInfo("Iniciando auditoria XML contra Matriz.");
 
-                List<RegraTributaria> regras = LerRegras(app, planilhaMatriz);
+                List<AuditoriaTributacao.RegraTributaria> regras = LerRegras(app, planilhaMatriz);
                 if (regras.Count == 0) { MessageBox.Show("Nenhuma regra válida encontrada na matriz selecionada.", "Aviso", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
 
                 object[,] dadosXml = ObterDadosAba(app.ActiveWorkbook, "NFe_Saidas");
@@ -59,7 +62,7 @@ namespace LorleNia.Auditorias
 
                     string dataEmis = Get("Emissão", i);
                     string nNF = Get("Número", i);
-                    string tipoNota = Get("Saída/Entrada", i);
+                    string tipoNota = Get("Tipo NF", i);
                     string emitCnpj = Get("Emit. CNPJ/CPF", i).Replace(".", "").Replace("-", "").Replace("/", "");
                     string destCnpj = Get("Dest. CNPJ/CPF", i).Replace(".", "").Replace("-", "").Replace("/", "");
                     string codProd = Get("Item. Código", i);
@@ -79,7 +82,7 @@ namespace LorleNia.Auditorias
                     string cstCofinsNota = Get("COFINS. CST", i);
                     string aliqCofinsNota = Get("COFINS. pCOFINS", i);
 
-                    string tipoMov = (tipoNota == "0" || tipoNota.Equals("ENTRADA", StringComparison.OrdinalIgnoreCase)) ? "ENTRADA" : "SAIDA";
+                    string tipoMov = (tipoNota.StartsWith("0") || tipoNota.Equals("ENTRADA", StringComparison.OrdinalIgnoreCase)) ? "ENTRADA" : "SAIDA";
                     string cnpjRamo = tipoMov == "ENTRADA" ? destCnpj : emitCnpj;
                     string cnpjEi = tipoMov == "ENTRADA" ? emitCnpj : destCnpj;
                     string uf = tipoMov == "ENTRADA" ? Get("Emit. UF", i) : Get("Dest. UF", i);
@@ -89,7 +92,7 @@ namespace LorleNia.Auditorias
                     double vIcmsNota = ParseDouble(Get("ICMS. vICMS", i));
                     double baseCalculoCorrigida = vBcIcmsNota > 0 ? vBcIcmsNota : vProd;
 
-                    List<RegraTributaria> regrasFiltradas = new List<RegraTributaria>();
+                    List<AuditoriaTributacao.RegraTributaria> regrasFiltradas = new List<AuditoriaTributacao.RegraTributaria>();
                     if (!string.IsNullOrEmpty(ncm) && regrasNcm.Contains(ncm)) regrasFiltradas.AddRange(regrasNcm[ncm]);
                     if (!string.IsNullOrEmpty(codProd) && regrasProduto.Contains(codProd)) regrasFiltradas.AddRange(regrasProduto[codProd]);
                     regrasFiltradas.AddRange(regrasVazias);

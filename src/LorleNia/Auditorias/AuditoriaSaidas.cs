@@ -38,6 +38,15 @@ namespace LorleNia.Auditorias
             return "'" + valor;
         }
 
+        private static void GerarRelatorioAuditoria(dynamic wb, List<object[]> rows, string nomeAba)
+        {
+            CruzamentoSpedXml.GerarRelatorioAuditoria(wb, rows, nomeAba, new[] {
+                "Chave NFe", "Num. Doc", "Situação XML", "CNPJ (0000)", "CFOP SPED", "CFOP XML", "Alíq. SPED", "Alíq. XML",
+                "Vl Operação SPED", "Vl Operação XML", "BC ICMS SPED", "BC ICMS XML", "ICMS SPED", "ICMS XML",
+                "BC ICMS ST SPED", "BC ICMS ST XML", "ICMS ST SPED", "ICMS ST XML", "IPI SPED", "IPI XML",
+                "No SPED", "No XML", "Divergência" });
+        }
+
         private static List<Dictionary<string, string>> LerDadosAba(dynamic workbook, string nomeAba)
         {
             var lista = new List<Dictionary<string, string>>();

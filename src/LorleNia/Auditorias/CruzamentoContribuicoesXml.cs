@@ -22,9 +22,9 @@ namespace LorleNia.Auditorias
             Dictionary<string, string> mapC100 = new Dictionary<string, string>(); // Key: NumDoc, Value: Chave
             for(int i = 2; i <= dadosC100.GetLength(0); i++)
             {
-                // Col 2 = NUM_DOC (B), Col 10 = CHV_NFE (J)
+                // Col 2 = ID_Registro (B), Col 12 = CHV_NFE (L)
                 string num_doc = Convert.ToString(dadosC100[i, 2]);
-                string chave = Convert.ToString(dadosC100[i, 10]);
+                string chave = Convert.ToString(dadosC100[i, 12]);
                 if (!string.IsNullOrEmpty(chave))
                 {
                     mapC100[num_doc] = chave;
@@ -32,8 +32,8 @@ namespace LorleNia.Auditorias
             }
 
             // 2. Mapear REG_C170
-            // NUM_DOC(3), NUM_ITEM(4), ... CST_PIS(26), VL_BC_PIS(27), ALIQ_PIS(28), VL_PIS(31)
-            // CST_COFINS(32), VL_BC_COFINS(33), ALIQ_COFINS(34), VL_COFINS(37)
+            // ID_Pai(3), NUM_ITEM(5), ... CST_PIS(28), VL_BC_PIS(29), ALIQ_PIS(30), VL_PIS(33)
+            // CST_COFINS(34), VL_BC_COFINS(35), ALIQ_COFINS(36), VL_COFINS(39)
             int rows = dadosC170.GetLength(0);
             int cols = dadosC170.GetLength(1);
 
@@ -44,17 +44,17 @@ namespace LorleNia.Auditorias
                 if (mapC100.ContainsKey(num_doc))
                 {
                     string chave = mapC100[num_doc];
-                    string num_item = Convert.ToString(dadosC170[i, 4]);
+                    string num_item = Convert.ToString(dadosC170[i, 5]);
                     
-                    string cst_pis = cols >= 26? Convert.ToString(dadosC170[i, 26]) : "";
-                    string vl_bc_pis = cols >= 27 ? Convert.ToString(dadosC170[i, 27]) : "0";
-                    string aliq_pis = cols >= 28 ? Convert.ToString(dadosC170[i, 28]) : "0";
-                    string vl_pis = cols >= 31 ? Convert.ToString(dadosC170[i, 31]) : "0";
+                    string cst_pis = cols >= 28? Convert.ToString(dadosC170[i, 28]) : "";
+                    string vl_bc_pis = cols >= 29 ? Convert.ToString(dadosC170[i, 29]) : "0";
+                    string aliq_pis = cols >= 30 ? Convert.ToString(dadosC170[i, 30]) : "0";
+                    string vl_pis = cols >= 33 ? Convert.ToString(dadosC170[i, 33]) : "0";
 
-                    string cst_cofins = cols >= 32 ? Convert.ToString(dadosC170[i, 32]) : "";
-                    string vl_bc_cof = cols >= 33 ? Convert.ToString(dadosC170[i, 33]) : "0";
-                    string aliq_cof = cols >= 34 ? Convert.ToString(dadosC170[i, 34]) : "0";
-                    string vl_cof = cols >= 37 ? Convert.ToString(dadosC170[i, 37]) : "0";
+                    string cst_cofins = cols >= 34 ? Convert.ToString(dadosC170[i, 34]) : "";
+                    string vl_bc_cof = cols >= 35 ? Convert.ToString(dadosC170[i, 35]) : "0";
+                    string aliq_cof = cols >= 36 ? Convert.ToString(dadosC170[i, 36]) : "0";
+                    string vl_cof = cols >= 39 ? Convert.ToString(dadosC170[i, 39]) : "0";
 
                     ItemSped isped = new ItemSped
                     {
@@ -70,7 +70,7 @@ namespace LorleNia.Auditorias
                         ValorCOFINS = ParseDoubleSafe(vl_cof)
                     };
 
-                    string idKey = chave + "|" + num_item;
+                    string idKey = chave + "|" + num_item.TrimStart('0');
                     result[idKey] = isped;
                 }
             }
@@ -81,8 +81,8 @@ namespace LorleNia.Auditorias
         private static List<ItemXml> MapearXml(dynamic workbook)
         {
             List<ItemXml> result = new List<ItemXml>();
-            LerAbaXml(workbook, "Importacao_NFe_Entradas", "Entrada", result);
-            LerAbaXml(workbook, "Importacao_NFe_Saidas", "Saida", result);
+            LerAbaXml(workbook, "NFe_Entradas", "Entrada", result);
+            LerAbaXml(workbook, "NFe_Saidas", "Saida", result);
             return result;
         }
 
@@ -102,8 +102,8 @@ namespace LorleNia.Auditorias
             for (int c = 1; c <= cols; c++)
             {
                 string h = Convert.ToString(dados[1, c])?.ToLower() ?? "";
-                if (h.Contains("chave acesso")) colChave = c;
-                else if (h == "nnf" || h.Contains("nnf")) colNF = c;
+                if (h.Contains("chave nfe")) colChave = c;
+                else if (h == "número") colNF = c;
                 else if (h.Contains("item. sequencial")) colNumItem = c;
                 else if (h.Contains("item. descri")) colDesc = c;
                 else if (h.Contains("icms. vicms") && !h.Contains("st") && !h.Contains("deson")) colVlIcms = c;
@@ -156,7 +156,7 @@ namespace LorleNia.Auditorias
 
             foreach (var itemXml in listXml)
             {
-                string idKey = itemXml.Chave + "|" + itemXml.NumItem;
+                string idKey = itemXml.Chave + "|" + itemXml.NumItem.TrimStart('0');
                 ResultadoCruzamento ress = new ResultadoCruzamento
                 {
                     Chave = itemXml.Chave,

@@ -44,7 +44,7 @@ namespace LorleNia.Auditorias
                 Dictionary<string, (string Desc, string EAN, string NCM, string CEST)> dict0200 = new Dictionary<string, (string, string, string, string)>();
                 foreach (var lRow in line0200)
                 {
-                    string cod = GetVal(lRow, "COD_ITEM"), desc = GetVal(lRow, "DESCR_ITEM"), cean = GetVal(lRow, "COD_BARRA"), cncm = GetVal(lRow, "COD_NCM"), ccest = GetVal(lRow, "COD_CEST");
+                    string cod = GetVal(lRow, "COD_ITEM"), desc = GetVal(lRow, "DESCR_ITEM"), cean = GetVal(lRow, "COD_BARRA"), cncm = GetVal(lRow, "COD_NCM"), ccest = GetVal(lRow, "CEST");
                     if (!string.IsNullOrEmpty(cod)) dict0200[cod] = (desc, cean, cncm, ccest);
                 }
 

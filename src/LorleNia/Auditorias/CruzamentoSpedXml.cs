@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using ExcelDna.Integration;
 using Microsoft.Data.Sqlite;
-using LicenseContext = LorleNia.Commercial.LicenseContext;
 using FileDialog = System.Windows.Forms.FileDialog;
 using FolderBrowserDialog = System.Windows.Forms.FolderBrowserDialog;
 using MessageBox = System.Windows.Forms.MessageBox;
@@ -13,7 +12,7 @@ namespace LorleNia.Auditorias
 {
     public partial class CruzamentoSpedXml
     {
-        public static string GetVal(Dictionary<string, string> dict, string[] keys)
+        public static string GetVal(Dictionary<string, string> dict, params string[] keys)
         {
             if (dict == null) return "";
             foreach (var key in keys)

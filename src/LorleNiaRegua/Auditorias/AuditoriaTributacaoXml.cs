@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace LorleNia.Auditorias
 {
-    public static class AuditoriaTributacaoXml
+    public static partial class AuditoriaTributacaoXml
     {
         private static List<AuditoriaTributacao.RegraTributaria> LerRegras(dynamic excelApp, string path)
         {

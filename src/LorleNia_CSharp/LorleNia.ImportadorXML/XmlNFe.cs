@@ -1,9 +1,7 @@
 using ExcelDna.Integration;
 using System;
-using System.Collections.Immutable;
 using System.Globalization;
 using System.Linq;
-using LorleNia.DFeCommon;
 using System.Xml.Linq;
 using System.IO.Compression;
 

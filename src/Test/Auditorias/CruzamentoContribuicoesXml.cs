@@ -20,6 +20,20 @@ namespace LorleNia.Auditorias
             return letra;
         }
 
+        private static void GerarRelatorioExcel(List<ResultadoCruzamento> resultados, dynamic wb)
+        {
+            var linhas = resultados.Select(r => new object[] {
+                r.Chave, r.NF, r.NumItem, r.EntradaSaida, r.Status,
+                r.CST_PIS_Sped, r.CST_PIS_Xml, r.BasePIS_Sped, r.BasePIS_Xml, r.ValorPIS_Sped, r.ValorPIS_Xml,
+                r.CST_COFINS_Sped, r.CST_COFINS_Xml, r.BaseCOFINS_Sped, r.BaseCOFINS_Xml, r.ValorCOFINS_Sped, r.ValorCOFINS_Xml,
+                r.ExclusaoIcmsAplicada }).ToList();
+            CruzamentoSpedXml.GerarRelatorioAuditoria(wb, linhas, "Cruzamento_Contrib_XML", new[] {
+                "Chave NFe", "NF", "Item", "Entrada/Saída", "Status",
+                "CST PIS SPED", "CST PIS XML", "BC PIS SPED", "BC PIS XML", "PIS SPED", "PIS XML",
+                "CST COFINS SPED", "CST COFINS XML", "BC COFINS SPED", "BC COFINS XML", "COFINS SPED", "COFINS XML",
+                "Exclusão ICMS Aplicada" });
+        }
+
         private static object[,] ObterDadosAba(dynamic workbook, string nomeAba)
         {
             dynamic aba = null;

@@ -7,7 +7,6 @@ using System.Text.Json;
 using System.Windows.Forms;
 using Microsoft.Data.Sqlite;
 
-using LorleNia.Core;
 
 namespace LorleNia.Auditorias
 {
