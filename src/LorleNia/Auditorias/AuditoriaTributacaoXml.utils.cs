@@ -29,7 +29,7 @@ namespace LorleNia.Auditorias
 
         private static void GerarAbaAuditoriaXml(dynamic wb, List<object[]> linhas, ref int escritos)
         {
-            EscreverAbaXml(wb, "Auditoria_XML", new[] {
+            AuditoriaTributacao.GerarAba(wb, "Auditoria XML", new[] {
                 "CNPJ Empresa", "Chave NFe", "Número", "Emissão", "Operação", "CNPJ Participante", "NCM", "Cód. Produto", "Descrição",
                 "CFOP Nota", "CFOP Esperado", "CST ICMS Nota", "CST ICMS Esperado", "Alíq. ICMS Nota", "Alíq. ICMS Esperada",
                 "ICMS Nota", "ICMS Esperado", "CST PIS Nota", "CST PIS Esperado", "Alíq. PIS Nota", "Alíq. PIS Esperada",
@@ -37,29 +37,17 @@ namespace LorleNia.Auditorias
                 "Divergência ICMS", "Divergência PIS/COFINS", "Observação" }, linhas, ref escritos);
         }
 
-        // Mesmo layout da aba 1 da matriz (20 colunas), para copiar as linhas para a matriz.
         private static void GerarAbaNovasVariacoesXml(dynamic wb, List<object[]> linhas, ref int escritos)
         {
-            EscreverAbaXml(wb, "Novas_Variacoes_XML", new[] {
-                "NCM", "CEST", "CodProd", "Descrição", "EAN", "CNPJ", "Operação", "UF", "CFOP", "CFOP Padrão",
-                "CST ICMS", "Alíq ICMS", "MVA ST", "Redução BC", "CST IPI", "Alíq IPI", "Obs", "Calcular ST", "Calcular Antecipação", "Alíq Interna" }, linhas, ref escritos);
+            AuditoriaTributacao.GerarAba(wb, "Novas Variações XML", AuditoriaTributacao.CabecalhoRegrasIcms, linhas, ref escritos);
         }
 
         private static void GerarAbaCalculoStXml(dynamic wb, List<object[]> linhas, ref int escritos)
         {
-            EscreverAbaXml(wb, "Calculo_ST_XML", new[] {
+            AuditoriaTributacao.GerarAba(wb, "Cálculo ST-Antecipação XML", new[] {
                 "CNPJ Empresa", "CNPJ Participante", "Razão Social", "Número", "Emissão", "UF", "Cód. Produto", "Descrição", "NCM", "CFOP", "CST ICMS",
                 "Vl Produto", "Vl IPI", "Frete/Seguro/Outros", "Desconto", "BC ICMS Próprio", "Alíq. ICMS", "ICMS Próprio",
                 "MVA ST (%)", "Alíq. Interna", "Redução BC (%)", "Base ST Calculada", "ICMS ST a Recolher", "Antecipação a Recolher" }, linhas, ref escritos);
-        }
-
-        private static void EscreverAbaXml(dynamic wb, string nome, string[] headers, List<object[]> linhas, ref int escritos)
-        {
-            dynamic ws = escritos == 1 ? wb.Worksheets[1] : wb.Worksheets.Add(After: wb.Worksheets[wb.Worksheets.Count]);
-            ws.Name = nome;
-            CruzamentoSpedXml.PreencherAbaRelatorio(ws, headers, linhas);
-            ws.Range["A1:" + ObterLetraColuna(headers.Length) + "1"].AutoFilter();
-            escritos++;
         }
 
         private static List<AuditoriaTributacao.RegraTributaria> EncontrarRegras(List<AuditoriaTributacao.RegraTributaria> regras, string ncm, string codProduto, string cnpj, string operacao, string uf)

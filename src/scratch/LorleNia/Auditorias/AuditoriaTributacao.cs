@@ -49,7 +49,7 @@ namespace LorleNia.Auditorias
             return scores.Where(x => x.Score == maxScore).Select(x => x.Regra).ToList();
         }
 
-        private static readonly string[] CabecalhoRegrasIcms = { "NCM", "CEST", "CodProd", "Descrição", "EAN", "CNPJ", "Operação", "UF", "CFOP", "CFOP Padrão", "CST ICMS", "Alíq ICMS", "MVA ST", "Redução BC", "CST IPI", "Alíq IPI", "Obs", "Calcular ST", "Calcular Antecipação", "Alíq Interna" };
+        internal static readonly string[] CabecalhoRegrasIcms = { "NCM", "CEST", "CodProd", "Descrição", "EAN", "CNPJ", "Operação", "UF", "CFOP", "CFOP Padrão", "CST ICMS", "Alíq ICMS", "MVA ST", "Redução BC", "CST IPI", "Alíq IPI", "Obs", "Calcular ST", "Calcular Antecipação", "Alíq Interna" };
 
         private static void GerarAbaAuditoriaC170(dynamic wb, List<object[]> linhas, ref int insCount)
         {
@@ -66,7 +66,7 @@ namespace LorleNia.Auditorias
             GerarAba(wb, "Cálculo ST-Antecipação", new[] { "CNPJ Empresa", "CNPJ/Mun. Participante", "IE Participante", "Nº Nota", "Chave", "UF", "CodProd", "Descrição", "NCM", "CFOP", "CST", "VL Produto", "VL Frete", "VL Seguro", "VL Desconto", "BC ICMS", "Alíq ICMS", "VL IPI", "MVA ST", "Alíq Interna", "Redução BC", "Base ST Calculada", "VL ST", "VL Antecipação" }, linhas, ref insCount);
         }
 
-        private static void GerarAba(dynamic wb, string nome, string[] headers, List<object[]> linhas, ref int insCount)
+        internal static void GerarAba(dynamic wb, string nome, string[] headers, List<object[]> linhas, ref int insCount)
         {
             dynamic ws = insCount == 1 ? wb.Worksheets[1] : wb.Worksheets.Add(After: wb.Worksheets[wb.Worksheets.Count]);
             insCount++;
