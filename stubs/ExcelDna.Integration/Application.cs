@@ -99,9 +99,8 @@ namespace ExcelDna.Integration.Excel
             var jaAberto = _app.Abertos.FirstOrDefault(w => string.Equals(w.FullName, caminho, StringComparison.OrdinalIgnoreCase));
             if (jaAberto != null) { _app.Ativar(jaAberto); return jaAberto; }
             if (!File.Exists(caminho)) throw new COMException($"Não foi possível encontrar '{Filename}'.");
-            XLWorkbook xl;
-            using (var fs = new FileStream(caminho, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-                xl = new XLWorkbook(fs);
+            // Read from a copy kept open: ClosedXML saves an opened workbook through the stream it was read from.
+            var xl = new XLWorkbook(new MemoryStream(File.ReadAllBytes(caminho)));
             var wb = new Workbook(_app, xl, Path.GetFileName(caminho), caminho);
             _app.Ativar(wb);
             return wb;
