@@ -1,5 +1,6 @@
 using System.Windows.Forms;
 using LorleNia.Auditorias;
+using LorleNia.EditorSPED;
 using Xunit;
 
 namespace LorleNia.Tests
@@ -31,42 +32,12 @@ namespace LorleNia.Tests
 
         static object Celula(dynamic ws, int r, int c) => ws.Cells[r, c].Value;
 
-        // Campos (a partir do 02) dos registros lidos pelas auditorias, como no leiaute do SPED.
-        static readonly Dictionary<string, string> Leiaute = new()
+        // O SPED importado pelo editor, como o usuário faz: um livro novo com as abas Reg_<REG>.
+        dynamic CarregarSped(string txt, bool contribuicoes = false)
         {
-            ["0000"] = "COD_VER COD_FIN DT_INI DT_FIN NOME CNPJ CPF UF IE COD_MUN IM SUFRAMA IND_PERFIL IND_ATIV",
-            ["0150"] = "COD_PART NOME COD_PAIS CNPJ CPF IE COD_MUN SUFRAMA END NUM COMPL BAIRRO",
-            ["0200"] = "COD_ITEM DESCR_ITEM COD_BARRA COD_ANT_ITEM UNID_INV TIPO_ITEM COD_NCM EX_IPI COD_GEN COD_LST ALIQ_ICMS CEST",
-            ["C100"] = "IND_OPER IND_EMIT COD_PART COD_MOD COD_SIT SER NUM_DOC CHV_NFE DT_DOC DT_E_S VL_DOC IND_PGTO VL_DESC VL_ABAT_NT VL_MERC IND_FRT VL_FRT VL_SEG VL_OUT_DA VL_BC_ICMS VL_ICMS VL_BC_ICMS_ST VL_ICMS_ST VL_IPI VL_PIS VL_COFINS VL_PIS_ST VL_COFINS_ST",
-            ["C170"] = "NUM_ITEM COD_ITEM DESCR_COMPL QTD UNID VL_ITEM VL_DESC IND_MOV CST_ICMS CFOP COD_NAT VL_BC_ICMS ALIQ_ICMS VL_ICMS VL_BC_ICMS_ST ALIQ_ST VL_ICMS_ST IND_APUR CST_IPI COD_ENQ VL_BC_IPI ALIQ_IPI VL_IPI CST_PIS VL_BC_PIS ALIQ_PIS QUANT_BC_PIS ALIQ_PIS_QUANT VL_PIS CST_COFINS VL_BC_COFINS ALIQ_COFINS QUANT_BC_COFINS ALIQ_COFINS_QUANT VL_COFINS COD_CTA",
-            ["C190"] = "CST_ICMS CFOP ALIQ_ICMS VL_OPR VL_BC_ICMS VL_ICMS VL_BC_ICMS_ST VL_ICMS_ST VL_RED_BC VL_IPI COD_OBS",
-        };
-
-        // O SPED num livro novo como o editor o importa: uma aba Reg_<REG> por registro (ID_SPED, ID_Registro, ID_Pai, REG, campos), valores em texto.
-        dynamic CarregarSped(string txt)
-        {
-            dynamic wb = App.Workbooks.Add();
-            var abas = new Dictionary<string, List<string[]>>();
-            string idSped = "", paiC100 = "0";
-            int id = 0;
-            foreach (var p in txt.Split('\n').Select(l => l.Trim().Split('|')).Where(p => p.Length > 2))
-            {
-                id += 10;
-                if (p[1] == "0000") idSped = p[7];
-                if (p[1] == "C100") paiC100 = id.ToString();
-                if (!abas.ContainsKey(p[1])) abas[p[1]] = new List<string[]> { new[] { "ID_SPED", "ID_Registro", "ID_Pai", "REG" }.Concat(Leiaute[p[1]].Split(' ')).ToArray() };
-                abas[p[1]].Add(new[] { idSped, id.ToString(), p[1] is "C170" or "C190" ? paiC100 : "0" }.Concat(p.Skip(1).Take(p.Length - 2)).ToArray());
-            }
-            foreach (var aba in abas)
-            {
-                dynamic ws = wb.Worksheets.Add();
-                ws.Name = "Reg_" + aba.Key;
-                ws.Cells.NumberFormat = "@";
-                var m = new object[aba.Value.Count, aba.Value[0].Length];
-                for (int r = 0; r < aba.Value.Count; r++) for (int c = 0; c < aba.Value[r].Length && c < m.GetLength(1); c++) m[r, c] = aba.Value[r][c];
-                ws.Range[ws.Cells[1, 1], ws.Cells[m.GetLength(0), m.GetLength(1)]].Value = m;
-            }
-            return wb;
+            Usuario.Arquivos(Arquivo("sped.txt", txt));
+            if (contribuicoes) EditorSpedContribuicao.ExecutarImportacao(); else EditorSpedFiscal.ExecutarImportacao();
+            return App.ActiveWorkbook;
         }
 
         void ImportarXml(params string[] xmls)
@@ -97,7 +68,7 @@ namespace LorleNia.Tests
             Assert.Contains(Usuario.Mensagens, m => m.Contains("Entradas Omitidas: 1") && m.Contains("Saídas Omitidas: 1"));
         }
 
-        const string S0000 = "|0000|017|0|01012024|31012024|EMPRESA TESTE|" + Eu + "||SP|111|3550308|||A|1|\n";
+        const string S0000 = "|0000|017|0|01012024|31012024|EMPRESA TESTE|" + Eu + "||SP|111|3550308|||A|1|\n|0001|0|\n";
         string C100(int n, string indOper) => $"|C100|{indOper}|1|F1|55|00|1|{n}|{Chave(n)}|15012024|15012024|100,00|0|0|0|100,00|9|0|0|0|100,00|18,00|0|0|0|0|0|0|0|\n";
 
         // Matriz de tributação feita pelo template do add-in e preenchida: aba 1 regras ICMS, aba 2 regras PIS/COFINS.
@@ -117,7 +88,7 @@ namespace LorleNia.Tests
         public void C170_x_XML_liga_os_itens_e_aponta_NCM_diferente()
         {
             CarregarSped(S0000 + $"|0150|F1|FORNECEDOR|1058|{Forn}||222|3550308||RUA|1||CENTRO|\n" +
-                "|0200|P2|PRODUTO P2||||00|22021000|||||\n|0200|P3|PRODUTO P3||||00|22030000|||||\n" + C100(2, "0") +
+                "|0200|P2|PRODUTO P2||||00|22021000|||||\n|0200|P3|PRODUTO P3||||00|22030000|||||\n|C001|0|\n" + C100(2, "0") +
                 "|C170|1|P2||1|UN|50,00|0|0|000|1102||50,00|18,00|9,00|0|0|0|0|||0|0|0|50|50,00|1,65|||0,83|50|50,00|7,60|||3,80||\n" +
                 "|C170|2|P3||1|UN|30,00|0|0|000|1102||30,00|18,00|5,40|0|0|0|0|||0|0|0|50|30,00|1,65|||0,50|50|30,00|7,60|||2,28||\n");
             ImportarXml(Nfe(2, "1", Forn, Eu, ("P2", "22030000", "5102", 50, "00", 18, "01", 1.65, 7.6), ("P3", "22030000", "5102", 30, "00", 18, "01", 1.65, 7.6)));
@@ -138,7 +109,7 @@ namespace LorleNia.Tests
         [Fact]
         public void Saidas_C190_x_XML_aponta_ICMS_diferente_no_CFOP()
         {
-            dynamic wb = CarregarSped(S0000 + C100(1, "1") + "|C190|000|5102|18,00|100,00|100,00|16,20|0|0|0|0||\n");
+            dynamic wb = CarregarSped(S0000 + "|C001|0|\n" + C100(1, "1") + "|C190|000|5102|18,00|100,00|100,00|16,20|0|0|0|0||\n");
             ImportarXml(Nfe(1, "1", Eu, Cli, ("P1", "22030000", "5102", 100, "00", 18, "01", 1.65, 7.6)));
 
             AuditoriaSaidas.ExecutarAuditoriaSaidas();
@@ -192,8 +163,8 @@ namespace LorleNia.Tests
         [Fact]
         public void Contribuicoes_x_XML_aponta_CST_diferente_e_XML_sem_C170()
         {
-            dynamic wb = CarregarSped(S0000 + C100(1, "1") +
-                "|C170|001|P1||1|UN|100,00|0|0|000|5102||100,00|18,00|18,00|0|0|0|0|||0|0|0|06|100,00|1,65|||1,65|06|100,00|7,60|||7,60||\n");
+            dynamic wb = CarregarSped($"|0000|006|0|||01012024|31012024|EMPRESA TESTE|{Eu}|SP|3550308||00|0|\n|0001|0|\n|0110|1|1|1||\n|C001|0|\n|C010|{Eu}|2|\n" + C100(1, "1") +
+                "|C170|001|P1||1|UN|100,00|0|0|000|5102||100,00|18,00|18,00|0|0|0|0|||0|0|0|06|100,00|1,65|||1,65|06|100,00|7,60|||7,60||\n", true);
             ImportarXml(Nfe(1, "1", Eu, Cli, ("P1", "22030000", "5102", 100, "00", 18, "01", 1.65, 7.6)), Nfe(2, "1", Forn, Eu, ("P2", "22030000", "1102", 50, "00", 18, "50", 1.65, 7.6)));
 
             CruzamentoContribuicoesXml.Executar();
