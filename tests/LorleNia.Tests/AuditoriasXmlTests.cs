@@ -11,8 +11,8 @@ namespace LorleNia.Tests
 
         static string Chave(int n) => "35240111111111000191550010" + n.ToString("D9") + "100000000";
 
-        // NF-e autorizada; itens: (cProd, NCM, CFOP, vProd, CST ICMS, pICMS, CST PIS, pPIS, pCOFINS)
-        string Nfe(int n, string tpNF, string emit, string dest, params (string cod, string ncm, string cfop, double v, string cst, double pIcms, string cstPis, double pPis, double pCof)[] itens)
+        // NF-e de saída do emitente, autorizada; itens: (cProd, NCM, CFOP, vProd, CST ICMS, pICMS, CST PIS, pPIS, pCOFINS)
+        string Nfe(int n, string emit, string dest, params (string cod, string ncm, string cfop, double v, string cst, double pIcms, string cstPis, double pPis, double pCof)[] itens)
         {
             string F(double d) => d.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
             var dets = string.Concat(itens.Select((i, k) =>
@@ -23,7 +23,7 @@ namespace LorleNia.Tests
             double tot = itens.Sum(i => i.v), icms = itens.Sum(i => i.v * i.pIcms / 100);
             return Arquivo($"xml/nfe{n}.xml",
                 $"<?xml version=\"1.0\" encoding=\"UTF-8\"?><nfeProc xmlns=\"http://www.portalfiscal.inf.br/nfe\" versao=\"4.00\"><NFe><infNFe Id=\"NFe{Chave(n)}\" versao=\"4.00\">" +
-                $"<ide><natOp>VENDA</natOp><serie>1</serie><nNF>{n}</nNF><dhEmi>2024-01-15T10:00:00-03:00</dhEmi><dhSaiEnt>2024-01-15T10:00:00-03:00</dhSaiEnt><tpNF>{tpNF}</tpNF><finNFe>1</finNFe></ide>" +
+                $"<ide><natOp>VENDA</natOp><serie>1</serie><nNF>{n}</nNF><dhEmi>2024-01-15T10:00:00-03:00</dhEmi><dhSaiEnt>2024-01-15T10:00:00-03:00</dhSaiEnt><tpNF>1</tpNF><finNFe>1</finNFe></ide>" +
                 $"<emit><CNPJ>{emit}</CNPJ><IE>111</IE><enderEmit><cMun>3550308</cMun><UF>SP</UF></enderEmit></emit>" +
                 $"<dest><CNPJ>{dest}</CNPJ><IE>222</IE><enderDest><cMun>3550308</cMun><UF>SP</UF></enderDest><indIEDest>1</indIEDest></dest>{dets}" +
                 $"<total><ICMSTot><vBC>{F(tot)}</vBC><vICMS>{F(icms)}</vICMS><vBCST>0.00</vBCST><vST>0.00</vST><vProd>{F(tot)}</vProd><vIPI>0.00</vIPI><vPIS>0.00</vPIS><vCOFINS>0.00</vCOFINS><vNF>{F(tot)}</vNF></ICMSTot></total>" +
@@ -49,13 +49,10 @@ namespace LorleNia.Tests
         [Fact]
         public void XmlNaoEscriturado_lista_as_notas_fora_do_SPED()
         {
-            string sped = Arquivo("sped.txt",
-                $"|0000|017|0|01012024|31012024|EMPRESA TESTE|{Eu}||SP|111|3550308|||A|1|\n" +
-                $"|C100|0|1|F1|55|00|1|1|{Chave(1)}|15012024|15012024|100,00|0|0|0|100,00|9|0|0|0|100,00|18,00|0|0|0|0|0|0|0|\n" +
-                "|9999|3|\n");
-            Nfe(1, "1", Forn, Eu, ("P1", "22030000", "5102", 100, "00", 18, "01", 1.65, 7.6));
-            Nfe(2, "1", Forn, Eu, ("P2", "22030000", "5102", 50, "00", 18, "01", 1.65, 7.6));
-            Nfe(3, "1", Eu, Cli, ("P3", "22030000", "5102", 70, "00", 18, "01", 1.65, 7.6));
+            string sped = Arquivo("sped.txt", S0000 + "|C001|0|\n" + C100(1, "0") + "|9999|5|\n");
+            Nfe(1, Forn, Eu, ("P1", "22030000", "5102", 100, "00", 18, "01", 1.65, 7.6));
+            Nfe(2, Forn, Eu, ("P2", "22030000", "5102", 50, "00", 18, "01", 1.65, 7.6));
+            Nfe(3, Eu, Cli, ("P3", "22030000", "5102", 70, "00", 18, "01", 1.65, 7.6));
             Usuario.Arquivos(sped).Pasta(Path.Combine(Pasta, "xml")).Responder(DialogResult.No);
 
             CruzamentoSpedXml.ExecutarAuditoriaXmlNaoEscriturado();
@@ -91,7 +88,7 @@ namespace LorleNia.Tests
                 "|0200|P2|PRODUTO P2||||00|22021000|||||\n|0200|P3|PRODUTO P3||||00|22030000|||||\n|C001|0|\n" + C100(2, "0") +
                 "|C170|1|P2||1|UN|50,00|0|0|000|1102||50,00|18,00|9,00|0|0|0|0|||0|0|0|50|50,00|1,65|||0,83|50|50,00|7,60|||3,80||\n" +
                 "|C170|2|P3||1|UN|30,00|0|0|000|1102||30,00|18,00|5,40|0|0|0|0|||0|0|0|50|30,00|1,65|||0,50|50|30,00|7,60|||2,28||\n");
-            ImportarXml(Nfe(2, "1", Forn, Eu, ("P2", "22030000", "5102", 50, "00", 18, "01", 1.65, 7.6), ("P3", "22030000", "5102", 30, "00", 18, "01", 1.65, 7.6)));
+            ImportarXml(Nfe(2, Forn, Eu, ("P2", "22030000", "5102", 50, "00", 18, "01", 1.65, 7.6), ("P3", "22030000", "5102", 30, "00", 18, "01", 1.65, 7.6)));
 
             CruzamentoSpedXml.ExecutarAuditoriaC170Entradas();
 
@@ -110,7 +107,7 @@ namespace LorleNia.Tests
         public void Saidas_C190_x_XML_aponta_ICMS_diferente_no_CFOP()
         {
             dynamic wb = CarregarSped(S0000 + "|C001|0|\n" + C100(1, "1") + "|C190|000|5102|18,00|100,00|100,00|16,20|0|0|0|0||\n");
-            ImportarXml(Nfe(1, "1", Eu, Cli, ("P1", "22030000", "5102", 100, "00", 18, "01", 1.65, 7.6)));
+            ImportarXml(Nfe(1, Eu, Cli, ("P1", "22030000", "5102", 100, "00", 18, "01", 1.65, 7.6)));
 
             AuditoriaSaidas.ExecutarAuditoriaSaidas();
 
@@ -127,7 +124,7 @@ namespace LorleNia.Tests
         {
             string matriz = Matriz(new object[] { "22030000", "", "", "", "", "", "SAIDA", "", "5102", "", "'060", "18" }, new object[0]);
             CarregarSped(S0000);
-            ImportarXml(Nfe(1, "1", Eu, Cli, ("P1", "22030000", "5102", 100, "00", 18, "01", 1.65, 7.6), ("P9", "84715010", "5102", 40, "00", 18, "01", 1.65, 7.6)));
+            ImportarXml(Nfe(1, Eu, Cli, ("P1", "22030000", "5102", 100, "00", 18, "01", 1.65, 7.6), ("P9", "84715010", "5102", 40, "00", 18, "01", 1.65, 7.6)));
             Usuario.Arquivos(matriz);
 
             AuditoriaTributacaoXml.ExecutarAuditoriaXmlLicenciado();
@@ -144,7 +141,7 @@ namespace LorleNia.Tests
         {
             string matriz = Matriz(new object[0], new object[] { "22030000", "", "", "", "", "", "SAIDA", "", "5102", "'04", "0", "'04", "0" });
             CarregarSped(S0000);
-            ImportarXml(Nfe(1, "1", Eu, Cli, ("P1", "22030000", "5102", 100, "00", 18, "01", 1.65, 7.6)));
+            ImportarXml(Nfe(1, Eu, Cli, ("P1", "22030000", "5102", 100, "00", 18, "01", 1.65, 7.6)));
             Usuario.Responder(DialogResult.No).Arquivos(matriz);
 
             AuditoriaTributacaoXmlPisCofins.Executar();
@@ -165,7 +162,7 @@ namespace LorleNia.Tests
         {
             dynamic wb = CarregarSped($"|0000|006|0|||01012024|31012024|EMPRESA TESTE|{Eu}|SP|3550308||00|0|\n|0001|0|\n|0110|1|1|1||\n|C001|0|\n|C010|{Eu}|2|\n" + C100(1, "1") +
                 "|C170|001|P1||1|UN|100,00|0|0|000|5102||100,00|18,00|18,00|0|0|0|0|||0|0|0|06|100,00|1,65|||1,65|06|100,00|7,60|||7,60||\n", true);
-            ImportarXml(Nfe(1, "1", Eu, Cli, ("P1", "22030000", "5102", 100, "00", 18, "01", 1.65, 7.6)), Nfe(2, "1", Forn, Eu, ("P2", "22030000", "1102", 50, "00", 18, "50", 1.65, 7.6)));
+            ImportarXml(Nfe(1, Eu, Cli, ("P1", "22030000", "5102", 100, "00", 18, "01", 1.65, 7.6)), Nfe(2, Forn, Eu, ("P2", "22030000", "1102", 50, "00", 18, "50", 1.65, 7.6)));
 
             CruzamentoContribuicoesXml.Executar();
 
