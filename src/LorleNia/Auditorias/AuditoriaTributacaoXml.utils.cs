@@ -27,6 +27,29 @@ namespace LorleNia.Auditorias
             return "'" + valor; 
         }
 
+        private static void GerarAbaAuditoriaXml(dynamic wb, List<object[]> linhas, ref int escritos)
+        {
+            AuditoriaTributacao.GerarAba(wb, "Auditoria XML", new[] {
+                "CNPJ Empresa", "Chave NFe", "Número", "Emissão", "Operação", "CNPJ Participante", "NCM", "Cód. Produto", "Descrição",
+                "CFOP Nota", "CFOP Esperado", "CST ICMS Nota", "CST ICMS Esperado", "Alíq. ICMS Nota", "Alíq. ICMS Esperada",
+                "ICMS Nota", "ICMS Esperado", "CST PIS Nota", "CST PIS Esperado", "Alíq. PIS Nota", "Alíq. PIS Esperada",
+                "CST COFINS Nota", "CST COFINS Esperado", "Alíq. COFINS Nota", "Alíq. COFINS Esperada",
+                "Divergência ICMS", "Divergência PIS/COFINS", "Observação" }, linhas, ref escritos);
+        }
+
+        private static void GerarAbaNovasVariacoesXml(dynamic wb, List<object[]> linhas, ref int escritos)
+        {
+            AuditoriaTributacao.GerarAba(wb, "Novas Variações XML", AuditoriaTributacao.CabecalhoRegrasIcms, linhas, ref escritos);
+        }
+
+        private static void GerarAbaCalculoStXml(dynamic wb, List<object[]> linhas, ref int escritos)
+        {
+            AuditoriaTributacao.GerarAba(wb, "Cálculo ST-Antecipação XML", new[] {
+                "CNPJ Empresa", "CNPJ Participante", "Razão Social", "Número", "Emissão", "UF", "Cód. Produto", "Descrição", "NCM", "CFOP", "CST ICMS",
+                "Vl Produto", "Vl IPI", "Frete/Seguro/Outros", "Desconto", "BC ICMS Próprio", "Alíq. ICMS", "ICMS Próprio",
+                "MVA ST (%)", "Alíq. Interna", "Redução BC (%)", "Base ST Calculada", "ICMS ST a Recolher", "Antecipação a Recolher" }, linhas, ref escritos);
+        }
+
         private static List<AuditoriaTributacao.RegraTributaria> EncontrarRegras(List<AuditoriaTributacao.RegraTributaria> regras, string ncm, string codProduto, string cnpj, string operacao, string uf)
         {
             // 1. Start with rules that match common structural fields (Operation, NCM)
