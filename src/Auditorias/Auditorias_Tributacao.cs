@@ -35,7 +35,7 @@ namespace LorleNia.Auditorias
             public string Aliquota_Interna { get; set; } = "";
         }
 
-        public static Dictionary<string, (string CST, string Aliq, string Aliq_ST, string Red)> ExcecoesCFOP = new Dictionary<string, (string, string, string, string)>();
+        public static Dictionary<string, (string PIS_CST, string PIS_Aliq, string COFINS_CST, string COFINS_Aliq)> ExcecoesCFOP = new Dictionary<string, (string, string, string, string)>();
 
         private static string ObterUfPorIbge(string codMun)
         {

@@ -5,7 +5,6 @@ using System.Net.Http;
 using System.Windows.Forms;
 using System.Linq;
 using System.IO.Compression;
-using Folha = global::LorleNia.GerenciadorFolha;
 using Microsoft.Win32;
 
 namespace LorleNia.Auditorias

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO.Compression;
 using System.Linq;
 using System.Data.Common;
@@ -74,6 +75,76 @@ namespace LorleNia.Auditorias
                 colIndex = (colIndex - rem) / 26;
             }
             return result;
+        }
+
+        private static readonly string[] ColunasValor = { "Valor", "ValorICMS", "ValorICMS_ST", "ValorIPI", "Base_PIS", "Base_COFINS", "Aliquota_PIS", "Valor_PIS", "Aliquota_COFINS", "Valor_COFINS" };
+
+        private static void PreencherAba(dynamic wb, List<NotaItem> itens, string nomeAba)
+        {
+            dynamic ws = wb.Sheets.Add(After: wb.Sheets[wb.Sheets.Count]);
+            ws.Name = nomeAba;
+
+            var props = typeof(NotaItem).GetProperties();
+            int linhas = itens.Count + 1, cols = props.Length;
+            var matriz = new object[linhas, cols];
+            for (int c = 0; c < cols; c++) matriz[0, c] = props[c].Name;
+            for (int r = 0; r < itens.Count; r++)
+            {
+                for (int c = 0; c < cols; c++)
+                {
+                    string val = props[c].GetValue(itens[r])?.ToString() ?? "";
+                    if (ColunasValor.Contains(props[c].Name)) matriz[r + 1, c] = ParseDoubleSafe(val);
+                    else matriz[r + 1, c] = props[c].Name == "Data" ? FormatDataSped(val) : val;
+                }
+            }
+
+            for (int c = 1; c <= cols; c++)
+            {
+                string letra = ObterLetraColuna(c);
+                ws.Range[$"{letra}2:{letra}{Math.Max(linhas, 2)}"].NumberFormat = ColunasValor.Contains(props[c - 1].Name) ? "#,##0.00" : "@";
+            }
+            ws.Range[ws.Cells[1, 1], ws.Cells[linhas, cols]].Value = matriz;
+            FormatarCabecalho(ws, cols);
+        }
+
+        private static void GerarAbaApuracao(dynamic wb, List<NotaItem> itens, string tipo)
+        {
+            dynamic ws = wb.Sheets.Add(After: wb.Sheets[wb.Sheets.Count]);
+            ws.Name = "Apuração";
+
+            var grupos = itens.Where(i => !string.IsNullOrEmpty(i.CST_PIS) || !string.IsNullOrEmpty(i.CST_COFINS))
+                .GroupBy(i => new { i.EntradaSaida, i.CST_PIS, i.CST_COFINS })
+                .OrderBy(g => g.Key.EntradaSaida).ThenBy(g => g.Key.CST_PIS).ToList();
+
+            string[] cab = { "Entrada/Saída", "CST PIS", "CST COFINS", "Valor", "Base PIS", "Valor PIS", "Base COFINS", "Valor COFINS" };
+            var matriz = new object[grupos.Count + 1, cab.Length];
+            for (int c = 0; c < cab.Length; c++) matriz[0, c] = cab[c];
+            for (int r = 0; r < grupos.Count; r++)
+            {
+                var g = grupos[r];
+                matriz[r + 1, 0] = g.Key.EntradaSaida;
+                matriz[r + 1, 1] = g.Key.CST_PIS;
+                matriz[r + 1, 2] = g.Key.CST_COFINS;
+                matriz[r + 1, 3] = g.Sum(i => ParseDoubleSafe(i.Valor));
+                matriz[r + 1, 4] = g.Sum(i => ParseDoubleSafe(i.Base_PIS));
+                matriz[r + 1, 5] = g.Sum(i => ParseDoubleSafe(i.Valor_PIS));
+                matriz[r + 1, 6] = g.Sum(i => ParseDoubleSafe(i.Base_COFINS));
+                matriz[r + 1, 7] = g.Sum(i => ParseDoubleSafe(i.Valor_COFINS));
+            }
+
+            ws.Range[$"A2:C{grupos.Count + 2}"].NumberFormat = "@";
+            ws.Range[$"D2:H{grupos.Count + 2}"].NumberFormat = "#,##0.00";
+            ws.Range[ws.Cells[1, 1], ws.Cells[grupos.Count + 1, cab.Length]].Value = matriz;
+            FormatarCabecalho(ws, cab.Length);
+        }
+
+        private static void FormatarCabecalho(dynamic ws, int cols)
+        {
+            dynamic cab = ws.Range[ws.Cells[1, 1], ws.Cells[1, cols]];
+            cab.Font.Bold = true;
+            cab.Interior.Color = System.Drawing.ColorTranslator.ToOle(System.Drawing.Color.FromArgb(11, 37, 31));
+            cab.Font.Color = System.Drawing.ColorTranslator.ToOle(System.Drawing.Color.White);
+            try { ws.Columns.AutoFit(); } catch { }
         }
 
 

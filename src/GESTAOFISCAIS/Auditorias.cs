@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using ExcelDna.Integration;
 using System.Management;
 using System.IO.Compression;
-using LorleNia.Xml.Modelos;
 using Microsoft.Data.Sqlite;
 using System.Windows.Forms;
 
@@ -183,8 +182,8 @@ namespace LorleNia.Auditorias
                 }
                 else
                 {
-                    string vlbc = (cols100 >= 29) ? (dadosC100[r, 28]?.ToString() ?? "") : "";
-                    string vlapu = (cols100 >= 30) ? (dadosC100[r, 29]?.ToString() ?? "") : "";
+                    string vlbc = (cols100 >= 29) ? (dadosC100[r, 29]?.ToString() ?? "") : "";
+                    string vlapu = (cols100 >= 30) ? (dadosC100[r, 30]?.ToString() ?? "") : "";
 
                     itens.Add(new NotaItem
                     {

@@ -15,7 +15,7 @@ namespace LorleNia.Relatorios
 
             var dict = new Dictionary<string, Participante>();
 
-            object[,] dados = workbook.ObterDadosAba("Reg_0150");
+            object[,] dados = ObterDadosAba(workbook, "Reg_0150");
 
             if (dados == null) return dict;
 
@@ -74,7 +74,7 @@ namespace LorleNia.Relatorios
 
             var dict = new Dictionary<string, Produto>();
 
-            object[,] dados = workbook.ObterDadosAba("Reg_0200");
+            object[,] dados = ObterDadosAba(workbook, "Reg_0200");
 
             if (dados == null) return dict;
 
@@ -125,7 +125,7 @@ namespace LorleNia.Relatorios
 
             var dict = new Dictionary<string, string>();
 
-            object[,] dados = workbook.ObterDadosAba("Reg_0000");
+            object[,] dados = ObterDadosAba(workbook, "Reg_0000");
 
             if (dados == null) return dict;
 
@@ -184,7 +184,7 @@ namespace LorleNia.Relatorios
 
             {
 
-                object[,] dados = workbook.ObterDadosAba(aba);
+                object[,] dados = ObterDadosAba(workbook, aba);
 
                 if (dados == null) continue;
 
@@ -221,7 +221,7 @@ namespace LorleNia.Relatorios
 
             var dict = new Dictionary<string, string>();
 
-            object[,] dados = workbook.ObterDadosAba("Reg_0500");
+            object[,] dados = ObterDadosAba(workbook, "Reg_0500");
 
             if (dados == null) return dict;
 
@@ -257,9 +257,9 @@ namespace LorleNia.Relatorios
                                           Dictionary<string, string> dict0500,
                                           List<NotaItem> itens)
         {
-            object[,] dadosA100 = workbook.ObterDadosAba("Reg_A100");
+            object[,] dadosA100 = ObterDadosAba(workbook, "Reg_A100");
 
-            object[,] dadosA170 = workbook.ObterDadosAba("Reg_A170");
+            object[,] dadosA170 = ObterDadosAba(workbook, "Reg_A170");
 
             if (dadosA100 == null) return;
 

@@ -75,7 +75,7 @@ namespace LorleNia.Relatorios
                 encontradas.AddRange(globais);
                 
                 var usadas = LorleNia.Auditorias.AuditoriaTributacao.EncontrarRegras(
-                    encontradas, item.NCM, item.CodigoProduto, item.CNPJ, tipo, "", item.CFOP);
+                    encontradas, item.NCM, item.CodigoProduto, new string((item.CNPJ ?? "").Where(char.IsDigit).ToArray()), tipo, "", item.CFOP);
 
                 if (usadas.Count > 0)
                 {

@@ -139,7 +139,7 @@ namespace LorleNia.Relatorios
                                                 CFOP = parts[1] == "D190" ? (parts.Length > 3 ? parts[3] : "") : (parts.Length > 11 ? parts[11] : ""),
                                                 Valor = parts[1] == "D190" ? (parts.Length > 5 ? parts[5] : "") : (parts.Length > 7 ? parts[7] : ""),
                                                 ValorICMS = parts[1] == "D190" ? (parts.Length > 7 ? parts[7] : "") : (parts.Length > 15 ? parts[15] : ""),
-                                                ValorICMS_ST = parts[1] == "D190" ? "" : (parts.Length > 19 ? parts[19] : ""),
+                                                ValorICMS_ST = parts[1] == "D190" ? "" : (parts.Length > 18 ? parts[18] : ""),
                                                 ValorIPI = parts[1] == "D190" ? "" : (parts.Length > 24 ? parts[24] : ""),
                                                 CST_PIS = parts[1] == "D190" ? "" : (parts.Length > 25 ? parts[25] : ""),
                                                 Base_PIS = parts[1] == "D190" ? "" : (parts.Length > 26 ? parts[26] : ""),

@@ -21,10 +21,10 @@ namespace LorleNia.Auditorias
                 dynamic wb = xlApp.Workbooks.Add();
 
                 // Entradas
-                var entradas = dados.Where(d => d.EntradaSaida == "ENTRADA").ToList();
+                var entradas = dados.Where(d => d.EntradaSaida == "Entrada").ToList();
 
                 // Saídas
-                var saidas = dados.Where(d => d.EntradaSaida == "SAIDA").ToList();
+                var saidas = dados.Where(d => d.EntradaSaida == "Saída").ToList();
 
                 PreencherAba(wb, entradas, "Entradas");
                 PreencherAba(wb, saidas, "Saídas");

@@ -295,6 +295,77 @@ namespace LorleNia.Relatorios
             processRegEspecial("Reg_M615", false, false);
         }
 
+        private static void ProcessarXmlSaidas(dynamic wb, List<NotaItem> itens, bool usarDePara) => ProcessarXml(wb, "NFe_Saidas", "Saída", itens, usarDePara);
+
+        private static void ProcessarXmlEntradas(dynamic wb, List<NotaItem> itens, bool usarDePara) => ProcessarXml(wb, "NFe_Entradas", "Entrada", itens, usarDePara);
+
+        // Cruza os itens das abas do importador de XML com os itens do SPED (por chave e ordem do item):
+        // enriquece os que existem e acrescenta como "XML" os das notas ausentes no SPED
+        private static void ProcessarXml(dynamic wb, string aba, string entradaSaida, List<NotaItem> itens, bool usarDePara)
+        {
+            object[,] dados = ObterDadosAba(wb, aba);
+            if (dados == null) return;
+
+            var col = new Dictionary<string, int>();
+            for (int c = 1; c <= dados.GetLength(1); c++)
+            {
+                string h = dados[1, c]?.ToString() ?? "";
+                if (h != "" && !col.ContainsKey(h)) col[h] = c;
+            }
+            string V(int r, string h) => !col.TryGetValue(h, out int c) ? "" : dados[r, c] is DateTime dt ? dt.ToString("dd/MM/yyyy") : dados[r, c]?.ToString()?.Trim() ?? "";
+
+            var porChave = itens.Where(i => vg(i.Tipo) && !string.IsNullOrEmpty(i.ChaveAcesso))
+                .GroupBy(i => i.ChaveAcesso).ToDictionary(g => g.Key, g => g.ToList());
+            var posicao = new Dictionary<string, int>();
+
+            for (int r = 2; r <= dados.GetLength(0); r++)
+            {
+                string chave = V(r, "Chave NFe");
+                if (string.IsNullOrEmpty(chave)) continue;
+
+                NotaItem item;
+                if (porChave.TryGetValue(chave, out var doSped))
+                {
+                    int n = posicao.TryGetValue(chave, out int p) ? p : 0;
+                    posicao[chave] = n + 1;
+                    if (n >= doSped.Count) continue;
+                    item = doSped[n];
+                }
+                else
+                {
+                    item = new NotaItem
+                    {
+                        Tipo = "XML", OrigemDado = "XML (" + aba + ")", EntradaSaida = entradaSaida, ChaveAcesso = chave,
+                        Data = V(r, "Emissão"), NF = V(r, "Número"),
+                        CNPJ = FormatCNPJ(V(r, entradaSaida == "Saída" ? "Dest. CNPJ/CPF" : "Emit. CNPJ/CPF")),
+                        CodigoProduto = V(r, "Item. Código"), DescricaoProduto = V(r, "Item. Descrição"), NCM = V(r, "Item. NCM"),
+                        CodigoBarra = V(r, "Item. EAN"), CFOP = V(r, "Item. CFOP"), Valor = V(r, "Item. vProd"),
+                        ValorICMS = V(r, "ICMS. vICMS"), ValorICMS_ST = V(r, "ICMS. vICMSST"), ValorIPI = V(r, "IPI. vIPI"),
+                        CST_PIS = V(r, "PIS. CST"), Base_PIS = V(r, "PIS. vBC"), Aliquota_PIS = V(r, "PIS. pPIS"), Valor_PIS = V(r, "PIS. vPIS"),
+                        CST_COFINS = V(r, "COFINS. CST"), Base_COFINS = V(r, "COFINS. vBC"), Aliquota_COFINS = V(r, "COFINS. pCOFINS"), Valor_COFINS = V(r, "COFINS. vCOFINS")
+                    };
+                    itens.Add(item);
+
+                    if (usarDePara)
+                    {
+                        item.Base_PIS_Orig = item.Base_PIS; item.Valor_PIS_Orig = item.Valor_PIS;
+                        item.Base_COFINS_Orig = item.Base_COFINS; item.Valor_COFINS_Orig = item.Valor_COFINS;
+                        double novaBase = Math.Max(0, ParseDoubleSafe(item.Valor) - ParseDoubleSafe(item.ValorICMS));
+                        item.Base_PIS = novaBase.ToString("F2");
+                        item.Base_COFINS = novaBase.ToString("F2");
+                        item.Valor_PIS = (novaBase * ParseDoubleSafe(item.Aliquota_PIS) / 100).ToString("F2");
+                        item.Valor_COFINS = (novaBase * ParseDoubleSafe(item.Aliquota_COFINS) / 100).ToString("F2");
+                    }
+                }
+
+                item.ICMS_XML = V(r, "ICMS. vICMS");
+                item.ICMS_ST_XML = V(r, "ICMS. vICMSST");
+                item.IPI_XML = V(r, "IPI. vIPI");
+                item.ValorICMSSTRet = V(r, "ICMS. vICMSSTRet");
+                item.ValorICMSUFDest = V(r, "ICMS. vICMSUFDest");
+            }
+        }
+
         private static void ProcessarBaseEntradasC170(List<NotaItem> itens, bool usarBaseCalculada)
         {
             if (!usarBaseCalculada) return;

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using Microsoft.Data.Sqlite;
 using System.Windows.Forms;
 using LorleNia.Utils;
-using LorleNia.Dialogos;
 using ExcelDna.Integration;
 
 namespace LorleNia.Relatorios

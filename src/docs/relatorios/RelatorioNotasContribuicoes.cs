@@ -1,4 +1,7 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
+using ExcelDna.Integration;
 using System.Windows.Forms;
 
 namespace LorleNia.Relatorios
@@ -16,6 +19,74 @@ namespace LorleNia.Relatorios
                 colIndex = (colIndex - resto) / 26;
             }
             return letra;
+        }
+
+        private static readonly string[] CabecalhoItens = {
+            "Tipo", "Origem", "Status Auditoria", "Entrada/Saída", "Data", "NF", "Chave de Acesso", "CNPJ Matriz", "CNPJ", "Nome",
+            "Cód. Produto", "Descrição", "NCM", "CFOP", "Valor", "ICMS", "ICMS ST", "IPI", "ICMS XML", "ICMS ST XML", "IPI XML", "ICMS ST Ret.", "ICMS UF Dest.",
+            "CST PIS Orig.", "CST PIS", "Base PIS Orig.", "Base PIS", "Alíq. PIS Orig.", "Alíq. PIS", "PIS Orig.", "PIS",
+            "CST COFINS Orig.", "CST COFINS", "Base COFINS Orig.", "Base COFINS", "Alíq. COFINS Orig.", "Alíq. COFINS", "COFINS Orig.", "COFINS",
+            "Conta Contábil", "Descrição Conta" };
+
+        private static void GerarRelatorioExcel(List<NotaItem> itens, List<object[]> auditoriaTrib, List<OmissaoC100Fiscal> omissoes)
+        {
+            dynamic wb = ExcelDnaUtil.Application.Workbooks.Add();
+            dynamic primeira = wb.Sheets[1];
+
+            object[] Linha(NotaItem d) => new object[] {
+                d.Tipo, d.OrigemDado, d.StatusAuditoria, d.EntradaSaida, d.Data, d.NF, d.ChaveAcesso, d.CNPJ_Matriz, d.CNPJ, d.Nome,
+                d.CodigoProduto, d.DescricaoProduto, d.NCM, d.CFOP, ParseDoubleSafe(d.Valor), ParseDoubleSafe(d.ValorICMS), ParseDoubleSafe(d.ValorICMS_ST), ParseDoubleSafe(d.ValorIPI),
+                ParseDoubleSafe(d.ICMS_XML), ParseDoubleSafe(d.ICMS_ST_XML), ParseDoubleSafe(d.IPI_XML), ParseDoubleSafe(d.ValorICMSSTRet), ParseDoubleSafe(d.ValorICMSUFDest),
+                d.CST_PIS_Orig, d.CST_PIS, ParseDoubleSafe(d.Base_PIS_Orig), ParseDoubleSafe(d.Base_PIS), ParseDoubleSafe(d.Aliquota_PIS_Orig), ParseDoubleSafe(d.Aliquota_PIS), ParseDoubleSafe(d.Valor_PIS_Orig), ParseDoubleSafe(d.Valor_PIS),
+                d.CST_COFINS_Orig, d.CST_COFINS, ParseDoubleSafe(d.Base_COFINS_Orig), ParseDoubleSafe(d.Base_COFINS), ParseDoubleSafe(d.Aliquota_COFINS_Orig), ParseDoubleSafe(d.Aliquota_COFINS), ParseDoubleSafe(d.Valor_COFINS_Orig), ParseDoubleSafe(d.Valor_COFINS),
+                d.ContaContabil, d.DescricaoConta };
+
+            EscreverAba(wb, "Entradas", CabecalhoItens, itens.Where(d => vh(d) && vj(d)).Select(Linha).ToList());
+            EscreverAba(wb, "Saídas", CabecalhoItens, itens.Where(d => vi(d) && vj(d)).Select(Linha).ToList());
+
+            // Resumo das notas (C100/C170/C175/XML) por CFOP e CST
+            var resumo = itens.Where(d => vg(d.Tipo) && vf(d.CFOP) && vj(d))
+                .GroupBy(d => new { d.EntradaSaida, d.CFOP, d.CST_PIS, d.CST_COFINS })
+                .OrderBy(g => g.Key.EntradaSaida).ThenBy(g => g.Key.CFOP)
+                .Select(g => new object[] { g.Key.EntradaSaida, g.Key.CFOP, g.Key.CST_PIS, g.Key.CST_COFINS,
+                    g.Sum(d => ParseDoubleSafe(d.Valor)), g.Sum(d => ParseDoubleSafe(d.Base_PIS)), g.Sum(d => ParseDoubleSafe(d.Valor_PIS)),
+                    g.Sum(d => ParseDoubleSafe(d.Base_COFINS)), g.Sum(d => ParseDoubleSafe(d.Valor_COFINS)) }).ToList();
+            EscreverAba(wb, "Resumo_CFOP_CST", new[] { "Entrada/Saída", "CFOP", "CST PIS", "CST COFINS", "Valor", "Base PIS", "PIS", "Base COFINS", "COFINS" }, resumo);
+
+            if (auditoriaTrib != null && auditoriaTrib.Count > 0)
+                EscreverAba(wb, "Itens_Sem_DePara", new[] { "NCM", "CEST", "Cód. Produto", "Descrição", "EAN", "CNPJ", "Operação", "UF", "CFOP", "CST PIS", "Alíq. PIS", "CST COFINS", "Alíq. COFINS", "Observação" }, auditoriaTrib);
+
+            if (omissoes != null && omissoes.Count > 0) GerarAbaOmissoesC100(wb, omissoes);
+
+            try { primeira.Delete(); } catch { }
+            try { wb.Sheets[1].Activate(); } catch { }
+        }
+
+        // Uma aba com cabeçalho e linhas: colunas numéricas com formato de valor, as demais como texto
+        private static void EscreverAba(dynamic wb, string nome, string[] cabecalho, List<object[]> linhas)
+        {
+            dynamic ws = wb.Sheets.Add(After: wb.Sheets[wb.Sheets.Count]);
+            ws.Name = nome;
+            int cols = cabecalho.Length, total = linhas.Count + 1;
+
+            var matriz = new object[total, cols];
+            for (int c = 0; c < cols; c++) matriz[0, c] = cabecalho[c];
+            for (int r = 0; r < linhas.Count; r++)
+                for (int c = 0; c < cols; c++) matriz[r + 1, c] = linhas[r][c] ?? "";
+
+            for (int c = 1; c <= cols; c++)
+            {
+                string letra = ObterLetraColuna(c);
+                ws.Range[$"{letra}2:{letra}{Math.Max(total, 2)}"].NumberFormat = linhas.Count > 0 && linhas[0][c - 1] is double ? "#,##0.00" : "@";
+            }
+            ws.Range[ws.Cells[1, 1], ws.Cells[total, cols]].Value = matriz;
+
+            dynamic cab = ws.Range[ws.Cells[1, 1], ws.Cells[1, cols]];
+            cab.Font.Bold = true;
+            cab.Interior.Color = System.Drawing.ColorTranslator.ToOle(System.Drawing.Color.FromArgb(11, 37, 31));
+            cab.Font.Color = System.Drawing.ColorTranslator.ToOle(System.Drawing.Color.White);
+            try { ws.Range[ws.Cells[1, 1], ws.Cells[total, cols]].AutoFilter(); } catch { }
+            try { ws.Columns.AutoFit(); } catch { }
         }
     }
 }

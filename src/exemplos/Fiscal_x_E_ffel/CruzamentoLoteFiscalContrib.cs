@@ -16,7 +16,11 @@ namespace LorleNia.Auditorias
         internal static void ExecutarCruzamentoLote()
         {
             if (!LicenseManager.PodeExecutar()) return;
+            ExecutarCruzamentoLoteLicenciado();
+        }
 
+        internal static void ExecutarCruzamentoLoteLicenciado()
+        {
             try
             {
                 MessageBox.Show("PASSO 1: Selecione os arquivos do SPED FISCAL (ICMS/IPI) para o cruzamento em lote.",

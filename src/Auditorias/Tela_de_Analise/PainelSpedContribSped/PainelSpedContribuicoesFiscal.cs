@@ -170,7 +170,7 @@ namespace LorleNia.Auditorias
                                     string fName = fornecedores.ContainsKey(curCodPart) ? fornecedores[curCodPart] : curCodPart;
                                     // Only register the C100 if there are no C170 items for it.
                                     itens.Add(new NotaItem() {
-                                        Tipo = "C100", EntradaSaida = (curIndOper == "0" ? "ENTRADA" : "SAIDA"),
+                                        Tipo = "C100", EntradaSaida = (curIndOper == "0" ? "Entrada" : "Saída"),
                                         Data = curDataDoc, NF = curNumDoc, ChaveAcesso = curChave,
                                         Nome = fName, Valor = curValorDoc, OrigemDado = "SPED Fiscal (Omissão)"
                                     });
@@ -223,13 +223,13 @@ namespace LorleNia.Auditorias
                                         }
                                         
                                         itens.Add(new NotaItem() {
-                                            Tipo = "C170", EntradaSaida = (curIndOper == "0" ? "ENTRADA" : "SAIDA"),
+                                            Tipo = "C170", EntradaSaida = (curIndOper == "0" ? "Entrada" : "Saída"),
                                             Data = curDataDoc, NF = curNumDoc, ChaveAcesso = curChave,
                                             Nome = fName, CodigoProduto = codProd, DescricaoProduto = descProd, NCM = ncmProd,
                                             CFOP = d.Length > 11 ? d[11] : "",
                                             Valor = d.Length > 7 ? d[7] : "",
                                             ValorICMS = d.Length > 15 ? d[15] : "",
-                                            ValorICMS_ST = d.Length > 19 ? d[19] : "",
+                                            ValorICMS_ST = d.Length > 18 ? d[18] : "",
                                             ValorIPI = d.Length > 24 ? d[24] : "",
                                             CST_PIS = d.Length > 25 ? d[25] : "",
                                             Base_PIS = d.Length > 26 ? d[26] : "",

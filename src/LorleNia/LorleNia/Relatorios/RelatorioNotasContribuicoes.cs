@@ -171,8 +171,8 @@ namespace LorleNia.Relatorios
                 }
                 else
                 {
-                    string vlPisC100 = c100Cols >= 29 ? c100[i, 28]?.ToString() ?? "" : "";
-                    string vlCofinsC100 = c100Cols >= 30 ? c100[i, 29]?.ToString() ?? "" : "";
+                    string vlPisC100 = c100Cols >= 29 ? c100[i, 29]?.ToString() ?? "" : "";
+                    string vlCofinsC100 = c100Cols >= 30 ? c100[i, 30]?.ToString() ?? "" : "";
 
                     itens.Add(new NotaItem
                     {
