@@ -21,12 +21,13 @@ namespace LorleNia.Relatorios
             return letra;
         }
 
+        // Cabeçalhos lidos pelo Saneador (SaneadorSpedNotas) nas abas Entradas / Saídas / Outras Operações / Outros Ajustes
         private static readonly string[] CabecalhoItens = {
-            "Tipo", "Origem", "Status Auditoria", "Entrada/Saída", "Data", "NF", "Chave de Acesso", "CNPJ Matriz", "CNPJ", "Nome",
-            "Cód. Produto", "Descrição", "NCM", "CFOP", "Valor", "ICMS", "ICMS ST", "IPI", "ICMS XML", "ICMS ST XML", "IPI XML", "ICMS ST Ret.", "ICMS UF Dest.",
-            "CST PIS Orig.", "CST PIS", "Base PIS Orig.", "Base PIS", "Alíq. PIS Orig.", "Alíq. PIS", "PIS Orig.", "PIS",
-            "CST COFINS Orig.", "CST COFINS", "Base COFINS Orig.", "Base COFINS", "Alíq. COFINS Orig.", "Alíq. COFINS", "COFINS Orig.", "COFINS",
-            "Conta Contábil", "Descrição Conta" };
+            "Tipo", "ID_Registro", "Entrada/Saida", "Data", "NF", "Chave de Acesso", "CNPJ Matriz", "CNPJ", "Nome", "Cod Produto/Serv",
+            "Descrição", "NCM", "Cód. Serviço", "EX TIPI", "Cód. Barra", "CFOP", "Valor", "ICMS", "ICMS ST", "IPI", "ICMS ST Ret.", "ICMS UF Dest.",
+            "CST PIS", "CST COFINS", "Base PIS", "Base COFINS", "Aliquota PIS", "Valor PIS", "Aliquota COFINS", "Valor COFINS",
+            "ID_SPED", "Conta Contábil", "Descrição Conta", "Origem Dado", "Status Auditoria", "ICMS XML", "ICMS ST XML", "IPI XML",
+            "CST PIS Orig.", "CST COFINS Orig.", "Base PIS Orig.", "Base COFINS Orig.", "Aliquota PIS Orig.", "Valor PIS Orig.", "Aliquota COFINS Orig.", "Valor COFINS Orig." };
 
         private static void GerarRelatorioExcel(List<NotaItem> itens, List<object[]> auditoriaTrib, List<OmissaoC100Fiscal> omissoes)
         {
@@ -34,24 +35,17 @@ namespace LorleNia.Relatorios
             dynamic primeira = wb.Sheets[1];
 
             object[] Linha(NotaItem d) => new object[] {
-                d.Tipo, d.OrigemDado, d.StatusAuditoria, d.EntradaSaida, d.Data, d.NF, d.ChaveAcesso, d.CNPJ_Matriz, d.CNPJ, d.Nome,
-                d.CodigoProduto, d.DescricaoProduto, d.NCM, d.CFOP, ParseDoubleSafe(d.Valor), ParseDoubleSafe(d.ValorICMS), ParseDoubleSafe(d.ValorICMS_ST), ParseDoubleSafe(d.ValorIPI),
-                ParseDoubleSafe(d.ICMS_XML), ParseDoubleSafe(d.ICMS_ST_XML), ParseDoubleSafe(d.IPI_XML), ParseDoubleSafe(d.ValorICMSSTRet), ParseDoubleSafe(d.ValorICMSUFDest),
-                d.CST_PIS_Orig, d.CST_PIS, ParseDoubleSafe(d.Base_PIS_Orig), ParseDoubleSafe(d.Base_PIS), ParseDoubleSafe(d.Aliquota_PIS_Orig), ParseDoubleSafe(d.Aliquota_PIS), ParseDoubleSafe(d.Valor_PIS_Orig), ParseDoubleSafe(d.Valor_PIS),
-                d.CST_COFINS_Orig, d.CST_COFINS, ParseDoubleSafe(d.Base_COFINS_Orig), ParseDoubleSafe(d.Base_COFINS), ParseDoubleSafe(d.Aliquota_COFINS_Orig), ParseDoubleSafe(d.Aliquota_COFINS), ParseDoubleSafe(d.Valor_COFINS_Orig), ParseDoubleSafe(d.Valor_COFINS),
-                d.ContaContabil, d.DescricaoConta };
+                d.Tipo, d.ID, d.EntradaSaida, d.Data, d.NF, d.ChaveAcesso, d.CNPJ_Matriz, d.CNPJ, d.Nome, d.CodigoProduto,
+                d.DescricaoProduto, d.NCM, d.CodigoServico, d.EXTIPI, d.CodigoBarra, d.CFOP, ParseDoubleSafe(d.Valor), ParseDoubleSafe(d.ValorICMS), ParseDoubleSafe(d.ValorICMS_ST), ParseDoubleSafe(d.ValorIPI), ParseDoubleSafe(d.ValorICMSSTRet), ParseDoubleSafe(d.ValorICMSUFDest),
+                d.CST_PIS, d.CST_COFINS, ParseDoubleSafe(d.Base_PIS), ParseDoubleSafe(d.Base_COFINS), ParseDoubleSafe(d.Aliquota_PIS), ParseDoubleSafe(d.Valor_PIS), ParseDoubleSafe(d.Aliquota_COFINS), ParseDoubleSafe(d.Valor_COFINS),
+                d.ID_SPED, d.ContaContabil, d.DescricaoConta, d.OrigemDado, d.StatusAuditoria, ParseDoubleSafe(d.ICMS_XML), ParseDoubleSafe(d.ICMS_ST_XML), ParseDoubleSafe(d.IPI_XML),
+                d.CST_PIS_Orig, d.CST_COFINS_Orig, ParseDoubleSafe(d.Base_PIS_Orig), ParseDoubleSafe(d.Base_COFINS_Orig), ParseDoubleSafe(d.Aliquota_PIS_Orig), ParseDoubleSafe(d.Valor_PIS_Orig), ParseDoubleSafe(d.Aliquota_COFINS_Orig), ParseDoubleSafe(d.Valor_COFINS_Orig) };
 
-            EscreverAba(wb, "Entradas", CabecalhoItens, itens.Where(d => vh(d) && vj(d)).Select(Linha).ToList());
-            EscreverAba(wb, "Saídas", CabecalhoItens, itens.Where(d => vi(d) && vj(d)).Select(Linha).ToList());
-
-            // Resumo das notas (C100/C170/C175/XML) por CFOP e CST
-            var resumo = itens.Where(d => vg(d.Tipo) && vf(d.CFOP) && vj(d))
-                .GroupBy(d => new { d.EntradaSaida, d.CFOP, d.CST_PIS, d.CST_COFINS })
-                .OrderBy(g => g.Key.EntradaSaida).ThenBy(g => g.Key.CFOP)
-                .Select(g => new object[] { g.Key.EntradaSaida, g.Key.CFOP, g.Key.CST_PIS, g.Key.CST_COFINS,
-                    g.Sum(d => ParseDoubleSafe(d.Valor)), g.Sum(d => ParseDoubleSafe(d.Base_PIS)), g.Sum(d => ParseDoubleSafe(d.Valor_PIS)),
-                    g.Sum(d => ParseDoubleSafe(d.Base_COFINS)), g.Sum(d => ParseDoubleSafe(d.Valor_COFINS)) }).ToList();
-            EscreverAba(wb, "Resumo_CFOP_CST", new[] { "Entrada/Saída", "CFOP", "CST PIS", "CST COFINS", "Valor", "Base PIS", "PIS", "Base COFINS", "COFINS" }, resumo);
+            var comValor = itens.Where(vj).ToList();
+            EscreverAba(wb, "Entradas", CabecalhoItens, comValor.Where(d => vg(d.Tipo) && vh(d)).Select(Linha).ToList());
+            EscreverAba(wb, "Saídas", CabecalhoItens, comValor.Where(d => vg(d.Tipo) && vi(d)).Select(Linha).ToList());
+            EscreverAba(wb, "Outras Operações", CabecalhoItens, comValor.Where(d => !vg(d.Tipo) && !d.Tipo.StartsWith("M")).Select(Linha).ToList());
+            EscreverAba(wb, "Outros Ajustes", CabecalhoItens, comValor.Where(d => d.Tipo.StartsWith("M")).Select(Linha).ToList());
 
             if (auditoriaTrib != null && auditoriaTrib.Count > 0)
                 EscreverAba(wb, "Itens_Sem_DePara", new[] { "NCM", "CEST", "Cód. Produto", "Descrição", "EAN", "CNPJ", "Operação", "UF", "CFOP", "CST PIS", "Alíq. PIS", "CST COFINS", "Alíq. COFINS", "Observação" }, auditoriaTrib);
