@@ -69,5 +69,26 @@ namespace LorleNia.FuncUteis
             if (string.IsNullOrWhiteSpace(c) || c.Length != 14) return c;
             return c.Substring(0, 2) + "." + c.Substring(2, 3) + "." + c.Substring(5, 3) + "/" + c.Substring(8, 4) + "-" + c.Substring(12, 2);
         }
+
+        public static void CriarPlanilhaComDados(string nomeAba, string[] cabecalhos, object[,] dados)
+        {
+            dynamic app = ExcelDna.Integration.ExcelDnaUtil.Application;
+            dynamic wb = app.ActiveWorkbook ?? app.Workbooks.Add();
+            foreach (dynamic w in wb.Worksheets)
+            {
+                if (w.Name == nomeAba) { app.DisplayAlerts = false; w.Delete(); app.DisplayAlerts = true; break; }
+            }
+            dynamic ws = wb.Worksheets.Add();
+            ws.Name = nomeAba;
+
+            for (int c = 0; c < cabecalhos.Length; c++) ws.Cells[1, c + 1].Value = cabecalhos[c];
+            ws.Range[ws.Cells[2, 1], ws.Cells[dados.GetLength(0) + 1, cabecalhos.Length]].Value = dados;
+
+            dynamic cabecalho = ws.Range[ws.Cells[1, 1], ws.Cells[1, cabecalhos.Length]];
+            cabecalho.Font.Bold = true;
+            cabecalho.Font.Color = LorleNia.Utils.EstiloRelatorioDorririo.CorBranco;
+            cabecalho.Interior.Color = LorleNia.Utils.EstiloRelatorioDorririo.CorVerdeEscuro;
+            ws.Columns.AutoFit();
+        }
     }
 }

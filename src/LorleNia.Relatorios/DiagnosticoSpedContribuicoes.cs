@@ -1,7 +1,6 @@
 using ExcelDna.Integration;
 using System;
 using System.Runtime.InteropServices;
-using LorleNia.Core;
 
 namespace LorleNia.Relatorios
 {

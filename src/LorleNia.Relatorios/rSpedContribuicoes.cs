@@ -117,10 +117,10 @@ namespace LorleNia.Relatorios
                 sectionData.Add(new M110_M510
                 {
                     IndAj = split.Length > 2 ? split[2].Trim() : "",
-                    CodAj = split.Length > 3 ? split[3].Trim() : "",
-                    NumDoc = split.Length > 4 ? split[4].Trim() : "",
-                    VlAj = split.Length > 5 && double.TryParse(split[5].Trim().Replace('.', ' ').Replace(',', '.'), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double v) ? v : 0.0,
-                    DescrAj = split.Length > 8 ? split[8].Trim() : ""
+                    CodAj = split.Length > 4 ? split[4].Trim() : "",
+                    NumDoc = split.Length > 5 ? split[5].Trim() : "",
+                    VlAj = split.Length > 3 && double.TryParse(split[3].Trim().Replace('.', ' ').Replace(',', '.'), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double v) ? v : 0.0,
+                    DescrAj = split.Length > 6 ? split[6].Trim() : ""
                 });
                 idxM110++;
             }

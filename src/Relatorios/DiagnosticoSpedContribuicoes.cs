@@ -15,6 +15,11 @@ namespace LorleNia.Relatorios
         internal static void Executar()
         {
             if (!LicenseManager.PodeExecutar()) return;
+            ExecutarLicenciado();
+        }
+
+        internal static void ExecutarLicenciado()
+        {
 
             try
             {
@@ -152,7 +157,7 @@ namespace LorleNia.Relatorios
                                                                             {
                                                                                 case "0000":
                                                                                     var f0000 = line.Split('|');
-                                                                                    if (f0000.Length > 2) item.TipoEscrituracao = f0000[2] == "0" ? "Original" : "Retificadora";
+                                                                                    if (f0000.Length > 3) item.TipoEscrituracao = f0000[3] == "0" ? "Original" : "Retificadora";
                                                                                     if (f0000.Length > 6) item.Periodo = FormatarCompetencia(f0000[6]);
                                                                                     if (f0000.Length > 8) item.RazaoSocial = f0000[8];
                                                                                     if (f0000.Length > 9) item.CNPJ = FormatarCNPJ(f0000[9]);

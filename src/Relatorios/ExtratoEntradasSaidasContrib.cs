@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using ExcelDna.Integration;
 using ExcelDna.Integration.CustomUI;
-using LorleNia.Bancos;
 
 namespace LorleNia.Relatorios
 {

@@ -19,6 +19,11 @@ namespace LorleNia.Relatorios
             {
                 return;
             }
+            ExecutarLicenciado();
+        }
+
+        internal static void ExecutarLicenciado()
+        {
 
             dynamic xlApp = null;
             try { xlApp = ExcelDna.Integration.ExcelDnaUtil.Application; } catch { }

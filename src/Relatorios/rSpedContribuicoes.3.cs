@@ -1,6 +1,4 @@
 using System;
-using LorleNia.Sped.Contribuicoes.Logica;
-using LorleNia.Sped.Contribuicoes.Modelos;
 using ExcelDna.Integration;
 
 namespace LorleNia.Relatorios

@@ -66,7 +66,7 @@ namespace LorleNia.Relatorios
                         string arq = resPj.GetLength(1) >= 1 ? resPj[r, 1]?.ToString() ?? "Geral" : "Geral";
                         if (!registros.ContainsKey(arq)) registros[arq] = new SpedContribuicoesData { Arquivo = arq };
 
-                        registros[arq].Tipo = resPj.GetLength(1) >= 4 ? (resPj[r, 4]?.ToString() == "0" ? "Original" : "Retificador") : "";
+                        registros[arq].Tipo = resPj.GetLength(1) >= 6 ? (resPj[r, 6]?.ToString() == "0" ? "Original" : "Retificador") : "";
                         registros[arq].DataInicio = FormatDate(resPj.GetLength(1) >= 9 ? resPj[r, 9]?.ToString() ?? "" : "");
                         registros[arq].DataFim = FormatDate(resPj.GetLength(1) >= 10 ? resPj[r, 10]?.ToString() ?? "" : "");
                         registros[arq].NomeEmpresa = resPj.GetLength(1) >= 11 ? resPj[r, 11]?.ToString() ?? "" : "";
@@ -80,7 +80,7 @@ namespace LorleNia.Relatorios
                 {
                     string arq = reg0110.GetLength(1) >= 1 ? reg0110[r, 1]?.ToString() ?? "Geral" : "Geral";
                     if (!registros.ContainsKey(arq)) registros[arq] = new SpedContribuicoesData { Arquivo = arq };
-                    string in12 = reg0110.GetLength(1) >= 3 ? reg0110[r, 3]?.ToString() ?? "" : "";
+                    string in12 = reg0110.GetLength(1) >= 5 ? reg0110[r, 5]?.ToString() ?? "" : "";
                     if (in12 == "1") registros[arq].RegimeTributario = "Não Cumulativo";
                     else if (in12 == "2") registros[arq].RegimeTributario = "Cumulativo";
                     else if (in12 == "3") registros[arq].RegimeTributario = "Misto";

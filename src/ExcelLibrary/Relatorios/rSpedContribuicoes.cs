@@ -1,6 +1,4 @@
 #pragma warning disable CS8602, CS8625, CS8600, CS8604
-using LorleNia.Core;
-using LorleNia.Core.Database;
 using ExcelDna.Integration;
 
 namespace LorleNia.Relatorios

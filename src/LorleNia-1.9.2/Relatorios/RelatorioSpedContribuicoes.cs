@@ -124,14 +124,14 @@ namespace LorleNia.Relatorios
 
                     foreach (var it in listItens)
                     {
-                        sheet.Cells[currentRow, 1] = (it.Cod_Cont_Desc ?? it.Indicador ?? "") + " (" + it.Cod_Cont + ")";
-                        sheet.Cells[currentRow, 2] = it.VlRecBrutaAcum.ToString("N2");
-                        sheet.Cells[currentRow, 3] = it.VlBcContAcum.ToString("N2");
-                        sheet.Cells[currentRow, 4] = it.VlAliqAcum.ToString("N4");
-                        sheet.Cells[currentRow, 5] = it.VlContAprPer.ToString("N2");
-                        sheet.Cells[currentRow, 6] = it.VlAjusteAcresc.ToString("N2");
-                        sheet.Cells[currentRow, 7] = it.VlAjusteReduc.ToString("N2");
-                        sheet.Cells[currentRow, 8] = it.VlContPeriodo.ToString("N2");
+                        sheet.Cells[currentRow, 1] = it.CodContribuicao;
+                        sheet.Cells[currentRow, 2] = it.ReceitaBruta.ToString("N2");
+                        sheet.Cells[currentRow, 3] = it.BaseCalculo.ToString("N2");
+                        sheet.Cells[currentRow, 4] = it.Aliquota.ToString("N4");
+                        sheet.Cells[currentRow, 5] = it.ValorApurado.ToString("N2");
+                        sheet.Cells[currentRow, 6] = it.AjusteAcrescimo.ToString("N2");
+                        sheet.Cells[currentRow, 7] = it.AjusteReducao.ToString("N2");
+                        sheet.Cells[currentRow, 8] = it.ContribuicaoPeriodo.ToString("N2");
 
                         dynamic rRow = sheet.Range(sheet.Cells[currentRow, 1], sheet.Cells[currentRow, 8]);
                         rRow.Font.Name = "Segoe UI";
@@ -182,15 +182,15 @@ namespace LorleNia.Relatorios
 
                     foreach (var it in listItens)
                     {
-                        sheet.Cells[currentRow, 1] = it.Nat_Bc_Cred_Desc ?? it.Tipo_Credito ?? "";
+                        sheet.Cells[currentRow, 1] = it.NatBcCred;
                         sheet.Cells[currentRow, 2] = it.Cst;
-                        sheet.Cells[currentRow, 3] = it.VlBcContTot.ToString("N2");
-                        sheet.Cells[currentRow, 4] = it.VlBcContCumul.ToString("N2");
-                        sheet.Cells[currentRow, 5] = it.VlBcContNcumul.ToString("N2");
-                        sheet.Cells[currentRow, 6] = it.VlBcCont.ToString("N2");
-                        sheet.Cells[currentRow, 7] = it.AliqPis.ToString("N4");
-                        sheet.Cells[currentRow, 8] = it.VlCredDesc.ToString("N2");
-                        sheet.Cells[currentRow, 9] = it.VlCredDescRateio.ToString("N2");
+                        sheet.Cells[currentRow, 3] = it.VlBcTot.ToString("N2");
+                        sheet.Cells[currentRow, 4] = it.VlBcCump.ToString("N2");
+                        sheet.Cells[currentRow, 5] = it.VlBcNaoCum.ToString("N2");
+                        sheet.Cells[currentRow, 6] = it.VlBc.ToString("N2");
+                        sheet.Cells[currentRow, 7] = it.Aliquota.ToString("N4");
+                        sheet.Cells[currentRow, 8] = it.Imposto.ToString("N2");
+                        sheet.Cells[currentRow, 9] = it.DescCred;
 
                         dynamic rRow = sheet.Range(sheet.Cells[currentRow, 1], sheet.Cells[currentRow, 9]);
                         rRow.Font.Name = "Segoe UI";
@@ -241,8 +241,8 @@ namespace LorleNia.Relatorios
 
                     foreach (var it in listItens)
                     {
-                        sheet.Cells[currentRow, 1] = it.Ind_Aj_Desc ?? it.Ind_Aj ?? "";
-                        sheet.Cells[currentRow, 2] = it.Cod_Aj_Desc ?? it.Cod_Aj ?? "";
+                        sheet.Cells[currentRow, 1] = it.IndAj;
+                        sheet.Cells[currentRow, 2] = it.CodAj;
                         sheet.Cells[currentRow, 3] = it.NumDoc ?? "";
                         sheet.Cells[currentRow, 4] = it.VlAj.ToString("N2");
                         sheet.Cells[currentRow, 9] = it.DescrAj ?? "";
@@ -294,7 +294,7 @@ namespace LorleNia.Relatorios
                     currentRow++;
 
                     sheet.Cells[currentRow, 1] = "Regime de apuração";
-                    sheet.Cells[currentRow, 2] = resumo.TipoContribuicao == "1" ? "Cumulativo" : "Não-Cumulativo";
+                    sheet.Cells[currentRow, 2] = regra.RegimeTributario;
                     dynamic ra1 = sheet.Range(sheet.Cells[currentRow, 1], sheet.Cells[currentRow, 8]);
                     ra1.Merge();
                     ra1.Interior.Color = corFundoBranco;
@@ -307,7 +307,7 @@ namespace LorleNia.Relatorios
                     currentRow++;
 
                     sheet.Cells[currentRow, 1] = "Contribuição apurada no período";
-                    sheet.Cells[currentRow, 2] = resumo.VlTotContApur.ToString("N2");
+                    sheet.Cells[currentRow, 2] = resumo.TotalNaoCumulativo.ToString("N2");
                     dynamic rr1 = sheet.Range(sheet.Cells[currentRow, 1], sheet.Cells[currentRow, 8]);
                     rr1.Merge();
                     rr1.Font.Name = "Segoe UI";
@@ -319,7 +319,7 @@ namespace LorleNia.Relatorios
                     currentRow++;
 
                     sheet.Cells[currentRow, 1] = "Crédito do Período (Deduções / Cumulatividade)";
-                    sheet.Cells[currentRow, 2] = resumo.VlTotCredDesc.ToString("N2");
+                    sheet.Cells[currentRow, 2] = resumo.CreditoDescontado.ToString("N2");
                     dynamic rr2 = sheet.Range(sheet.Cells[currentRow, 1], sheet.Cells[currentRow, 8]);
                     rr2.Merge();
                     rr2.Font.Name = "Segoe UI";
@@ -331,7 +331,7 @@ namespace LorleNia.Relatorios
                     currentRow++;
 
                     sheet.Cells[currentRow, 1] = "Contribuição a recolher antes contrib retida/plano saúde";
-                    sheet.Cells[currentRow, 2] = resumo.VlTotContNCumDev.ToString("N2");
+                    sheet.Cells[currentRow, 2] = resumo.NaoCumulativoRecolher.ToString("N2");
                     dynamic rr3 = sheet.Range(sheet.Cells[currentRow, 1], sheet.Cells[currentRow, 8]);
                     rr3.Merge();
                     rr3.Font.Name = "Segoe UI";

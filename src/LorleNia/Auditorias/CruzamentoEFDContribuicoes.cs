@@ -1,4 +1,5 @@
 using System;
+using static LorleNia.Auditorias.AuditoriaTributacao;
 using System.Windows.Forms;
 using ExcelDna.Integration;
 using System.Collections.Generic;
@@ -10,6 +11,11 @@ namespace LorleNia.Auditorias
         public static void ExecutarApuracaoAjustada()
         {
             if (!Licenciamento.LicenseManager.PodeExecutar()) return;
+            ExecutarApuracaoAjustadaLicenciado();
+        }
+
+        internal static void ExecutarApuracaoAjustadaLicenciado()
+        {
 
             try
             {
@@ -30,7 +36,7 @@ namespace LorleNia.Auditorias
                     if (ofd.ShowDialog() == DialogResult.OK) caminhoRegras = ofd.FileName; else return;
                 }
 
-                List<RegraTributaria> regras = LerRegras(app, caminhoRegras);
+                List<RegraTributaria> regras = AuditoriaTributacao.LerRegras(app, caminhoRegras, "PIS_COFINS");
                 if (regras.Count == 0) { MessageBox.Show("Nenhuma regra válida na matriz.", "Aviso", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
 
                 // 3. Mapear Colunas do XML (Lendo os títulos da linha 1)
@@ -65,8 +71,7 @@ namespace LorleNia.Auditorias
                     }
 
                     // Visão da Nota (Saída/Entrada)
-                    string tipoNota = getCol("Saída/Entrada");
-                    string visaoNota = (tipoNota == "0" || tipoNota.Equals("ENTRADA", StringComparison.OrdinalIgnoreCase)) ? "ENTRADA" : "SAIDA";
+                    string visaoNota = "ENTRADA"; // itens da aba NFe_Entradas
 
                     string cnpjEmit = getCol("Emit. CNPJ/CPF").Replace(".", "").Replace("-", "").Replace("/", "");
                     string ufDest = getCol("Dest. CNPJ/CPF").Replace(".", "").Replace("-", "").Replace("/", "");

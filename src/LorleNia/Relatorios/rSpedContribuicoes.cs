@@ -50,6 +50,7 @@ namespace LorleNia.Relatorios
                 Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
                 Encoding win1252 = Encoding.GetEncoding(1252);
                 string[] lines = File.ReadAllLines(filePath, win1252);
+                data.Linhas = lines;
 
                 foreach (string line in lines)
                 {
@@ -138,6 +139,51 @@ namespace LorleNia.Relatorios
             }
 
             return data;
+        }
+
+        private static void GerarRelatorioExcelTxt(List<SpedContribuicoesData> listDados)
+        {
+            dynamic workbook = ExcelDnaUtil.Application.Workbooks.Add();
+            bool isFirst = true;
+
+            foreach (var dados in listDados)
+            {
+                dynamic worksheet = isFirst ? workbook.Sheets[1] : workbook.Sheets.Add(After: workbook.Sheets[workbook.Sheets.Count]);
+                isFirst = false;
+
+                string nomeAba = Path.GetFileNameWithoutExtension(dados.Arquivo);
+                worksheet.Name = nomeAba.Length > 31 ? nomeAba.Substring(0, 31) : nomeAba;
+
+                worksheet.Range["A1:H1"].Merge();
+                worksheet.Cells[1, 1].Value = "LORLENIA - RESUMO SPED CONTRIBUIÇÕES (APURAÇÃO PIS / COFINS)";
+                dynamic titulo = worksheet.Range["A1:H1"];
+                titulo.Interior.Color = corVerdeEscuro;
+                titulo.Font.Color = corBranco;
+                titulo.Font.Name = "Segoe UI";
+                titulo.Font.Size = 12;
+                titulo.Font.Bold = true;
+                worksheet.Rows[1].RowHeight = 35;
+                worksheet.Cells[2, 1].Value = $"{dados.Arquivo} ({dados.Tipo}) | Período: {dados.DataInicio} a {dados.DataFim} | Empresa: {dados.CNPJ} - {dados.NomeEmpresa} | Regime: {dados.RegimeTributario}";
+                worksheet.Cells[2, 1].Font.Italic = true;
+
+                CriarCard(worksheet, "A4:B4", "A5:B5", "PIS A RECOLHER (M200)", dados.ApuracaoPis.TotalRecolher.ToString("N2"), true, corFundoSuave, corVerdeAgil, corVerdeEscuro, corVerdeEscuro);
+                CriarCard(worksheet, "C4:D4", "C5:D5", "COFINS A RECOLHER (M600)", dados.ApuracaoCofins.TotalRecolher.ToString("N2"), true, corFundoSuave, corVerdeAgil, corVerdeEscuro, corVerdeEscuro);
+                CriarCard(worksheet, "E4:F4", "E5:F5", "CRÉDITO PIS (M100)", dados.ValorCredPisM100.ToString("N2"), true, corZebra, corBorda, corVerdeEscuro, corVerdeEscuro);
+                CriarCard(worksheet, "G4:H4", "G5:H5", "CRÉDITO COFINS (M500)", dados.ValorCredCofinsM500.ToString("N2"), true, corZebra, corBorda, corVerdeEscuro, corVerdeEscuro);
+                CriarCard(worksheet, "A7:D7", "A8:D8", "SALDO CREDOR PIS (1100)", dados.SaldoCredorAntPis.ToString("N2"), true, corZebra, corBorda, corVerdeEscuro, corVerdeEscuro);
+                CriarCard(worksheet, "E7:H7", "E8:H8", "SALDO CREDOR COFINS (1500)", dados.SaldoCredorAntCofins.ToString("N2"), true, corZebra, corBorda, corVerdeEscuro, corVerdeEscuro);
+
+                int currentRow = GerarAbaApuracao(worksheet, 10, "APURAÇÃO PIS (M200)", dados.ApuracaoPis);
+                currentRow = GerarAbaApuracao(worksheet, currentRow, "APURAÇÃO COFINS (M600)", dados.ApuracaoCofins);
+
+                for (int i = 0; i < dados.Linhas.Length; i++)
+                {
+                    if (dados.Linhas[i].StartsWith("|M100|")) ProcessarSecaoM110_M510Schemaless(worksheet, dados.Linhas, i, ref currentRow);
+                }
+
+                worksheet.Range["H:H"].NumberFormat = "_-* #.##0,00_-;-* #.##0,00_-;_-* \"-\"??_-;_-@_-";
+                AjustarColunas(worksheet, 9);
+            }
         }
     }
 }

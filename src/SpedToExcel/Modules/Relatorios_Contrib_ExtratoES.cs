@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using ExcelDna.Integration;
 
 namespace LorleNia.Relatorios
@@ -88,22 +89,22 @@ namespace LorleNia.Relatorios
             
             d["DT_RET"] = FormatDate(GetVal(item, 3));
             
-            string gPart = GetVal(item, 7);
+            string gPart = GetVal(item, 8);
             d["CNPJ_CPF_PART"] = !string.IsNullOrEmpty(gPart) ? "'" + gPart : "";
             d["NOME_PART"] = ObterNomePorDocOuCod(gPart, mapDocToNome, map0150Nome);
             
             d["VL_BC_RET"] = GetVal(item, 4);
             d["VL_RET"] = GetVal(item, 5);
-            d["VL_RET_PIS"] = GetVal(item, 8);
-            d["VL_RET_COFINS"] = GetVal(item, 9);
+            d["VL_RET_PIS"] = GetVal(item, 9);
+            d["VL_RET_COFINS"] = GetVal(item, 10);
             
-            string gRec = GetVal(item, 10);
+            string gRec = GetVal(item, 7);
             d["IND_NAT_REC"] = !string.IsNullOrEmpty(gRec) ? "'" + gRec : "";
             
-            string gCod = GetVal(item, 11);
+            string gCod = GetVal(item, 6);
             d["COD_REC"] = !string.IsNullOrEmpty(gCod) ? "'" + gCod : "";
             
-            string gDec = GetVal(item, 6);
+            string gDec = GetVal(item, 11);
             d["IND_DEC"] = !string.IsNullOrEmpty(gDec) ? "'" + gDec : "";
             d["PROC_REF"] = GetVal(item, 12);
             
@@ -183,6 +184,39 @@ namespace LorleNia.Relatorios
              }
         }
         
+        private static void PreencherAba(dynamic sheet, string nome, List<Dictionary<string, string>> dados)
+        {
+            sheet.Name = nome;
+            var colunas = dados.SelectMany(d => d.Keys).Distinct().ToList();
+
+            object[,] matriz = new object[dados.Count + 1, colunas.Count];
+            for (int c = 0; c < colunas.Count; c++)
+            {
+                matriz[0, c] = colunas[c];
+                for (int r = 0; r < dados.Count; r++)
+                {
+                    dados[r].TryGetValue(colunas[c], out string val);
+                    if (IsColunaMonetaria(colunas[c]) && TryParseDoubleUniversal(val, out double num)) matriz[r + 1, c] = num;
+                    else if (IsColunaData(colunas[c]) && TryParseData(val, out DateTime dt)) matriz[r + 1, c] = dt;
+                    else matriz[r + 1, c] = val ?? "";
+                }
+            }
+            sheet.Range[sheet.Cells[1, 1], sheet.Cells[dados.Count + 1, colunas.Count]].Value = matriz;
+
+            for (int c = 1; c <= colunas.Count; c++)
+            {
+                dynamic coluna = sheet.Range[sheet.Cells[2, c], sheet.Cells[dados.Count + 1, c]];
+                if (IsColunaData(colunas[c - 1])) FormatarColunaData(coluna);
+                else if (IsColunaMonetaria(colunas[c - 1])) coluna.NumberFormat = LorleNia.Utils.EstiloRelatorioDorririo.FormatoMoeda;
+            }
+
+            dynamic cabecalho = sheet.Range[sheet.Cells[1, 1], sheet.Cells[1, colunas.Count]];
+            cabecalho.Font.Bold = true;
+            cabecalho.Font.Color = LorleNia.Utils.EstiloRelatorioDorririo.CorBranco;
+            cabecalho.Interior.Color = LorleNia.Utils.EstiloRelatorioDorririo.CorVerdeEscuro;
+            sheet.Columns.AutoFit();
+        }
+
         private static bool IsColunaMonetaria(string col)
         {
             return col.Contains("_VL_") || col.Contains("_BC_") || col.StartsWith("VL_") || col.StartsWith("PARC_");

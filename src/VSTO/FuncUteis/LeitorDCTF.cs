@@ -62,7 +62,8 @@ namespace LorleNia.EditorSPED
 
         private static void ProcessarArquivo(string file, List<object[]> linhasExcel)
         {
-            var lines = File.ReadAllLines(file, Encoding.Default); 
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+            var lines = File.ReadAllLines(file, Encoding.GetEncoding(1252));
             string cnpj = "";
             string empresa = "";
             string periodo = "";

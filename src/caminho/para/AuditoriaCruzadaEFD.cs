@@ -1,4 +1,5 @@
 using System;
+using static LorleNia.Auditorias.AuditoriaTributacao;
 using System.Collections.Generic;
 using System.Data;
 using System.IO;
