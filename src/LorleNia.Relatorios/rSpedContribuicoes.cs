@@ -111,6 +111,7 @@ namespace LorleNia.Relatorios
             List<M110_M510> sectionData = new List<M110_M510>();
 
             int idxM110 = indexM100Rel + 1;
+            while (idxM110 < linhas.Length && linhas[idxM110].Trim().StartsWith("|M105|")) idxM110++;
             while (idxM110 < linhas.Length && linhas[idxM110].Trim().StartsWith("|M110|"))
             {
                 var split = linhas[idxM110].Split('|');

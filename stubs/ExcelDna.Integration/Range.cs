@@ -164,7 +164,9 @@ namespace ExcelDna.Integration.Excel
         private Range Relativo(object?[] args)
         {
             var r = Criar(Planilha, args);
-            return new Range(Planilha, R1 + r.R1 - 1, C1 + r.C1 - 1, R1 + r.R2 - 1, C1 + r.C2 - 1);
+            // Colunas/linhas inteiras ("C:H", "2:4") continuam inteiras, como no Excel.
+            int dr = r.R1 == 1 && r.R2 == Worksheet.MaxLinhas ? 0 : R1 - 1, dc = r.C1 == 1 && r.C2 == Worksheet.MaxColunas ? 0 : C1 - 1;
+            return new Range(Planilha, r.R1 + dr, r.C1 + dc, r.R2 + dr, r.C2 + dc);
         }
 
         private bool Tem(int r, int c) => !Xl.Cell(r, c).Value.IsBlank;
@@ -466,6 +468,13 @@ namespace ExcelDna.Integration.Excel
                     return inteiro ? string.Equals(t, alvo, comp) : t.IndexOf(alvo, comp) >= 0;
                 });
             return cel == null ? null : new Range(Planilha, cel.Address.RowNumber, cel.Address.ColumnNumber, cel.Address.RowNumber, cel.Address.ColumnNumber);
+        }
+
+        // Cells[r, c] = valor: a propriedade padrão (Value) da célula, como no Excel.
+        public override bool TrySetIndex(SetIndexBinder binder, object[] indexes, object? value)
+        {
+            Item(indexes[0], indexes.Length > 1 ? indexes[1] : null).Value = value;
+            return true;
         }
     }
 }

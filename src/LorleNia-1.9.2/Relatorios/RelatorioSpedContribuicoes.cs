@@ -296,7 +296,6 @@ namespace LorleNia.Relatorios
                     sheet.Cells[currentRow, 1] = "Regime de apuração";
                     sheet.Cells[currentRow, 2] = regra.RegimeTributario;
                     dynamic ra1 = sheet.Range(sheet.Cells[currentRow, 1], sheet.Cells[currentRow, 8]);
-                    ra1.Merge();
                     ra1.Interior.Color = corFundoBranco;
                     ra1.Font.Name = "Segoe UI";
                     ra1.Font.Bold = true;
@@ -309,7 +308,6 @@ namespace LorleNia.Relatorios
                     sheet.Cells[currentRow, 1] = "Contribuição apurada no período";
                     sheet.Cells[currentRow, 2] = resumo.TotalNaoCumulativo.ToString("N2");
                     dynamic rr1 = sheet.Range(sheet.Cells[currentRow, 1], sheet.Cells[currentRow, 8]);
-                    rr1.Merge();
                     rr1.Font.Name = "Segoe UI";
                     rr1.Font.Size = 9;
                     rr1.Interior.Color = corFundoBranco;
@@ -321,7 +319,6 @@ namespace LorleNia.Relatorios
                     sheet.Cells[currentRow, 1] = "Crédito do Período (Deduções / Cumulatividade)";
                     sheet.Cells[currentRow, 2] = resumo.CreditoDescontado.ToString("N2");
                     dynamic rr2 = sheet.Range(sheet.Cells[currentRow, 1], sheet.Cells[currentRow, 8]);
-                    rr2.Merge();
                     rr2.Font.Name = "Segoe UI";
                     rr2.Font.Size = 9;
                     rr2.Interior.Color = corFundoBranco;
@@ -333,7 +330,6 @@ namespace LorleNia.Relatorios
                     sheet.Cells[currentRow, 1] = "Contribuição a recolher antes contrib retida/plano saúde";
                     sheet.Cells[currentRow, 2] = resumo.NaoCumulativoRecolher.ToString("N2");
                     dynamic rr3 = sheet.Range(sheet.Cells[currentRow, 1], sheet.Cells[currentRow, 8]);
-                    rr3.Merge();
                     rr3.Font.Name = "Segoe UI";
                     rr3.Font.Size = 9;
                     rr3.Interior.Color = corFundoBranco;
@@ -345,7 +341,6 @@ namespace LorleNia.Relatorios
                     sheet.Cells[currentRow, 1] = "Valor apurado para recolhimento (TOTAL LÍQUIDO)";
                     sheet.Cells[currentRow, 2] = resumo.TotalRecolher.ToString("N2");
                     dynamic rr4 = sheet.Range(sheet.Cells[currentRow, 1], sheet.Cells[currentRow, 8]);
-                    rr4.Merge();
                     rr4.Font.Name = "Segoe UI";
                     rr4.Font.Size = 10;
                     rr4.Interior.Color = corVerdeAgil;
