@@ -145,6 +145,13 @@ namespace ExcelDna.Integration.Excel
 
         public override bool TrySetMember(SetMemberBinder binder, object? value) => Formatacao().TrySetMember(binder, value);
 
+        // ws.Cells[r, c] = valor: Excel's default member, Value.
+        public override bool TrySetIndex(SetIndexBinder binder, object[] indexes, object? value)
+        {
+            Item(indexes[0], indexes.Length > 1 ? indexes[1] : null).Value = value;
+            return true;
+        }
+
         public override bool TryInvokeMember(InvokeMemberBinder binder, object?[] args, out object? result)
         {
             switch (binder.Name)
@@ -163,10 +170,10 @@ namespace ExcelDna.Integration.Excel
 
         private Range Relativo(object?[] args)
         {
+            // Relative to this range; a whole-column reference keeps this range's rows.
             var r = Criar(Planilha, args);
-            // Colunas/linhas inteiras ("C:H", "2:4") continuam inteiras, como no Excel.
-            int dr = r.R1 == 1 && r.R2 == Worksheet.MaxLinhas ? 0 : R1 - 1, dc = r.C1 == 1 && r.C2 == Worksheet.MaxColunas ? 0 : C1 - 1;
-            return new Range(Planilha, r.R1 + dr, r.C1 + dc, r.R2 + dr, r.C2 + dc);
+            if (r.R1 == 1 && r.R2 == Worksheet.MaxLinhas) return new Range(Planilha, R1, C1 + r.C1 - 1, R2, C1 + r.C2 - 1);
+            return new Range(Planilha, R1 + r.R1 - 1, C1 + r.C1 - 1, Math.Min(R1 + r.R2 - 1, Worksheet.MaxLinhas), Math.Min(C1 + r.C2 - 1, Worksheet.MaxColunas));
         }
 
         private bool Tem(int r, int c) => !Xl.Cell(r, c).Value.IsBlank;
@@ -468,13 +475,6 @@ namespace ExcelDna.Integration.Excel
                     return inteiro ? string.Equals(t, alvo, comp) : t.IndexOf(alvo, comp) >= 0;
                 });
             return cel == null ? null : new Range(Planilha, cel.Address.RowNumber, cel.Address.ColumnNumber, cel.Address.RowNumber, cel.Address.ColumnNumber);
-        }
-
-        // Cells[r, c] = valor: a propriedade padrão (Value) da célula, como no Excel.
-        public override bool TrySetIndex(SetIndexBinder binder, object[] indexes, object? value)
-        {
-            Item(indexes[0], indexes.Length > 1 ? indexes[1] : null).Value = value;
-            return true;
         }
     }
 }

@@ -166,7 +166,6 @@ namespace LorleNia.Tests
             string orig = Arquivo("orig/jan.txt", Sped);
             string corr = Arquivo("corr/jan.txt", Sped.Replace("|49,50|\n", "|20,00|\n").Replace("|228,00|\n", "|100,00|\n"));
             App.Workbooks.Add();
-            Usuario.NoFormulario("Form", f => ((Button)f.AcceptButton).PerformClick());
             Usuario.Arquivos(orig).Arquivos(corr);
             ComparativoTesesPisCofins.Executar();
 
