@@ -46,36 +46,11 @@ namespace LorleNia.Tests
 
         private static object Celula(dynamic ws, int r, int c) => ws.Cells[r, c].Value;
 
-        /// <summary>Writes the Reg_ sheets as the SPED Contribuições editor (issue 3) does: ID_SPED, ID_Registro,
-        /// ID_Pai (the last register of the level above: M100 for M105/M110, M200 for M210...), REG, fields as text.</summary>
-        private void ImportarComoEditor(string sped)
-        {
-            dynamic wb = App.Workbooks.Add();
-            var abas = new Dictionary<string, dynamic>();
-            var linhasAba = new Dictionary<string, int>();
-            int id = 0, pai = 0;
-            foreach (string linha in sped.Split('\n').Where(l => l.StartsWith("|")))
-            {
-                string[] campos = linha.TrimEnd('\r').Trim('|').Split('|');
-                string reg = campos[0];
-                id += 10;
-                if (!abas.TryGetValue(reg, out dynamic ws))
-                {
-                    ws = abas[reg] = wb.Worksheets.Add(After: wb.Worksheets[wb.Worksheets.Count]);
-                    ws.Name = "Reg_" + reg;
-                    ws.Cells[1, 1].Value = "ID_SPED"; ws.Cells[1, 2].Value = "ID_Registro"; ws.Cells[1, 3].Value = "ID_Pai"; ws.Cells[1, 4].Value = "REG";
-                }
-                int r = linhasAba[reg] = linhasAba.TryGetValue(reg, out int n) ? n + 1 : 2;
-                ws.Cells[r, 1].Value = 1; ws.Cells[r, 2].Value = id; ws.Cells[r, 3].Value = reg.EndsWith("00") ? 0 : pai; ws.Cells[r, 4].Value = reg;
-                for (int f = 1; f < campos.Length; f++) ws.Cells[r, f + 4].Value = "'" + campos[f];
-                if (reg.EndsWith("00")) pai = id;
-            }
-        }
-
         [Fact]
         public void Resumo_da_planilha_importada_mostra_M200_creditos_e_ajustes()
         {
-            ImportarComoEditor(Sped);
+            Usuario.Arquivos(Arquivo("sped.txt", Sped));
+            EditorSpedContribuicao.ExecutarImportacao();
             rSpedContribuicoes.ExecutarImportacao();
 
             dynamic ws = App.ActiveWorkbook.Worksheets[1];
