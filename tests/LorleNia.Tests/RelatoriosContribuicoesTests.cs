@@ -1,6 +1,7 @@
 using System.Windows.Forms;
 using LorleNia.Auditorias;
 using LorleNia.EditorSPED;
+using LorleNia.ImportadorXML;
 using LorleNia.Relatorios;
 using Xunit;
 
@@ -163,23 +164,31 @@ namespace LorleNia.Tests
             m.SaveAs(regras);
             m.Close(false);
 
-            // NFe_Entradas as the XML importer (issue 4) writes it (headers of XmlNFe.cs, the ones the job reads).
-            dynamic wb = App.Workbooks.Add();
-            dynamic ws = wb.Worksheets[1];
-            ws.Name = "NFe_Entradas";
-            object[,] nfe = {
-                { "Chave NFe", "Saída/Entrada", "Emit. CNPJ/CPF", "Emit. UF", "Dest. CNPJ/CPF", "Dest. UF", "Item. Código", "Item. NCM", "Item. CFOP", "Item. vProd", "Item. vFrete", "Item. vDesc", "ICMS. vICMS" },
-                { "3524", "10/01/2024", "11222333000181", "SP", "12345678000195", "SP", "IT1", "22030000", "5102", 1000.0, 50.0, 0.0, 180.0 },
-                { "3524", "10/01/2024", "11222333000181", "SP", "12345678000195", "SP", "IT2", "99999999", "5102", 200.0, 0.0, 0.0, 0.0 } };
-            ws.Range["A1:M3"].Value = nfe;
+            // NF-e de compra (item IT1, NCM 22030000: produto 1000,00 + frete 50,00, ICMS 180,00) importada pelo importador XML.
+            string chave = "35240111222333000181550010000001231000001234";
+            Arquivo("xml/nfe123.xml", $@"<nfeProc xmlns=""http://www.portalfiscal.inf.br/nfe"" versao=""4.00""><NFe><infNFe Id=""NFe{chave}"" versao=""4.00"">
+<ide><natOp>Venda</natOp><mod>55</mod><serie>1</serie><nNF>123</nNF><dhEmi>2024-01-10T10:00:00-03:00</dhEmi><tpNF>1</tpNF><finNFe>1</finNFe></ide>
+<emit><CNPJ>11222333000181</CNPJ><xNome>FORNECEDOR A</xNome><enderEmit><cMun>3550308</cMun><UF>SP</UF></enderEmit><IE>111</IE></emit>
+<dest><CNPJ>12345678000195</CNPJ><xNome>EMPRESA TESTE</xNome><enderDest><cMun>3550308</cMun><UF>SP</UF></enderDest><indIEDest>1</indIEDest><IE>222</IE></dest>
+<det nItem=""1""><prod><cProd>IT1</cProd><cEAN>SEM GTIN</cEAN><xProd>CERVEJA</xProd><NCM>22030000</NCM><CFOP>5102</CFOP><uCom>UN</uCom><qCom>10.0000</qCom><vUnCom>100.00</vUnCom><vProd>1000.00</vProd><vFrete>50.00</vFrete></prod>
+<imposto><ICMS><ICMS00><orig>0</orig><CST>00</CST><vBC>1050.00</vBC><pICMS>18.00</pICMS><vICMS>180.00</vICMS></ICMS00></ICMS></imposto></det>
+<det nItem=""2""><prod><cProd>IT2</cProd><cEAN>SEM GTIN</cEAN><xProd>OUTRO</xProd><NCM>99999999</NCM><CFOP>5102</CFOP><uCom>UN</uCom><qCom>1.0000</qCom><vUnCom>200.00</vUnCom><vProd>200.00</vProd></prod>
+<imposto><ICMS><ICMS00><orig>0</orig><CST>00</CST><vBC>0.00</vBC><pICMS>0.00</pICMS><vICMS>0.00</vICMS></ICMS00></ICMS></imposto></det>
+<total><ICMSTot><vProd>1200.00</vProd><vICMS>180.00</vICMS><vNF>1250.00</vNF></ICMSTot></total></infNFe></NFe><protNFe versao=""4.00""><infProt><chNFe>{chave}</chNFe><cStat>100</cStat></infProt></protNFe></nfeProc>");
+            Usuario.Pasta(Path.Combine(Pasta, "xml")).Preencher("txtInput", "12345678000195");
+            XmlNFe.ExecutarImportacaoNFe();
+            dynamic ws = App.ActiveWorkbook.Worksheets["NFe_Entradas"];
+            int fim = Dados(ws).GetLength(1);
 
             Usuario.Arquivos(regras);
             CruzamentoEFDContribuicoes.ExecutarApuracaoAjustadaLicenciado();
 
-            Assert.Equal("CST PIS/COFINS Esperado", Celula(ws, 1, 14));
-            Assert.Equal(new object[] { 50.0, 1.65, 7.6, 870.0, 14.36, 66.12 }, Enumerable.Range(14, 6).Select(c => Celula(ws, 2, c) is double v ? Math.Round(v, 2) : Celula(ws, 2, c)));
-            Assert.Null(Celula(ws, 3, 14));   // sem regra para o NCM 99999999
-            Assert.Equal(0.0, Celula(ws, 3, 18));
+            Assert.Equal("CST PIS/COFINS Esperado", Celula(ws, 1, fim + 1));
+            int it1 = Celula(ws, 2, 20).Equals("IT1") ? 2 : 3, it2 = 5 - it1;
+            Assert.Equal(new object[] { 50.0, 1.65, 7.6, 870.0, 14.36, 66.12 }, Enumerable.Range(fim + 1, 6).Select(c => Celula(ws, it1, c) is double v ? Math.Round(v, 2) : Celula(ws, it1, c)));
+            Assert.Null(Celula(ws, it2, fim + 1));   // sem regra para o NCM 99999999
+            Assert.Equal(200.0, Celula(ws, it2, fim + 4));
+            Assert.Equal(0.0, Celula(ws, it2, fim + 5));
         }
 
         [Fact]
