@@ -361,6 +361,7 @@ namespace LorleNia.UI
 
         public void OnRelatorioPisCofinsClick(IRibbonControl control)
         {
+            if (!LicenseManager.PodeExecutar()) return;
             try 
             {
                 LorleNia.Relatorios.rSpedContribuicoes.ExecutarImportacao();
