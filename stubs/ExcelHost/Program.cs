@@ -35,7 +35,7 @@ namespace ExcelHost
             Servidores.ServidorLicencas? licencas = null;
             if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("LORLENIA_LICENCA_URL")))
             {
-                licencas = new Servidores.ServidorLicencas(5087);
+                licencas = new Servidores.ServidorLicencas(0);
                 Environment.SetEnvironmentVariable("LORLENIA_LICENCA_URL", licencas.Url);
             }
 

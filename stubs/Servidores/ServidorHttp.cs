@@ -14,9 +14,9 @@ namespace Servidores
 
         protected ServidorHttp(int porta)
         {
-            _tcp = new TcpListener(IPAddress.Loopback, porta);
+            _tcp = new TcpListener(IPAddress.Loopback, porta); // 0: any free port
             _tcp.Start();
-            Url = $"http://127.0.0.1:{porta}/";
+            Url = $"http://127.0.0.1:{((IPEndPoint)_tcp.LocalEndpoint).Port}/";
             new Thread(Aceitar) { IsBackground = true }.Start();
         }
 

@@ -25,7 +25,7 @@ namespace LorleNia.Tests
         [Fact]
         public void Chave_digitada_em_frmAtivacao_e_recusada_pelo_servidor()
         {
-            using var servidor = new Servidores.ServidorLicencas(new Random().Next(20000, 60000));
+            using var servidor = new Servidores.ServidorLicencas(0);
             Environment.SetEnvironmentVariable("LORLENIA_LICENCA_URL", servidor.Url);
             Usuario.Preencher("txtChave", "AAAA-BBBB-CCCC-DDDD");
             using (var form = new frmAtivacao()) form.ShowDialog();
