@@ -105,11 +105,12 @@ namespace LorleNia.Auditorias
     // Tabela padrão dos relatórios da ECD (título, subtítulo, cabeçalho, dados zebrados, filtro e painel congelado)
     internal static class TabelaECD
     {
-        internal static readonly int CorEscuroPrim = ColorTranslator.ToOle(Color.FromArgb(11, 37, 31));    // #0B251F
-        internal static readonly int CorCardBg = ColorTranslator.ToOle(Color.FromArgb(248, 250, 252));     // #F8FAFC
-        internal static readonly int CorBorda = ColorTranslator.ToOle(Color.FromArgb(203, 213, 225));      // #CBD5E1
-        internal static readonly int CorTextoLabel = ColorTranslator.ToOle(Color.FromArgb(100, 116, 139)); // #64748B
-        internal const int CorTextoBranco = 16777215;
+        // Paleta única dos relatórios (EstiloRelatorioDorririo)
+        internal static readonly int CorEscuroPrim = LorleNia.Utils.EstiloRelatorioDorririo.CorVerdeEscuro;
+        internal static readonly int CorCardBg = LorleNia.Utils.EstiloRelatorioDorririo.CorCardBg;
+        internal static readonly int CorBorda = LorleNia.Utils.EstiloRelatorioDorririo.CorBorda;
+        internal static readonly int CorTextoLabel = LorleNia.Utils.EstiloRelatorioDorririo.CorCinzaTexto;
+        internal static readonly int CorTextoBranco = LorleNia.Utils.EstiloRelatorioDorririo.CorBranco;
         internal const string FormatoMoeda = "_-* #.##0,00_-;-* #.##0,00_-;_-* \"-\"??_-;_-@_-";
 
         internal static void Montar(dynamic ws, string titulo, string subtitulo, int linhaCab, string[] headers, object[,] dados, params int[] colunasMoeda)
