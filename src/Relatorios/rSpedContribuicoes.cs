@@ -47,6 +47,9 @@ namespace LorleNia.Relatorios
                     string codCont = m100.GetLength(1) >= 2 ? m100[r, 2]?.ToString() ?? "" : "";
                     double aliquota = m100.GetLength(1) >= 8 ? ParseDouble(m100[r, 8]?.ToString()) : 0;
                     if (!string.IsNullOrEmpty(codCont)) aliqPis[codCont] = aliquota;
+                    string arq = m100[r, 1]?.ToString() ?? "Geral";
+                    if (!registros.ContainsKey(arq)) registros[arq] = new SpedContribuicoesData { Arquivo = arq };
+                    registros[arq].ValorCredPisM100 += m100.GetLength(1) >= 15 ? ParseDouble(m100[r, 15]?.ToString()) : 0; // VL_CRED_DISP
                 }
 
                 // Map Aliquotas COFINS
@@ -56,6 +59,9 @@ namespace LorleNia.Relatorios
                     string codCont = m500.GetLength(1) >= 2 ? m500[r, 2]?.ToString() ?? "" : "";
                     double aliquota = m500.GetLength(1) >= 8 ? ParseDouble(m500[r, 8]?.ToString()) : 0;
                     if (!string.IsNullOrEmpty(codCont)) aliqCofins[codCont] = aliquota;
+                    string arq = m500[r, 1]?.ToString() ?? "Geral";
+                    if (!registros.ContainsKey(arq)) registros[arq] = new SpedContribuicoesData { Arquivo = arq };
+                    registros[arq].ValorCredCofinsM500 += m500.GetLength(1) >= 15 ? ParseDouble(m500[r, 15]?.ToString()) : 0; // VL_CRED_DISP
                 }
 
                 // Resumo PJ

@@ -58,6 +58,8 @@ namespace LorleNia.Tests
             Assert.Equal("12345678000195_01012024-3101202", ws.Name);
             Assert.Equal(49.5, Celula(ws, 5, 1));   // card PIS a recolher (M200)
             Assert.Equal(228.0, Celula(ws, 5, 3));  // card COFINS a recolher (M600)
+            Assert.Equal(33.0, Celula(ws, 5, 5));   // card crédito PIS disponível (M100)
+            Assert.Equal(152.0, Celula(ws, 5, 7));  // card crédito COFINS disponível (M500)
             var texto = string.Join("|", Enumerable.Range(1, 60).Select(r => $"{Celula(ws, r, 1)};{Celula(ws, r, 2)};{Celula(ws, r, 4)};{Celula(ws, r, 8)}"));
             Assert.Contains("1;50;0;33", texto);             // M105: nat. 01, CST 50, alíquota do M100 1,65 -> 33,00
             Assert.Contains("1;6;5;", texto);                // M110: ajuste de 5,00
