@@ -127,6 +127,8 @@ namespace LorleNia.Tests
             Assert.Equal("PRODUTO UM", c170[2, col["DESC_MERCADORIA"]]);
             Assert.Equal(16.5, c170[2, col["VL_PIS"]]);
             Assert.Equal(new DateTime(2024, 1, 10), c170[2, col["DT_DOC"]]);
+            object[,] a170 = Dados(wb.Worksheets["A100_A170"]);
+            Assert.Equal("03", a170[2, Enumerable.Range(1, a170.GetLength(1)).First(c => Equals(a170[1, c], "NAT_BC_CRED"))]);
 
             object[,] f600 = Dados(wb.Worksheets["F600_Retencoes"]);
             var cf = Enumerable.Range(1, f600.GetLength(1)).ToDictionary(c => (string)f600[1, c], c => c);

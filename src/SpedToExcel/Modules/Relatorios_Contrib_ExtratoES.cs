@@ -219,7 +219,7 @@ namespace LorleNia.Relatorios
 
         private static bool IsColunaMonetaria(string col)
         {
-            return col.Contains("_VL_") || col.Contains("_BC_") || col.StartsWith("VL_") || col.StartsWith("PARC_");
+            return col.Contains("_VL_") || col.StartsWith("VL_") || col.StartsWith("PARC_");
         }
         
         private static bool IsColunaData(string col)
