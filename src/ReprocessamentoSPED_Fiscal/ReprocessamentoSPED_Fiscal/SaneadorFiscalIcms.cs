@@ -186,6 +186,7 @@ namespace LorleNia.ReprocessamentoSPED_Fiscal
 
                 wsC190.UsedRange.ClearContents();
                 var targetRangeC190 = wsC190.Range[wsC190.Cells[1, 1], wsC190.Cells[totalC190Rows + 1, colCount190]];
+                targetRangeC190.NumberFormat = "@";
                 targetRangeC190.Value2 = finalC190;
 
                 excelApp.StatusBar = "Atualizando totais no C100...";
