@@ -82,7 +82,8 @@ namespace LorleNia.ImportadorXML
                             XElement ide = infCte.Element(ns + "ide");
                             string numCte = ide?.Element(ns + "nCT")?.Value ?? "";
                             string serieCte = ide?.Element(ns + "serie")?.Value ?? "";
-                            string dtEmi = ide?.Element(ns + "dhEmi")?.Value ?? "";
+                            string dhEmi = ide?.Element(ns + "dhEmi")?.Value ?? "";
+                            string dtEmi = dhEmi.Length >= 10 ? dhEmi.Substring(0, 10) : dhEmi;
                             string cfop = ide?.Element(ns + "CFOP")?.Value ?? "";
                             string natOp = ide?.Element(ns + "natOp")?.Value ?? "";
                             string tpCte = ide?.Element(ns + "tpCTe")?.Value ?? "";
