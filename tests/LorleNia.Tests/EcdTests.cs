@@ -111,7 +111,7 @@ namespace LorleNia.Tests
             DiarioECD.ExecutarLicenciado();
 
             object[,] d = Dados(App.ActiveWorkbook.Worksheets["Livro Diário"]);
-            Assert.Equal("12345678000195", Convert.ToString(d[2, 7]));
+            Assert.Equal(new object[] { "12345678000195", "111222333", "35200000000" }, new[] { d[2, 7], d[3, 7], d[3, 12] });   // CNPJ, IE e NIRE como texto
             Assert.Equal("Retificadora", d[4, 7]); // IND_FIN_ESC = 1
             Assert.Equal("SAO PAULO", d[2, 12]);
             Assert.Equal("DEBITO", d[9, 12]);

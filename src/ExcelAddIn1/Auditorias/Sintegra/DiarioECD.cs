@@ -19,7 +19,7 @@ namespace LorleNia.Auditorias
             ws.Cells[2, 2].Value = emp.RazaoSocial;
             ws.Cells[2, 6].Value = "CNPJ:";
             ws.Cells[2, 6].Font.Bold = true;
-            ws.Cells[2, 7].Value = emp.Cnpj;
+            ws.Cells[2, 7].Value = "'" + emp.Cnpj;
             ws.Cells[2, 9].Value = "UF:";
             ws.Cells[2, 9].Font.Bold = true;
             ws.Cells[2, 10].Value = emp.Uf;
@@ -32,13 +32,13 @@ namespace LorleNia.Auditorias
             ws.Cells[3, 2].Value = emp.DtIni + " a " + emp.DtFin;
             ws.Cells[3, 6].Value = "INSC. ESTADUAL:";
             ws.Cells[3, 6].Font.Bold = true;
-            ws.Cells[3, 7].Value = emp.Ie;
+            ws.Cells[3, 7].Value = "'" + emp.Ie;
             ws.Cells[3, 9].Value = "INSC. MUNICIPAL:";
             ws.Cells[3, 9].Font.Bold = true;
             ws.Cells[3, 10].Value = emp.Im;
             ws.Cells[3, 11].Value = "NIRE:";
             ws.Cells[3, 11].Font.Bold = true;
-            ws.Cells[3, 12].Value = emp.Nire;
+            ws.Cells[3, 12].Value = "'" + emp.Nire;
 
             ws.Cells[4, 1].Value = "ESCRITURAÇÃO:";
             ws.Cells[4, 1].Font.Bold = true;
