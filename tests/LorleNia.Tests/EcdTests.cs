@@ -124,8 +124,13 @@ namespace LorleNia.Tests
         [Fact]
         public void Razao_da_sintetica_escolhida_na_grade_ordenada_traz_so_as_filhas_com_saldo_corrente()
         {
+            var lugares = new List<string>();
             Usuario.NoFormulario("frmSelecionarContaECD", f =>
             {
+                // the buttons and the search box where they were placed, inside their panel
+                var busca = f.Controls.OfType<Panel>().SelectMany(p => p.Controls.OfType<TextBox>()).Single();
+                foreach (Control c in new Control[] { (Button)f.AcceptButton, (Button)f.CancelButton, busca })
+                    lugares.Add($"{c.Left} {c.Parent.ClientRectangle.Contains(c.Bounds)}");
                 var grade = f.Controls.OfType<DataGridView>().Single();
                 grade.Sort(grade.Columns["colDescricao"], ListSortDirection.Descending);
                 grade.CurrentCell = grade.Rows.Cast<DataGridViewRow>().Single(r => (string)r.Cells["colCodigo"].Value == "1.1").Cells[0];
@@ -134,6 +139,7 @@ namespace LorleNia.Tests
             Usuario.Arquivos(ArquivoEcd());
             RazaoECD.ExecutarLicenciado();
 
+            Assert.Equal(new[] { "585 True", "745 True", "265 True" }, lugares);
             object[,] d = Dados(App.ActiveWorkbook.Worksheets["Razão ECD"]);
             Assert.Contains("CONTA 1.1 - ATIVO CIRCULANTE", (string)d[1, 1]);
             Assert.Contains("Retificadora", (string)d[2, 1]);

@@ -98,6 +98,7 @@ namespace LorleNia.UI
             {
                 Dock = DockStyle.Top,
                 Height = 55,
+                Width = this.ClientSize.Width, // a largura do form antes dos filhos ancorados à direita
                 BackColor = offWhite,
                 Padding = new Padding(15, 10, 15, 10)
             };
@@ -165,6 +166,7 @@ namespace LorleNia.UI
             {
                 Dock = DockStyle.Bottom,
                 Height = 60,
+                Width = this.ClientSize.Width,
                 BackColor = offWhite,
                 Padding = new Padding(15, 10, 15, 10)
             };
