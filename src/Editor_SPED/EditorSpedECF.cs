@@ -560,14 +560,15 @@ namespace LorleNia.EditorSPED
             var nivel2 = new HashSet<string>
             {
                 "0010","0020","0030","0930",
-                "C040","C050","C100","E010","E015","E020","E030",
+                "C040","C050","C100","E010","E020","E030",
                 "J050","J100","J800","J930",
                 "K030","L030","M010","M030","N030","P030","T030","U030","V030","W030","X030","Y030"
             };
             if (nivel2.Contains(reg)) return 2;
             var nivel3 = new HashSet<string>
             {
-                "J051","J200","J210","J215",
+                "C051","C053","C155","C355","E015","E155","E355",
+                "J051","J053","J200","J210","J215",
                 "K155","K355",
                 "L100","L200","L210","L300",
                 "M300","M350","M410","M500",
@@ -578,13 +579,13 @@ namespace LorleNia.EditorSPED
             if (nivel3.Contains(reg)) return 3;
             var nivel4 = new HashSet<string>
             {
-                "K156","K356",
+                "C157","K156","K356",
                 "M305","M310","M315","M355","M360","M365","M415","M510"
             };
             if (nivel4.Contains(reg)) return 4;
             var nivel5 = new HashSet<string>
             {
-                "M312","M362","C155"
+                "M312","M362"
             };
             if (nivel5.Contains(reg)) return 5;
             return 2;
