@@ -190,10 +190,10 @@ namespace LorleNia.EditorSPED
                 
                     if (reg0000Obj != null && reg0000Obj.Campos.Length >= 8)
                     {
-                        string dtIni = reg0000Obj.Campos[4] ?? "";
-                        string dtFin = reg0000Obj.Campos[5] ?? "";
-                        string numRec = reg0000Obj.Campos[6] ?? "";
-                        string competencia = reg0000Obj.Campos[7] ?? "";
+                        string dtIni = reg0000Obj.Campos[9] ?? "";
+                        string dtFin = reg0000Obj.Campos[10] ?? "";
+                        string numRec = reg0000Obj.Campos[12] ?? "";
+                        string competencia = reg0000Obj.Campos[3] ?? ""; // CNPJ, como no ID_SPED da importação
                         if (string.IsNullOrEmpty(competencia) && reg0000Obj.Campos.Length >= 9) competencia = reg0000Obj.Campos[8] ?? "";
 
                         string datasStrings = "";

@@ -213,7 +213,7 @@ namespace LorleNia.EditorSPED
 
                     if (wb0000 != null && wb0000.Campos.Length >= 8)
                     {
-                        int d = isFiscal ? -1 : 0; // Fiscal: DT_INI, DT_FIN, NOME, CNPJ (ou CPF)
+                        int d = isFiscal ? -1 : 1; // DT_INI, DT_FIN, NOME, CNPJ (ou CPF, no Fiscal)
                         string campo4 = wb0000.Campos[4 + d] ?? "";
                         string campo5 = wb0000.Campos[5 + d] ?? "";
                         string campo6 = wb0000.Campos[6 + d] ?? "";

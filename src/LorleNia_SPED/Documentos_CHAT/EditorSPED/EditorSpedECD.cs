@@ -206,11 +206,11 @@ namespace LorleNia.EditorSPED
                     
                     if (reg0000 != null && reg0000.Campos.Length >= 8)
                     {
-                        string dtIni = reg0000.Campos[4] ?? "";
-                        string dtFin = reg0000.Campos[5] ?? "";
-                        string nome = reg0000.Campos[6] ?? "";
-                        string numOrdem = reg0000.Campos[7] ?? "";
-                        if (string.IsNullOrEmpty(numOrdem) && reg0000.Campos.Length >= 9) numOrdem = reg0000.Campos[8] ?? "";
+                        string dtIni = reg0000.Campos[2] ?? "";
+                        string dtFin = reg0000.Campos[3] ?? "";
+                        string nome = reg0000.Campos[4] ?? "";
+                        string numOrdem = requestRows.FirstOrDefault(x => x.Reg == "I030")?.Campos[2] ?? ""; // NUM_ORD do termo de abertura
+                        if (string.IsNullOrEmpty(numOrdem)) numOrdem = requestRows.FirstOrDefault(x => x.Reg == "J900")?.Campos[2] ?? ""; // ou do de encerramento
                         
                         string anoMes = "";
                         if (!string.IsNullOrEmpty(dtIni) && !string.IsNullOrEmpty(dtFin))
