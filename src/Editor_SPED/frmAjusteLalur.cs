@@ -57,8 +57,8 @@ namespace LorleNia.EditorSPED
 
         private TextBox Campo(string nome, string rotulo, int linha, string valor = "")
         {
-            Controls.Add(new Label { Text = rotulo, Left = 12, Top = 15 + (linha - 1) * 30, Width = 145 });
-            var txt = new TextBox { Name = nome, Text = valor, Left = 160, Top = 12 + (linha - 1) * 30, Width = 290 };
+            Controls.Add(new Label { Text = rotulo, Left = 12, Top = 15 + linha * 30, Width = 145 }); // uma linha abaixo: a 2ª é a do IRPJ/CSLL
+            var txt = new TextBox { Name = nome, Text = valor, Left = 160, Top = 12 + linha * 30, Width = 290 };
             Controls.Add(txt);
             return txt;
         }
@@ -81,7 +81,7 @@ namespace LorleNia.EditorSPED
             string reg = rbCsll.Checked ? "M350" : "M300";
             string idSped = periodos[cboPeriodo.SelectedIndex][0], idM030 = periodos[cboPeriodo.SelectedIndex][1];
             int id = MaiorIdRegistro(wb) + 10, idAjuste = id;
-            string valor = txtValor.Text.Trim(), natureza = txtIndValorConta.Text.Trim();
+            string valor = ((double)ParseToDouble(txtValor.Text.Trim())).ToString("0.00", new System.Globalization.CultureInfo("pt-BR")), natureza = txtIndValorConta.Text.Trim(); // como os importados: "1.250,75" -> "1250,75"
 
             Acrescentar(wb, reg, idSped, id, idM030, txtCodigo.Text.Trim(), txtDescricao.Text.Trim(), txtTipoLancamento.Text.Trim(), ind, valor, txtHistorico.Text.Trim());
             if (ind == "1" || ind == "3")
