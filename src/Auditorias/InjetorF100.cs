@@ -33,6 +33,7 @@ namespace LorleNia.Auditorias
                 ws.Cells[1, 2].Value = "ID_Registro";
                 ws.Cells[1, 3].Value = "ID_Pai";
                 ws.Cells[1, 4].Value = "REG";
+                EscreverCabecalhoLayout(ws, abaName);
                 ws.Range(ws.Cells[1, 1], ws.Cells[1, 30]).Font.Bold = true;
             }
 

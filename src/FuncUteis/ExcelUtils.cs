@@ -28,6 +28,13 @@ namespace LorleNia.FuncUteis
             return target.Range[target.Cells[1, 1], target.Cells[maxR, maxC]].Value;
         }
 
+        /// <summary>Aba Reg_ criada fora do editor: os campos do layout (Layout_SPED_Contribuicao.txt) após o REG, na linha 1.</summary>
+        public static void EscreverCabecalhoLayout(dynamic ws, string nomeAba)
+        {
+            if (LorleNia.EditorSPED.EditorSpedContribuicao.ExtrairCamposDoManual().TryGetValue(nomeAba.Substring(4), out string[] campos))
+                for (int c = 1; c < campos.Length; c++) ws.Cells[1, c + 4].Value = campos[c];
+        }
+
         public static double ParseDouble(string value) {
             if (string.IsNullOrWhiteSpace(value)) return 0;
             if (double.TryParse(value.Replace(".", ","), out double r)) return r;

@@ -44,6 +44,7 @@ namespace LorleNia.Auditorias
                 wsFound = ((dynamic)workbook).Worksheets.Add(After: ((dynamic)workbook).Worksheets[((dynamic)workbook).Worksheets.Count]); wsFound.Name = abaName;
 
                 wsFound.Cells[1, 1].Value = "ID_SPED"; wsFound.Cells[1, 2].Value = "ID_Registro"; wsFound.Cells[1, 3].Value = "ID_Pai"; wsFound.Cells[1, 4].Value = "REG";
+                EscreverCabecalhoLayout(wsFound, abaName);
                 wsFound.Range[wsFound.Cells[1, 1], wsFound.Cells[1, 30]].Font.Bold = true;
             }
 

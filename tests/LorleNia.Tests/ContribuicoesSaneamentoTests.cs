@@ -259,35 +259,31 @@ namespace LorleNia.Tests
             Assert.True(c100Novo > txt.IndexOf("|C010|11222333000181|2|") && c100Novo < txt.FindIndex(l => l.StartsWith("|C990|")));
             Assert.StartsWith("|C170|1|P2||50|UN|500,00|", txt[c100Novo + 1]);
             Assert.True(txt.FindIndex(l => l.StartsWith("|0150|F2|FORNECEDOR DOIS|")) < txt.FindIndex(l => l.StartsWith("|0990|")));
+            Assert.Contains("|0190|UN|UNIDADE|", txt);
         }
 
         [Theory]
         [InlineData("A100", "IND_OPER=0;NUM_DOC=55;DT_DOC=12012024;CNPJ_PRESTADOR=33444555000166;NOME_PRESTADOR=SERVICOS LTDA;VL_DOC=300,00;CST_PIS=50;VL_BC_PIS=300,00;ALIQ_PIS=1,65;VL_PIS=4,95;CST_COFINS=50;VL_BC_COFINS=300,00;ALIQ_COFINS=7,6;VL_COFINS=22,80;NAT_BC_CRED=03",
-            "Reg_A100", "Reg_A010", "11:55|15:300,00", "Reg_A170", "8:300,00|10:03|12:50|15:4,95|19:22,80")]
+            "Reg_A100", "Reg_A010", "|A100|0|1|CLI_33444555000166|00|||55||12012024|12012024|300,00|||300,00|4,95|300,00|22,80||||\n|A170|1|SERV_01||300,00||03|0|50|300,00|1,65|4,95|50|300,00|7,6|22,80|||")]
         [InlineData("D100", "IND_OPER=0;IND_EMIT=1;COD_PART=T1;NOME_PART=TRANSPORTADORA;CNPJ_PART=33444555000166;COD_MOD=57;COD_SIT=00;SER=1;SUB=2;NUM_DOC=77;CHV_CTE=53240133444555000166570010000000771000000770;DT_DOC=15012024;VL_DOC=200,00;VL_SERV=200,00;"
             + "CST_PIS=50;IND_NAT_FRT=2;VL_ITEM=200,00;NAT_BC_CRED=14;VL_BC_PIS=200,00;ALIQ_PIS=1,65;VL_PIS=3,30;CST_COFINS=50;IND_NAT_FRT_COFINS=2;VL_ITEM_COFINS=200,00;NAT_BC_CRED_COFINS=14;VL_BC_COFINS=200,00;ALIQ_COFINS=7,6;VL_COFINS=15,20",
-            "Reg_D100", "Reg_D010", "7:T1|11:2|12:77|13:53240133444555000166570010000000771000000770|18:200,00", "Reg_D101", "5:2|6:200,00|7:50|8:14|11:3,30")]
+            "Reg_D100", "Reg_D010", "|D100|0|1|T1|57|00|1|2|77|53240133444555000166570010000000771000000770|15012024||||200,00|||200,00||||||\n|D101|2|200,00|50|14|200,00|1,65|3,30||\n|D105|2|200,00|50|14|200,00|7,6|15,20||")]
         [InlineData("F100", "IND_OPER=0;COD_PART=F3;NOME_PART=LOCADORA;CNPJ_PART=33444555000166;COD_ITEM=S1;DESCR_ITEM=ALUGUEL;DT_OPER=31012024;VL_OPER=1000,00;CST_PIS=50;VL_BC_PIS=1000,00;ALIQ_PIS=1,65;VL_PIS=16,50;CST_COFINS=50;VL_BC_COFINS=1000,00;ALIQ_COFINS=7,6;VL_COFINS=76,00;NAT_BC_CRED=05",
-            "Reg_F100", "Reg_F010", "5:0|6:F3|7:S1|9:1000,00|10:50|13:16,50|18:05", null, null)]
-        public void Injecao_A100_D100_F100_grava_sob_A010_D010_F010(string tipo, string valores, string aba, string pai, string campos, string? filho, string? camposFilho)
+            "Reg_F100", "Reg_F010", "|F100|0|F3|S1|31012024|1000,00|50|1000,00|1,65|16,50|50|1000,00|7,6|76,00|05|||||")]
+        public void Injecao_A100_D100_F100_grava_sob_A010_D010_F010(string tipo, string valores, string aba, string pai, string linhas)
         {
             string planilha = PlanilhaPadrao(tipo, valores);
             Importar();
+            Aba("Reg_F100").Delete(); // um SPED sem F100: as abas A100, D100 e F100 nascem na injeção
             Usuario.Arquivos(planilha).Arquivos(planilha);
             InjetorContribuicoes.ExecutarInjecao();
 
             object[,] d = Reg(aba);
-            int u = d.GetLength(0);
-            Assert.Equal(Txt(Reg(pai)[2, 2]), Txt(d[u, 3]));
-            foreach (var cv in campos.Split('|')) Assert.Equal(cv.Split(':')[1], Txt(d[u, int.Parse(cv.Split(':')[0])]));
+            Assert.Equal(Txt(Reg(pai)[2, 2]), Txt(d[d.GetLength(0), 3]));
             var txt = Exportar();
             int linha = txt.FindIndex(l => l.StartsWith("|" + aba.Substring(4) + "|"));
             Assert.True(linha > txt.FindIndex(l => l.StartsWith("|" + pai.Substring(4) + "|")) && linha < txt.FindIndex(l => l.StartsWith("|" + pai[4] + "990|")));
-            if (filho == null) return;
-            Assert.StartsWith("|" + filho.Substring(4) + "|", txt[linha + 1]);
-            object[,] f = Reg(filho);
-            Assert.Equal(Txt(d[u, 2]), Txt(f[f.GetLength(0), 3]));
-            foreach (var cv in camposFilho!.Split('|')) Assert.Equal(cv.Split(':')[1], Txt(f[f.GetLength(0), int.Parse(cv.Split(':')[0])]));
+            Assert.Equal(linhas.Split('\n'), txt.Skip(linha).Take(linhas.Split('\n').Length));
         }
 
         [Fact]

@@ -226,6 +226,7 @@ namespace LorleNia.Auditorias
                 wsAlvo.Cells[1, 2].Value = "ID_Registro";
                 wsAlvo.Cells[1, 3].Value = "ID_Pai";
                 wsAlvo.Cells[1, 4].Value = "REG";
+                EscreverCabecalhoLayout(wsAlvo, abaName);
                 wsAlvo.Range[wsAlvo.Cells[1, 1], wsAlvo.Cells[1, 30]].Font.Bold = true;
             }
 
