@@ -156,6 +156,7 @@ namespace LorleNia.Tests
             Assert.Equal(new[] { "76,00", "30,40", "45,60" }, new[] { 11, 17, 18 }.Select(c => Txt(m500[2, c])));
             Assert.Equal("30,40", Txt(Reg("Reg_M600")[2, 5]));
             Assert.Equal("19,90", Txt(Reg("Reg_1100")[2, 21]));
+            Assert.Equal("M001 M100 M105 M110 M200 M210 M500 M505 M600 M610 M990", string.Join(" ", Exportar().Select(l => l.Split('|')[1]).Where(r => r[0] == 'M')));
         }
 
         [Fact]

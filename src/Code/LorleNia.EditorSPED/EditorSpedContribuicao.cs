@@ -30,7 +30,7 @@ namespace LorleNia.EditorSPED
             var filhosEmFila = filhosLookup[noAtual.IdRegistro]
                 .Where(filho => filho.IdRegistro != noAtual.IdRegistro)
                 .GroupBy(filho => filho.Reg)
-                .OrderBy(grupo => grupo.Min(filho => int.TryParse(filho.IdRegistro, out int id) ? id : int.MaxValue))
+                .OrderBy(grupo => filhosLookup[noAtual.IdRegistro].Where(filho => filho.Reg.FirstOrDefault() == grupo.Key.FirstOrDefault()).Min(filho => int.TryParse(filho.IdRegistro, out int id) ? id : int.MaxValue)) // blocos na ordem importada; dentro do bloco, pela ordem do registro (ThenBy)
                 .ThenBy(grupo => grupo.Key);
             foreach (var regGroup in filhosEmFila)
             {
