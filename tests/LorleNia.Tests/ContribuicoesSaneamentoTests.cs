@@ -319,22 +319,21 @@ namespace LorleNia.Tests
         [Fact]
         public void Exporta_as_correcoes_da_auditoria_De_Para_no_formato_do_Saneador()
         {
-            App.Workbooks.Add();
-            dynamic ws = App.ActiveSheet;
-            ws.Name = "Saídas";
-            ws.Range["A1:L3"].NumberFormat = "@";
-            ws.Range["A1:L1"].Value = new object[] { "Tipo", "Status Auditoria", "Entrada/Saída", "NF", "Cód. Produto", "CST PIS Orig.", "CST PIS", "Base PIS", "Alíq. PIS", "PIS", "CST COFINS", "COFINS" };
-            ws.Range["A2:L2"].Value = new object[] { "C170", "AJUSTADO (DE-PARA)", "Saída", "201", "P1", "01", "06", 200.0, 0.0, 0.0, "06", 0.0 };
-            ws.Range["A3:L3"].Value = new object[] { "C170", "SEM ALTERAÇÃO", "Entrada", "101", "P1", "50", "50", 1000.0, 1.65, 16.5, "50", 76.0 };
+            string matriz = Planilha("Matriz.xlsx", ("Regras ICMS", new[] { new[] { "NCM" } }), ("Regras PIS COFINS", new[] {
+                new[] { "NCM", "CEST", "CodProd", "Descrição", "EAN", "CNPJ", "Operação", "UF", "CFOP", "CST PIS", "Alíq PIS", "CST COFINS", "Alíq COFINS", "Obs" },
+                new[] { "22030000", "", "", "", "", "", "Saída", "", "", "06", "0", "06", "0", "" } }));
+            Importar();
+            Usuario.Responder(System.Windows.Forms.DialogResult.Yes).Arquivos(matriz);
+            RelatorioNotasContribuicoes.Executar(); // 7.1.3: abas Entradas / Saídas com o Status Auditoria
             string caminho = Path.Combine(Pasta, "DePara_Correcoes.xlsx");
             Usuario.Salvar(caminho);
             ExportadorDeParaCorrecoes.Executar();
 
             dynamic wb = App.Workbooks.Open(caminho);
             object[,] d = Dados(wb.Worksheets[1]);
-            Assert.Equal(2, d.GetLength(0));
             Assert.Equal(new[] { "Tipo", "ID_SPED", "ID_Registro", "Entrada/Saida", "NF", "Cod Produto/Serv", "CST PIS", "CST COFINS", "Base PIS", "Base COFINS", "Aliquota PIS", "Valor PIS", "Aliquota COFINS", "Valor COFINS" }, Linha(d, 1));
-            Assert.Equal(new[] { "C170", "", "", "Saída", "201", "P1", "06", "06", "200", "0", "0", "0", "0", "0" }, Linha(d, 2).Select(Txt));
+            Assert.Equal(new[] { "C170|" + IdSped + "|150|Entrada|101|P1|50|50|820|820|1,65|13,53|7,6|62,32", "C170|" + IdSped + "|170|Saída|201|P1|06|06|164|164|0|0|0|0",
+                "F100|" + IdSped + "|260|Saída||P1|06|06|100|100|0|0|0|0" }, Enumerable.Range(2, d.GetLength(0) - 1).Select(r => string.Join("|", Linha(d, r).Select(Txt))));
         }
     }
 }

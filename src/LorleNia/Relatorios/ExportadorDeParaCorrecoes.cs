@@ -19,7 +19,7 @@ namespace LorleNia.Relatorios
             if (wb == null) return;
 
             string[] cabecalho = { "Tipo", "ID_SPED", "ID_Registro", "Entrada/Saida", "NF", "Cod Produto/Serv", "CST PIS", "CST COFINS", "Base PIS", "Base COFINS", "Aliquota PIS", "Valor PIS", "Aliquota COFINS", "Valor COFINS" };
-            string[] origem = { "Tipo", "ID_SPED", "ID_Registro", "Entrada/Saída", "NF", "Cód. Produto", "CST PIS", "CST COFINS", "Base PIS", "Base COFINS", "Alíq. PIS", "PIS", "Alíq. COFINS", "COFINS" };
+            string[] origem = cabecalho; // o 7.1.3 (RelatorioNotasContribuicoes.CabecalhoItens) escreve estes mesmos cabeçalhos
             var linhas = new List<string[]>();
 
             foreach (dynamic ws in wb.Worksheets)
