@@ -383,7 +383,7 @@ namespace LorleNia.ImportadorXML
 
             if (ws == null)
             {
-                ws = wb.Worksheets.Add();
+                ws = wb.Worksheets.Add(After: wb.Worksheets[wb.Worksheets.Count]);
                 ws.Name = nomeAba;
                 object[,] headerArr = new object[1, cabecalhos.Length];
                 for (int i = 0; i < cabecalhos.Length; i++) headerArr[0, i] = cabecalhos[i];
