@@ -106,17 +106,18 @@ namespace ExcelHost
                 }
                 _campos.Clear();
                 var aceitar = f.AcceptButton as Button ?? Todos(f).OfType<Button>().FirstOrDefault(b => b.DialogResult == DialogResult.OK);
-                _aceitos.Add(f);
-                Clicar(f, aceitar);
+                Clicar(f, aceitar, () => _aceitos.Add(f));
             }
         }
 
-        // The click runs on a timer of its own, not inside this timer's tick, so that a dialog it opens is answered too.
-        private static void Clicar(Form f, Button? botao) =>
+        // The click runs on a timer of its own, not inside this timer's tick, so that a dialog it opens is answered too;
+        // 'depois' runs once the click has returned (an accepted form counts as accepted only then).
+        private static void Clicar(Form f, Button? botao, Action? depois = null) =>
             Depois(() =>
             {
                 if (botao != null) botao.PerformClick();
                 else { f.DialogResult = DialogResult.Cancel; f.Close(); }
+                depois?.Invoke();
             });
 
         private static void Depois(Action acao)
