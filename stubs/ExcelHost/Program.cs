@@ -2,7 +2,7 @@
 // LorleNia.dll, calls AutoOpen on each IExcelAddIn, reads each ExcelRibbon's GetCustomUI (onLoad, getImage,
 // getScreentip, getSupertip, getText), calls the callbacks of the controls named on the command line, on an STA
 // thread under pt-BR, then prints each open sheet's used range and calls AutoClose.
-//   ExcelHost.exe [--auto] [--open FILE.xlsx] [--arquivos A;B] [--pasta DIR] [--save DIR] [controlId | editId=texto]...
+//   ExcelHost.exe [--auto] [--open FILE.xlsx] [--arquivos A;B] [--pasta DIR] [--responder No] [--preencher txtChave=VALOR] [--save DIR] [controlId | editId=texto]...
 // --auto answers the dialogs as the tests do (Usuario): queued files and folder, message boxes printed and accepted.
 using System.Globalization;
 using System.Reflection;
@@ -53,6 +53,8 @@ namespace ExcelHost
                     case "--save": salvarEm = args[++i]; break;
                     case "--arquivos": (usuario ??= new Usuario()).Arquivos(args[++i].Split(';')); break;
                     case "--pasta": (usuario ??= new Usuario()).Pasta(args[++i]); break;
+                    case "--responder": (usuario ??= new Usuario()).Responder((System.Windows.Forms.DialogResult)Enum.Parse(typeof(System.Windows.Forms.DialogResult), args[++i], true)); break;
+                    case "--preencher": (usuario ??= new Usuario()).Preencher(args[++i].Split('=')[0], args[i].Substring(args[i].IndexOf('=') + 1)); break;
                     default: controles.Add(args[i]); break;
                 }
             }

@@ -86,7 +86,10 @@ namespace ExcelHost
                 if (validos.Count > 1 && _respostas.Count > 0)
                 {
                     var r = _respostas.Dequeue();
-                    alvo = validos.FirstOrDefault(b => b.DialogResult == r) ?? alvo;
+                    // Mono's buttons don't carry their answer ("Yes" carries None, "No" Cancel): their Click handler (YesClick, NoClick...) gives it.
+                    var clique = typeof(Control).GetField("ClickEvent", BindingFlags.Static | BindingFlags.NonPublic)!.GetValue(null);
+                    var eventos = typeof(System.ComponentModel.Component).GetProperty("Events", Privado)!;
+                    alvo = validos.FirstOrDefault(b => string.Equals(((System.ComponentModel.EventHandlerList)eventos.GetValue(b))[clique]?.Method.Name, r + "Click", StringComparison.OrdinalIgnoreCase)) ?? alvo;
                 }
                 Clicar(f, alvo);
             }

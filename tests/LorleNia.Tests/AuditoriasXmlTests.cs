@@ -151,6 +151,7 @@ namespace LorleNia.Tests
             Assert.Equal("04", Celula(saidas, 4, 24));
             Assert.Equal(1.65, Celula(saidas, 4, 23));
             dynamic apu = wb.Worksheets["Apuração Indébito"];
+            Assert.Equal("Exclusão de ICMS/ICMS-ST Ret/DIFAL da base: NÃO", Celula(apu, 2, 1));   // answered No
             Assert.Equal("01/2024", Celula(apu, 5, 1));
             Assert.Equal(1.65, Celula(apu, 5, 6));
             Assert.Equal(7.6, Celula(apu, 5, 9));
