@@ -75,6 +75,8 @@ namespace ExcelHost
             if (faixas.Count == 0) saida.WriteLine("Nenhuma faixa de opções (ExcelRibbon) encontrada no suplemento.");
             foreach (var f in faixas) f.Listar(saida);
 
+            var anterior = SynchronizationContext.Current;
+            var contexto = new Contexto();
             foreach (var c in controles)
             {
                 int eq = c.IndexOf('=');
@@ -82,8 +84,11 @@ namespace ExcelHost
                 var faixa = faixas.FirstOrDefault(f => f.Tem(id));
                 if (faixa == null) { saida.WriteLine($"Controle não encontrado: {id}"); codigo = 1; continue; }
                 saida.WriteLine($"Clique: {id}");
+                SynchronizationContext.SetSynchronizationContext(contexto); // WinForms puts its own back whenever a control is made
                 if (eq > 0) faixa.Alterar(id, c.Substring(eq + 1)); else faixa.Clicar(id);
+                while (Volatile.Read(ref contexto.Abertas) > 0) { System.Windows.Forms.Application.DoEvents(); Thread.Sleep(10); }
             }
+            SynchronizationContext.SetSynchronizationContext(anterior);
 
             if (salvarEm != null)
             {
@@ -113,6 +118,18 @@ namespace ExcelHost
             usuario?.Dispose();
             licencas?.Dispose();
             return codigo;
+        }
+
+        // Excel stays open until an async void callback ends: such a callback reports OperationStarted/OperationCompleted
+        // to the context current when it is called, and its awaits come back to the host's thread through WinForms.
+        private sealed class Contexto : SynchronizationContext
+        {
+            private readonly System.Windows.Forms.WindowsFormsSynchronizationContext _winforms = new();
+            public int Abertas;
+            public override void Post(SendOrPostCallback d, object? state) => _winforms.Post(d, state);
+            public override void Send(SendOrPostCallback d, object? state) => _winforms.Send(d, state);
+            public override void OperationStarted() => Interlocked.Increment(ref Abertas);
+            public override void OperationCompleted() => Interlocked.Decrement(ref Abertas);
         }
     }
 }

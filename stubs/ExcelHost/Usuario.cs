@@ -115,13 +115,17 @@ namespace ExcelHost
 
         // The click runs on a timer of its own, not inside this timer's tick, so that a dialog it opens is answered too;
         // 'depois' runs once the click has returned (an accepted form counts as accepted only then).
-        private static void Clicar(Form f, Button? botao, Action? depois = null) =>
-            Depois(() =>
+        // A form shown from another thread (an async job's message box) is answered on its own thread.
+        private static void Clicar(Form f, Button? botao, Action? depois = null)
+        {
+            Action clique = () =>
             {
                 if (botao != null) botao.PerformClick();
                 else { f.DialogResult = DialogResult.Cancel; f.Close(); }
                 depois?.Invoke();
-            });
+            };
+            if (f.InvokeRequired) f.BeginInvoke(clique); else Depois(clique);
+        }
 
         private static void Depois(Action acao)
         {
