@@ -10,7 +10,7 @@ namespace LorleNia.EditorSPED
 {
     public partial class EditorSpedContribuicao
     {
-        private static Dictionary<string, string[]> ExtrairCamposDoManual(bool isFiscal = false)
+        internal static Dictionary<string, string[]> ExtrairCamposDoManual(bool isFiscal = false)
         {
 
             Dictionary<string, string[]> dicionario = new Dictionary<string, string[]>();

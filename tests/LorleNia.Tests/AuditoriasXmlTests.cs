@@ -49,7 +49,7 @@ namespace LorleNia.Tests
         [Fact]
         public void XmlNaoEscriturado_lista_as_notas_fora_do_SPED()
         {
-            string sped = Arquivo("sped.txt", S0000 + "|C001|0|\n" + C100(1, "0") + "|9999|5|\n");
+            string sped = Arquivo("sped.txt", S0000 + "|C001|0|\n" + C100(1, "0") + C100(502, "0") + "|C190|000|1102|18,00|100,00|100,00|18,00|0|0|0|0||\n" + C100(802, "1") + "|9999|8|\n");
             Nfe(1, Forn, Eu, ("P1", "22030000", "5102", 100, "00", 18, "01", 1.65, 7.6));
             Nfe(2, Forn, Eu, ("P2", "22030000", "5102", 50, "00", 18, "01", 1.65, 7.6));
             Nfe(3, Eu, Cli, ("P3", "22030000", "5102", 70, "00", 18, "01", 1.65, 7.6));
@@ -62,7 +62,11 @@ namespace LorleNia.Tests
             Assert.Null(Celula(wb.Worksheets["XML_Omitidos_Entradas"], 3, 1));
             Assert.Equal(Chave(3), Celula(wb.Worksheets["XML_Omitidos_Saidas"], 2, 1));
             Assert.Equal(70.0, Celula(wb.Worksheets["XML_Omitidos_Saidas"], 2, 27));
-            Assert.Contains(Usuario.Mensagens, m => m.Contains("Entradas Omitidas: 1") && m.Contains("Saídas Omitidas: 1"));
+            dynamic semXml = wb.Worksheets["SPED_Sem_XML"];   // notas 502 (by its C190) and 802 (by its C100) have no XML in the folder
+            Assert.Equal(new object[] { "NF-e", Chave(502), "SPED Sem XML Importado", "Entrada", 100.0, "1102" }, new[] { 1, 2, 3, 6, 7, 11 }.Select(c => Celula(semXml, 2, c)));
+            Assert.Equal(new object[] { Chave(802), "Saída", 100.0 }, new[] { 2, 6, 7 }.Select(c => Celula(semXml, 3, c)));
+            Assert.Null(Celula(semXml, 4, 2));
+            Assert.Contains(Usuario.Mensagens, m => m.Contains("Entradas Omitidas: 1") && m.Contains("Saídas Omitidas: 1") && m.Contains("Documentos do SPED sem XML: 2"));
         }
 
         const string S0000 = "|0000|017|0|01012024|31012024|EMPRESA TESTE|" + Eu + "||SP|111|3550308|||A|1|\n|0001|0|\n";

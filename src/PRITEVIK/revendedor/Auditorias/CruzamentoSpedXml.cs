@@ -21,6 +21,10 @@ namespace LorleNia.Auditorias
 
                 HashSet<string> chavesSped = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 HashSet<string> meusCnpjs = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                // Registros do SPED para listar também os documentos sem XML na pasta (C190/D190 ligados ao último C100/D100)
+                var camposSped = LorleNia.EditorSPED.EditorSpedContribuicao.ExtrairCamposDoManual(true);
+                var regsSped = new[] { "0150", "C100", "C190", "D100", "D190" }.ToDictionary(r => r, r => new List<Dictionary<string, string>>());
+                HashSet<string> chavesXml = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
                 using (OpenFileDialog ofdSped = new OpenFileDialog { Title = "Selecione o(s) arquivo(s) TXT do SPED Fiscal", Filter = "SPED Fiscal (*.txt)|*.txt", Multiselect = true })
                 {
@@ -35,6 +39,14 @@ namespace LorleNia.Auditorias
                                 string line;
                                 while ((line = sr.ReadLine()) != null)
                                 {
+                                    var campos = line.Split('|');
+                                    if (campos.Length > 2 && regsSped.TryGetValue(campos[1], out var regs))
+                                    {
+                                        var reg = camposSped[campos[1]].Zip(campos.Skip(1), (n, v) => new { n, v }).ToDictionary(x => x.n, x => x.v);
+                                        reg["ID_Registro"] = regs.Count.ToString();
+                                        if (campos[1].EndsWith("190")) reg["ID_Pai"] = (regsSped[campos[1][0] + "100"].Count - 1).ToString();
+                                        regs.Add(reg);
+                                    }
                                     if (line.StartsWith("|0000|"))
                                     {
                                         var parts = line.Split('|');
@@ -118,6 +130,7 @@ namespace LorleNia.Auditorias
                         {
                             string chave = cteInfNode.Attribute("Id")?.Value?.Replace("CTe", "")?.Trim() ?? "";
                             if (string.IsNullOrEmpty(chave) || chave.Length != 44) continue;
+                            chavesXml.Add(chave);
                             if (chavesSped.Contains(chave)) continue;
                             if (chavesCanceladasXml.Contains(chave)) { canceladasIgnoradas++; continue; }
 
@@ -210,6 +223,7 @@ namespace LorleNia.Auditorias
 
                         string nfeChave = infNFe.Attribute("Id")?.Value?.Replace("NFe", "")?.Trim() ?? "";
                         if (string.IsNullOrEmpty(nfeChave) || nfeChave.Length != 44) continue;
+                        chavesXml.Add(nfeChave);
                         if (chavesSped.Contains(nfeChave)) continue;
                         if (chavesCanceladasXml.Contains(nfeChave)) { canceladasIgnoradas++; continue; }
 
@@ -481,21 +495,25 @@ namespace LorleNia.Auditorias
                     catch (Exception ex) { LorleNia.Utils.Logger.LogError(ex, "Erro ao processar arquivo XML: " + xmlPath); }
                 }
 
+                var spedSemXml = ProcessarXmlNaoEscriturado(chavesXml.Select(c => new Dictionary<string, string> { ["Chave NFe"] = c }).ToList(), new List<Dictionary<string, string>>(),
+                    regsSped["C100"], regsSped["C190"], regsSped["D100"], regsSped["D190"], new List<Dictionary<string, string>>(), regsSped["0150"]);
+
                 bool temResultados = false;
                 object xl = ExcelDnaUtil.Application;
                 dynamic wb = null;
-                if (entradasOmitidas.Count > 1 || saidasOmitidas.Count > 1)
+                if (entradasOmitidas.Count > 1 || saidasOmitidas.Count > 1 || spedSemXml.Count > 0)
                     wb = ((dynamic)xl).Workbooks.Add();
 
                 if (entradasOmitidas.Count > 1) { temResultados = true; GerarAbaXML(wb, "XML_Omitidos_Entradas", entradasOmitidas); }
                 if (saidasOmitidas.Count > 1) { temResultados = true; GerarAbaXML(wb, "XML_Omitidos_Saidas", saidasOmitidas); }
+                if (spedSemXml.Count > 0) { temResultados = true; GerarRelatorioAuditoria(wb, spedSemXml, "SPED_Sem_XML"); }
 
                 if (wb != null)
                 {
                     try
                     {
                         ((dynamic)xl).DisplayAlerts = false;
-                        foreach (dynamic ws in wb.Worksheets) { if (ws.Name != "XML_Omitidos_Entradas" && ws.Name != "XML_Omitidos_Saidas") { if (wb.Worksheets.Count > 1) ws.Delete(); } }
+                        foreach (dynamic ws in wb.Worksheets) { if (ws.Name != "XML_Omitidos_Entradas" && ws.Name != "XML_Omitidos_Saidas" && ws.Name != "SPED_Sem_XML") { if (wb.Worksheets.Count > 1) ws.Delete(); } }
                         ((dynamic)xl).DisplayAlerts = true;
                     }
                     catch { }
@@ -504,7 +522,7 @@ namespace LorleNia.Auditorias
                 string msgCancelados = canceladasIgnoradas > 0 ? $"\n- Cancelados ignorados: {canceladasIgnoradas} XML(s)" : "";
                 string msgTerceiros  = outroTomadorIgnorado > 0 ? $"\n- CT-e de terceiros (não tomador) ignorados: {outroTomadorIgnorado} XML(s)" : "";
                 if (temResultados)
-                    MessageBox.Show($"Auditoria concluída!\n\nFaltantes no SPED:\n- Entradas Omitidas: {omititasEntrada} XML(s)\n- Saídas Omitidas: {omititasSaida} XML(s){msgCancelados}{msgTerceiros}", "LorleNia", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    MessageBox.Show($"Auditoria concluída!\n\nFaltantes no SPED:\n- Entradas Omitidas: {omititasEntrada} XML(s)\n- Saídas Omitidas: {omititasSaida} XML(s){msgCancelados}{msgTerceiros}\n\nFaltantes na pasta de XML:\n- Documentos do SPED sem XML: {spedSemXml.Select(l => l[1]).Distinct().Count()}", "LorleNia", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 else
                     MessageBox.Show("Parabéns! Todos os XMLs auditados constam no SPED Fiscal (ou não pertencem ao CNPJ do SPED)." + msgCancelados + msgTerceiros, "LorleNia", MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
