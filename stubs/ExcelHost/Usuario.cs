@@ -86,7 +86,10 @@ namespace ExcelHost
                 if (validos.Count > 1 && _respostas.Count > 0)
                 {
                     var r = _respostas.Dequeue();
-                    alvo = validos.FirstOrDefault(b => b.DialogResult == r) ?? alvo;
+                    // Mono's buttons don't carry their answer ("Yes" carries None, "No" Cancel): their Click handler (YesClick, NoClick...) gives it.
+                    var clique = typeof(Control).GetField("ClickEvent", BindingFlags.Static | BindingFlags.NonPublic)!.GetValue(null);
+                    var eventos = typeof(System.ComponentModel.Component).GetProperty("Events", Privado)!;
+                    alvo = validos.FirstOrDefault(b => string.Equals(((System.ComponentModel.EventHandlerList)eventos.GetValue(b))[clique]?.Method.Name, r + "Click", StringComparison.OrdinalIgnoreCase)) ?? alvo;
                 }
                 Clicar(f, alvo);
             }
@@ -106,18 +109,23 @@ namespace ExcelHost
                 }
                 _campos.Clear();
                 var aceitar = f.AcceptButton as Button ?? Todos(f).OfType<Button>().FirstOrDefault(b => b.DialogResult == DialogResult.OK);
-                _aceitos.Add(f);
-                Clicar(f, aceitar);
+                Clicar(f, aceitar, () => _aceitos.Add(f));
             }
         }
 
-        // The click runs on a timer of its own, not inside this timer's tick, so that a dialog it opens is answered too.
-        private static void Clicar(Form f, Button? botao) =>
-            Depois(() =>
+        // The click runs on a timer of its own, not inside this timer's tick, so that a dialog it opens is answered too;
+        // 'depois' runs once the click has returned (an accepted form counts as accepted only then).
+        // A form shown from another thread (an async job's message box) is answered on its own thread.
+        private static void Clicar(Form f, Button? botao, Action? depois = null)
+        {
+            Action clique = () =>
             {
                 if (botao != null) botao.PerformClick();
                 else { f.DialogResult = DialogResult.Cancel; f.Close(); }
-            });
+                depois?.Invoke();
+            };
+            if (f.InvokeRequired) f.BeginInvoke(clique); else Depois(clique);
+        }
 
         private static void Depois(Action acao)
         {
