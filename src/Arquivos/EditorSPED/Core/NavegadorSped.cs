@@ -45,7 +45,8 @@ namespace LorleNia.EditorSPED
         {
             if (val == null) return 0m;
             var s = val.ToString()?.Trim() ?? "";
-            if (decimal.TryParse(s, System.Globalization.NumberStyles.Any,
+            if ((s.Contains(',') || s.IndexOf('.') < 0 || s.IndexOf('.') != s.LastIndexOf('.'))
+                && decimal.TryParse(s, System.Globalization.NumberStyles.Any,
                 new System.Globalization.CultureInfo("pt-BR"), out var rbr)) return rbr;
             if (decimal.TryParse(s, System.Globalization.NumberStyles.Any,
                 System.Globalization.CultureInfo.InvariantCulture, out var riv)) return riv;
