@@ -11,7 +11,7 @@ namespace LorleNia.Auditorias
         {
             if (string.IsNullOrWhiteSpace(v)) return 0;
             v = v.Trim();
-            if (double.TryParse(v, out double a)) return a;
+            if (double.TryParse(v, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.CurrentCulture, out double a)) return a;
             if (double.TryParse(v.Replace(".", ","), out double b)) return b;
             if (double.TryParse(v.Replace(",", "."), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double c)) return c;
             return 0;
