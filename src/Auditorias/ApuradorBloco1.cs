@@ -324,7 +324,7 @@ namespace LorleNia.Auditorias
             if (string.IsNullOrEmpty(s)) return "";
 
             // Número serial do Excel (OADate)
-            if (double.TryParse(s, out double rawVal) && rawVal > 35000 && rawVal < 70000)
+            if (!s.StartsWith("0") && double.TryParse(s, out double rawVal) && rawVal > 35000 && rawVal < 70000)
             {
                 try
                 {
