@@ -1,6 +1,7 @@
 using ExcelDna.Integration;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Windows.Forms;
 using Microsoft.Data.Sqlite; 
 
@@ -56,8 +57,8 @@ namespace LorleNia.Auditorias
         private static double ParseDouble(string value)
         {
             if (string.IsNullOrWhiteSpace(value)) return 0;
-            if (double.TryParse(value.Replace(".", ","), out double d)) return d;
-            if (double.TryParse(value.Replace(",", "."), out double d2)) return d2;
+            if (double.TryParse(value.Replace(".", ","), NumberStyles.Float, CultureInfo.GetCultureInfo("pt-BR"), out double d)) return d;
+            if (double.TryParse(value.Replace(",", "."), NumberStyles.Float, CultureInfo.InvariantCulture, out double d2)) return d2;
             return 0;
         }
     }
