@@ -118,7 +118,7 @@ namespace LorleNia.Auditorias
                                 contaCod = GetSafe(matches, 37);
                                 bPis = ParseDouble(GetSafe(matches, 26));
                                 bCof = ParseDouble(GetSafe(matches, 32));
-                                if (bCof == 0) bCof = ParseDouble(GetSafe(matches, 31));
+                                if (bCof == 0) bCof = ParseDouble(GetSafe(matches, 7));
                                 break;
                             case "C175":
                                 contaCod = GetSafe(matches, 17);
@@ -145,25 +145,25 @@ namespace LorleNia.Auditorias
                                 contaCod = GetSafe(matches, 8);
                                 if (string.IsNullOrEmpty(contaCod)) contaCod = GetSafe(matches, 7);
                                 bPis = ParseDouble(GetSafe(matches, 5));
-                                if (bPis == 0) bPis = ParseDouble(GetSafe(matches, 4));
+                                if (bPis == 0) bPis = ParseDouble(GetSafe(matches, 3));
                                 break;
                             case "C505":
                                 contaCod = GetSafe(matches, 8);
                                 if (string.IsNullOrEmpty(contaCod)) contaCod = GetSafe(matches, 7);
                                 bCof = ParseDouble(GetSafe(matches, 5));
-                                if (bCof == 0) bCof = ParseDouble(GetSafe(matches, 4));
+                                if (bCof == 0) bCof = ParseDouble(GetSafe(matches, 3));
                                 break;
                             case "D101":
                                 contaCod = GetSafe(matches, 9);
                                 if (string.IsNullOrEmpty(contaCod)) contaCod = GetSafe(matches, 7);
                                 bPis = ParseDouble(GetSafe(matches, 6));
-                                if (bPis == 0) bPis = ParseDouble(GetSafe(matches, 4));
+                                if (bPis == 0) bPis = ParseDouble(GetSafe(matches, 3));
                                 break;
                             case "D105":
                                 contaCod = GetSafe(matches, 9);
                                 if (string.IsNullOrEmpty(contaCod)) contaCod = GetSafe(matches, 7);
                                 bCof = ParseDouble(GetSafe(matches, 6));
-                                if (bCof == 0) bCof = ParseDouble(GetSafe(matches, 4));
+                                if (bCof == 0) bCof = ParseDouble(GetSafe(matches, 3));
                                 break;
                             case "F100":
                                 contaCod = GetSafe(matches, 17);
