@@ -54,7 +54,7 @@ namespace LorleNia.Auditorias
             dynamic rng = ws.Range[ws.Cells[linha, 1], ws.Cells[linha, headers.Length]];
             rng.Font.Bold = true;
 
-            string fmt00 = "_-* #.##0,00_-;-* #.##0,00_-;_-* \"-\"??_-;_-@_-";
+            string fmt00 = "_-* #,##0.00_-;-* #,##0.00_-;_-* \"-\"??_-;_-@_-";
             for (int j = 0; j < headers.Length; j++)
                 if (dados.Count > 0 && dados[0].Length > j && dados[0][j] is double) ws.Columns[j + 1].NumberFormat = fmt00;
 
