@@ -65,7 +65,13 @@ namespace LorleNia.Auditorias
                         if (lr >= 2)
                         {
                             dynamic wr = ws.Range[ws.Cells[2, 2], ws.Cells[lr, 2]].Value;
-                            if (wr != null)
+                            long valUnico;
+                            if (wr != null && !(wr is object[,]))
+                            {
+                                if (long.TryParse(((object)wr).ToString(), out valUnico) && valUnico > maxNumLinha)
+                                    maxNumLinha = valUnico;
+                            }
+                            else if (wr != null)
                             {
                                 for (int r = 1; r <= wr.GetLength(0); r++)
                                 {
