@@ -22,7 +22,7 @@ namespace LorleNia.Auditorias
             if (formulaOuValor.StartsWith("=")) vlRender.Formula = formulaOuValor; else vlRender.Value = formulaOuValor;
             vlRender.Font.Name = "Segoe UI"; vlRender.Font.Size = 14; vlRender.Font.Bold = true; vlRender.Font.Color = corTextoVal;
             vlRender.Interior.Color = bg; vlRender.HorizontalAlignment = -4108; vlRender.VerticalAlignment = -4108;
-            if (isMoeda) vlRender.NumberFormat = "_-* #.##0,00_-;-* #.##0,00_-;_-* \"-\"??_-;_-@_-";
+            if (isMoeda) vlRender.NumberFormat = "_-* #,##0.00_-;-* #,##0.00_-;_-* \"-\"??_-;_-@_-";
             vlRender.Borders.Color = borda; vlRender.Borders.LineStyle = 1; ws.Range[rngVal].Rows[1].RowHeight = 28;
         }
     }
