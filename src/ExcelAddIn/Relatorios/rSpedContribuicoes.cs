@@ -55,7 +55,7 @@ namespace LorleNia.Relatorios
                             worksheet.Range[worksheet.Cells[linha, 1], worksheet.Cells[linha, cabecalhosM.Length]].Interior.Color = corZebra;
                         }
                     }
-                    worksheet.Cells[currentRow + lista.Count, 4].Formula = $"=SUM(D{linhaInicio}:D{linhaInicio + lista.Count - 1})";
+                    worksheet.Cells[currentRow + lista.Count, 5].Formula = $"=SUM(E{linhaInicio}:E{linhaInicio + lista.Count - 1})";
                     worksheet.Cells[currentRow + lista.Count, 6].Formula = $"=SUM(F{linhaInicio}:F{linhaInicio + lista.Count - 1})";
                     worksheet.Cells[currentRow + lista.Count, 7].Formula = $"=SUM(G{linhaInicio}:G{linhaInicio + lista.Count - 1})";
                     worksheet.Cells[currentRow + lista.Count, 8].Formula = $"=SUM(H{linhaInicio}:H{linhaInicio + lista.Count - 1})";
