@@ -37,8 +37,8 @@ namespace LorleNia.FuncUteis
 
         public static double ParseDouble(string value) {
             if (string.IsNullOrWhiteSpace(value)) return 0;
-            if (double.TryParse(value.Replace(".", ","), out double r)) return r;
-            if (double.TryParse(value.Replace(",", "."), out double r2)) return r2;
+            if (value.Contains(",") && double.TryParse(value.Replace(".", "").Replace(",", "."), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double r)) return r;
+            if (double.TryParse(value.Replace(",", "."), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double r2)) return r2;
             return 0;
         }
 
@@ -53,7 +53,7 @@ namespace LorleNia.FuncUteis
         public static double ParseDoubleSafe(string v)
         {
             if (string.IsNullOrWhiteSpace(v)) return 0;
-            if (double.TryParse(v.Replace(".", ","), out double res1)) return res1;
+            if (v.Contains(",") && double.TryParse(v.Replace(".", "").Replace(",", "."), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double res1)) return res1;
             if (double.TryParse(v.Replace(",", "."), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double res2)) return res2;
             return 0;
         }
