@@ -50,7 +50,7 @@ namespace LorleNia.Tests
         [Fact]
         public void Resumo_da_planilha_importada_mostra_M200_creditos_e_ajustes()
         {
-            Usuario.Arquivos(Arquivo("sped.txt", Sped));
+            Usuario.Arquivos(Arquivo("sped.txt", Sped), Arquivo("retificadora.txt", Sped.Replace("|0000|006|0|", "|0000|006|1|")));   // same CNPJ and period twice
             EditorSpedContribuicao.ExecutarImportacao();
             rSpedContribuicoes.ExecutarImportacao();
 
@@ -62,7 +62,8 @@ namespace LorleNia.Tests
             Assert.Equal(152.0, Celula(ws, 5, 7));  // card crédito COFINS disponível (M500)
             var texto = string.Join("|", Enumerable.Range(1, 60).Select(r => $"{Celula(ws, r, 1)};{Celula(ws, r, 2)};{Celula(ws, r, 4)};{Celula(ws, r, 8)}"));
             Assert.Contains("1;50;0;33", texto);             // M105: nat. 01, CST 50, alíquota do M100 1,65 -> 33,00
-            Assert.Contains("1;6;5;", texto);                // M110: ajuste de 5,00
+            Assert.Contains("1;06;5;", texto);               // M110: ajuste de 5,00
+            Assert.Equal("12345678000195_01012024-3101(2)", App.ActiveWorkbook.Worksheets[2].Name);
             Assert.Contains("Regime de apuração;Não Cumulativo", texto);   // 0110
             Assert.Contains("Valor apurado para recolhimento (TOTAL LÍQUIDO);49,5", texto);
             Assert.Contains("Relatório de Apuração PIS/COFINS gerado com sucesso!", Usuario.Mensagens.Last());

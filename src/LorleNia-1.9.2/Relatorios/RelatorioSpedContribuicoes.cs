@@ -15,7 +15,8 @@ namespace LorleNia.Relatorios
 
             dynamic workbook = workbooks.Add();
             bool isFirst = true;
-            string nFormat = "_-* #.##0,00_-;-* #.##0,00_-;_-* \"-\"??_-;_-@_-";
+            string nFormat = "_-* #,##0.00_-;-* #,##0.00_-;_-* \"-\"??_-;_-@_-";
+            var nomesUsados = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
             foreach (var regra in listDados)
             {
@@ -41,6 +42,14 @@ namespace LorleNia.Relatorios
                 
                 // Excel sheet names can not exceed 31 characters
                 if (nomeAba.Length > 31) nomeAba = nomeAba.Substring(0, 31);
+
+                string nomeBase = nomeAba;
+                int sufixo = 2;
+                while (!nomesUsados.Add(nomeAba))
+                {
+                    string suf = "(" + sufixo++ + ")";
+                    nomeAba = (nomeBase.Length + suf.Length > 31 ? nomeBase.Substring(0, 31 - suf.Length) : nomeBase) + suf;
+                }
                 
                 sheet.Name = nomeAba;
 
@@ -183,7 +192,7 @@ namespace LorleNia.Relatorios
                     foreach (var it in listItens)
                     {
                         sheet.Cells[currentRow, 1] = it.NatBcCred;
-                        sheet.Cells[currentRow, 2] = it.Cst;
+                        sheet.Cells[currentRow, 2] = "'" + it.Cst;
                         sheet.Cells[currentRow, 3] = it.VlBcTot.ToString("N2");
                         sheet.Cells[currentRow, 4] = it.VlBcCump.ToString("N2");
                         sheet.Cells[currentRow, 5] = it.VlBcNaoCum.ToString("N2");
@@ -242,8 +251,8 @@ namespace LorleNia.Relatorios
                     foreach (var it in listItens)
                     {
                         sheet.Cells[currentRow, 1] = it.IndAj;
-                        sheet.Cells[currentRow, 2] = it.CodAj;
-                        sheet.Cells[currentRow, 3] = it.NumDoc ?? "";
+                        sheet.Cells[currentRow, 2] = "'" + it.CodAj;
+                        sheet.Cells[currentRow, 3] = "'" + (it.NumDoc ?? "");
                         sheet.Cells[currentRow, 4] = it.VlAj.ToString("N2");
                         sheet.Cells[currentRow, 9] = it.DescrAj ?? "";
 
