@@ -26,7 +26,7 @@ namespace LorleNia.Auditorias
 
                 if (lastRowD100 < 2) return;
 
-                object[,] dadosD100 = wsAtivo.Range[wsAtivo.Cells[1, 1], wsAtivo.Cells[lastRowD100, lastColD100]].Value;
+                object[,] dadosD100 = wsAtivo.Range[wsAtivo.Cells[1, 1], wsAtivo.Cells[lastRowD100, Math.Max(lastColD100, 37)]].Value;
 
                 // 1. Extrair o Código do Registro Pai (0150) mapeando a aba Reg_0100
                 Dictionary<string, string> mapaCodReg_0150 = new Dictionary<string, string>();
