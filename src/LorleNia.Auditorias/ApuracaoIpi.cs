@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Windows.Forms;
 using Microsoft.Data.Sqlite;
 using ExcelDna.Integration;
@@ -24,11 +25,13 @@ namespace LorleNia.Auditorias
             public double VlIpi { get; set; }
         }
 
-        // Troca ponto por vírgula antes de converter o valor para double
+        // Aceita ponto ou vírgula decimal (com pontos de milhar) e converte o valor para double
         private static double ConverterParaDouble(object val)
         {
             if (val == null) return 0;
-            if (double.TryParse(val.ToString().Replace(".", ","), out double res)) return res;
+            string s = Convert.ToString(val, CultureInfo.InvariantCulture);
+            if (s.Contains(",")) s = s.Replace(".", "").Replace(",", ".");
+            if (double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out double res)) return res;
             return 0;
         }
 
