@@ -64,6 +64,7 @@ namespace LorleNia.Auditorias
                 string currentDtIni = "";
                 string currentDtFin = "";
                 string currentMesAno = "";
+                PlanoContaItem? contaAtual = null;
 
                 using (var sr = new StreamReader(arq, enc1252))
                 {
@@ -106,11 +107,12 @@ namespace LorleNia.Auditorias
                                     Descricao = nome
                                 };
                             }
+                            contaAtual = string.IsNullOrEmpty(codCta) ? null : cadastroContas[codCta];
                         }
                         else if (reg == "I051")
                         {
-                            var lastCta = cadastroContas.LastOrDefault();
-                            if (lastCta.Value != null)
+                            var lastCta = contaAtual;
+                            if (lastCta != null)
                             {
                                 string codCta = "";
                                 for (int k = cols.Length - 1; k >= 2; k--)
@@ -124,10 +126,10 @@ namespace LorleNia.Auditorias
 
                                 if (!string.IsNullOrEmpty(codCta))
                                 {
-                                    if (string.IsNullOrEmpty(lastCta.Value.ContaReferencial))
-                                        lastCta.Value.ContaReferencial = codCta;
-                                    else if (!lastCta.Value.ContaReferencial.Contains(codCta))
-                                        lastCta.Value.ContaReferencial += " / " + codCta;
+                                    if (string.IsNullOrEmpty(lastCta.ContaReferencial))
+                                        lastCta.ContaReferencial = codCta;
+                                    else if (!lastCta.ContaReferencial.Contains(codCta))
+                                        lastCta.ContaReferencial += " / " + codCta;
                                 }
                             }
                         }

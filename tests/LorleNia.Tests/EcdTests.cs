@@ -105,6 +105,18 @@ namespace LorleNia.Tests
         }
 
         [Fact]
+        public void BalanceteMensal_de_dois_arquivos_liga_cada_I051_a_sua_conta()
+        {
+            Usuario.Arquivos(ArquivoEcd(), Arquivo("ecd2028.txt", Ecd.Replace("2024", "2028")));
+            BalanceteMensalECD.ExecutarLicenciado();
+
+            object[,] d = Dados(App.ActiveWorkbook.Worksheets["Balancete Mensal ECD"]);
+            var referencial = Enumerable.Range(8, d.GetLength(0) - 7).ToLookup(r => (string)d[r, 2], r => d[r, 7] as string ?? "");
+            Assert.All(referencial["1.1.2"], v => Assert.Equal("1.01.03.01", v));
+            Assert.All(referencial["4.1"], v => Assert.Equal("", v));   // the second file's I051 is 1.1.2's, not the first file's last account
+        }
+
+        [Fact]
         public void Diario_lista_as_partidas_em_ordem_com_historico_padrao_e_quadro_do_declarante()
         {
             Usuario.Arquivos(ArquivoEcd());
