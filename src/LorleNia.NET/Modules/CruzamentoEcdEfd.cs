@@ -85,8 +85,8 @@ namespace LorleNia.Auditorias
             headerRange.Font.Color = branco;
             headerRange.VerticalAlignment = -4108;
 
-            ws.Columns[3].NumberFormat = "dd/mm/aaaa";
-            ws.Columns[5].NumberFormat = "_-* #.##0,00_-;-* #.##0,00_-;_-* \"-\"??_-;_-@_-";
+            ws.Columns[3].NumberFormat = "dd/mm/yyyy";
+            ws.Columns[5].NumberFormat = "_-* #,##0.00_-;-* #,##0.00_-;_-* \"-\"??_-;_-@_-";
 
             if (k > 0)
             {
