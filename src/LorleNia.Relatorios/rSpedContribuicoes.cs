@@ -128,7 +128,8 @@ namespace LorleNia.Relatorios
 
             if (sectionData.Count > 0)
             {
-                int idxM510 = indexM100Rel + 1;
+                int idxM510 = idxM110;
+                while (idxM510 < linhas.Length && !linhas[idxM510].Trim().StartsWith("|M510|")) idxM510++;
                 while (idxM510 < linhas.Length && linhas[idxM510].Trim().StartsWith("|M510|"))
                 {
                     var split = linhas[idxM510].Split('|');
