@@ -160,6 +160,19 @@ namespace LorleNia.Tests
         }
 
         [Fact]
+        public void Bloco_M_reducao_maior_que_o_credito_do_primeiro_grupo_abate_o_seguinte()
+        {
+            string c170 = "|C170|1|P1||10|UN|1000,00|0|0|000|1102||1000,00|18,00|180,00|0|0|0|0|||0|0|0|50|1000,00|1,6500|||16,50|50|1000,00|7,6000|||76,00|1.1.01|\n";
+            Usuario.Arquivos(Arquivo("sped.txt", Sped.Replace(c170, c170 + c170.Replace("|C170|1|", "|C170|2|").Replace("|1,6500|||16,50|", "|0,6500|||6,50|"))
+                .Replace("|M110|1|10,00|", "|M110|0|20,00|")));   // a second credit group at 0,65 and a redução of 20,00
+            EditorSpedContribuicao.ExecutarImportacao();
+            ApuradorBlocoM.ExecutarApuracaoLicenciado();
+
+            object[,] m100 = Reg("Reg_M100");
+            Assert.Equal(new[] { "16,50", "16,50", "0,00", "6,50", "3,50", "3,00" }, new[] { 2, 3 }.SelectMany(r => new[] { 11, 13, 15 }.Select(c => Txt(m100[r, c]))));
+        }
+
+        [Fact]
         public void Bloco_1_leva_o_saldo_do_M100_e_M500_ao_1100_e_1500()
         {
             Importar();

@@ -112,9 +112,10 @@ namespace LorleNia.Auditorias
                 double baseG = Math.Round(g.Value.Sum(x => x.Base), 2);
                 double credG = aliq > 0 ? Math.Round(baseG * aliq / 100.0, 2) : Math.Round(g.Value.Sum(x => x.Credito), 2);
 
-                // Apura Redução/Exportação (somente no primeiro grupo para não duplicar o rateio macro)
+                // Apura Redução/Exportação (acréscimo somente no primeiro grupo; redução excedente segue para os grupos seguintes)
                 double deducao = isFirstGroup ? deducaoTotalRateada : 0;
-                double exportacao = isFirstGroup ? exportacaoTotalRateada : 0;
+                double exportacao = Math.Max(0.0, Math.Min(exportacaoTotalRateada, Math.Round(credG + deducao, 2)));
+                exportacaoTotalRateada = Math.Round(exportacaoTotalRateada - exportacao, 2);
                 isFirstGroup = false;
 
                 // Líquido deste bloco não pode ser negativo
