@@ -257,8 +257,8 @@ namespace LorleNia.Auditorias
                 if (indOper == "1" && codSit != "02" && codSit != "03" && codSit != "04" && codSit != "05")
                 {
                     notasSaida++;
-                    totICMS += ParseDecBR(vals[i, 25]?.ToString());
-                    totST += ParseDecBR(vals[i, 27]?.ToString());
+                    totICMS += ParseDecBR(Convert.ToString(vals[i, 25], new CultureInfo("pt-BR")));
+                    totST += ParseDecBR(Convert.ToString(vals[i, 27], new CultureInfo("pt-BR")));
                 }
             }
 
@@ -275,8 +275,8 @@ namespace LorleNia.Auditorias
                         object[,] vD = wsD.Range[wsD.Cells[1, 1], wsD.Cells[lastD, lastC]].Value;
                         for (int i = 2; i <= lastD; i++)
                         {
-                            totDIFAL += ParseDecBR(vD[i, 5]?.ToString());
-                            totDIFAL += ParseDecBR(vD[i, 6]?.ToString());
+                            totDIFAL += ParseDecBR(Convert.ToString(vD[i, 5], new CultureInfo("pt-BR")));
+                            totDIFAL += ParseDecBR(Convert.ToString(vD[i, 6], new CultureInfo("pt-BR")));
                         }
                     }
                 }
