@@ -140,7 +140,7 @@ namespace LorleNia.Auditorias
                 dynamic valuesRange = wsDados.Range[wsDados.Cells[2, startColNum + 3], wsDados.Cells[lastRow, totalColunasFinais]];
                 cstRange.NumberFormat = "@";
                 aliqRange.NumberFormat = "0.00";
-                valuesRange.NumberFormat = "_-* #.##0,00_-;-* #.##0,00_-;_-* \"-\"??_-;_-@_-";
+                valuesRange.NumberFormat = "_-* #,##0.00_-;-* #,##0.00_-;_-* \"-\"??_-;_-@_-";
 
                 // Cabeçalho dos Resultados
                 dynamic newHeaders_Range = wsDados.Range[wsDados.Cells[1, startColNum], wsDados.Cells[1, totalColunasFinais]];
