@@ -240,6 +240,7 @@ namespace LorleNia.Auditorias
                         Data = dtEmi,
                         NF = num,
                         ChaveAcesso = chave,
+                        CNPJ_Matriz = cnpjMatriz,
                         CNPJ = part.CNPJ,
                         Nome = part.Nome,
                         Valor = dtEnt
