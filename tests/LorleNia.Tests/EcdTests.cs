@@ -67,6 +67,7 @@ namespace LorleNia.Tests
                 Enumerable.Range(1, 8).Select(c => d[Achar(d, 1, "1.1.2"), c]));
             Assert.Equal("Sintética", d[Achar(d, 1, "4"), 4]);
             Assert.Equal(7, Enumerable.Range(8, d.GetLength(0) - 7).Count(r => d[r, 1] != null));
+            Assert.Equal(1.0, d[5, 7]);   // card COM CTA REFERENCIAL: only 1.1.2 has an I051
         }
 
         [Fact]

@@ -72,7 +72,7 @@ namespace LorleNia.Auditorias
                 dados[i, 3] = contas[i].Tipo;
                 dados[i, 4] = contas[i].DescricaoNatureza;
                 dados[i, 5] = contas[i].Descricao;
-                dados[i, 6] = "'" + contas[i].ContaReferencial;
+                dados[i, 6] = string.IsNullOrEmpty(contas[i].ContaReferencial) ? null : "'" + contas[i].ContaReferencial;
                 dados[i, 7] = contas[i].DataInclusaoAlteracao;
             }
 
