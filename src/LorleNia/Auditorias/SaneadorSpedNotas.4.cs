@@ -22,8 +22,8 @@ namespace LorleNia.Auditorias
 
                 for (int r = 2; r <= ul; r++)
                 {
-                    string numDoc = dI.GetLength(1) >= 1 ? dI[r, 1]?.ToString() : "";
-                    string codItem = dI.GetLength(1) >= 3 ? dI[r, 3]?.ToString() : "";
+                    string numDoc = dI.GetLength(1) >= 1 ? dI[r, 1]?.ToString() ?? "" : "";
+                    string codItem = dI.GetLength(1) >= 3 ? dI[r, 3]?.ToString() ?? "" : "";
 
                     if (indOperDict != null && (!indOperDict.ContainsKey(codItem) || indOperDict[codItem] != "1"))
                         continue;
