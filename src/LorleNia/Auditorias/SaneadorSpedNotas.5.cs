@@ -10,10 +10,11 @@ namespace LorleNia.Auditorias
     {
         private static void ReescreverBlocosM(object wbAtivo, string sheetM400, string sheetM410, string tipoM400, string tipoM410, Dictionary<string, Dictionary<string, double>> sumDict, Dictionary<string, string> dictNatRec, Dictionary<string, string> m001Dict)
         {
+            dynamic s400 = null, s410 = null;
             try
             {
-                dynamic s400 = ((dynamic)wbAtivo).Sheets[sheetM400];
-                dynamic s410 = ((dynamic)wbAtivo).Sheets[sheetM410];
+                s400 = ((dynamic)wbAtivo).Sheets[sheetM400];
+                s410 = ((dynamic)wbAtivo).Sheets[sheetM410];
 
                 if ((bool)((dynamic)s400.UsedRange.Rows.Count > 1))
                 {
@@ -75,6 +76,7 @@ namespace LorleNia.Auditorias
             }
             catch
             {
+                if (s410 != null) throw;
             }
         }
     }
