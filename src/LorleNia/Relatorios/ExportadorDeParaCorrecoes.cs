@@ -75,7 +75,7 @@ namespace LorleNia.Relatorios
         private static string FormatNum(string val)
         {
             if (string.IsNullOrWhiteSpace(val)) return "0";
-            if (double.TryParse(val.Replace(".", ","), out double d1)) return d1.ToString("0.####");
+            if (double.TryParse(val.Replace(".", ","), System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.GetCultureInfo("pt-BR"), out double d1)) return d1.ToString("0.####");
             if (double.TryParse(val, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double d2)) return d2.ToString("0.####");
             return val.Trim();
         }
