@@ -76,12 +76,12 @@ namespace LorleNia.Relatorios
                 string f150_VL_ALIQ_NAO_ZERO = tF150Cols >= 8 ? (f150Data[i, 8]?.ToString() ?? "") : "";
                 
                 string f150_CST_PIS = tF150Cols >= 10 ? (f150Data[i, 10]?.ToString() ?? "") : "";
-                string f150_VL_BC_PIS = tF150Cols >= 8 ? (f150Data[i, 8]?.ToString() ?? "") : "";
+                string f150_VL_BC_PIS = tF150Cols >= 9 ? (f150Data[i, 9]?.ToString() ?? "") : "";
                 
                 string f150_ALIQ_PIS = tF150Cols >= 11 ? (f150Data[i, 11]?.ToString() ?? "") : "";
                 string f150_VL_PIS = tF150Cols >= 12 ? (f150Data[i, 12]?.ToString() ?? "") : "";
                 string f150_CST_COFINS = tF150Cols >= 13 ? (f150Data[i, 13]?.ToString() ?? "") : "";
-                string f150_VL_BC_COFINS = tF150Cols >= 8 ? (f150Data[i, 8]?.ToString() ?? "") : "";
+                string f150_VL_BC_COFINS = tF150Cols >= 9 ? (f150Data[i, 9]?.ToString() ?? "") : "";
                 
                 string f150_ALIQ_COFINS = tF150Cols >= 14 ? (f150Data[i, 14]?.ToString() ?? "") : "";
                 string f150_VL_COFINS = tF150Cols >= 15 ? (f150Data[i, 15]?.ToString() ?? "") : "";
