@@ -1,5 +1,6 @@
 using Microsoft.Data.Sqlite;
 using System;
+using System.Globalization;
 using System.Windows.Forms;
 
 namespace LorleNia.Relatorios
@@ -75,7 +76,7 @@ namespace LorleNia.Relatorios
             if (string.IsNullOrWhiteSpace(value))
                 return 0;
 
-            if (double.TryParse(value.Replace(".", ","), out double result))
+            if (double.TryParse(value.Replace(",", "."), NumberStyles.Float, CultureInfo.InvariantCulture, out double result))
                 return result;
 
             if (double.TryParse(value.Replace(",", "."), out double result2))
