@@ -25,18 +25,20 @@ namespace LorleNia.Utils
             app.ScreenUpdating = false;
             try
             {
+                dynamic? novaAba = null;
                 foreach (dynamic w in workbook.Worksheets)
                 {
                     if (w.Name == nomeAba)
                     {
+                        if ((int)workbook.Worksheets.Count == 1) novaAba = workbook.Worksheets.Add();
                         app.DisplayAlerts = false;
-                        w.Delete();
-                        app.DisplayAlerts = true;
+                        try { w.Delete(); }
+                        finally { app.DisplayAlerts = true; }
                         break;
                     }
                 }
 
-                dynamic ws = workbook.Worksheets.Add();
+                dynamic ws = novaAba ?? workbook.Worksheets.Add();
                 ws.Name = nomeAba;
                 try { ws.Tab.Color = CorVerdeEscuro; } catch { }
 
