@@ -59,7 +59,7 @@ namespace LorleNia.ImportadorXML
         private static HashSet<string> LerChavesExistentesEventos()
         {
             var chaves = new HashSet<string>();
-            object[,] dados = ObterDadosAba(ExcelDnaUtil.Application.ActiveWorkbook, "ImpEventos");
+            object[,] dados = ObterDadosAba(((dynamic)ExcelDnaUtil.Application).ActiveWorkbook, "ImpEventos");
             if (dados != null)
                 for (int r = 2; r <= dados.GetLength(0); r++)
                     chaves.Add(dados[r, 1] + "_" + dados[r, 3] + "_" + dados[r, 5]);
