@@ -26,7 +26,7 @@ namespace LorleNia.Auditorias
 
                 for (int r = 2; r <= lastRow; r++)
                 {
-                    string cfop = data.GetLength(1) >= 7 ? data[r, 7]?.ToString()?.Trim() ?? "" : "";
+                    string cfop = data.GetLength(1) >= 9 ? data[r, 9]?.ToString()?.Trim() ?? "" : "";
                     if (!string.IsNullOrEmpty(cfop))
                     {
                         regras.Add(new RegraTributaria
