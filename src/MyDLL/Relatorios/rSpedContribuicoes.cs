@@ -21,7 +21,7 @@ namespace LorleNia.Relatorios
             val.Interior.Color = bg; val.HorizontalAlignment = -4108; val.VerticalAlignment = -4108; val.Borders.Color = borda; val.Borders.LineStyle = 1;
             
             if (isMoeda) {
-                val.NumberFormat = "_-* #.##0,00_-;-* #.##0,00_-;_-* \"-\"??_-;_-@_-";
+                val.NumberFormat = "_-* #,##0.00_-;-* #,##0.00_-;_-* \"-\"??_-;_-@_-";
             }
             ws.Range[rngVal].Rows[1].RowHeight = 28;
         }
