@@ -473,6 +473,8 @@ namespace LorleNia.Relatorios
 
                         ChaveAcesso = chvNfe,
 
+                        CNPJ_Matriz = cnpjMatriz,
+
                         CNPJ = part.CNPJ,
 
                         Nome = part.Nome,
