@@ -21,7 +21,7 @@ namespace LorleNia.Relatorios
             if (formulaOuValor.StartsWith("=")) wsRange2.Formula = formulaOuValor; else wsRange2.Value = formulaOuValor;
             wsRange2.Font.Name = "Segoe UI"; wsRange2.Font.Size = 14; wsRange2.Font.Bold = true; wsRange2.Font.Color = corTextoVal;
             wsRange2.Interior.Color = bg; wsRange2.HorizontalAlignment = -4108; wsRange2.VerticalAlignment = -4108;
-            if (isMoeda) wsRange2.NumberFormat = "_-* #.##0,00_-;-* #.##0,00_-;_-* \"-\"??_-;_-@_-";
+            if (isMoeda) wsRange2.NumberFormat = "_-* #,##0.00_-;-* #,##0.00_-;_-* \"-\"??_-;_-@_-";
             wsRange2.Borders.Color = borda; wsRange2.Borders.LineStyle = 1;
             ws.Range[rngVal].Rows[1].RowHeight = 28;
         }
