@@ -46,7 +46,7 @@ namespace LorleNia.Relatorios
                 {
                     string codCont = m100.GetLength(1) >= 2 ? m100[r, 2]?.ToString() ?? "" : "";
                     double aliquota = m100.GetLength(1) >= 8 ? ParseDouble(m100[r, 8]?.ToString()) : 0;
-                    if (!string.IsNullOrEmpty(codCont)) aliqPis[codCont] = aliquota;
+                    if (!string.IsNullOrEmpty(codCont)) aliqPis[(m100[r, 1]?.ToString() ?? "Geral") + "|" + codCont] = aliquota;
                     string arq = m100[r, 1]?.ToString() ?? "Geral";
                     if (!registros.ContainsKey(arq)) registros[arq] = new SpedContribuicoesData { Arquivo = arq };
                     registros[arq].ValorCredPisM100 += m100.GetLength(1) >= 15 ? ParseDouble(m100[r, 15]?.ToString()) : 0; // VL_CRED_DISP
@@ -58,7 +58,7 @@ namespace LorleNia.Relatorios
                 {
                     string codCont = m500.GetLength(1) >= 2 ? m500[r, 2]?.ToString() ?? "" : "";
                     double aliquota = m500.GetLength(1) >= 8 ? ParseDouble(m500[r, 8]?.ToString()) : 0;
-                    if (!string.IsNullOrEmpty(codCont)) aliqCofins[codCont] = aliquota;
+                    if (!string.IsNullOrEmpty(codCont)) aliqCofins[(m500[r, 1]?.ToString() ?? "Geral") + "|" + codCont] = aliquota;
                     string arq = m500[r, 1]?.ToString() ?? "Geral";
                     if (!registros.ContainsKey(arq)) registros[arq] = new SpedContribuicoesData { Arquivo = arq };
                     registros[arq].ValorCredCofinsM500 += m500.GetLength(1) >= 15 ? ParseDouble(m500[r, 15]?.ToString()) : 0; // VL_CRED_DISP
@@ -98,7 +98,7 @@ namespace LorleNia.Relatorios
                     string arq = m105.GetLength(1) >= 1 ? m105[r, 1]?.ToString() ?? "Geral" : "Geral";
                     if (!registros.ContainsKey(arq)) registros[arq] = new SpedContribuicoesData { Arquivo = arq };
                     string codCont = m105.GetLength(1) >= 3 ? m105[r, 3]?.ToString() ?? "" : "";
-                    double aliq = aliqPis.ContainsKey(codCont) ? aliqPis[codCont] : 0;
+                    double aliq = aliqPis.ContainsKey(arq + "|" + codCont) ? aliqPis[arq + "|" + codCont] : 0;
                     
                     double vlBc = m105.GetLength(1) >= 10 ? ParseDouble(m105[r, 10]?.ToString()) : 0;
 
@@ -137,7 +137,7 @@ namespace LorleNia.Relatorios
                     string arq = m505.GetLength(1) >= 1 ? m505[r, 1]?.ToString() ?? "Geral" : "Geral";
                     if (!registros.ContainsKey(arq)) registros[arq] = new SpedContribuicoesData { Arquivo = arq };
                     string codCont = m505.GetLength(1) >= 3 ? m505[r, 3]?.ToString() ?? "" : "";
-                    double aliq = aliqCofins.ContainsKey(codCont) ? aliqCofins[codCont] : 0;
+                    double aliq = aliqCofins.ContainsKey(arq + "|" + codCont) ? aliqCofins[arq + "|" + codCont] : 0;
 
                     double vlBc = m505.GetLength(1) >= 10 ? ParseDouble(m505[r, 10]?.ToString()) : 0;
 
