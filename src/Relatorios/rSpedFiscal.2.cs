@@ -12,6 +12,7 @@ namespace LorleNia.Relatorios
         {
             dynamic workbook = ExcelDnaUtil.Application.Workbooks.Add();
             bool isFirst = true;
+            var nomesUsados = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
             foreach (var d in listDados)
             {
@@ -22,6 +23,8 @@ namespace LorleNia.Relatorios
                 string nomeAba = $"{Digitos(d.CNPJ)}_{Digitos(d.DataInicio)}-{Digitos(d.DataFim)}";
                 if (nomeAba.Trim() == "_-") nomeAba = "Resumo (" + d.Arquivo + ")";
                 if (nomeAba.Length > 31) nomeAba = nomeAba.Substring(0, 31);
+                string nomeBase = nomeAba;
+                for (int n = 2; !nomesUsados.Add(nomeAba); n++) { string suf = $" ({n})"; nomeAba = (nomeBase.Length + suf.Length > 31 ? nomeBase.Substring(0, 31 - suf.Length) : nomeBase) + suf; }
                 sheet.Name = nomeAba;
                 try { sheet.Tab.Color = EstiloRelatorioDorririo.CorVerdeEscuro; } catch { }
 
