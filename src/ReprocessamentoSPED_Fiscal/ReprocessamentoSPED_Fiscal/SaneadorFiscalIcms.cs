@@ -129,6 +129,7 @@ namespace LorleNia.ReprocessamentoSPED_Fiscal
                 excelApp.StatusBar = "Regravando C190...";
 
                 var dadosC190Ext = ObterDadosAba(wsC190);
+                if (dadosC190Ext == null) { try { dadosC190Ext = (object[,])wsC190.UsedRange.Value2; } catch { } }
                 var mapC190 = ObterMapaColunas(dadosC190Ext);
 
                 List<object[]> c190MantidosRaw = new List<object[]>();
