@@ -14,7 +14,7 @@ namespace LorleNia.Auditorias
                 for (int i = 2; i <= lastRow; i++)
                 {
                     string ind_emit = val.GetLength(1) >= 1 ? val[i, 1]?.ToString() : "";
-                    string cod_part = val.GetLength(1) >= 3 ? val[i, 3]?.ToString() : "";
+                    string cod_part = val.GetLength(1) >= 3 ? val[i, 3]?.ToString() ?? "" : "";
                     if (indOperDict == null || (indOperDict.ContainsKey(cod_part) && indOperDict[cod_part] == "1"))
                     {
                         double vl = ParseDoubleSafe(val.GetLength(1) >= colVl ? val[i, colVl]?.ToString() : "");
