@@ -71,8 +71,8 @@ namespace LorleNia.PerDcomp
         private static double ParseDouble(string val)
         {
             if (string.IsNullOrWhiteSpace(val)) return 0;
-            if (double.TryParse(val, out double d)) return d;
-            if (double.TryParse(val.Replace(",", "."), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out d)) return d;
+            if (double.TryParse(val.Replace(",", "."), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double d)) return d;
+            if (double.TryParse(val, out d)) return d;
             return 0;
         }
 
