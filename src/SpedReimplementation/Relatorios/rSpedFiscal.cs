@@ -36,7 +36,7 @@ namespace LorleNia.Relatorios
             val.HorizontalAlignment = -4108;
             val.VerticalAlignment = -4108;
 
-            if (isMoeda) val.NumberFormat = "_-* #.##0,00_-;-* #.##0,00_-;_-* \"-\"??_-;_-@_-";
+            if (isMoeda) val.NumberFormat = "_-* #,##0.00_-;-* #,##0.00_-;_-* \"-\"??_-;_-@_-";
 
             val.Borders.Color = borda;
             val.Borders.LineStyle = 1;
