@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using ExcelDna.Integration;
 
 namespace LorleNia.Auditorias
@@ -112,7 +113,7 @@ namespace LorleNia.Auditorias
         private static double ParseDoubleSafe(string v)
         {
             if (string.IsNullOrWhiteSpace(v)) return 0;
-            if (double.TryParse(v.Replace(".", ","), out double result)) return result;
+            if (double.TryParse(v.Replace(",", "."), NumberStyles.Float, CultureInfo.InvariantCulture, out double result)) return result;
             if (double.TryParse(v.Replace(",", "."), out result)) return result;
             return 0;
         }
