@@ -183,6 +183,7 @@ namespace LorleNia.Auditorias
             }
             catch (Exception ex)
             {
+                ((dynamic)ExcelDnaUtil.Application).ScreenUpdating = true;
                 Logger.LogError(ex, "Erro na Injeção do F100.");
                 MessageBox.Show("Ocorreu um erro ao injetar: " + ex.Message, "Erro", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
