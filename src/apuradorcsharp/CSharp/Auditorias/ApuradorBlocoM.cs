@@ -41,9 +41,10 @@ namespace LorleNia.Auditorias
         {
             if (string.IsNullOrWhiteSpace(v)) return 0;
             v = v.Trim();
-            if (double.TryParse(v, out var n)) return n;
-            if (double.TryParse(v.Replace(".", ","), out n)) return n;
+            if (double.TryParse(v, NumberStyles.Float, CultureInfo.CurrentCulture, out var n)) return n;
+            if (double.TryParse(v.Replace(".", ","), NumberStyles.Float, CultureInfo.CurrentCulture, out n)) return n;
             if (double.TryParse(v.Replace(",", "."), NumberStyles.Any, CultureInfo.InvariantCulture, out n)) return n;
+            if (double.TryParse(v, out n)) return n;
             return 0;
         }
 
