@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 
 namespace LorleNia.Auditorias
 {
@@ -9,7 +10,10 @@ namespace LorleNia.Auditorias
             if (string.IsNullOrWhiteSpace(value))
                 return 0;
 
-            if (double.TryParse(value.Replace(".", ","), out double d))
+            if (double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out double d))
+                return d;
+
+            if (double.TryParse(value, out d))
                 return d;
 
             return 0;
