@@ -37,7 +37,7 @@ namespace LorleNia.Auditorias
             cellVal.HorizontalAlignment = -4108; // Center
             cellVal.VerticalAlignment = -4108; // Center
             if (isMoeda) {
-                cellVal.NumberFormat = "_-* #.##0,00_-;-* #.##0,00_-;_-* \"-\"??_-;_-@_-";
+                cellVal.NumberFormat = "_-* #,##0.00_-;-* #,##0.00_-;_-* \"-\"??_-;_-@_-";
             }
             cellVal.Borders.Color = borda;
             cellVal.Borders.LineStyle = 1;
