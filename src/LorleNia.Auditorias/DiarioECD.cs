@@ -25,7 +25,7 @@ namespace LorleNia.Auditorias
             shapeVal.Font.Name = "Segoe UI";
             shapeVal.Font.Size = 13; shapeVal.Font.Bold = true; shapeVal.Font.Color = corVal; shapeVal.Interior.Color = bg;
             shapeVal.HorizontalAlignment = -4108; shapeVal.VerticalAlignment = -4108;
-            if (isMoeda) shapeVal.NumberFormat = "_-* #.##0,00_-;-* #.##0,00_-;_-* \"-\"??_-;_-@_-";
+            if (isMoeda) shapeVal.NumberFormat = "_-* #,##0.00_-;-* #,##0.00_-;_-* \"-\"??_-;_-@_-";
             shapeVal.Borders.Color = borda; shapeVal.Borders.LineStyle = 1;
 
             ws.Range[rngVal].Rows[1].RowHeight = 28;

@@ -13,7 +13,7 @@ namespace LorleNia.Relatorios
             dynamic val = ws.Range[rngVal]; val.Merge();
             if (formulaOuValor.StartsWith("=")) val.Formula = formulaOuValor; else val.Value = formulaOuValor;
             val.Font.Name = "Segoe UI"; val.Font.Size = 14; val.Font.Bold = true; val.Font.Color = corTextoVal; val.Interior.Color = bg; val.HorizontalAlignment = -4108; val.VerticalAlignment = -4108;
-            if (isMoeda) val.NumberFormat = "_-* #.##0,00_-;-* #.##0,00_-;_-* \"-\"??_-;_-@_-";
+            if (isMoeda) val.NumberFormat = "_-* #,##0.00_-;-* #,##0.00_-;_-* \"-\"??_-;_-@_-";
             val.Borders.Color = borda; val.Borders.LineStyle = 1; ws.Range[rngVal].Rows[1].RowHeight = 28;
         }
     }

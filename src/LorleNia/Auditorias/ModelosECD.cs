@@ -111,7 +111,7 @@ namespace LorleNia.Auditorias
         internal static readonly int CorBorda = LorleNia.Utils.EstiloRelatorioDorririo.CorBorda;
         internal static readonly int CorTextoLabel = LorleNia.Utils.EstiloRelatorioDorririo.CorCinzaTexto;
         internal static readonly int CorTextoBranco = LorleNia.Utils.EstiloRelatorioDorririo.CorBranco;
-        internal const string FormatoMoeda = "_-* #.##0,00_-;-* #.##0,00_-;_-* \"-\"??_-;_-@_-";
+        internal const string FormatoMoeda = "_-* #,##0.00_-;-* #,##0.00_-;_-* \"-\"??_-;_-@_-";
 
         internal static void Montar(dynamic ws, string titulo, string subtitulo, int linhaCab, string[] headers, object[,] dados, params int[] colunasMoeda)
         {

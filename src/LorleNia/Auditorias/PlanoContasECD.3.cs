@@ -32,7 +32,7 @@ namespace LorleNia.Auditorias
             ws.Range[rngVal].Interior.Color = bg;
             ws.Range[rngVal].HorizontalAlignment = -4108; // xlCenter
             ws.Range[rngVal].VerticalAlignment = -4108; // xlCenter
-            if (isMoeda) ws.Range[rngVal].NumberFormat = "_-* #.##0,00_-;-* #.##0,00_-;_-* \"-\"??_-;_-@_-";
+            if (isMoeda) ws.Range[rngVal].NumberFormat = "_-* #,##0.00_-;-* #,##0.00_-;_-* \"-\"??_-;_-@_-";
             ws.Range[rngVal].Borders.Color = borda;
             ws.Range[rngVal].Borders.LineStyle = 1; // xlContinuous
             ws.Range[rngVal].Rows[1].RowHeight = 28;

@@ -181,7 +181,7 @@ namespace LorleNia.Relatorios
                     if (dados.Linhas[i].StartsWith("|M100|")) ProcessarSecaoM110_M510Schemaless(worksheet, dados.Linhas, i, ref currentRow);
                 }
 
-                worksheet.Range["H:H"].NumberFormat = "_-* #.##0,00_-;-* #.##0,00_-;_-* \"-\"??_-;_-@_-";
+                worksheet.Range["H:H"].NumberFormat = "_-* #,##0.00_-;-* #,##0.00_-;_-* \"-\"??_-;_-@_-";
                 AjustarColunas(worksheet, 9);
             }
         }

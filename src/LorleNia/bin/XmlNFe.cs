@@ -61,7 +61,7 @@ namespace LorleNia.ImportadorXML
                 "Nota. vNF", "Nota. vBC", "Nota. vICMS", "Nota. vBCST", "Nota. vST", "Nota. vProd_Tot", "Nota. vIPI_Tot", "Nota. vPIS_Tot", "Nota. vCOFINS_Tot"
             };
 
-            string excelNumFormat = "_-* #.##0,00_-;-* #.##0,00_-;_-* \"-\"??_-;_-@_-";
+            string excelNumFormat = "_-* #,##0.00_-;-* #,##0.00_-;_-* \"-\"??_-;_-@_-";
 
             int rLinha = 0;
             for (int r = recriarAba ? 0 : 1; r < linhas.Count; r++)
