@@ -197,6 +197,7 @@ namespace LorleNia.Auditorias
             }
             catch (Exception ex) 
             { 
+                ((dynamic)ExcelDnaUtil.Application).ScreenUpdating = true;
                 Utils.Logger.LogError(ex, "Erro na Injeção do A100."); 
                 System.Windows.Forms.MessageBox.Show("Ocorreu um erro ao injetar: " + ex.Message, "Erro", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
             }
