@@ -6,7 +6,7 @@ using Xunit;
 
 namespace LorleNia.Tests
 {
-    /// <summary>Contribuições saneamento (issue 6) on a small SPED Contribuições of 01/2024: an entrada NF 101 (C170 CST 50,
+    /// <summary>Contribuições saneamento on a small SPED Contribuições of 01/2024: an entrada NF 101 (C170 CST 50,
     /// 1000,00 -> PIS 16,50 / COFINS 76,00), a sale NF 201 (C170 CST 01, 200,00), an NFC-e 301 with a C175 (CST 01, 100,00),
     /// an F100 revenue (CST 01, 100,00), and Bloco M as filed (M100 with an M110 acréscimo of 10,00, M200, M500, M600).</summary>
     public class ContribuicoesSaneamentoTests : Teste
