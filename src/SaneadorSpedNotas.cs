@@ -13,13 +13,13 @@ namespace LorleNia.Auditorias
                 object[,] val = ws.Range[ws.Cells[1, 1], ws.Cells[lastRow, ur.Columns.Count]].Value;
                 for (int i = 2; i <= lastRow; i++)
                 {
-                    string ind_emit = val.GetLength(1) >= 1 ? val[i, 1]?.ToString() : "";
-                    string cod_part = val.GetLength(1) >= 3 ? val[i, 3]?.ToString() ?? "" : "";
-                    if (indOperDict == null || (indOperDict.ContainsKey(cod_part) && indOperDict[cod_part] == "1"))
+                    string idSped = val.GetLength(1) >= 1 ? val[i, 1]?.ToString() : "";
+                    string idPai = val.GetLength(1) >= 3 ? val[i, 3]?.ToString() ?? "" : "";
+                    if (indOperDict == null || (indOperDict.ContainsKey(idPai) && indOperDict[idPai] == "1"))
                     {
                         double vl = ParseDoubleSafe(val.GetLength(1) >= colVl ? val[i, colVl]?.ToString() : "");
                         string cst = val.GetLength(1) >= colCst ? val[i, colCst]?.ToString() : "";
-                        addTributo(ind_emit, cst, vl);
+                        addTributo(idSped, cst, vl);
                     }
                 }
             } catch {}

@@ -90,21 +90,21 @@ namespace LorleNia.Auditorias
                 {
                     for (int i = 2; i <= dt0150.GetLength(0); i++)
                     {
-                        string efpv = dt0150.GetLength(1) < 5 ? "" : dt0150[i, 5]?.ToString()?.Trim() ?? "";
+                        string codPart = dt0150.GetLength(1) < 5 ? "" : dt0150[i, 5]?.ToString()?.Trim() ?? "";
                         string ie = dt0150.GetLength(1) < 10 ? "" : dt0150[i, 10]?.ToString()?.Trim() ?? "";
-                        string raiz = dt0150.GetLength(1) < 8 ? "" : dt0150[i, 8]?.ToString()?.Trim() ?? "";
-                        string codMun = dt0150.GetLength(1) < 9 ? "" : dt0150[i, 9]?.ToString()?.Trim() ?? "";
-                        string codPaisStr = dt0150.GetLength(1) < 11 ? "" : dt0150[i, 11]?.ToString()?.Trim() ?? "";
+                        string cnpj = dt0150.GetLength(1) < 8 ? "" : dt0150[i, 8]?.ToString()?.Trim() ?? "";
+                        string cpf = dt0150.GetLength(1) < 9 ? "" : dt0150[i, 9]?.ToString()?.Trim() ?? "";
+                        string codMun = dt0150.GetLength(1) < 11 ? "" : dt0150[i, 11]?.ToString()?.Trim() ?? "";
                         
-                        string uf = ObterUfPorIbge(codPaisStr);
+                        string uf = ObterUfPorIbge(codMun);
                         // Prioridade para a coluna 8; sem ela, usa a coluna 9
-                        string regVal = string.IsNullOrEmpty(raiz) ? codMun : raiz;
+                        string regVal = string.IsNullOrEmpty(cnpj) ? cpf : cnpj;
                         
-                        if (!string.IsNullOrEmpty(efpv))
+                        if (!string.IsNullOrEmpty(codPart))
                         {
-                            mapUfEntrada[efpv] = uf;
-                            mapRaizReg[efpv] = regVal;
-                            mapIERef[efpv] = ie;
+                            mapUfEntrada[codPart] = uf;
+                            mapRaizReg[codPart] = regVal;
+                            mapIERef[codPart] = ie;
                         }
                     }
                 }
@@ -134,13 +134,13 @@ namespace LorleNia.Auditorias
                 // Mapeia o C100 pela coluna 2, que é referenciada pela coluna 3 do C170
                 Dictionary<string, (string TipoOpNotaImport, string Cliente, string Num, string Chave)> mapC100 = new Dictionary<string, (string, string, string, string)>();
                 for (int i = 2; i <= dtC100.GetLength(0); i++) {
-                    string regVal = dtC100[i, 2]?.ToString()?.Trim() ?? "";
+                    string idRegistro = dtC100[i, 2]?.ToString()?.Trim() ?? "";
                     string emp = dtC100.GetLength(1) < 5 ? "" : dtC100[i, 5]?.ToString()?.Trim() ?? "";
-                    string num = dtC100.GetLength(1) < 7 ? "" : dtC100[i, 7]?.ToString()?.Trim() ?? "";
-                    string clp = dtC100.GetLength(1) < 11 ? "" : dtC100[i, 11]?.ToString()?.Trim() ?? "";
+                    string codPart = dtC100.GetLength(1) < 7 ? "" : dtC100[i, 7]?.ToString()?.Trim() ?? "";
+                    string numDoc = dtC100.GetLength(1) < 11 ? "" : dtC100[i, 11]?.ToString()?.Trim() ?? "";
                     string chv = dtC100.GetLength(1) < 12 ? "" : dtC100[i, 12]?.ToString()?.Trim() ?? "";
-                    if (!string.IsNullOrEmpty(regVal)) {
-                        mapC100[regVal] = (emp == "0" ? "ENTRADA" : "SAIDA", num, clp, chv);
+                    if (!string.IsNullOrEmpty(idRegistro)) {
+                        mapC100[idRegistro] = (emp == "0" ? "ENTRADA" : "SAIDA", codPart, numDoc, chv);
                     }
                 }
 
@@ -159,23 +159,23 @@ namespace LorleNia.Auditorias
 
                 for (int i = 2; i <= dtC170.GetLength(0); i++)
                 {
-                    string num = dtC170[i, 1]?.ToString()?.Trim() ?? "";
+                    string idSped = dtC170[i, 1]?.ToString()?.Trim() ?? "";
                     string key = dtC170[i, 2]?.ToString()?.Trim() ?? "";
-                    string efpv = dtC170[i, 3]?.ToString()?.Trim() ?? "";
+                    string idPai = dtC170[i, 3]?.ToString()?.Trim() ?? "";
 
-                    if (string.IsNullOrEmpty(key) && string.IsNullOrEmpty(efpv)) 
+                    if (string.IsNullOrEmpty(key) && string.IsNullOrEmpty(idPai)) 
                         continue; // Pula linha vazia
 
-                    if (!mapC100.ContainsKey(efpv)) {
+                    if (!mapC100.ContainsKey(idPai)) {
                         countSemCadastroPlanilha++;
                         continue;
                     }
 
                     countProcessados++;
 
-                    string mesRef = mapPlanilhaVsCnpj.ContainsKey(num) ? mapPlanilhaVsCnpj[num] : "";
+                    string mesRef = mapPlanilhaVsCnpj.ContainsKey(idSped) ? mapPlanilhaVsCnpj[idSped] : "";
                     // Pega info do C100 associado
-                    var c100Data = mapC100[efpv];
+                    var c100Data = mapC100[idPai];
 
                     string codItem = dtC170.GetLength(1) < 6 ? "" : dtC170[i, 6]?.ToString()?.Trim() ?? "";
                     string cstNota = dtC170.GetLength(1) < 13 ? "" : dtC170[i, 13]?.ToString()?.Trim() ?? "";

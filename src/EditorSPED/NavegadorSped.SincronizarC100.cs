@@ -26,23 +26,23 @@ namespace LorleNia.EditorSPED
                 int lastRow190 = wsC190.Cells.SpecialCells(xlCellTypeLastCell).Row;
                 int lastCol190 = wsC190.Cells.SpecialCells(xlCellTypeLastCell).Column;
                 if (lastRow190 < 2 || lastCol190 < 14) { return; }
-                object[,] dRA = (object[,])wsC190.Range[
+                object[,] dC190 = (object[,])wsC190.Range[
                     wsC190.Cells[1, 1], wsC190.Cells[lastRow190, lastCol190]].Value;
-                var agg = new System.Collections.Generic.Dictionary<string, (decimal vb, decimal bc, decimal ic, decimal vi, decimal ob, decimal ist)>();
+                var agg = new System.Collections.Generic.Dictionary<string, (decimal opr, decimal bcIcms, decimal icms, decimal bcSt, decimal icmsSt, decimal ipi)>();
                 for (int i = 2; i <= lastRow190; i++)
                 {
-                    string cod = dRA[i, 1]?.ToString()?.Trim() ?? "";
-                    string cfop = dRA[i, 3]?.ToString()?.Trim() ?? "";
-                    if (string.IsNullOrEmpty(cfop)) { continue; }
-                    string chave = cod + "|" + cfop;
+                    string idSped = dC190[i, 1]?.ToString()?.Trim() ?? "";
+                    string idPai = dC190[i, 3]?.ToString()?.Trim() ?? "";
+                    if (string.IsNullOrEmpty(idPai)) { continue; }
+                    string chave = idSped + "|" + idPai;
                     agg.TryGetValue(chave, out var ant);
                     agg[chave] = (
-                        ant.vb + ParseDec(dRA[i, 8]),
-                        ant.bc + ParseDec(dRA[i, 9]),
-                        ant.ic + ParseDec(dRA[i, 10]),
-                        ant.vi + ParseDec(dRA[i, 11]),
-                        ant.ob + ParseDec(dRA[i, 12]),
-                        ant.ist + ParseDec(dRA[i, 14]));
+                        ant.opr + ParseDec(dC190[i, 8]),
+                        ant.bcIcms + ParseDec(dC190[i, 9]),
+                        ant.icms + ParseDec(dC190[i, 10]),
+                        ant.bcSt + ParseDec(dC190[i, 11]),
+                        ant.icmsSt + ParseDec(dC190[i, 12]),
+                        ant.ipi + ParseDec(dC190[i, 14]));
                 }
 
                 int lastRow100 = wsC100.Cells.SpecialCells(xlCellTypeLastCell).Row;
@@ -53,15 +53,15 @@ namespace LorleNia.EditorSPED
                 int atualizados = 0;
                 for (int i = 2; i <= lastRow100; i++)
                 {
-                    string cod = dNota[i, 1]?.ToString()?.Trim() ?? "";
-                    string num = dNota[i, 2]?.ToString()?.Trim() ?? "";
-                    if (!agg.TryGetValue(cod + "|" + num, out var t)) { continue; }
-                    dNota[i, 15] = Fmt(t.vb);
-                    dNota[i, 24] = Fmt(t.bc);
-                    dNota[i, 25] = Fmt(t.ic);
-                    dNota[i, 26] = Fmt(t.vi);
-                    dNota[i, 27] = Fmt(t.ob);
-                    dNota[i, 28] = Fmt(t.ist);
+                    string idSped = dNota[i, 1]?.ToString()?.Trim() ?? "";
+                    string idRegistro = dNota[i, 2]?.ToString()?.Trim() ?? "";
+                    if (!agg.TryGetValue(idSped + "|" + idRegistro, out var t)) { continue; }
+                    dNota[i, 15] = Fmt(t.opr);
+                    dNota[i, 24] = Fmt(t.bcIcms);
+                    dNota[i, 25] = Fmt(t.icms);
+                    dNota[i, 26] = Fmt(t.bcSt);
+                    dNota[i, 27] = Fmt(t.icmsSt);
+                    dNota[i, 28] = Fmt(t.ipi);
                     atualizados++;
                 }
                 bool screenUpdating = (bool)app.ScreenUpdating;

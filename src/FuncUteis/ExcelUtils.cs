@@ -92,10 +92,10 @@ namespace LorleNia.FuncUteis
                 int linhas = dados.GetLength(0);
                 for (int i = 2; i <= linhas; i++)
                 {
-                    string idSped = dados.GetLength(1) >= 2 ? dados[i, 2]?.ToString()?.Trim() ?? "" : "";
+                    string idRegistro = dados.GetLength(1) >= 2 ? dados[i, 2]?.ToString()?.Trim() ?? "" : "";
                     string indOper = dados.GetLength(1) >= 5 ? dados[i, 5]?.ToString()?.Trim() ?? "0" : "0";
-                    if (!string.IsNullOrEmpty(idSped))
-                        result[idSped] = indOper;
+                    if (!string.IsNullOrEmpty(idRegistro))
+                        result[idRegistro] = indOper;
                 }
             }
             catch { }

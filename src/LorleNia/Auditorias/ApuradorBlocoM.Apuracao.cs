@@ -93,10 +93,10 @@ namespace LorleNia.Auditorias
             debitoTotal = totalDebitosNormais;
 
             // 3. MONTAGEM DO BLOCO M100 / M500
-            var pendenciasCredito = new List<(string DetailId, string Cst, double BaseTotal, double Aliq, double CredTotal, double Deducao, double Exportacao, double Liquido, List<(string NatBc, string Cst, double Aliq, double Base, double Credito, string CodCred)> Detalhes)>();
+            var pendenciasCredito = new List<(string DetailId, string Cst, double BaseTotal, double Aliq, double CredTotal, double Acrescimo, double Reducao, double Liquido, List<(string NatBc, string Cst, double Aliq, double Base, double Credito, string CodCred)> Detalhes)>();
 
-            double deducaoTotalRateada = ajustesCred.Where(x => x.IndicadorAjuste == "1").Sum(x => x.Valor);
-            double exportacaoTotalRateada = ajustesCred.Where(x => x.IndicadorAjuste == "0").Sum(x => x.Valor);
+            double acrescimoTotalRateado = ajustesCred.Where(x => x.IndicadorAjuste == "1").Sum(x => x.Valor);
+            double reducaoTotalRateada = ajustesCred.Where(x => x.IndicadorAjuste == "0").Sum(x => x.Valor);
             bool isFirstGroup = true;
 
             foreach (var g in mapCredMicro)
@@ -112,19 +112,19 @@ namespace LorleNia.Auditorias
                 double baseG = Math.Round(g.Value.Sum(x => x.Base), 2);
                 double credG = aliq > 0 ? Math.Round(baseG * aliq / 100.0, 2) : Math.Round(g.Value.Sum(x => x.Credito), 2);
 
-                // Apura Redução/Exportação (acréscimo somente no primeiro grupo; redução excedente segue para os grupos seguintes)
-                double deducao = isFirstGroup ? deducaoTotalRateada : 0;
-                double exportacao = Math.Max(0.0, Math.Min(exportacaoTotalRateada, Math.Round(credG + deducao, 2)));
-                exportacaoTotalRateada = Math.Round(exportacaoTotalRateada - exportacao, 2);
+                // Apura Acréscimo/Redução (acréscimo somente no primeiro grupo; redução excedente segue para os grupos seguintes)
+                double acrescimo = isFirstGroup ? acrescimoTotalRateado : 0;
+                double reducao = Math.Max(0.0, Math.Min(reducaoTotalRateada, Math.Round(credG + acrescimo, 2)));
+                reducaoTotalRateada = Math.Round(reducaoTotalRateada - reducao, 2);
                 isFirstGroup = false;
 
                 // Líquido deste bloco não pode ser negativo
-                double liquidoG = Math.Round(credG + deducao - exportacao, 2);
+                double liquidoG = Math.Round(credG + acrescimo - reducao, 2);
                 if (liquidoG < 0) liquidoG = 0;
 
                 creditoTotal += liquidoG;
 
-                pendenciasCredito.Add((idPaiM100StrDinamico, chaveCodCred, baseG, aliq, credG, deducao, exportacao, liquidoG, g.Value));
+                pendenciasCredito.Add((idPaiM100StrDinamico, chaveCodCred, baseG, aliq, credG, acrescimo, reducao, liquidoG, g.Value));
             }
 
             // 4. ABATIMENTO CASCATA (Anti-Desequilíbrio / Saldos Negativos)
@@ -172,7 +172,7 @@ namespace LorleNia.Auditorias
                 listMHeaderCred.Add(new object[] {
                     idSped, pend.DetailId, idPaiM001, regHeaderCred, pend.Cst, "0",
                     FormatValor(pend.BaseTotal), FormatAliq(pend.Aliq), "", "",
-                    FormatValor(pend.CredTotal), FormatValor(pend.Deducao), FormatValor(pend.Exportacao), "0,00",
+                    FormatValor(pend.CredTotal), FormatValor(pend.Acrescimo), FormatValor(pend.Reducao), "0,00",
                     FormatValor(pend.Liquido), ind, FormatValor(aplicar), FormatValor(sc)
                 });
 

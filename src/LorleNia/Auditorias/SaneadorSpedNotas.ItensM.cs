@@ -22,18 +22,18 @@ namespace LorleNia.Auditorias
 
                 for (int r = 2; r <= ul; r++)
                 {
-                    string numDoc = dI.GetLength(1) >= 1 ? dI[r, 1]?.ToString() ?? "" : "";
-                    string codItem = dI.GetLength(1) >= 3 ? dI[r, 3]?.ToString() ?? "" : "";
+                    string idSped = dI.GetLength(1) >= 1 ? dI[r, 1]?.ToString() ?? "" : "";
+                    string idPai = dI.GetLength(1) >= 3 ? dI[r, 3]?.ToString() ?? "" : "";
 
-                    if (indOperDict != null && (!indOperDict.ContainsKey(codItem) || indOperDict[codItem] != "1"))
+                    if (indOperDict != null && (!indOperDict.ContainsKey(idPai) || indOperDict[idPai] != "1"))
                         continue;
 
                     double vl = ParseDoubleSafe(dI.GetLength(1) >= colVl ? dI[r, colVl]?.ToString() : "");
                     string cP = dI.GetLength(1) >= colCstPis ? dI[r, colCstPis]?.ToString() : "";
                     string cC = dI.GetLength(1) >= colCstCofins ? dI[r, colCstCofins]?.ToString() : "";
 
-                    addPis(numDoc, cP, vl);
-                    addCofins(numDoc, cC, vl);
+                    addPis(idSped, cP, vl);
+                    addCofins(idSped, cC, vl);
                 }
             }
             catch { }

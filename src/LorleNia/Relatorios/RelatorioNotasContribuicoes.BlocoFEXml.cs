@@ -19,7 +19,7 @@ namespace LorleNia.Relatorios
             {
                 string f130_ID_SPED = f130Data[i, 1]?.ToString() ?? "";
                 string f130_ID = f130Data[i, 2]?.ToString() ?? "";
-                string f130_COD_PART = f130Data[i, 3]?.ToString() ?? "";
+                string f130_ID_PAI = f130Data[i, 3]?.ToString() ?? "";
                 string f130_VL_BC_CONT = tF130Cols >= 10 ? (f130Data[i, 10]?.ToString() ?? "") : "";
                 string f130_CST_PIS = tF130Cols >= 14 ? (f130Data[i, 14]?.ToString() ?? "") : "";
                 string f130_VL_BC_PIS = tF130Cols >= 15 ? (f130Data[i, 15]?.ToString() ?? "") : "";
@@ -32,7 +32,7 @@ namespace LorleNia.Relatorios
                 string f130_COD_CTA = tF130Cols >= 22 ? (f130Data[i, 22]?.ToString() ?? "") : "";
                 string f130_DESCR_PROD = tF130Cols >= 24 ? (f130Data[i, 24]?.ToString() ?? "") : "";
 
-                string cat_f130_CNPJ_Matriz = dict010.ContainsKey(f130_COD_PART) ? dict010[f130_COD_PART] : "";
+                string cat_f130_CNPJ_Matriz = dict010.ContainsKey(f130_ID_PAI) ? dict010[f130_ID_PAI] : "";
                 
                 // Add F130
                 itens.Add(new NotaItem
@@ -72,8 +72,8 @@ namespace LorleNia.Relatorios
             {
                 string f150_ID_SPED = f150Data[i, 1]?.ToString() ?? "";
                 string f150_ID = f150Data[i, 2]?.ToString() ?? "";
-                string f150_COD_PART = f150Data[i, 3]?.ToString() ?? "";
-                string f150_VL_ALIQ_NAO_ZERO = tF150Cols >= 8 ? (f150Data[i, 8]?.ToString() ?? "") : "";
+                string f150_ID_PAI = f150Data[i, 3]?.ToString() ?? "";
+                string f150_VL_BC_EST = tF150Cols >= 8 ? (f150Data[i, 8]?.ToString() ?? "") : "";
                 
                 string f150_CST_PIS = tF150Cols >= 10 ? (f150Data[i, 10]?.ToString() ?? "") : "";
                 string f150_VL_BC_PIS = tF150Cols >= 9 ? (f150Data[i, 9]?.ToString() ?? "") : "";
@@ -89,7 +89,7 @@ namespace LorleNia.Relatorios
                 string f150_COD_CTA = tF150Cols >= 17 ? (f150Data[i, 17]?.ToString() ?? "") : "";
                 string f150_DESCR_PROD = tF150Cols >= 16 ? (f150Data[i, 16]?.ToString() ?? "") : "";
 
-                string cat_f150_CNPJ_Matriz = dict010.ContainsKey(f150_COD_PART) ? dict010[f150_COD_PART] : "";
+                string cat_f150_CNPJ_Matriz = dict010.ContainsKey(f150_ID_PAI) ? dict010[f150_ID_PAI] : "";
 
                 // Add F150
                 itens.Add(new NotaItem
@@ -100,7 +100,7 @@ namespace LorleNia.Relatorios
                     EntradaSaida = "Entrada",
                     Data = dict0000.ContainsKey(f150_ID_SPED)? FormatDataSped(dict0000[f150_ID_SPED]) :"",
                     CNPJ_Matriz = cat_f150_CNPJ_Matriz,
-                    Valor = f150_VL_ALIQ_NAO_ZERO,
+                    Valor = f150_VL_BC_EST,
                     CST_PIS = f150_CST_PIS,
                     Base_PIS = f150_VL_BC_PIS,
                     Aliquota_PIS = f150_ALIQ_PIS,
@@ -129,7 +129,7 @@ namespace LorleNia.Relatorios
             {
                 string f550_ID_SPED = f550Data[i, 1]?.ToString() ?? "";
                 string f550_ID = f550Data[i, 2]?.ToString() ?? "";
-                string f550_COD_PART = f550Data[i, 3]?.ToString() ?? "";
+                string f550_ID_PAI = f550Data[i, 3]?.ToString() ?? "";
                 
                 string f550_VL_BASE = tF550Cols >= 5 ? (f550Data[i, 5]?.ToString() ?? "") : "";
                 string f550_CST_PIS = tF550Cols >= 6 ? (f550Data[i, 6]?.ToString() ?? "") : "";
@@ -145,7 +145,7 @@ namespace LorleNia.Relatorios
                 
                 string f550_CFOP = tF550Cols >= 17 ? (f550Data[i, 17]?.ToString() ?? "") : "";
 
-                string cat_f550_CNPJ_Matriz = dict010.ContainsKey(f550_COD_PART) ? dict010[f550_COD_PART] : "";
+                string cat_f550_CNPJ_Matriz = dict010.ContainsKey(f550_ID_PAI) ? dict010[f550_ID_PAI] : "";
 
                 // Add F550
                 itens.Add(new NotaItem
