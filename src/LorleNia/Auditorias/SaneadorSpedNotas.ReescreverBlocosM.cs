@@ -16,12 +16,12 @@ namespace LorleNia.Auditorias
                 s400 = ((dynamic)wbAtivo).Sheets[sheetM400];
                 s410 = ((dynamic)wbAtivo).Sheets[sheetM410];
 
-                if ((bool)((dynamic)s400.UsedRange.Rows.Count > 1))
+                if (s400.UsedRange.Rows.Count > 1)
                 {
                     s400.Range[s400.Cells[2, 1], s400.Cells[s400.UsedRange.Rows.Count, s400.UsedRange.Columns.Count]].ClearContents();
                 }
 
-                if ((bool)((dynamic)s410.UsedRange.Rows.Count > 1))
+                if (s410.UsedRange.Rows.Count > 1)
                 {
                     s410.Range[s410.Cells[2, 1], s410.Cells[s410.UsedRange.Rows.Count, s410.UsedRange.Columns.Count]].ClearContents();
                 }
