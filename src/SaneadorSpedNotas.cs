@@ -8,8 +8,9 @@ namespace LorleNia.Auditorias
     {
         private static void ProcessarItensM_BlocoD(dynamic wbAtivo, string sheetName, Dictionary<string, string> indOperDict, int colVl, int colCst, Action<string, string, double> addTributo)
         {
+            dynamic ws = null;
             try {
-                dynamic ws = wbAtivo.Sheets[sheetName]; dynamic ur = ws.UsedRange; int lastRow = ur.Rows.Count + ur.Row - 1; if (lastRow < 2) return;
+                ws = wbAtivo.Sheets[sheetName]; dynamic ur = ws.UsedRange; int lastRow = ur.Rows.Count + ur.Row - 1; if (lastRow < 2) return;
                 object[,] val = ws.Range[ws.Cells[1, 1], ws.Cells[lastRow, ur.Columns.Count]].Value;
                 for (int i = 2; i <= lastRow; i++)
                 {
@@ -22,7 +23,7 @@ namespace LorleNia.Auditorias
                         addTributo(idSped, cst, vl);
                     }
                 }
-            } catch {}
+            } catch { if (ws != null) throw; }
         }
     }
 }

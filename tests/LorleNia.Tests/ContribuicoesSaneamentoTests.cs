@@ -329,6 +329,20 @@ namespace LorleNia.Tests
             Assert.Contains(Usuario.Mensagens, m => m.Contains("Regras de correção aplicadas: 1"));
         }
 
+        [Theory]
+        [InlineData("|D010|11222333000181|\n", "|D010|11222333000181|\n|D100|1|0|C1|57|00|1|||53240111222333000181570010000000011000000010|15012024||||200,00|||200,00||||||\n|D101|0|200,00|06||0|0|0||\n", "Reg_D101")]
+        [InlineData("|100,00|01|100,00|1,6500|1,65|01|", "|100,00|06|100,00|1,6500|1,65|06|", "Reg_F100")]
+        public void Saneamento_acusa_o_erro_de_um_item_sem_ID_SPED(string trecho, string troca, string aba)
+        {
+            string depara = PlanilhaPadrao("C100", NotaC100);
+            Usuario.Arquivos(Arquivo("sped.txt", Sped.Replace(trecho, troca)));   // a CST 06 item on a saída, its ID_SPED cleared by hand
+            EditorSpedContribuicao.ExecutarImportacao();
+            Aba(aba).Cells[2, 1].ClearContents();
+            Usuario.Arquivos(depara);
+            SaneadorSpedNotas.ExecutarSaneamentoLicenciado();
+            Assert.Contains(Usuario.Mensagens, m => m.Contains("Ocorreu um erro no Saneamento"));
+        }
+
         [Fact]
         public void Exporta_as_correcoes_da_auditoria_De_Para_no_formato_do_Saneador()
         {

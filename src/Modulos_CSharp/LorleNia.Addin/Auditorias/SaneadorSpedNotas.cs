@@ -9,9 +9,10 @@ namespace LorleNia.Auditorias
     {
         private static void ProcessarItensM_F100(object wbAtivo, string sheetName, int colVl, int colCstPis, int colCstCofins, Action<string, string, double> addPis, Action<string, string, double> addCofins)
         {
+            dynamic wsItens = null;
             try
             {
-                dynamic wsItens = ((dynamic)wbAtivo).Sheets[sheetName];
+                wsItens = ((dynamic)wbAtivo).Sheets[sheetName];
                 int lastRowItens = wsItens.UsedRange.Rows.Count + wsItens.UsedRange.Row - 1;
                 if (lastRowItens < 2) return;
 
@@ -35,6 +36,7 @@ namespace LorleNia.Auditorias
             catch
             {
                 // Ignora se aba não existir para evitar quebra geral.
+                if (wsItens != null) throw;
             }
         }
     }
